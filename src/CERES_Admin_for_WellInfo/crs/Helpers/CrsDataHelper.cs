@@ -1,0 +1,417 @@
+namespace crs.Helpers {
+  using Api;
+  using Crs.Db;
+  using Microsoft.Win32.SafeHandles;
+  using Model;
+  using Model.Cache;
+  using Model.Cache.DataModel;
+  using System;
+  using System.Collections;
+  using System.Collections.Concurrent;
+  using System.Collections.Generic;
+  using System.Collections.ObjectModel;
+  using System.Configuration;
+  using System.IO;
+  using System.IO.Compression;
+  using System.Linq;
+  using System.Linq.Expressions;
+  using LinqToDB;
+  using LinqToDB.Data;
+  using System.Runtime.Caching;
+  using System.Security.Cryptography;
+  using System.Security.Principal;
+  using System.Xml.Serialization;
+  using CodeJam.Collections;
+  using Common;
+
+  public static partial class CrsDataHelper {
+    public static IncidentInfo[] GetIncidentsFromCache(
+      this CrsContext ctx,
+      DateTime? timeBegin = null,
+      DateTime? timeEnd = null) {
+      var items = ctx.wsr_losttime_incident
+        .Where(f => f.timeBegin != null)
+        .Select(f => new IncidentInfo {
+                                        TimeBegin = (DateTime)f.timeBegin,
+                                        TimeEnd = f.timeEnd, UidGtm = Guid.Empty, UidIncident = f.uidReason
+                                      });
+      if (timeBegin != null) {
+        items = items.Where(f => f.TimeBegin >= timeBegin.Value);
+      }
+
+      if (timeEnd != null) {
+        items = items.Where(f => f.TimeEnd < timeEnd.Value);
+      }
+
+
+      return items.ToArray();
+    }
+
+    internal static Dn7NnsEnum GetDn7NnsEnum(this WellInfo item) {
+      if (item.Dn7Code.HasValue) {
+        return (Dn7NnsEnum)item.Dn7Code.Value;
+      }
+
+      var grp = item.GrpCount == 0 ? ParameterOut.GrpTypeEnum.Fond : item.GrpCount == 1
+                  ? ParameterOut.GrpTypeEnum.Grp
+                  : ParameterOut.GrpTypeEnum.Clust;
+      var target = item.GeoTarget;
+
+
+      if (grp == ParameterOut.GrpTypeEnum.Grp && target == GeoTargetEnum.ProdBlock)
+        return Dn7NnsEnum.GrpProdBlock;
+      if (grp == ParameterOut.GrpTypeEnum.Grp && target == GeoTargetEnum.ProdWell)
+        return Dn7NnsEnum.GrpProdWell;
+      if (grp == ParameterOut.GrpTypeEnum.Grp && target == GeoTargetEnum.Undg)
+        return Dn7NnsEnum.GrpPiezProdWell;
+
+      if (target == GeoTargetEnum.ProdBlock) {
+        return Dn7NnsEnum.ParameterBlock;
+      }
+
+      if (target == GeoTargetEnum.Undg) {
+        return Dn7NnsEnum.ParameterUnderground;
+      }
+
+      if (target == GeoTargetEnum.ProdWell) {
+        return Dn7NnsEnum.ParameterWell;
+      }
+
+      if (grp == ParameterOut.GrpTypeEnum.Grp) {
+        return Dn7NnsEnum.Group;
+
+      }
+
+
+      if (item.WellCategory == WellCategoryEnum.PZ) {
+        return Dn7NnsEnum.ParameterPz;
+      }
+
+      return Dn7NnsEnum.None;
+    }
+
+    internal static Dn7GsEnum GetDn7GsEnum(this WellInfo item) {
+      if (item.Dn7Code.HasValue)
+        return (Dn7GsEnum)item.Dn7Code;
+      var grp = item.GrpCount == 0 ? ParameterOut.GrpTypeEnum.Fond : item.GrpCount == 1
+                  ? ParameterOut.GrpTypeEnum.Grp
+                  : ParameterOut.GrpTypeEnum.Clust;
+      var target = item.GeoTarget;
+      var isPilot = item.PilotCount > 0;
+      //v.2 самые специфичные формулы 
+
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Clust && target == GeoTargetEnum.ProdBlock)
+        return Dn7GsEnum.ClusterPilotProdBlock;
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Clust && target == GeoTargetEnum.ProdWell)
+        return Dn7GsEnum.ClusterPilotWell;
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Clust && target == GeoTargetEnum.Undg)
+        return Dn7GsEnum.ClusterPilotPiezWell;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Clust && target == GeoTargetEnum.ProdBlock)
+        return Dn7GsEnum.ClusterProdBlock;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Clust && target == GeoTargetEnum.Undg)
+        return Dn7GsEnum.ClusterPiezWell;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Clust && target == GeoTargetEnum.ProdWell)
+        return Dn7GsEnum.ClusterWell;
+
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Fond && target == GeoTargetEnum.ProdBlock)
+        return Dn7GsEnum.ParameterBlock;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Fond && target == GeoTargetEnum.Undg)
+        return Dn7GsEnum.ParameterUnderground;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Fond && target == GeoTargetEnum.ProdWell)
+        return Dn7GsEnum.ParameterWell;
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Fond && target == GeoTargetEnum.ProdBlock)
+        return Dn7GsEnum.ParameterPilotBlock;
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Fond && target == GeoTargetEnum.Undg)
+        return Dn7GsEnum.ParameterPilotUnderground;
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Fond && target == GeoTargetEnum.ProdWell)
+        return Dn7GsEnum.ParameterPilotWell;
+
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Clust)
+        return Dn7GsEnum.ClusterPilot;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Clust)
+        return Dn7GsEnum.Cluster;
+      if (isPilot && grp == ParameterOut.GrpTypeEnum.Fond)
+        return Dn7GsEnum.ParameterPilot;
+      if (!isPilot && grp == ParameterOut.GrpTypeEnum.Fond)
+        return Dn7GsEnum.Parameter;
+
+      if (isPilot) {
+        return Dn7GsEnum.Pilot;
+      }
+
+      return Dn7GsEnum.Fund;
+
+    }
+
+    public static Dn7NnsEnum GetDn7NnsEnum(this CRS_velnenix_well item) {
+      return TblVelnenixWell2WellInfoFunc.Value(item).GetDn7NnsEnum();
+    }
+    public static Dn7GsEnum GetDn7GsEnum(this CRS_velnenix_well item) {
+      return TblVelnenixWell2WellInfoFunc.Value(item).GetDn7GsEnum();
+    }
+
+    public static IEnumerable<TItem> CrsGetTableFromCache<TItem>(
+      Expression<Func<TItem, TItem>> selector,
+      bool withNoExpand = false,
+      double? cacheMinutes = null) where TItem : class {
+      using (var ctx = CreateWellsiteContext()) {
+        return ctx.CrsGetTableFromCache(selector, withNoExpand, null, cacheMinutes);
+      }
+    }
+
+    public static IEnumerable<TItem> CrsGetTableFromCache<TItem>(
+      this DataConnection ctx,
+      Expression<Func<TItem, TItem>> selector,
+      bool withNoExpand = false,
+      Expression<Func<TItem, bool>> predicate = null,
+      double? cacheMinutes = null) where TItem : class {
+      var cacheKey = String.Join("$", typeof(CrsDataHelper), typeof(TItem));
+      var rsOut = CrsHelper.CrsGetData<TItem[]>(MemoryCache.Default, cacheKey);
+      if (rsOut == null) {
+        lock (Type2LockerDictionary.GetOrAdd(typeof(TItem), new object())) {
+          var src = (withNoExpand ? GetTableWithNoExpand<TItem>(ctx) : ctx.GetTable<TItem>());
+          if (selector != null) {
+            src = src.Select(selector);
+          }
+
+          if (predicate != null) {
+            src = src.Where(predicate);
+          }
+
+          rsOut = src.ToArray();
+          if (cacheMinutes == null) {
+            cacheMinutes = 60;
+          }
+
+          CrsHelper.CrsAddAbsoluteTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(cacheMinutes.Value));
+        }
+      }
+
+      return rsOut;
+    }
+
+
+    public static KeyedCollection<TKey, TItem> CrsGetTableFromCache<TKey, TItem>(
+      this DataConnection ctx,
+      Func<TItem, TKey> keySelector,
+      bool withNoExpand = false,
+      double? cacheMinutes = null) where TItem : class {
+      var cacheKey = String.Join("$", typeof(CrsDataHelper), typeof(KeyedCollection<TKey, TItem>));
+      var rsOut = CrsHelper.CrsGetData<KeyedCollection<TKey, TItem>>(MemoryCache.Default, cacheKey);
+      if (rsOut == null) {
+        lock (Type2LockerDictionary.GetOrAdd(typeof(TItem), new object())) {
+          var src = (withNoExpand ? GetTableWithNoExpand<TItem>(ctx) : ctx.GetTable<TItem>());
+          rsOut = CrsHelper.CrsToKeyedCollection(src, keySelector);
+          if (cacheMinutes == null) {
+            cacheMinutes = 60;
+          }
+
+          CrsHelper.CrsAddAbsoluteTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(cacheMinutes.Value));
+        }
+      }
+
+      return rsOut;
+    }
+
+    internal static WellInfo[] GetTblVelnenixWellFromCache(
+      this CrsContext ctx,
+      IIdentity identity,
+      bool withInnerData,
+      bool withDetailNpv, bool remapNpvCausersAndContractors,
+      Expression<Func<CRS_velnenix_well, bool>> predicate = null,
+      HashSet<Guid> selfAndChild = null
+      ) {
+      var cacheKey = $"{nameof(CrsDataHelper)}${nameof(WellInfo)}${withInnerData}${withDetailNpv}${remapNpvCausersAndContractors}";
+      var rsOut = CrsHelper.CrsGetData<WellInfo[]>(MemoryCache.Default, cacheKey);
+      if (rsOut == null) {
+        rsOut = GetWellInfos(ctx, null, withDetailNpv, remapNpvCausersAndContractors,
+            new Expression<Func<CRS_velnenix_well, bool>>[] { f => f.isActiveGtm, predicate }, null, withInnerData, selfAndChild)
+          .ToArray();
+        CrsHelper.CrsAddSlidingTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(10));
+
+      }
+
+      if (identity != null) {
+
+
+        rsOut = FilterByRoles(rsOut, identity)
+          .ToArray();
+
+
+
+
+
+      }
+
+      return rsOut;
+    }
+
+
+
+    public static ILookup<Guid, string> GetVelnenixWell2SppLookup(
+      this DataConnection ctx, IIdentity identity) {
+      return ctx.GetSppWithVelnenixWellsQuery(identity)
+        .Select(f => new { uidVelnenixGtm = f.uidVelnenixGtm.Value, uidSpp = f.uidSpp })
+        .ToLookup(f => f.uidVelnenixGtm, f => f.uidSpp);
+
+    }
+
+    public static IEnumerable<REF_v_company> GetCompaniesFromCache(
+  this DataConnection cn) {
+      return cn.CrsGetTableFromCache(
+        (REF_v_company f) => new REF_v_company() {
+          dbid = f.dbid,
+          uidParent = f.uidParent != f.dbid ? f.uidParent : null,
+          name = f.name,
+          abbrName = f.abbrName
+        });
+    }
+
+    public static IEnumerable<REF_company_line> GetCompanyLinesFromCache(
+      this DataConnection cn) {
+      return cn.CrsGetTableFromCache(
+        (REF_company_line f) => new REF_company_line() {
+          dbid = f.dbid,
+          value = f.value,
+          abbrValue = f.abbrValue,
+        });
+    }
+
+    public static string PsdRoot {
+      get {
+        var psdRoot = ConfigurationManager.AppSettings["PsdRoot"] ?? @"E:\DATA\CERES\PSD";
+        if (!Directory.Exists(psdRoot)) {
+          psdRoot = @"c:\temp\ceres\Psd\";
+        }
+
+        return psdRoot;
+      }
+    }
+
+    public static string NmdRoot {
+      get {
+        var root = ConfigurationManager.AppSettings["NmdRoot"] ?? @"E:\DATA\CERES\NMD";
+        if (!Directory.Exists(root)) {
+          root = @"c:\temp\ceres\Nmd\";
+        }
+
+        if (!Directory.Exists(root)) {
+          Directory.CreateDirectory(root);
+        }
+
+        return root;
+      }
+    }
+
+    public static string LessonsRoot {
+      get {
+        var folder = ConfigurationManager.AppSettings["LessonsRoot"] ?? @"E:\DATA\CERES\LESSONS";
+        if (!Directory.Exists(folder)) {
+          folder = @"c:\temp\ceres\Lessons\";
+        }
+
+        if (!Directory.Exists(folder)) {
+          Directory.CreateDirectory(folder);
+        }
+
+        return folder;
+      }
+    }
+
+    public static CRS_doc_object GetFsDocumentContent(
+      string rootDir, string fileId) {
+      var startDir = rootDir;
+
+      using (var md5 = MD5.Create()) {
+        var docFileName = Directory
+          .GetFiles(startDir, "*.*", SearchOption.AllDirectories)
+          .Select(f => new { Id = ComputeHash(md5, f.ToLowerInvariant()), DocName = Path.GetFileNameWithoutExtension(f), FileName = f })
+          .Where(f => f.Id == fileId)
+          .Select(f => {
+            var bytes = File.ReadAllBytes(f.FileName);
+            return new CRS_doc_object()
+                   {
+                     name = f.DocName,
+                     fileType = Path.GetExtension(f.FileName),
+                     frontPage = bytes,
+                     size = bytes.Length
+                   };
+          })
+          .FirstOrDefault();
+        return docFileName;
+      }
+    }
+
+    public static FsEntry[] GetLessonsEntities(string subFolder) {
+      var root = LessonsRoot;
+      var dir = Path.Combine(root, subFolder);
+      if (!IsInsideFolder(root, dir)) {
+        return new FsEntry[0];
+      }
+
+      var items = ParseDir(dir)
+        .OrderBy(f => f.Name, NaturalStringComparer.Default)
+        .ToArray();
+      return items;
+    }
+
+    private static bool IsInsideFolder(string root, string path) {
+      var rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+      var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+      return string.Equals(full, rootFull, StringComparison.OrdinalIgnoreCase)
+             || full.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+    }
+
+    public static IDictionary<string, string> UserName2DisplayName {
+      get {
+        var cacheKey = "UserName2DisplayName";
+        var cache = CrsHelper.CrsGetData<Dictionary<string, string>>(MemoryCache.Default, cacheKey);
+        if (cache == null) {
+          using (var ctxUdp = CreateUdpsysContext()) {
+            cache = ctxUdp.udp_Users.Where(f => f.name != null).Where(f => f.person != null && f.person != "")
+              .Select(f => new { name = f.name, displayName = f.person ?? f.name })
+              .DistinctBy(f => f.name)
+              .ToDictionary(f => f.name, f => f.displayName, StringComparer.InvariantCultureIgnoreCase);
+            CrsHelper.CrsAddAbsoluteTime(MemoryCache.Default, cacheKey, cache, TimeSpan.FromSeconds(60));
+
+          }
+        }
+
+        return cache;
+      }
+    }
+
+    public static HashSet<Guid?> GetAllDbidForLevel1(this IList<RltrTable> rltrTable, Guid l1Dbid) {
+      return new HashSet<Guid?>(rltrTable.Where(i => i.L1Dbid == l1Dbid)
+        .SelectMany(i => new Guid?[] { i.L1Dbid, i.L2Dbid, i.L3Dbid, i.L4Dbid }).Distinct());
+    }
+
+
+    public static Tuple<string, string, string, string> GetNpvTuple(
+      this IList<RltrTable> rltrTable, Guid guid) {
+
+      var r = rltrTable
+        .FirstOrDefault(f => f.L4Dbid == guid);
+      if (r != null) {
+        return Tuple.Create(r.L1Value, r.L2Value, r.L3Value, r.L4Value);
+      }
+      r = rltrTable
+        .FirstOrDefault(f => f.L3Dbid == guid);
+      if (r != null) {
+        return Tuple.Create(r.L1Value, r.L2Value, r.L3Value, r.L4Value);
+      }
+      r = rltrTable
+        .FirstOrDefault(f => f.L2Dbid == guid);
+      if (r != null) {
+        return Tuple.Create(r.L1Value, r.L2Value, r.L2Value, r.L4Value);
+      }
+      r = rltrTable
+        .FirstOrDefault(f => f.L1Dbid == guid);
+      if (r != null) {
+        return Tuple.Create(r.L1Value, r.L1Value, r.L1Value, r.L4Value);
+      }
+
+      return Tuple.Create(string.Empty, string.Empty, string.Empty, string.Empty);
+    }
+  }
+}

@@ -1,0 +1,212 @@
+using Crs.Db;
+using LinqToDB;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading.Tasks;
+using crs.Api;
+using crs.Model.MergedResult;
+using CodeJam.Collections;
+
+namespace crs.Helpers
+{
+    public static partial class CrsAnaliticHelperEx
+    {
+        #region Календарное время скважины
+        private static WellInfoCalculator.CalculationResult Calculate(this IEnumerable<WellInfo> items, WellStateEnum wellState, Tuple<DateTime, DateTime> range, IDictionary<Guid, Guid> rltr2Root)
+        {
+            return WellInfoCalculator.Calculate(items, wellState, range.Item1, range.Item2, rltr2Root);
+        }
+        #endregion
+
+        #region WELLINFO
+        /// <summary>
+        /// Информация по одной скважине.
+        /// </summary>
+        /// <param name="ctx"></param>
+        /// <param name="identity"></param>
+        /// <param name="uidGtm"></param>
+        /// <returns></returns>
+        public static async Task<WellCardItem> GetWellCardAsync(this CrsContext ctx, IIdentity identity, Guid uidGtm)
+        {
+            CRS_velnenix_well well = ctx.CRS_velnenix_well_v.Where(f => f.uidVelnenixGtm == uidGtm).FirstOrDefault();
+            return GetWellInfo(identity, well).toWellCardItem();
+        }
+
+        private static WellInfoMergedResult GetWellInfo(IIdentity identity, CRS_velnenix_well well)
+        {
+            using (var ctx = CrsDataHelper.CreateWellsiteContext())
+            {
+                WellInfo item = CrsDataHelper.GetWellInfos(ctx, identity, true, true, null, well, true).FirstOrDefault();
+
+                // справочник контрактор id -> name
+                var companyDict = (
+                    from f in CrsDataHelper.GetCompaniesFromCache(ctx)
+                    select new { f.dbid, name = f.abbrName ?? f.name })
+                    .ToDictionary(f => f.dbid, f => f.name);
+
+                // справочник линия бурения id -> name
+                var companyLineDict = (
+                    from f in CrsDataHelper.GetCompanyLinesFromCache(ctx)
+                    select new { f.dbid, name = f.value })
+                    .ToDictionary(f => f.dbid, f => f.name);
+
+                var monthData = item.MonthData();
+                IEnumerable<WellInfo.NpvBalanceItem> npvItems = item.GetNpvItems();
+
+                var totalDuration0 = monthData.Sum(f => f.Duration);
+                double totalDuration = TimeSpan.FromSeconds(totalDuration0).TotalDays;
+
+                var npvItems0 =
+                    from s in npvItems
+                    group s by new { s.LostTimeReasonId, CauserCompanyId = s.CauserCompanyId, CauserCompanyLineId = s.CauserCompanyLineId } into g
+                    select new { g.Key, duration = g.Sum(f => f.Duration) };
+
+                var rltrTable = CrsDataHelper.CrsGetRltrTable(ctx);
+
+                List<WellCardItem.WellNpvItem> npvItems1 =
+                    npvItems0.ToList()
+                    .Select(e => CrsDataHelper.GetRCDTrees(ctx, e.Key.LostTimeReasonId, e.Key.CauserCompanyId, e.Key.CauserCompanyLineId, rltrTable)).ToList();
+
+                double totalNpvDuration = npvItems1.Sum(f => f.Duration);
+                double totalNpvDurationPc = totalDuration > 0 ? totalNpvDuration * 100 / totalDuration : 0;
+
+                double npvDrillingDurationTotal = item.MonthStatItems.Sum(it => it.DrillingDuration) / SecsPerDay;
+
+                var refLineMap = ctx.REF_company_line.Select(f => new { f.dbid, f.value }).ToDictionary(f => f.dbid, f => f.value);
+                var ids = item.LineContractors.SelectMany(g => g).ToArray();
+                var refCompany = ctx.REF_company.Where(f => ids.Contains(f.dbid))
+                    .Select(f => new { f.dbid, f.name, f.abbrName, reducedName = f.abbrName ?? f.name ?? f.fullName })
+                    .ToDictionary(f => f.dbid, f => new { f.name, f.abbrName, f.reducedName });
+
+                var contractors = item.LineContractors.Select(f =>
+                {
+                    var contractorId = f.First();
+                    var refCompany0 = refCompany[contractorId];
+                    var refLine0 = f.Key == Guid.Empty ? "" : refLineMap[f.Key];
+                    return new WellCardItem.WellContractorLineInfo
+                    {
+                        LineId = f.Key,
+                        LineName = refLine0,
+                        ContractorId = contractorId,
+                        ContractorName = refCompany0.name,
+                        ContractorAbbrName = refCompany0.abbrName,
+                        ContractorReducedName = refCompany0.reducedName,
+                    };
+                }).OrderBy(f => GetLineOrder(f.LineId)).ThenBy(f => f.LineName).ToArray();
+
+                return new WellInfoMergedResult
+                {
+                    Contractors = contractors,
+                    Well = item,
+                    WellNpvItems = npvItems1,
+                    TotalNpvDuration = totalNpvDuration,
+                    TotalNpvPc = totalNpvDurationPc,
+                    NpvDrillingDurationTotal = npvDrillingDurationTotal,
+                };
+            }
+        }
+        #endregion
+
+        private static CardAgreementMergedResult GetAgreementInfos(IIdentity identity, Guid uidGtm)
+        {
+            using (var ctx0 = CrsDataHelper.CreateWellsiteContext())
+            {
+                var uidSapWells = CrsDataHelper.GetSppWithVelnenixWellsQuery(ctx0, identity).Where(f => f.uidVelnenixGtm == uidGtm).Select(f => f.uidSpp).ToArray();
+
+                var cards = GetCardAgreementInfos(ctx0, identity, uidSapWells);
+
+                return new CardAgreementMergedResult()
+                {
+                    Cards = cards,
+                    UidSapWells = uidSapWells
+                };
+            };
+        }
+
+        private static FinValuesResult GetFinValues(IIdentity identity, CRS_velnenix_well velnenixWell)
+        {
+            using (var ctx = CrsDataHelper.CreateWellsiteContext())
+            {
+                // фин. показатели
+                var finParameters = new List<ParameterOut>();
+
+                try
+                {
+                    if (CrsDataHelper.IsFinReader(identity))
+                    {
+                        var costParams = CrsAnaliticHelperEx.GetCostParameters(identity)
+                            .Where(p => p.strType == ParameterOut.ParamValueTypeEnum.Currency || p.strType == ParameterOut.ParamValueTypeEnum.Decimal)
+                            .Select(f => f.value).ToArray();
+
+                        var wellParamValues =
+                            GetCostParametersValues2(identity, (DrillTypeEnum)velnenixWell.drillType, 0, CrsDataHelper.MidanoMinDate, DateTime.Now, costParams, 0, ParameterOut.ObjectGroupModeEnum.ВсеДочерниеОбъекты, DateTime.Now,
+                                null, null, null, null, null, null, null, velnenixWell.uidVelnenixGtm)
+                                .DistinctBy(f => f.ParameterId).ToArray();
+
+                        finParameters.AddRange(wellParamValues);
+
+                        if (velnenixWell.uidNarZakazWell != null)
+                        {
+                            var wellParamValues2 =
+                                NzHelper.GetNzWellComplexCostQuery(ctx).Where(f => f.NzWellId == velnenixWell.uidNarZakazWell.Value)
+                                .Select(f => new ParameterOut
+                                {
+                                    Parameter = f.NzComplexName,
+                                    DisplayName = "Н-З: " + f.NzComplexName,
+                                    TrendValue = Sql.Round((double?)(f.TotalNzComplexCost / 1000000.0), 3) ?? 0.0,
+                                    Uom = UomMlnRub,
+                                    Objects = new ParameterOut.ObjResult[] { },
+                                    Contractors = new ParameterOut.ContractorResult[] { },
+                                    RoundTo = 3,
+                                }).ToArray();
+
+                            finParameters.AddRange(wellParamValues2);
+                        }
+
+                    };
+                }
+                catch (Exception ex)
+                {
+                    CrsHelper.WriteException(Log, ex);
+                }
+
+                var dn7SubType = "";
+                switch ((Dn7WellTypeEnum)velnenixWell.profileType)
+                {
+                    case Dn7WellTypeEnum.ГС:
+                        dn7SubType = CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7GsEnum(velnenixWell));
+                        break;
+                    case Dn7WellTypeEnum.ННС:
+                        dn7SubType = CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7NnsEnum(velnenixWell));
+                        break;
+                }
+
+                var benchItems = new List<BenchItem>().ToArray();
+
+                try
+                {
+                    if (CrsDataHelper.IsFinReader(identity) || CrsDataHelper.IsFinWriter(identity) || CrsDataHelper.IsFinManager(identity))
+                    {
+                        benchItems = CrsDataHelper.GetWellBenchQuery(ctx, identity, new[] { velnenixWell.uidVelnenixGtm })
+                            .AssignLotusLink()
+                            .AssignSapVelnenixRelation()
+                            .ToArray();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CrsHelper.WriteException(Log, ex);
+                }
+
+                return new FinValuesResult
+                {
+                    FinParameters = finParameters.ToArray(),
+                    Dn7SubType = dn7SubType,
+                    BenchItems = benchItems
+                };
+            }
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System.Linq;
+using System.Security.Principal;
+
+using jan;
+
+using Crs.Db;
+using Crs.Helpers.IO;
+
+using LinqToDB.Mapping;
+using LinqToDB;
+
+namespace crs.Helpers {
+    public static partial class CrsIntegrationHelper {
+        /// <exclude />
+        private static IQueryable<dynamic> CreateTransactionsStatQuery1(CrsContext ctx, IIdentity identity)
+        {
+            string[] allowedDzo = CrsDataHelper.GetAllowedBusinesItem(identity);
+
+            var Q = from st in CrsDataHelper.GetTableSapTransaction(ctx, identity)
+                    where allowedDzo.Contains( st.DzoCode)
+                    select new {
+                        st.DzoCode,
+                        st.CostItem,
+                        st.EkubrdService,
+                        st.CostCategory,
+                        st.CostItemName,
+                        st.EkubrdServiceName,
+                        st.CostCategoryName,
+                        st.ContractorName,
+                        st.TransactionDate,
+                        st.Ammount,
+                        st.UnitOfMeasure
+                    } into t group t by new {
+                        t.DzoCode,
+                        t.ContractorName,
+                        t.CostItem,
+                        t.EkubrdService,
+                        t.CostCategory,
+                        t.CostItemName,
+                        t.EkubrdServiceName,
+                        t.CostCategoryName,
+                        t.UnitOfMeasure }
+                into g
+                    select new TransactionStat(true, false, false) {
+                        DzoCode = g.Key.DzoCode,
+                        ContractorName = g.Key.ContractorName,
+                        CostItem = g.Key.CostItem,
+                        EkubrdService = g.Key.EkubrdService,
+                        CostCategory = g.Key.CostCategory,
+                        CostItemName = g.Key.CostItemName,
+                        EkubrdServiceName = g.Key.EkubrdServiceName,
+                        CostCategoryName = g.Key.CostCategoryName,
+                        UnitOfMeasure = g.Key.UnitOfMeasure,
+
+                        MinDate = g.Min( f => f.TransactionDate),
+                        MaxDate = g.Max(f => f.TransactionDate),
+                        Ammount = g.Sum( f => f.Ammount ),
+                        TransactionCount = g.Count()
+                    };
+
+            return Q;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using crs.Api;
+
+namespace crs.Model.MergedResult
+{
+    public class CardAgreementsResult
+    {
+        public CardAgreementsResult(CardAgreementInfo[] cardAgreements,bool hasErrors = false)
+        {
+            CardAgreements = cardAgreements;
+            HasErrors = hasErrors;
+        }
+
+       public CardAgreementInfo[] CardAgreements { get; }
+
+       public bool HasErrors { get; }
+    }
+}

@@ -1,0 +1,13 @@
+using crs.Api;
+
+namespace crs.Model.MergedResult
+{
+    public class FinValuesResult
+    {
+        public string Dn7SubType { get; set; }
+
+        public ParameterOut[] FinParameters { get; set; }
+
+        public BenchItem[] BenchItems { get; set; }
+    }
+}

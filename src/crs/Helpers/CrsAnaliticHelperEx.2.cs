@@ -1,0 +1,17 @@
+using crs.Api;
+using CodeJam;
+using CodeJam.Collections;
+using crs.Api.Contexts;
+using Crs.Db;
+using Crs.Db.Rdts;
+using Crs.Db.Rdts.Tables;
+using LinqToDB;
+using Newtonsoft.Json;
+using System.Net.Mail;
+
+namespace crs.Helpers
+{
+	public static partial class CrsAnaliticHelperEx
+	{
+	}
+}

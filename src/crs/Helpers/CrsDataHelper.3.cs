@@ -1,0 +1,150 @@
+#region
+
+using System;
+using System.Linq;
+using System.Security.Principal;
+using Crs.Db;
+using crs.Api;
+
+#endregion
+
+// ReSharper disable IdentifierTypo
+// ReSharper disable CheckNamespace
+
+namespace crs.Helpers
+{
+	public static partial class CrsDataHelper
+	{
+		internal static IvSapAmmountBySet[] InitIvSapAmmountBySets(CrsContext ctx, IIdentity identity, IvSapAmmountBySet[] sapItems)
+		{
+			var sapVendors = CrsGetTableFromCache<CRS_SapVendor>(ctx, f => f)
+				.ToDictionary(f => f.code, f => new {f.VendorName, f.uidVelnenixCompany});
+			var sppMap = CrsGetTableFromCache<CRS_sap_spp>(ctx, f => f)
+				.ToDictionary(f => f.uidSpp, f => new
+				{
+					UidSpp = f.uidSpp,
+					Dn7Type = f.dn7Type,
+					Dn7SubType = f.dn7SubType,
+					uidVelnenixLocality = f.uidVelnenixLocality,
+					f.sapWellType
+				});
+			var sapSets = CrsGetTableFromCache<Guid, TblSapCalculationSet>(ctx, f => f.dbid);
+			var companyMap = CreateCompany2RootMap(GetCompaniesFromCache(ctx));
+
+			var velnenixWells = GetTblVelnenixWellFromCache(ctx, identity).ToDictionary(f => f.VelnenixGtmId);
+
+			var prevSpp = sppMap.CrsGetValueOrDefault("");
+
+			return sapItems
+				.AsParallel()
+				.Select(f =>
+				{
+					if (f.VelnenixGtmId != null && velnenixWells.ContainsKey((Guid)f.VelnenixGtmId))
+					{
+						f.SpgVelnenixIdentity = velnenixWells[(Guid)f.VelnenixGtmId].SpgVelnenixIdentity;
+						f.SpgRank = velnenixWells[(Guid)f.VelnenixGtmId].SpgRank;
+						f.InvestProgName = velnenixWells[(Guid)f.VelnenixGtmId].InvestProgName;
+						f.AreaName = velnenixWells[(Guid)f.VelnenixGtmId].InvestProgArea;
+						f.VelnenixWellName = velnenixWells[(Guid)f.VelnenixGtmId].WellName;
+					}
+
+					var prevSapVendor = ctx.GetPrevSapVendorOrVendor(f.SapContractorId, f.ContractId);
+
+					if (prevSapVendor == null)
+					{
+						f.ContractorAcc = ctx.GetPrevFillContractor(f.SapContractorId)?.NAME24;
+					}
+					else
+					{
+						var crsSapVendors = prevSapVendor.crsSapVendors;
+						var crsSapVendor = crsSapVendors.Where(g => g.dt != null).OrderByDescending(g => g.dt).FirstOrDefault();
+
+						if (crsSapVendors.Count != 0)
+						{
+							f.ContractorAcc = crsSapVendor != null && f.CoCodeId != null &&
+							                 companyMap.ContainsKey((Guid)f.CoCodeId) &&
+							                 crsSapVendors.Any(c => c.uidVelnenixCompany != null && c.uidVelnenixCompany == companyMap[(Guid)f.CoCodeId].uidVelnenixCompany && c.dt == crsSapVendor.dt)
+								? f.ContractorAcc = sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName
+								: sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName + " [!!! ЗАПИСЬ НЕ АКТУАЛИЗИРОВАНА !!! дата актуальной записи: " + $"{crsSapVendor.dt:dd.MM.yyyy}!!!]";
+						}
+						else
+						{
+							f.ContractorAcc = prevSapVendor.NAME24;
+						}
+					}
+
+					var isPrevSpp = prevSpp != null && prevSpp.UidSpp == f.PrevSapSPP;
+
+					f.SppName = (isPrevSpp ? prevSpp.UidSpp : sppMap.CrsGetValueOrDefault(f.PrevSapSPP ?? "")?.UidSpp);
+					f.Dn7Type = (isPrevSpp ? prevSpp.Dn7Type : sppMap.CrsGetValueOrDefault(f.PrevSapSPP ?? "")?.Dn7Type);
+					f.Dn7SubType = (isPrevSpp ? prevSpp.Dn7SubType : sppMap.CrsGetValueOrDefault(f.PrevSapSPP ?? "")?.Dn7SubType);
+
+					prevSpp = sppMap.CrsGetValueOrDefault(f.PrevSapSPP ?? "");
+
+					f.Dn7TypeName = Dn7Mappings.CrsDcn7TypeMap.CrsGetValueOrDefault(f.Dn7Type ?? 0)?.CrsGetValueOrDefault(f.Dn7SubType ?? 0);
+
+					f.Dn7SubTypeName = Dn7Mappings.CrsDcn7TypeMap.CrsGetValueOrDefault(f.Dn7Type ?? 0)?.CrsGetValueOrDefault(0);
+
+					if (f.Dn7Type == null)
+						f.Dn7TypeName = null;
+
+					if (f.Dn7SubType == null)
+						f.Dn7SubTypeName = null;
+
+					return f;
+				})
+				.ToArray();
+		}
+
+		public static BenchItem[] GetWellBenchQuery(
+			this CrsContext ctx, 
+			IIdentity identity, 
+			params Guid[] wellIds)
+		{
+			BenchItem[] benchItems = ctx
+				.GetIvSapAmmountBySet(identity, wellIds.CrsToHashSet())
+				.Select(f => new
+				{
+					f.VelnenixGtmId,
+					f.SetName,
+					f.SubSetName,
+					f.ContractId,
+					f.SapContractorId,
+					f.SapContractorName,
+					f.Ammount,
+					f.CostCategoryName,
+					f.CostItemName,
+					f.WorkBreakdownStructureName
+				})
+				.GroupBy(f => new
+				{
+					f.VelnenixGtmId,
+					f.SetName,
+					f.SubSetName,
+					f.ContractId,
+					f.SapContractorId,
+					f.SapContractorName,
+					f.CostCategoryName,
+					f.CostItemName,
+					f.WorkBreakdownStructureName
+				})
+				.Select(g => new BenchItem
+					{
+						VelnenixWellId = g.Key.VelnenixGtmId,
+						SetName = g.Key.SetName,
+						SubSetName = g.Key.SubSetName,
+						ContractId = g.Key.ContractId,
+						ContractorId = g.Key.SapContractorId,
+						ContractorName = g.Key.SapContractorName,
+						CostCategoryName = g.Key.CostCategoryName,
+						CostItemName = g.Key.CostItemName,
+						WorkBreakdownStructureName = g.Key.WorkBreakdownStructureName,
+						Ammount = g.Sum(a => a.Ammount),
+						ContractPriceCurrencyPairsVAT = new PriceCurrencyPair[0],
+					})
+				.ToArray();
+
+			return benchItems;
+		}
+	}
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Linq;
+using System.Security.Principal;
+using Crs.Db;
+using crs.Api;
+using crs.Helpers;
+using crs.model.Reports;
+using LinqToDB;
+
+namespace crs.Reports
+{
+    public abstract class CrsReportBase : ReportBuilderBase
+    {
+        protected static string GetDn7DisplayName(Dn7WellTypeEnum profileType, int? dn7CodeActual)
+        {
+            if (dn7CodeActual == null) return null;
+
+            return profileType != Dn7WellTypeEnum.DrillingGas
+                ? ((Dn7NnsEnum)dn7CodeActual.Value).GetEnumDisplayName(true)
+                : ((Dn7GsEnum)dn7CodeActual.Value).GetEnumDisplayName(true);
+        }
+
+        protected static Guid[] GetGtmIds(CrsContext ctx, IIdentity identity, DateTime tMinInclusive, DateTime tMaxExclusive,
+            WellStateEnum wellState, Guid[] objects = null, Guid? objectType = null, DrillTypeEnum? drillType = null, bool calendarAnyEvent = true)
+        {
+            return GetTblVelnenixWellQuery(ctx, identity, tMinInclusive, tMaxExclusive, wellState, objects, objectType, drillType, calendarAnyEvent)
+                 .Select(f => f.uidVelnenixGtm)
+                 .ToArray();
+        }
+
+        private static IQueryable<CRS_velnenix_well> GetTblVelnenixWellQuery(
+              CrsContext ctx
+            , IIdentity identity
+            , DateTime tMin
+            , DateTime tMaxExlusive
+            , WellStateEnum wellState
+            , Guid[] objects
+            , Guid? objectType
+            , DrillTypeEnum? drillType
+            , bool calendarAnyEvent
+        )
+        {
+            var wellQuery = ctx.GetTableVelnenixWell(identity);
+            switch (wellState)
+            {
+                case WellStateEnum.Drilled:
+                    wellQuery = wellQuery.Where(f => f.drillEndActual >= tMin && f.drillEndActual < tMaxExlusive);
+                    break;
+                case WellStateEnum.LiquidationAbandoned:
+                    wellQuery = wellQuery.Where(f => f.explorationEndActual >= tMin && f.explorationEndActual < tMaxExlusive);
+                    break;
+                case WellStateEnum.Drilling:
+                    {
+                        var gtmIdsQuery = CrsDataHelper.get_stat_iv_well_stat_by_set_new(ctx, GroupPeriodEnum.Day)
+                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) >= tMin)
+                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) < tMaxExlusive)
+                            .Select(f => f.uidGtm);
+
+                        if (calendarAnyEvent)
+                        {
+                            var transactionsWells = CrsDataHelper.GetTableSapTransaction(ctx, identity, true, false, null)
+                                .Where(st => st.uidVelnenixGtm != null)
+                                .Where(st => st.TransactionDate >= tMin)
+                                .Where(st => st.TransactionDate < tMaxExlusive)
+                                .Select(st => st.uidVelnenixGtm.Value)
+                                .ToArray();
+
+                            wellQuery = wellQuery.Where(f =>
+                                       gtmIdsQuery.Contains(f.uidVelnenixGtm)
+                                    || (f.drillEndActual >= tMin && f.drillEndActual < tMaxExlusive)
+                                    || (f.explorationBeginActual >= tMin && f.explorationBeginActual < tMaxExlusive)
+                                    || (f.explorationBeginActual < tMaxExlusive && f.explorationEndActual > tMin)
+                                    || (f.explorationEndActual >= tMin && f.explorationEndActual < tMaxExlusive)
+                                    || (f.vnrBeginActual >= tMin && f.vnrBeginActual < tMaxExlusive)
+                                    || (f.vnrEndActual >= tMin && f.vnrEndActual < tMaxExlusive)
+                                    || (f.exploitationBeginActual >= tMin && f.exploitationBeginActual < tMaxExlusive)
+                                    || (f.dataVvodaVOsnovnyeFondy >= tMin && f.dataVvodaVOsnovnyeFondy < tMaxExlusive)
+                                    || transactionsWells.Contains(f.uidVelnenixGtm));
+                        }
+                        else
+                        {
+                            wellQuery = wellQuery.Where(f => gtmIdsQuery.Contains(f.uidVelnenixGtm));
+                        }
+                    }
+                    break;
+                case WellStateEnum.Active:
+                    {
+                        tMin = DateTime.Today.AddDays(-1);
+                        tMaxExlusive = DateTime.Today.AddDays(1);
+
+                        var activeGtmIdsQuery = CrsDataHelper.get_stat_iv_well_stat_by_set_new(ctx, GroupPeriodEnum.Day)
+                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) >= tMin)
+                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) < tMaxExlusive)
+                            .Select(f => f.uidGtm);
+
+                        wellQuery = wellQuery.Where(f => activeGtmIdsQuery.Contains(f.uidVelnenixGtm));
+                    }
+                    break;
+            }
+            if (drillType != null)
+                wellQuery = wellQuery.Where(f => f.drillType == (int)drillType.Value);
+
+            // Объекты или кусты
+            wellQuery = CrsDataHelper.FilterByObjects(wellQuery, objects, objectType);
+
+            return wellQuery;
+        }
+    }
+}
