@@ -5,13 +5,13 @@ using System.Linq.Expressions;
 using System.Security.Principal;
 using CodeJam;
 using CodeJam.Collections;
-using Qualara.Db;
-using Qualara.Db.Integration.Velnenix;
-using qualara.Api;
+using Crs.Db;
+using Crs.Db.Integration.Velnenix;
+using crs.Api;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
-    public static partial class QualaraAnaliticHelperEx
+    public static partial class CrsAnaliticHelperEx
     {
         private static ParameterOut[] GetParameterOutsEx2(
             IIdentity identity,
@@ -24,7 +24,7 @@ namespace qualara.Helpers
             ParameterOut.ObjectGroupModeEnum targetObject,
             Guid? branchId, Guid? localityId, Guid? clusterId, Guid? wellId)
         {
-            if (!QualaraDataHelper.IsPhysicReader(identity))
+            if (!CrsDataHelper.IsPhysicReader(identity))
             {
                 return new ParameterOut[0];
             }
@@ -34,19 +34,19 @@ namespace qualara.Helpers
             GetSelectors(targetObject, out idSelector, out nameSelector);
 
             var ret = new List<ParameterOut>();
-            using (var ctx = QualaraDataHelper.CreateWellsiteContext())
+            using (var ctx = CrsDataHelper.CreateWellsiteContext())
             {
-                var rltr2Root = QualaraDataHelper.CreateLostTimeReason2RootReasonMap(QualaraDataHelper.QualaraGetTableFromCache(ctx, (Expression<Func<REF_losttime_reason, REF_losttime_reason>>)(f => new REF_losttime_reason
+                var rltr2Root = CrsDataHelper.CreateLostTimeReason2RootReasonMap(CrsDataHelper.CrsGetTableFromCache(ctx, (Expression<Func<REF_losttime_reason, REF_losttime_reason>>)(f => new REF_losttime_reason
                 {
                     dbid = f.dbid,
                     value = f.value,
                     uidParent = f.uidParent
                 })).ToArray());
                 var comapnyMap =
-                    QualaraDataHelper
+                    CrsDataHelper
                         .CreateCompany2RootMap(ctx.REF_v_company);
                 var lineMap =
-                    QualaraDataHelper
+                    CrsDataHelper
                         .GetCompanyLinesFromCache(ctx)
                         .ToDictionary(f => f.dbid, f => f.value);
                 Func<int, int> getMonth;
@@ -90,7 +90,7 @@ namespace qualara.Helpers
                 var nnsResult = WellInfoCalculator
                     .Calculate(phys2Wells, wellState, start, end, rltr2Root);
 
-                var planWells = QualaraPlanHelperEx.GetDrillPlanWellMonths(ctx, identity, drillType, start, end, false);
+                var planWells = CrsPlanHelperEx.GetDrillPlanWellMonths(ctx, identity, drillType, start, end, false);
                 #endregion
 
                 foreach (var parameter in ParallelEnumerable.AsParallel(parameters))
@@ -285,7 +285,7 @@ namespace qualara.Helpers
                                         objResults.Add(objResultParamter);
                                         parameterResult.Objects = objResults.ToArray();
 
-                                        var objPlanedWells = QualaraPlanHelperEx
+                                        var objPlanedWells = CrsPlanHelperEx
                                             .GetDrillPlanWellMonthsForObjResult(
                                                 planWells,
                                                 targetObject,
@@ -987,7 +987,7 @@ namespace qualara.Helpers
                             {
                                 parameterResult.Contractors =
                                     allWells
-                                        .SelectMany(f => f.NpvBalanceItems)
+                                        .SelectMany(f => f.GetNpvItems())
                                         .GroupBy(f => new
                                         {
                                             f.CauserCompanyId,
@@ -998,9 +998,9 @@ namespace qualara.Helpers
                                             ObjId = g.Key.CauserCompanyId.ToString().ToUpper(),
                                             LineId = g.Key.CauserCompanyLineId.ToString().ToUpper(),
                                             LineName = g.Key.CauserCompanyLineId.HasValue
-                                                ? lineMap.QualaraGetValueOrDefault(g.Key.CauserCompanyLineId.Value, null)
+                                                ? lineMap.CrsGetValueOrDefault(g.Key.CauserCompanyLineId.Value, null)
                                                 : null,
-                                            Value = g.Sum(j => j.LostHour + j.LostMinute / 60d),
+                                            Value = g.Sum(j => j.Duration / 3600d),
                                         })
                                         .ToArray();
                                 break;
@@ -1009,7 +1009,7 @@ namespace qualara.Helpers
                             {
                                 parameterResult.Contractors =
                                     allWells
-                                        .SelectMany(f => f.NpvBalanceItems)
+                                        .SelectMany(f => f.GetNpvItems())
                                         .GroupBy(f => new
                                         {
                                             f.CauserCompanyId,
@@ -1020,9 +1020,9 @@ namespace qualara.Helpers
                                             ObjId = g.Key.CauserCompanyId.ToString().ToUpper(),
                                             LineId = g.Key.CauserCompanyLineId.ToString().ToUpper(),
                                             LineName = g.Key.CauserCompanyLineId.HasValue
-                                                ? lineMap.QualaraGetValueOrDefault(g.Key.CauserCompanyLineId.Value, null)
+                                                ? lineMap.CrsGetValueOrDefault(g.Key.CauserCompanyLineId.Value, null)
                                                 : null,
-                                            Value = g.Sum(j => j.LostHour + j.LostMinute / 60d) / 24,
+                                            Value = g.Sum(j => j.Duration / 3600d) / 24,
                                         })
                                         .ToArray();
                                 break;
@@ -1416,7 +1416,7 @@ namespace qualara.Helpers
             }
             foreach (var po in ret)
             {
-                var info = LazyChartParamMap.Value.QualaraGetValueOrDefault(po.Parameter, null);
+                var info = LazyChartParamMap.Value.CrsGetValueOrDefault(po.Parameter, null);
                 if (info != null)
                 {
                     po.DisplayName = info.Name;
@@ -1431,21 +1431,21 @@ namespace qualara.Helpers
                         po.Uom = chInfo.Uom;
                     }
                 }
-                var parMin2Color = ParMin2ColorMap[po.Parameter];
-                var parMax2Color = ParMax2ColorMap[po.Parameter];
+                var parMin2Color = ParMin2ColorMap.CrsGetValueOrDefault(po.Parameter, ColorGreen);
+                var parMax2Color = ParMax2ColorMap.CrsGetValueOrDefault(po.Parameter, ColorRed);
 
                 if (po.TrendValue < 0)
                 {
                     po.TrendValue = 0;
                 }
-                foreach (var vb in po.Objects.QualaraEmptyIfNull())
+                foreach (var vb in po.Objects.CrsEmptyIfNull())
                 {
                     if (vb.Value < 0)
                     {
                         vb.Value = 0;
                     }
                 }
-                foreach (var vb in po.Contractors.QualaraEmptyIfNull())
+                foreach (var vb in po.Contractors.CrsEmptyIfNull())
                 {
                     if (vb.Value < 0)
                     {
@@ -1453,7 +1453,7 @@ namespace qualara.Helpers
                     }
                 }
                 #region Отображение минимального и максимального по заказчикам
-                var objRes = po.Parameter == "npv_days_per_1000m" ? po.Objects.QualaraEmptyIfNull().ToArray() : po.Objects.QualaraEmptyIfNull().Where(f => f.ComputedFrom.Any(i => i.Name == "Кол-во скважин" && i.Value > 0)).ToArray();
+                var objRes = po.Parameter == "npv_days_per_1000m" ? po.Objects.CrsEmptyIfNull().ToArray() : po.Objects.CrsEmptyIfNull().Where(f => f.ComputedFrom.Any(i => i.Name == "Кол-во скважин" && i.Value > 0)).ToArray();
                 if (objRes.Any())
                 {
                     var objResults = po.Parameter == "npv_days_per_1000m" ? objRes.ToList() : objRes.Where(f => !f.Value.IsZero()).ToList();

@@ -36,20 +36,20 @@ namespace crs.Api
         );
     }
 
-    public MonthStatItem[] MonthStatItems { get; set; } = Array<MonthStatItem>.Empty;
+    public MonthStatItem[] MonthStatItems { get; set; } = System.Array.Empty<MonthStatItem>();
 
     /// <summary>
     ///   Информация по простоям из изолированного периода
     /// </summary>
-    public NpvItem[] NpvItems2 { get; set; } = Array<NpvItem>.Empty;
+    public NpvItem[] NpvItems2 { get; set; } = System.Array.Empty<NpvItem>();
 
-    public NpvBalanceItem[] NpvItems { private get; set; } = Array<NpvBalanceItem>.Empty;
+    public NpvBalanceItem[] NpvItems { private get; set; } = System.Array.Empty<NpvBalanceItem>();
 
     /// <summary>
     ///   Подрядчики по id линии
     /// </summary>
     [JsonIgnore]
-    public ILookup<Guid, Guid> LineContractors { get; set; } = Array<Guid>.Empty
+    public ILookup<Guid, Guid> LineContractors { get; set; } = System.Array.Empty<Guid>()
       .ToLookup(f => f, f => f);
 
     public Guid VelnenixWellId { get; set; }
@@ -108,6 +108,12 @@ namespace crs.Api
     public string DrillRig { get; set; }
 
     /// <summary>
+    ///   Буровая бригада и база производственного обслуживания
+    /// </summary>
+    public string BrigadeId { get; set; }
+    public string BazOilId { get; set; }
+
+    /// <summary>
     ///   Максимальное отклонение, м
     /// </summary>
     public double? OffsetActual { get; set; }
@@ -140,6 +146,14 @@ namespace crs.Api
     public double VmrCost { get; set; }
     public double DrillingCost { get; set; }
     public double ExplorationCost { get; set; }
+
+    /// <summary>
+    ///   Инвестиционный проект скважины
+    /// </summary>
+    public string SpgVelnenixIdentity { get; set; }
+    public int? SpgRank { get; set; }
+    public string InvestProgName { get; set; }
+    public string InvestProgArea { get; set; }
 
     public class NpvItem
     {
@@ -205,6 +219,12 @@ namespace crs.Api
       public Guid? CauserCompanyLineId { get; set; }
 
       public bool IsIncident { get; set; }
+
+      /// <summary>
+      ///   Запись входит в баланс НПВ: продолжительность больше нуля
+      /// </summary>
+      [JsonIgnore]
+      public bool IsNptBalanceAllowed => Duration > 0;
     }
 
     public struct MonthStatItem
@@ -252,6 +272,21 @@ namespace crs.Api
 
       return _lazyDailySortedSet.Value.GetViewBetween(from, to).SelectMany(f => f.Values);
     }
+
+    /// <summary>
+    ///   Бурение скважины приходится на период [inclusiveStart, exclusiveEnd): начато до конца периода
+    ///   и не закончено до его начала
+    /// </summary>
+    public bool Between(DateTime inclusiveStart, DateTime exclusiveEnd)
+    {
+      return DrillBegin < exclusiveEnd && (DrillEnd ?? exclusiveEnd) >= inclusiveStart;
+    }
+
+    /// <summary>
+    ///   По скважине есть НПВ, которое распределяется (балансируется) по виновникам
+    /// </summary>
+    [JsonIgnore]
+    public bool IsNptBalanceAllowed => NpvItems.Length > 0;
 
     #region MyRegion
 

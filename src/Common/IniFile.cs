@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace qualara.Common
+namespace crs.Common
 {
     public class IniFile
     {
@@ -152,6 +152,14 @@ namespace qualara.Common
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Название месторождения SAP в Velnenix по секции [Sap] (без сопоставления — как есть)
+        /// </summary>
+        public string CorrectLocation(string location)
+        {
+            return location == null ? null : ReadString("Sap", location, location).Trim();
         }
 
         public Dictionary<string, Dictionary<string, string>> ReadSections()

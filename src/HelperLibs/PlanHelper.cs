@@ -820,6 +820,88 @@ namespace crs.Helpers
       }
     }
 
+    /// <summary>
+    /// Планы бурения ДЗО, доступных пользователю (действующие версии)
+    /// </summary>
+    public static IQueryable<DrillPlanItem> GetDrillPlansQuery(CrsContext ctx, IIdentity identity)
+    {
+      var dzos = CrsDataHelper.GetAllowedDzo(identity);
+      return from p in ctx.CRS_v_drill_plan
+             where p.timeObsolete == null && dzos.Contains(p.uidCompany)
+             select new DrillPlanItem
+             {
+               PlanId = p.dbid,
+               PlanName = p.name,
+               PlanYear = p.year,
+               PlanDzoId = p.uidCompany.ToString(),
+               PlanTypeId = (DrillPlanType)p.status,
+               PlanStatus = (DrillPlanStatusEnum)p.reviewStatus,
+               PlanDrillType = p.uidKind == (int)DrillPlanKind.PlanCommon ? DrillTypeEnum.Bur
+                 : p.uidKind == (int)DrillPlanKind.Krs ? DrillTypeEnum.Krs
+                 : p.uidKind == (int)DrillPlanKind.Exploratory ? DrillTypeEnum.Exploratory
+                 : DrillTypeEnum.Undefined,
+             };
+    }
+
+    /// <summary>
+    /// Скважины планов бурения; месторождение — по фактической скважине, с которой связана плановая
+    /// </summary>
+    public static IQueryable<DrillPlanWell> GetPlannedWellsQuery(CrsContext ctx, IIdentity identity)
+    {
+      return from p in GetDrillPlansQuery(ctx, identity)
+             join w in ctx.CRS_ref_well on p.PlanId equals w.uidDrillPlan
+             from vw in ctx.CRS_velnenix_well.Where(v => v.uidVelnenixGtm == w.uidWSWell).DefaultIfEmpty()
+             select new DrillPlanWell
+             {
+               PlanId = p.PlanId,
+               PlannedWellId = w.dbid,
+               PlanYear = p.PlanYear,
+               PlanDrillType = p.PlanDrillType,
+               PlanTypeId = p.PlanTypeId,
+               PlanStatus = p.PlanStatus,
+               PlanDzoId = p.PlanDzoId,
+               Dn7WellType = (Dn7WellTypeEnum)(w.dn7kind ?? (int)Dn7WellTypeEnum.Gs),
+               Dn7WellSubType = w.dn7type,
+               LocalityId = vw == null ? Guid.Empty : vw.uidVelnenixLocality,
+             };
+    }
+
+    /// <summary>
+    /// Стоимость плановых скважин по наряд-заказу: ВМР, бурение, освоение и всего
+    /// </summary>
+    public static IEnumerable<DrillPlanWellCost> GetPlannedWells3Query(CrsContext ctx, IIdentity identity, Guid[] planIds)
+    {
+      var wells = GetPlannedWellsQuery(ctx, identity);
+      if (planIds != null)
+        wells = wells.Where(f => planIds.Contains(f.PlanId));
+
+      var nzWells = (from w in wells
+                     join rw in ctx.CRS_ref_well on w.PlannedWellId equals rw.dbid
+                     where rw.uidNarZakazWell != null
+                     select new { w.PlannedWellId, NzWellId = rw.uidNarZakazWell.Value })
+        .ToArray();
+      var nzWellIds = nzWells.Select(f => f.NzWellId).Distinct().ToArray();
+      var complexCosts = NzHelper.GetNzWellComplexCostQuery(ctx)
+        .Where(f => nzWellIds.Contains(f.NzWellId))
+        .ToArray()
+        .ToLookup(f => f.NzWellId);
+
+      return nzWells
+        .Select(f =>
+        {
+          var costs = complexCosts[f.NzWellId].ToArray();
+          return new DrillPlanWellCost
+          {
+            PlannedWellId = f.PlannedWellId,
+            VmrCost = costs.Where(c => c.NzComplexName.CrsVbLike(NzHelper.NzVbLikeВмр)).Sum(c => c.TotalNzComplexCost),
+            DrillingCost = costs.Where(c => c.NzComplexName.CrsVbLike(NzHelper.NzVbLikeБурение)).Sum(c => c.TotalNzComplexCost),
+            ExplorationCost = costs.Where(c => c.NzComplexName.CrsVbLike(NzHelper.NzVbLikeОсвоение)).Sum(c => c.TotalNzComplexCost),
+            TotalCost = costs.Sum(c => c.TotalNzComplexCost),
+          };
+        })
+        .ToArray();
+    }
+
     public static IQueryable<DrillPlanWellDates> GetPlannedWells2Query(CrsContext ctx,
       IIdentity identity, Guid[] planIds)
     {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using crs.Api;
-using crs.Caching;
 using crs.Model;
 using Crs.Db;
 using LinqToDB;
@@ -151,15 +150,12 @@ namespace crs.Helpers
               var plans003 = CrsPlanHelperEx.GetDrillPlanWellMonthsForObjResult(plans, objectGroupMode,
                 wellState, grp.Key.id,
                 branchId, localityId, range.Item1, range.Item2);
-              if (parameterName.StartsWith("Gs"))
+              var profilePrefix = parameterName.Substring(0, parameterName.Length - 36);
+              if (profilePrefix.Length > 0 && Enum.TryParse(profilePrefix, out Dn7WellTypeEnum profile))
               {
-                plans003 = plans003.Where(f => f.WellType == Dn7WellTypeEnum.Gs).ToArray();
+                plans003 = plans003.Where(f => f.WellType == profile).ToArray();
               }
-              else if (parameterName.StartsWith("Nns"))
-              {
-                plans003 = plans003.Where(f => f.WellType == Dn7WellTypeEnum.Nns).ToArray();
-              }
-              var pid001 = Guid.Parse(parameterName.Replace("Nns", "").Replace("Gs", ""));
+              var pid001 = Guid.Parse(parameterName.Substring(profilePrefix.Length));
               Func<DrillPlanWellMonth, double> costSelector = f => f.TotalCost;
               if (pid001 == TblSapCalculationSet.Вмр)
               {

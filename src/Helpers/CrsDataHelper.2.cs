@@ -5,7 +5,8 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Crs.Db;
-using Crs.Db.Extensions;
+using CodeJam;
+using CodeJam.Collections;
 using Crs.Db.Integration;
 using Crs.Db.Integration.Velnenix;
 using LinqToDB;
@@ -28,12 +29,12 @@ namespace crs.Helpers
         public static IEnumerable<EdsItem> GetCompanyReportsForVelnenixPending(CancellationToken? cancellationToken = null)
         {
             var operPermissions = cancellationToken != null
-                ? CmsHelper.GetOperProfiles(Crs.Db.RefOperator.СМБ, rootCompanyId: RootCompanyId, operActionCode: "get", cancellationToken: cancellationToken.Value)
-                : CmsHelper.GetOperProfiles(Crs.Db.RefOperator.СМБ, rootCompanyId: RootCompanyId, operActionCode: "get");
+                ? CmsHelper.GetOperProfiles(Crs.Db.RefOperator.СМБ, rootCompanyId: RootCompany, operActionCode: "get", cancellationToken: cancellationToken.Value)
+                : CmsHelper.GetOperProfiles(Crs.Db.RefOperator.СМБ, rootCompanyId: RootCompany, operActionCode: "get");
 
             return (cancellationToken != null
-                ? CmsHelper.GetCompanyCards(rootCompanyId: RootCompanyId, cancellationToken: cancellationToken.Value)
-                : CmsHelper.GetCompanyCards(rootCompanyId: RootCompanyId))
+                ? CmsHelper.GetCompanyCards(rootCompanyId: RootCompany, cancellationToken: cancellationToken.Value)
+                : CmsHelper.GetCompanyCards(rootCompanyId: RootCompany))
                 .Where(card => card.profileType.Equals(RefProfileType.Company, StringComparison.InvariantCultureIgnoreCase))
                 .SelectMany(card => (operPermissions.Where(p => p.uidCompany == card.uidCompany)
                     .SelectMany(p =>
@@ -66,7 +67,7 @@ namespace crs.Helpers
                             ProfileInfo = p.uname,
                         });
 
-                        return items;
+                        return items.ToArray();
                     })))
                 .DistinctBy(f => f.DocId)
                 .ToArray();
@@ -99,7 +100,7 @@ namespace crs.Helpers
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Ошибка при попытке выполнить SELECT к таблице udp_Profiles: {ex.ToFormattedString()}");
+                Console.WriteLine($"Ошибка при попытке выполнить SELECT к таблице udp_Profiles: {ex.ToDiagnosticString()}");
 
                 return rows.ToArray();
             }

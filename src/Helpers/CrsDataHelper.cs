@@ -9,8 +9,9 @@ using crs.model.DrillPlanEditor.Plan;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
+using LinqToDB;
+using Crs.Db.Integration.Velnenix;
 using crs.model.DrillPlanEditor.Base;
-using crs.model.BusinessRules;
 
 namespace crs.Helpers
 {
@@ -141,6 +142,34 @@ namespace crs.Helpers
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Фактические операции бурения скважин по суткам (бурение и технологические перерывы) со сведениями о скважине
+        /// </summary>
+        internal static IEnumerable<FactOperation> GetWellBalanceDataItems(this CrsContext ctx, IQueryable<CRS_velnenix_well> wells)
+        {
+            var sets = new[] { calculation_set.Бурение, calculation_set.ТехнологическийПерерыв };
+            var rows = (
+                    from w in wells
+                    join s in ctx.CRS_well_stat_by_set on w.uidVelnenixGtm equals s.uidGtm
+                    where sets.Contains(s.uidCalculationSet)
+                    select new { w, s.year, s.month, s.day, s.uidCalculationSet, s.duration, s.penetration })
+                .ToArray();
+
+            return rows
+                .Select(f =>
+                {
+                    var timeBegin = new DateTime(f.year, f.month, f.day);
+                    return new FactOperation(f.w.uidVelnenixGtm, f.w.localityName, f.w.clusterName, f.w.wellName,
+                        f.w.vmrBeginActual, f.w.vmrEndActual, f.w.drillBeginActual, f.w.drillEndActual,
+                        f.w.explorationBeginActual, f.w.explorationEndActual, f.w.vnrBeginActual, f.w.vnrEndActual,
+                        f.w.exploitationBeginActual, timeBegin, timeBegin.AddSeconds(f.duration ?? 0),
+                        (float?)f.penetration, f.uidCalculationSet);
+                })
+                .OrderBy(f => f.UidVelnenixGtm)
+                .ThenBy(f => f.TimeBegin)
+                .ToArray();
         }
 
         private static void OtherWorks(DrillPlanDatas result, DrillPlanWell drillWell, FactOperation factWork)

@@ -71,7 +71,7 @@ namespace crs.Helpers
             return (!dictionary.TryGetValue(key, out var value)) ? defaultValue : value;
         }
 
-        public static string GetEnumDisplayName<T>(this T e, bool shortName) where T : struct
+        public static string GetEnumDisplayName<T>(this T e, bool shortName = false) where T : struct
         {
             var type = typeof(T);
             if (type == typeof(int))

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using qualara.Api;
-using Qualara.Db;
+using crs.Api;
+using Crs.Db;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	public static partial class WellInfoCalculator
 	{

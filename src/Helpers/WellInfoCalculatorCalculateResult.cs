@@ -1,4 +1,4 @@
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	public static partial class WellInfoCalculator
 	{

@@ -6,7 +6,6 @@ using System.Security.Principal;
 using crs.Api;
 using Crs.Db;
 using crs.Common;
-using crs.Db;
 
 namespace crs.Helpers
 {
@@ -106,7 +105,7 @@ namespace crs.Helpers
         private List<WellAndUnitOfMeasureAmmount> GetUnconfirmedAmmounts(IIdentity identity, Guid[] uidVelnenixGtms)
         {
             var unconfirmedDocumentsQueryble =
-                DomainQueryHelper.GetTableSapTransaction(_ctx, identity)
+                CrsDataHelper.GetTableSapTransaction(_ctx, identity)
                     .Where(f => f.ChargeDocumentMark != null);
 
             var sppWithVelnenixWellsQuery = CrsDataHelper

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,6 +21,7 @@ using CodeJam.Collections;
 using LinqToDB;
 using LinqToDB.Mapping;
 using LinqToDB.Metadata;
+using NLog;
 
 namespace crs.Helpers
 {
@@ -83,7 +87,7 @@ namespace crs.Helpers
                     LogEvent(genericIdentity, CeresModule.WebId, CeresModule.WebName, msg, null, null, UDSLogAction.Login, null);
                     if (unauthorized)
                     {
-                        FlushDbLog(null);
+                        FlushDbLog();
                     }
                 }, TraceEventType.Error, null);
             }, result);
@@ -93,6 +97,32 @@ namespace crs.Helpers
 
         private static void Init()
         {
+            Log = LogManager.GetCurrentClassLogger();
+            LazyUdpDbName = new Lazy<string>(() => GetDatabaseName(SysDefaultConnectionStringName));
+            LazyPersistentDictionary = new Lazy<IDictionary<DateTime, LogStruct>>(CreatePersisentLog);
+            LazyIncidentIds = new Lazy<Guid[]>(GetIncidentIds);
+            LazyProjectDzos = new Lazy<Tuple<Guid, string>[]>(ParseProjectDzos);
+            LazyRootCompany = new Lazy<Guid>(GetRootCompany);
+            Type2LockerDictionary = new ConcurrentDictionary<Type, object>();
+            TblVelnenixWell2WellInfoFunc = new Lazy<Func<CRS_velnenix_well, WellInfo>>(
+                () => CrsVelnenixWellMappers.TblVelnenixWell2WellInfoExpression.Compile());
+            // Тип флюида «Газ» в плановых скважинах
+            GasDbid = new Guid("A3D5E0B4-6C1F-4E2A-8B7D-9F0C1E2D3A4B");
+            HqRoles = new[] { "MIDANO_HQ", "MIDANO_NTC" };
+            DzoRoles = new[] { "MIDANO_DZO" };
+            MidanoMinDate = new DateTime(2014, 1, 1);
+            CrsMinDateTime = new DateTime(2013, 1, 1);
+        }
+
+        private static string GetDatabaseName(string connectionStringName)
+        {
+            var builder = new DbConnectionStringBuilder
+            {
+                ConnectionString = ConfigurationManager.ConnectionStrings[connectionStringName]?.ConnectionString
+            };
+            return (builder.TryGetValue("Database", out var name) || builder.TryGetValue("Initial Catalog", out name))
+                ? (string) name
+                : null;
         }
 
         /// <summary>
@@ -165,6 +195,18 @@ namespace crs.Helpers
         internal static IEnumerable<Tuple<Guid, string>> ProjectDzos
         {
             get { return LazyProjectDzos.Value; }
+        }
+
+        /// <summary>
+        /// ДЗО проекта и их бизнес-единицы SAP из appSettings «ProjectGuid2DzoBindings»: «uid=код;uid=код».
+        /// </summary>
+        private static Tuple<Guid, string>[] ParseProjectDzos()
+        {
+            var bindings = ConfigurationManager.AppSettings["ProjectGuid2DzoBindings"] ?? "";
+            return bindings.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(f => f.Split('='))
+                .Select(f => Tuple.Create(Guid.Parse(f[0].Trim()), f.Length > 1 ? f[1].Trim() : null))
+                .ToArray();
         }
         #endregion
 
@@ -257,7 +299,7 @@ namespace crs.Helpers
                 {
                     var uidParent = com.uidParent ?? Guid.Empty;
                     var parent = all.GetValueOrDefault(uidParent);
-                    if (parent == null || parent.dbid == company.ГазпромНефть)
+                    if (parent == null || parent.dbid == company.PeldaNia)
                     {
                         result.Add(i.Key, Tuple.Create(com.dbid, i.Value.abbrName ?? i.Value.name));
                         break;

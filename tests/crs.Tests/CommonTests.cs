@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using crs.Common;
 using crs.Helpers;
-using qualara.Common;
 using Xunit;
 
 namespace crs.Tests

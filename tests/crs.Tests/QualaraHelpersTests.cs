@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using qualara.Helpers;
+using crs.Helpers;
 using Xunit;
 
 namespace crs.Tests

@@ -128,7 +128,7 @@ namespace crs.Helpers
 			var newDbObjects = newContracts.Select(x => new CRS_doc_object {dbid = x.dbid, name = x.externalID ?? "[Не указан]"}).ToArray();
 
 			if (newDbObjects.Length > 0)
-				ctx.CRS_doc_object.BulkCopy(new BulkCopyOptions {CheckConstraints = true }, newDbObjects);
+				ctx.CRS_doc_object.BulkCopy(new BulkCopyOptions(CheckConstraints: true), newDbObjects);
 		}
 
 		private static void CheckInProgressIntegrations(object state)

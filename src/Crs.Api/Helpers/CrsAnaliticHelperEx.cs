@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using crs.Api;
 using System.Security.Principal;
-using crs.Api.ParameterOut;
+using static crs.Api.ParameterOut;
 
 namespace crs.Helpers
 {
@@ -120,9 +120,9 @@ namespace crs.Helpers
 		private static void WapmUp(CrsContext ctx)
 		{
 			CrsDataHelper.GetCompaniesFromCache(ctx);
-			CrsDataHelper.CrsGetTableFromCache(ctx, (REF_locality f) => new REF_locality { dbid = f.dbid, name = f.name, reducedName = f.reducedName, uidType = f.uidType });
+			CrsDataHelper.CrsGetTableFromCache(ctx, selector: (REF_locality f) => new REF_locality { dbid = f.dbid, name = f.name, reducedName = f.reducedName, uidType = f.uidType });
 			
-			CrsDataHelper.CrsGetTableFromCache(ctx, (REF_company_line f) => new REF_company_line { dbid = f.dbid, value = f.value, abbrValue = f.abbrValue});
+			CrsDataHelper.CrsGetTableFromCache(ctx, selector: (REF_company_line f) => new REF_company_line { dbid = f.dbid, value = f.value, abbrValue = f.abbrValue});
 			CrsIntegrationHelper.CheckRootSapCategories();
 		}
 

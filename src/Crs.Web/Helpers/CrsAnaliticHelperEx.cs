@@ -6,10 +6,8 @@ using System.Linq;
 using System.Security.Principal;
 using System.Web;
 using CodeJam;
-using CodeJam.Arithmetic;
 using CodeJam.Collections;
 using crs.Api;
-using crs.Logics;
 using Crs.Db;
 using Crs.Db.Integration.Velnenix;
 using LinqToDB;
@@ -42,7 +40,7 @@ namespace crs.Helpers
                 var company2ParentMap = CrsDataHelper.CreateCompany2RootMap(companiesArr);
                 // В некоторых случаях случается так, что получаем переподчинение компаниии на кого-то
                 var parentTuple = company2ParentMap.CrsGetValueOrDefault(uidVelnenixContractor, null as Tuple<Guid, string>);
-                if (parentTuple != null && parentTuple.Item1 != REF_well_owner.ПАО_SOLRONIA_НЕФТЬ)
+                if (parentTuple != null && parentTuple.Item1 != REF_well_owner.ПАО_ГАЗПРОМ_НЕФТЬ)
                 {
                     uidVelnenixContractor = parentTuple.Item1;
                 }
@@ -74,13 +72,12 @@ namespace crs.Helpers
 
                 LogCheckPoint(sw, "Получение данных из базы по скважинам.", guid.ToString());
                 IEnumerable<WellInfo> wellsQ = CrsDataHelper
-                    .GetTblVelnenixWellFromCache(ctx, identity, lines: selfAndChild,
-                        where: well => well.drillEndActual.HasValue)
-                    .Where(w => w.LineContractors.Any(f => selfAndChild.Contains(f.Key)));
+                    .GetTblVelnenixWellFromCache(ctx, identity, true, false, true)
+                    .Where(w => w.DrillEnd.HasValue && w.AllContractors.Any(selfAndChild.Contains));
                 if (drillType != null && drillType.Any())
                     wellsQ = wellsQ.Where(f => drillType.Contains(f.DrillType));
                 if (branchIds != null && branchIds.Any())
-                    wellsQ = wellsQ.Where(f => branchIds.Contains(f.DzoId));
+                    wellsQ = wellsQ.Where(f => branchIds.Contains(f.VelnenixDzoId));
                 if (localityIds != null && localityIds.Any())
                     wellsQ = wellsQ.Where(f => localityIds.Contains(f.VelnenixLocalityId));
                 if (clusterIds != null && clusterIds.Any())
@@ -141,25 +138,25 @@ namespace crs.Helpers
                 {
                     if (i.LineId != null)
                     {
-                        var ws = wells.Where(f => f.LineContractors.ContainsKey(i.LineId.Value)).ToArray();
-                        i.TotalDurationDays = TimeSpan.FromSeconds(ws.SelectMany(f => f.GetDetailedMonthStat()).Sum(f => f.DrillingDuration)).TotalDays;
+                        var ws = wells.Where(f => f.LineContractors.Contains(i.LineId.Value)).ToArray();
+                        i.TotalDurationDays = TimeSpan.FromSeconds(ws.SelectMany(f => f.MonthData()).Sum(f => f.DrillingDuration)).TotalDays;
                         var npvs = ws.Where(f => f.IsNptBalanceAllowed)
-                            .SelectMany(f => f.NptBalance ??= f.CalculateNptBalances())
+                            .SelectMany(f => f.GetNpvItems())
                             .Where(f => f.IsNptBalanceAllowed)
                             .Where(f => f.CauserCompanyId != null);
-                        var npv2 = npvs.Where(f => f.AmendmentLineId == i.LineId).ToArray();
+                        var npv2 = npvs.Where(f => f.CauserCompanyLineId == i.LineId).ToArray();
                         i.TotalNpvDays = TimeSpan.FromSeconds(npv2.Sum(f => f.Duration)).TotalDays;
 
 
                         i.Npv = npv2.Select(f => new { f.LostTimeReasonId, f.Duration }).GroupBy(f => f.LostTimeReasonId).Select(f =>
                         {
-                            var lostTimeReason = rltrTable[f.Key];
+                            var lostTimeReason = rltrTable.GetNpvTuple(f.Key);
 
                             return new ContractorCard.LineInfo.NpvItem()
                             {
                                 LostTimeReasonId = f.Key,
-                                ReasonAbbrValue = lostTimeReason.abbrValue,
-                                ReasonName = lostTimeReason.value,
+                                ReasonAbbrValue = lostTimeReason.Item1,
+                                ReasonName = lostTimeReason.Item4,
                                 Duration = f.Sum(l => l.Duration)
                             };
                         }).ToArray();
@@ -210,11 +207,11 @@ namespace crs.Helpers
 
 
                 LogCheckPoint(sw, "Получение данных из базы.", guid.ToString());
-                var vendorIds = CrsDataHelper.CrsGetTableFromCache<CRS_SapVendor>(ctx).Where(f => CrsDataHelper.BranchVendorCodeSet.Contains(f.code)).Select(f => f.code).ToArray();
+                var vendorIds = CrsDataHelper.BranchVendorCodeSet(ctx, selfAndChild).ToArray();
 
 
                 LogCheckPoint(sw, "Получение данных из базы.", guid.ToString());
-                var sapCatMap = CrsDataHelper.CrsGetTableFromCache<CRS_sap_calculation_set>(ctx).ToDictionary(f => f.dbid, f => f.name);
+                var sapCatMap = CrsDataHelper.CrsGetTableFromCache<TblSapCalculationSet>(ctx).ToDictionary(f => f.dbid, f => f.name);
 
                 LogCheckPoint(sw, "Обработка данных на стороне кода.", guid.ToString());
 
@@ -299,7 +296,7 @@ namespace crs.Helpers
                     i.CardAgreements = cardAgreements;
                     var x1 = i.CardAgreements.Where(f => f.StartDate <= DateTime.Now && DateTime.Now <= f.EndDate).ToArray();
                     i.ActualAgreementCount = x1.Length;
-                    i.DrilledWellsCount = wells.Count(f => i.LineId != null && f.LineContractors.ContainsKey(i.LineId.Value));
+                    i.DrilledWellsCount = wells.Count(f => i.LineId != null && f.LineContractors.Contains(i.LineId.Value));
                 }
 
                 ret.AmountTotal = (decimal)costPerCategory2.Sum(f => f.Ammount);
@@ -320,9 +317,9 @@ namespace crs.Helpers
                 )).ToArray();
 
                 var contractIds = new HashSet<string?>();
-                contractIds.AddRange(ret.LineInfos.SelectMany(x => x.FinParameters).Select(x => x.ContractId));
-                contractIds.AddRange(ret.BenchSummary.Select(x => x.ContractId));
-                contractIds.AddRange(ret.BenchWells.Select(x => x.ContractId));
+                contractIds.CrsAddRange(ret.LineInfos.SelectMany(x => x.FinParameters).Select(x => x.ContractId));
+                contractIds.CrsAddRange(ret.BenchSummary.Select(x => x.ContractId));
+                contractIds.CrsAddRange(ret.BenchWells.Select(x => x.ContractId));
                 var ccd = GetContractCurrencies(contractIds.Where(x => x != null).ToList());
 
                 var finParams = ret.LineInfos.SelectMany(x => x.FinParameters).ToList();
@@ -407,7 +404,101 @@ namespace crs.Helpers
 
         }
 
+        /// <summary>
+        /// Среднемесячные показатели линии сервиса (lineId, Guid.Empty - все линии) по скважинам цели бурения drillType
+        /// за период [start, end): значения по месяцам (Objects) и за период (TrendValue) - пробурено скважин,
+        /// проходка и буровые бригады в среднем за месяц, скорость бурения (сут/1000 м) и доля НПВ (%) за весь период
+        /// </summary>
+        private static ParameterOut[] InnerGetMonthParams(System.Collections.ObjectModel.KeyedCollection<Guid, WellInfo> wells, string drillType, Guid lineId, DateTime start, DateTime end)
+        {
+            var lineWells = wells
+                .Where(f => f.DrillType.ToString() == drillType)
+                .Where(f => lineId == Guid.Empty || f.LineContractors.Contains(lineId))
+                .ToArray();
+            var now = DateTime.Now;
 
-        
+            var months = new List<Tuple<DateTime, WellInfoCalculator.CalculationResult>>();
+            for (var t = new DateTime(start.Year, start.Month, 1); t < end; t = t.AddMonths(1))
+                months.Add(Tuple.Create(t, lineWells.Calculate(WellStateEnum.Drilling, t, t.AddMonths(1), null)));
+            var monthCount = Math.Max(months.Count, 1);
+            var total = lineWells.Calculate(WellStateEnum.Drilling, start, end, null);
+
+            ParameterOut Create(string parameter, string displayName, string uom, double trendValue,
+                Func<DateTime, WellInfoCalculator.CalculationResult, double> monthValue) => new ParameterOut
+            {
+                Parameter = parameter,
+                DisplayName = displayName,
+                Uom = uom,
+                TrendValue = trendValue,
+                Objects = months.Select(m => new ParameterOut.ObjResult
+                {
+                    ObjId = lineId.ToString(),
+                    Year = m.Item1.Year,
+                    Quarter = (m.Item1.Month - 1) / 3 + 1,
+                    Month = m.Item1.Month,
+                    Value = monthValue(m.Item1, m.Item2),
+                }).ToArray(),
+                Contractors = new ParameterOut.ContractorResult[0],
+            };
+
+            return new[]
+            {
+                Create("drilledWells", "Пробурено скважин", "шт", (double)total.DrilledWellCount / monthCount,
+                    (t, r) => r.DrilledWellCount),
+                Create("penetration", "Проходка", "м", total.Penetration / monthCount,
+                    (t, r) => r.Penetration),
+                Create("drillingBrigades", "Буровые бригады", "шт", total.CalcDrillingBrigadesCount(start, end, now),
+                    (t, r) => r.CalcDrillingBrigadesCount(t, t.AddMonths(1), now)),
+                Create("rop", "Скорость бурения", "сут/1000 м", total.CalculateDayPer1000M(),
+                    (t, r) => r.CalculateDayPer1000M()),
+                Create("npv", "НПВ", "%", total.CalculateNpvPc(),
+                    (t, r) => r.CalculateNpvPc()),
+            };
+        }
+
+        /// <summary>
+        /// Затраты SAP по внутреннему договору и категории (подкатегории) расчетного набора
+        /// </summary>
+        private static ContractorCard.LineInfo.CostItem InnerGetCostItem(string internalContract, Guid calculatedCategory, Guid calculatedSubCategory, string ekubrdService, double ammount, Dictionary<Guid, string> sapCatMap)
+        {
+            return new ContractorCard.LineInfo.CostItem
+            {
+                ContractId = internalContract,
+                CategoryId = calculatedCategory,
+                CategoryName = sapCatMap.CrsGetValueOrDefault(calculatedCategory),
+                SubCategoryId = calculatedSubCategory,
+                SubCategoryName = sapCatMap.CrsGetValueOrDefault(calculatedSubCategory),
+                EkubrdService = ekubrdService,
+                Ammount = ammount,
+            };
+        }
+
+        /// <summary>
+        /// Договоры SAP (позиции документов закупки) по элементам СПП, видимые пользователю;
+        /// vendorIds - только договоры этих поставщиков (null - всех). Договор - документ закупки:
+        /// поставщик, СПП, начало и окончание действия по его позициям.
+        /// </summary>
+        public static CardAgreementInfo[] GetCardAgreementInfos(CrsContext ctx, IIdentity identity, string[] spps, string[] vendorIds = null)
+        {
+            var query = CrsDataHelper.GetTableSapContract(ctx, identity)
+                .Where(f => spps.Contains(f.WorkBreakdownStructure));
+            if (vendorIds != null)
+                query = query.Where(f => vendorIds.Contains(f.Vendor));
+
+            return query
+                .GroupBy(f => new { f.PurchaseDocument, f.Vendor, f.WorkBreakdownStructure })
+                .Select(g => new CardAgreementInfo
+                {
+                    AgreementId = g.Key.PurchaseDocument,
+                    ContractorId = g.Key.Vendor,
+                    SppId = g.Key.WorkBreakdownStructure,
+                    StartDate = g.Min(f => f.StartDate),
+                    EndDate = g.Max(f => f.EndDate),
+                })
+                .ToArray()
+                .OrderBy(f => f.SppId)
+                .ThenBy(f => f.AgreementId)
+                .ToArray();
+        }
     }
 }

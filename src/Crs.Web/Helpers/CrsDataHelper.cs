@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Security.Principal;
+using crs.Api;
+using Crs.Db;
 using Crs.Entity;
+using LinqToDB;
+using LinqToDB.Data;
 
 namespace crs.Helpers
 {
@@ -76,6 +82,138 @@ namespace crs.Helpers
                 }
                 : null,
         };
+
+        /// <summary>
+        /// Проектные документы (ПСД) объекта (скважины, видимой пользователю) или один документ uidPsd;
+        /// без объекта и документа - все ПСД. Даты заключений эко- и промэкспертизы берутся из
+        /// разрешительных документов, привязанных к ПСД.
+        /// </summary>
+        public static IEnumerable<crs.Api.PsdItem> GetPsdItemsQuery(this CrsContext ctx, IIdentity identity, Guid? uidObject = null, Guid? uidPsd = null)
+        {
+            var query = ctx.VBgePsdxfi.AsQueryable();
+            if (uidObject != null)
+            {
+                var objIds = DomainQueryHelper.GetTableVelnenixWell(ctx, identity).Select(f => f.uidVelnenixGtm);
+                query = query.Where(f => f.uidObject == uidObject && objIds.Contains(f.uidObject.Value));
+            }
+
+            if (uidPsd != null)
+                query = query.Where(f => f.DocId == uidPsd);
+
+            var rows = query.ToArray();
+            var rd4PsdLookup = ctx.GetRdDocsQuery(query.Select(f => f.DocId)).ToArray().ToLookup(f => f.ObjectId);
+
+            return rows.GroupBy(f => f.DocId).Select(g => GetPsdItem(g, rd4PsdLookup)).ToArray();
+        }
+#endregion
+
+#region API RD glue
+        /// <summary>
+        /// Разрешительные документы скважины (ГТМ), видимой пользователю: документы с реквизитами
+        /// разрешительного документа, кроме проектных (ПСД)
+        /// </summary>
+        public static IQueryable<RdItem> GetRdItemsQuery(this CrsContext ctx, IIdentity identity, Guid uidObject)
+        {
+            var objIds = DomainQueryHelper.GetTableVelnenixWell(ctx, identity)
+                .Where(f => f.uidVelnenixGtm == uidObject)
+                .Select(f => f.uidVelnenixGtm);
+
+            return from rd in ctx.GetRdDocsQuery(objIds)
+                   where !ctx.CRS_doc_project.Any(p => p.dbid == rd.DocId)
+                   join o in ctx.CRS_doc_object on rd.DocId equals o.dbid
+                   from t in ctx.CRS_ref_doc_type.Where(t => t.dbid == o.uidDocType).DefaultIfEmpty()
+                   select new RdItem
+                   {
+                       DocId = rd.DocId,
+                       ObjectId = rd.ObjectId,
+                       DocName = o.name,
+                       FileType = o.fileType,
+                       DocTypeId = rd.DocTypeId,
+                       DocTypeName = t.value,
+                       ProjectNumber = rd.ProjectNumber,
+                       DocDate = rd.DocDate,
+                       DocSize = rd.DocSize,
+                   };
+        }
+#endregion
+
+#region NPV reasons
+        /// <summary>
+        /// Дерево причин НПВ (REF_losttime_reason) строками по уровням L1..L4: строка на каждую причину,
+        /// L1 - корневая причина, L4 - сама причина; недостающие уровни повторяют последний.
+        /// </summary>
+        public static IList<RltrTable> CrsGetRltrTable(DataConnection ctx)
+        {
+            var reasons = ctx.CrsGetTableFromCache<REF_losttime_reason>().ToDictionary(f => f.dbid);
+
+            var result = new List<RltrTable>();
+            foreach (var reason in reasons.Values)
+            {
+                // путь от корня к причине
+                var path = new List<REF_losttime_reason> { reason };
+                var parent = reason.uidParent;
+                while (parent != null && reasons.TryGetValue(parent.Value, out var p) && !path.Contains(p))
+                {
+                    path.Insert(0, p);
+                    parent = p.uidParent;
+                }
+
+                REF_losttime_reason Level(int i) => i < path.Count - 1 ? path[i] : reason;
+
+                result.Add(new RltrTable
+                {
+                    L1Dbid = path[0].dbid,
+                    L1Value = path[0].value,
+                    L2Dbid = Level(1).dbid,
+                    L2Value = Level(1).value,
+                    L3Dbid = Level(2).dbid,
+                    L3Value = Level(2).value,
+                    L4Dbid = reason.dbid,
+                    L4Value = reason.value,
+                });
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// НПВ скважины по причине (с уровнями дерева причин), виновнику и его линии сервиса;
+        /// duration - продолжительность, с
+        /// </summary>
+        public static WellCardItem.WellNpvItem GetRCDTrees(DataConnection ctx, Guid reasonId, Guid? causerCompanyId, Guid? causerCompanyLineId, IList<RltrTable> rltrTable, long duration)
+        {
+            var levels = rltrTable.GetNpvTuple(reasonId);
+            var causer = causerCompanyId == null ? null : GetCompaniesFromCache(ctx).FirstOrDefault(f => f.dbid == causerCompanyId.Value);
+            var line = causerCompanyLineId == null ? null : GetCompanyLinesFromCache(ctx).FirstOrDefault(f => f.dbid == causerCompanyLineId.Value);
+
+            return new WellCardItem.WellNpvItem
+            {
+                LostTimeReasonId = reasonId,
+                ReasonLevel1 = levels.Item1,
+                ReasonLevel2 = levels.Item2,
+                ReasonLevel3 = levels.Item3,
+                ReasonLevel4 = levels.Item4,
+                CauserCompanyId = causerCompanyId,
+                CauserCompanyName = causer == null ? null : causer.abbrName ?? causer.name,
+                CauserCompanyLineId = causerCompanyLineId,
+                CauserCompanyLineName = line?.value,
+                Duration = TimeSpan.FromSeconds(duration).TotalDays,
+            };
+        }
+#endregion
+
+#region SAP vendors
+        /// <summary>
+        /// Коды поставщиков SAP, сопоставленных с компаниями (подрядчиком и его дочерними обществами)
+        /// </summary>
+        public static HashSet<string> BranchVendorCodeSet(DataConnection ctx, IEnumerable<Guid> companyIds)
+        {
+            var ids = companyIds.CrsToHashSet();
+            return ctx.CrsGetTableFromCache<CRS_SapVendor>()
+                .Where(f => f.uidVelnenixCompany != null && ids.Contains(f.uidVelnenixCompany.Value))
+                .Select(f => f.code)
+                .CrsToHashSet();
+        }
 #endregion
     }
 }

@@ -6,25 +6,13 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Security.Principal;
 using System.Text;
-using Anchor.Core;
 using Crs.Db;
-using Crs.Db.Api;
 using Crs.Db.Integration.Velnenix;
-using Crs.Db.Integration.SapEsb;
-using Crs.Db.Integration.SapTp;
-using Crs.Integration.Sap;
-using Crs.Wo;
-using Crs.Wo.Interfaces;
-using Crs.Wo.Model;
-using Crs.Wo.Model.Base;
 using CodeJam;
 using CodeJam.Collections;
-using CodeJam.Objects;
-using CodeJam.Strings;
 using LinqToDB;
 using LinqToDB.Async;
 using LinqToDB.Data;
-using LinqToDB.SqlProvider;
 
 using static crs.Helpers.CrsDataHelper;
 

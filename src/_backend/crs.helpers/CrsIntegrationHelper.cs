@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Security.Principal;
 
-using jan;
 
 using Crs.Db;
-using Crs.Helpers.IO;
 
 using LinqToDB.Mapping;
 using LinqToDB;
@@ -12,7 +10,7 @@ using LinqToDB;
 namespace crs.Helpers {
     public static partial class CrsIntegrationHelper {
         /// <exclude />
-        private static IQueryable<dynamic> CreateTransactionsStatQuery1(CrsContext ctx, IIdentity identity)
+        private static IQueryable<TransactionStat> CreateTransactionsStatQuery(CrsContext ctx, IIdentity identity)
         {
             string[] allowedDzo = CrsDataHelper.GetAllowedBusinesItem(identity);
 

@@ -13,7 +13,6 @@ using crs.Common;
 using crs.model.Integration;
 using crs.model.Integration.Nsi;
 using CodeJam.Collections;
-using CodeJam.Strings;
 using Crs.Db;
 using Crs.Db.Integration.Velnenix;
 using LinqToDB;
@@ -26,8 +25,7 @@ namespace crs.Helpers {
 	public static partial class CrsIntegrationHelper {
 
 		public static int DeleteIfNoPrimaryKey<T>(this DataConnection dataConnection) where T : class {
-			var table = new SqlTable<T>(dataConnection.MappingSchema);
-			if (table.GetKeys(false).Any())
+			if (dataConnection.MappingSchema.GetEntityDescriptor(typeof(T)).Columns.Any(f => f.IsPrimaryKey))
 				return 0;
 			return dataConnection.GetTable<T>().Delete();
 		}
@@ -53,6 +51,27 @@ namespace crs.Helpers {
 			}
 		    CrsHelper.WriteEntry(Log, "Loaded: " + result.Count);
 			return result.ToArray();
+		}
+
+		/// <summary>
+		/// Клиент SOAP-службы с базовой аутентификацией; hostName (host или host:port) заменяет хост в адресе службы
+		/// </summary>
+		static TService CreateSoapClient<TService>(string userName, string password, string hostName = null)
+			where TService : BasicAuthSoapHttpClientProtocol, new() {
+			var service = new TService {
+				UserName = userName,
+				Password = password,
+				PreAuthenticate = true,
+			};
+			if (!string.IsNullOrWhiteSpace(hostName) && !string.IsNullOrWhiteSpace(service.Url)) {
+				var builder = new UriBuilder(service.Url);
+				var parts = hostName.Trim().Split(':');
+				builder.Host = parts[0];
+				if (parts.Length > 1)
+					builder.Port = int.Parse(parts[1]);
+				service.Url = builder.Uri.ToString();
+			}
+			return service;
 		}
 
 		static void AddUnnamedLocalities(string[] otherLocs, IniFile iniFile, string sectionName, ICollection<string> velnenixLocs) {
@@ -234,7 +253,7 @@ namespace crs.Helpers {
 		}
 
 		static CompanyStructure[] GetVelnenixCompanyStructure(CrsContext ctx) {
-			return CrsDataHelper.GetCompanyStructure(ctx)
+			return CrsDataHelper.GetCompanyStructureItems(ctx)
 				.Select(cs => new CompanyStructure {
 					Dbid = cs.dbid.ToString(),
 					Name = cs.name.Trim(),

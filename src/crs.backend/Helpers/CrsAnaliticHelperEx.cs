@@ -3,11 +3,9 @@ using System.Linq;
 using System.Runtime.Caching;
 using System.Security.Principal;
 using crs.Api;
-using crs.Api.Report;
 using Crs.Db;
 using CodeJam;
 using CodeJam.Collections;
-using crs.logic;
 using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.Tools;
@@ -80,6 +78,41 @@ namespace crs.Helpers
 
         return null;
       }
+    }
+
+    /// <summary>
+    /// Договоры СЭД Lotus для карточек: реквизиты договора и ссылка на документ в Lotus (CRS_doc_object.fileLink)
+    /// </summary>
+    private static IQueryable<AgreementItem> CreateAgreementQuery(CrsContext ctx, IQueryable<CRS_doc_contract> contracts)
+    {
+      return from c in contracts
+        from o in ctx.CRS_doc_object.Where(o => o.dbid == c.dbid).DefaultIfEmpty()
+        select new AgreementItem
+        {
+          objUID = c.dbid,
+          uidParent = c.uidParent,
+          DocId = c.lotusDocumentID,
+          BaseDocId = c.lotusBaseDocumentID,
+          lotusID = c.lotusInnerID,
+          DocTypeName = c.lotusDocumentTypeName,
+          externalID = c.externalID,
+          link = o.fileLink,
+          branchUID = c.uidVelnenixCompany.ToString(),
+          branchName = c.lotusBranchName,
+          serviceCode = c.lotusServiceCode,
+          serviceName = c.lotusServiceName,
+          contractorName = c.lotusContractorName,
+          signatureDate = c.lotusSignatureDate,
+          startDate = c.lotusStartDate,
+          finalDate = c.lotusFinalDate,
+          durationType = c.lotusDurationType,
+          isClosed = c.lotusIsClosed,
+          price = c.lotusPrice,
+          priceVAT = c.lotusPriceVAT,
+          vat = c.lotusVATvalue,
+          ContractCurrency = c.ContractCurrency,
+          sapSum = c.sapAmmount,
+        };
     }
 
     private static AdditionalAgreementItem AdditionalAgreementItem(AgreementItem dop)

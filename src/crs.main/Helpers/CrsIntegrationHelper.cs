@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Security.Principal;
-using crs.Models;
 using Crs.Db;
 using LinqToDB;
 using LinqToDB.Data;
@@ -15,6 +14,53 @@ namespace crs.Helpers
 {
     public static partial class CrsIntegrationHelper
     {
+        /// <summary>
+        /// СПП из проводок SAP доступных ДЗО: наименование, ДЗО, месторождение, группа и скважина SAP,
+        /// месторождение, куст и скважина, разобранные из наименования СПП по шаблонам ДЗО (SppHelper),
+        /// даты первой и последней проводки и сумма
+        /// </summary>
+        private static SppInfo[] GetSppItems2(Crs.Db.CrsContext ctx, IIdentity identity, StringBuilder log)
+        {
+            var dzos = CrsDataHelper.IncludedSapDzo;
+            var items = (
+                    from f in ctx.CRS_SapTransaction
+                    where f.WorkBreakdownStructure != null && dzos.Contains(f.DzoCode)
+                    group f by new { f.WorkBreakdownStructure, f.WorkBreakdownStructureName, f.DzoCode, f.DzoName, f.DepositName, f.Group, f.Well }
+                    into g
+                    select new SppInfo
+                    {
+                        uidSpp = g.Key.WorkBreakdownStructure,
+                        SppName = g.Key.WorkBreakdownStructureName,
+                        DzoCode = g.Key.DzoCode,
+                        DzoName = g.Key.DzoName,
+                        DepositName = g.Key.DepositName,
+                        ClusterName = g.Key.Group,
+                        WellName = g.Key.Well,
+                        minTransactionDate = g.Min(f => f.TransactionDate),
+                        maxTransactionDate = g.Max(f => f.TransactionDate),
+                        Ammount = (double)g.Sum(f => f.Ammount),
+                    })
+                .ToArray();
+
+            foreach (var item in items.Where(f => f.SppName != null))
+            {
+                var match = SppHelper.DefaultWithClusterMap.CrsGetValueOrDefault(item.DzoCode ?? "")
+                    .CrsEmptyIfNull()
+                    .Concat(SppHelper.DefaultWoClusterMap.CrsGetValueOrDefault(item.DzoCode ?? "").CrsEmptyIfNull())
+                    .Select(f => f.Match(item.SppName))
+                    .FirstOrDefault(f => f.Success);
+                if (match == null)
+                    continue;
+
+                item.ParsedDepositName = match.Groups["ln"].Success ? match.Groups["ln"].Value.Trim() : null;
+                item.ParsedClusterName = match.Groups["cn"].Success ? match.Groups["cn"].Value.Trim() : null;
+                item.ParsedWellName = match.Groups["wn"].Success ? match.Groups["wn"].Value.Trim() : null;
+            }
+
+            log.AppendFormat("Spp items for {0}: {1}", identity.Name, items.Length).AppendLine();
+            return items;
+        }
+
         public static void UpdateSpps(Crs.Db.CrsContext ctx, IIdentity identity, ref int updatedRows)
         {
             var sbLog = new StringBuilder();
@@ -167,7 +213,7 @@ namespace crs.Helpers
             var dzoNames = ctx.CRS_sap_spp.Select(f => f.DzoCode).Distinct().ToArray();
             foreach (var dzo in dzoNames)
             {
-                var trans = CrsDataHelper.GetTableSapTransaction(ctx, identity, trim: true)
+                var trans = CrsDataHelper.GetTableSapTransaction(ctx, identity)
                     .Where(f => f.DzoCode == dzo)
                     .Where(f => f.InternalContract != null);
 

@@ -1,7 +1,6 @@
 using crs.Api;
 using CodeJam;
 using CodeJam.Collections;
-using crs.Api.Contexts;
 using Crs.Db;
 using Crs.Db.Rdts;
 using Crs.Db.Rdts.Tables;

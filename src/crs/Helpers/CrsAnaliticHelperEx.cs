@@ -1,11 +1,8 @@
 using CodeJam;
 using CodeJam.Collections;
-using CodeJam.Strings;
 using crs.Api;
 using Crs.Db;
-using Crs.Tasks;
 using LinqToDB;
-using PdfHtmlMap;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +48,7 @@ namespace crs.Helpers
 
 			var lineMap = ctx.REF_company_line
 				.Where(f => lineArrtayIds.Contains(f.dbid))
-				.Select(f => new { f.dbid, name = f.name })
+				.Select(f => new { f.dbid, name = f.value })
 				.ToDictionary(f => f.dbid, f => f.name);
 
 			var npvCauserWells = totalWells.Where(w => w.NpvItems2 != null).Select(w => new { w, causers = w.NpvItems2.SelectMany(f => f.Causers).ToArray() })
@@ -61,27 +58,8 @@ namespace crs.Helpers
 
 			DateTime[] GetAllMonths(DateTime i) => Enumerable.Range(0, Math.Max(0, (end.Year - i.Year) * 12 + end.Month - i.Month + 1)).Select(delta => i.AddMonths(delta)).ToArray();
 
-			var npvBalanceItems = npvCauserWells.SelectMany(f => f.causers.Select(c => new { f.w, c.NpvItems, causerCompanyId = c.CauserId, causerCompanyLineId = c.CauserLineId, allMonth = GetAllMonths(f.w.Records.First().Date) }))
-				.SelectMany(w => w.NpvItems.Select(f => new
-				{
-					w.w,
-					dates = f.AllMonth ? w.allMonth.Select(i => Tuple.Create(i, i.AddMonths(monthDelta))).ToArray() : new[] { Tuple.Create(f.Date, f.Date.AddMonths(monthDelta)) },
-					f.Balance,
-					f.Middleoil,
-					f.Type,
-					f.Isrouble,
-					f.Value,
-					f.Kef,
-					f.Kef1,
-					w.causerCompanyId,
-					w.causerCompanyLineId,
-					f.Coef
-				}))
-				.OrderBy(f => f.w.UidWell)
-				.ThenBy(f => f.w.WellType == 1 ? 1 : 0)
-				.ThenBy(f => f.dates.First().Item1)
-				.ThenBy(f => f.Type)
-				.SelectMany(f => f.dates.Select(d => new WellInfo.NpvBalanceItem(f.w, d.Item1, d.Item2, f.Balance, f.Middleoil, f.Isrouble, f.Type, f.Value, DateTime.Now.DaysInPeriod(d.Item1, d.Item2), f.Kef, f.Kef1, f.causerCompanyId, f.causerCompanyLineId, f.Coef)))
+			var npvBalanceItems = npvCauserWells
+				.SelectMany(f => wellState == WellStateEnum.Drilling ? f.w.GetNpvItems(dateStart, end) : f.w.GetNpvItems())
 				.ToArray()
 				;
 
@@ -90,7 +68,7 @@ namespace crs.Helpers
 				{
 					brigadeid = ControllerHelpers.GetGuidOrDefault(f.BrigadeId),
 					bazoilId = f.BazOilId,
-					mainDrillOrg = f.MainDrillOrg,
+					mainDrillOrg = f.DrillCompanyId ?? Guid.Empty,
 					clusterid = (string)null,
 				}).Select(g => new { g.Key, Result = WellInfoCalculator.Calculate(g, wellState, dateStart, end, rltr2Root) })
 				.ToArray()
@@ -122,7 +100,7 @@ namespace crs.Helpers
 				.GroupBy(f => new
 				{
 					bazOilId = f.BazOilId,
-					drillOrgId = f.MainDrillOrg,
+					drillOrgId = f.DrillCompanyId ?? Guid.Empty,
 					clusterid = (string)null,
 				}).Select(g => new { g.Key, Result = WellInfoCalculator.Calculate(g, wellState, dateStart, end, rltr2Root) })
 				.ToArray()
@@ -142,8 +120,8 @@ namespace crs.Helpers
 				.GroupBy(f => new
 				{
 					bazOilId = (string)null,
-					drillOrgId = f.MainDrillOrg,
-					clusterid = f.ClusterId,
+					drillOrgId = f.DrillCompanyId ?? Guid.Empty,
+					clusterid = f.VelnenixClusterId.ToString(),
 				}).Select(g => new { g.Key, Result = WellInfoCalculator.Calculate(g, wellState, dateStart, end, rltr2Root) })
 				.ToArray()
 				;

@@ -1,10 +1,12 @@
 #region
 
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using Crs.Db;
 using crs.Api;
+using LinqToDB;
 
 #endregion
 
@@ -36,7 +38,6 @@ namespace crs.Helpers
 			var prevSpp = sppMap.CrsGetValueOrDefault("");
 
 			return sapItems
-				.AsParallel()
 				.Select(f =>
 				{
 					if (f.VelnenixGtmId != null && velnenixWells.ContainsKey((Guid)f.VelnenixGtmId))
@@ -63,7 +64,7 @@ namespace crs.Helpers
 						{
 							f.ContractorAcc = crsSapVendor != null && f.CoCodeId != null &&
 							                 companyMap.ContainsKey((Guid)f.CoCodeId) &&
-							                 crsSapVendors.Any(c => c.uidVelnenixCompany != null && c.uidVelnenixCompany == companyMap[(Guid)f.CoCodeId].uidVelnenixCompany && c.dt == crsSapVendor.dt)
+							                 crsSapVendors.Any(c => c.uidVelnenixCompany != null && c.uidVelnenixCompany == companyMap[(Guid)f.CoCodeId].Item1 && c.dt == crsSapVendor.dt)
 								? f.ContractorAcc = sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName
 								: sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName + " [!!! ЗАПИСЬ НЕ АКТУАЛИЗИРОВАНА !!! дата актуальной записи: " + $"{crsSapVendor.dt:dd.MM.yyyy}!!!]";
 						}
@@ -94,6 +95,52 @@ namespace crs.Helpers
 					return f;
 				})
 				.ToArray();
+		}
+
+		/// <summary>
+		/// Поставщики SAP по позициям договора (дата начала, код, компания СМБ) и наименование поставщика;
+		/// null, если ни поставщик, ни его договор неизвестны
+		/// </summary>
+		internal static SapVendorHistory GetPrevSapVendorOrVendor(this CrsContext ctx, string vendorCode, string contractId)
+		{
+			var vendorName = ctx.GetTable<CRS_SapVendor>().Where(f => f.code == vendorCode).Select(f => f.VendorName).FirstOrDefault();
+			var vendors = (
+					from c in ctx.CRS_SapContract
+					where c.PurchaseDocument == contractId
+					join v in ctx.GetTable<CRS_SapVendor>() on c.Vendor equals v.code
+					select new SapVendorHistory.Vendor { dt = c.StartDate, code = v.code, uidVelnenixCompany = v.uidVelnenixCompany })
+				.Distinct()
+				.ToList();
+
+			if (vendorName == null && vendors.Count == 0)
+				return null;
+
+			return new SapVendorHistory { crsSapVendors = vendors, NAME24 = vendorName };
+		}
+
+		/// <summary>
+		/// Наименование поставщика, последним указанное в проводках SAP
+		/// </summary>
+		internal static SapVendorHistory GetPrevFillContractor(this CrsContext ctx, string vendorCode)
+		{
+			return ctx.GetTable<CRS_SapTransaction>()
+				.Where(f => f.Contractor == vendorCode && f.ContractorName != null)
+				.OrderByDescending(f => f.TransactionDate)
+				.Select(f => new SapVendorHistory { NAME24 = f.ContractorName })
+				.FirstOrDefault();
+		}
+
+		internal sealed class SapVendorHistory
+		{
+			public ICollection<Vendor> crsSapVendors { get; set; } = new Vendor[0];
+			public string NAME24 { get; set; }
+
+			internal sealed class Vendor
+			{
+				public DateTime? dt { get; set; }
+				public string code { get; set; }
+				public Guid? uidVelnenixCompany { get; set; }
+			}
 		}
 
 		public static BenchItem[] GetWellBenchQuery(

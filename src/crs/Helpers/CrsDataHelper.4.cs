@@ -39,9 +39,9 @@ namespace crs.Helpers
 
 		public static IQueryable<CRS_v_sap_transaction> GetTableSapTransaction(
 			this CrsContext ctx,
-			IIdentity identity,
-			bool withCreditPc,
-			bool withExcludedSpp,
+			IIdentity identity = null,
+			bool withCreditPc = false,
+			bool withExcludedSpp = false,
 			IEnumerable<Guid> wellIds = null)
 		{
 			var query = ctx.CRS_v_sap_transaction.FilterByRoles(identity);

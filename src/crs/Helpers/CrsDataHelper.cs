@@ -15,26 +15,23 @@ using crs.Api;
 using crs.Common;
 using CodeJam.Collections;
 using crs.Model;
-using crs.Model.Bir;
 using Crs.Db;
 using Crs.Db.Integration.Velnenix;
-using Crs.Db.QueryHelper;
 using Crs.Db.Rdts;
 using LinqToDB;
 using LinqToDB.Data;
 using NLog;
-using Crs.Db.Rdts.Models;
 
 namespace crs.Helpers
 {
     public static partial class CrsDataHelper
     {
-        private static readonly Lazy<string> LazyUdpDbName;
-        private static readonly Lazy<IDictionary<DateTime, LogStruct>> LazyPersistentDictionary;
+        private static Lazy<string> LazyUdpDbName;
+        private static Lazy<IDictionary<DateTime, LogStruct>> LazyPersistentDictionary;
         private static Timer _flushLogTimer;
-        private static readonly ILogger Log;
-        private static readonly Lazy<Guid[]> LazyIncidentIds;
-        private static readonly Guid GasDbid;
+        private static ILogger Log;
+        private static Lazy<Guid[]> LazyIncidentIds;
+        private static Guid GasDbid;
         public static string[] HqRoles;
         public static string[] DzoRoles;
 
@@ -45,17 +42,17 @@ namespace crs.Helpers
         private const string Spb99WebServer = @"app-server.example";
         private const string Midano2014 = @"legacy-server.example";
         private const string MidanoTest = @"test-server.example";
-        public static readonly DateTime MidanoMinDate;
-        public static readonly DateTime CrsMinDateTime;
+        public static DateTime MidanoMinDate;
+        public static DateTime CrsMinDateTime;
 
         [ThreadStatic]
         public static string CallerRemoteHost;
 
-        private static readonly Lazy<Tuple<Guid, string>[]> LazyProjectDzos;
-        private static readonly Lazy<Guid> LazyRootCompany;
-        private static readonly ConcurrentDictionary<Type, object> Type2LockerDictionary;
+        private static Lazy<Tuple<Guid, string>[]> LazyProjectDzos;
+        private static Lazy<Guid> LazyRootCompany;
+        private static ConcurrentDictionary<Type, object> Type2LockerDictionary;
 
-        private static readonly Lazy<Func<CRS_velnenix_well, WellInfo>> TblVelnenixWell2WellInfoFunc;
+        private static Lazy<Func<CRS_velnenix_well, WellInfo>> TblVelnenixWell2WellInfoFunc;
 
         private static IQueryable<CRS_SapContract> FilterByRoles(this
     IQueryable<CRS_SapContract> src, IIdentity identity)
@@ -160,7 +157,7 @@ namespace crs.Helpers
         private static IDictionary<DateTime, LogStruct> PersistentLog => LazyPersistentDictionary.Value;
 
         public static int LogEvent(IIdentity identity, Guid idModule,
-            string moduleName, string message, string errorMessage,
+            string moduleName, string message, string errorMessage = null,
             string hostName = null, UDSLogAction? action = null, UDSLogResult? msgType = null)
         {
             if (identity == null)
@@ -261,7 +258,7 @@ namespace crs.Helpers
             return (int) msgType.Value;
         }
 
-        public static void FlushDbLog(object state)
+        public static void FlushDbLog(object state = null)
         {
             var arr = PersistentLog.Values.ToArray();
             PersistentLog.Clear();
@@ -363,19 +360,7 @@ namespace crs.Helpers
             {
                 CrsHelper.SafeExecute(() =>
                 {
-                    var rowId = Convert.ToInt32(udpsysCtx.InsertWithIdentity(new udp_Integration_Log
-                    {
-                        timeEvent = DateTime.UtcNow,
-                        action = builder.Action,
-                        level = builder.Level,
-                        details = builder.Details
-                    }));
-
-                    foreach (var i in builder.Items)
-                    {
-                        i.RecordId = rowId;
-                        udpsysCtx.Insert(i);
-                    }
+                    udpsysCtx.InsertOrReplace(builder.Log);
                 }, TraceEventType.Error);
             }
         }

@@ -7,12 +7,9 @@ using System.Text;
 using System.Xml.Serialization;
 
 using CodeJam;
-using CodeJam.Strings;
 
 using LinqToDB;
 
-using crs.Helpers.VelnenixUds;
-using crs.Helpers.VelnenixUds.Entry;
 using crs.model.Integration.Sap;
 
 using Crs.Db;

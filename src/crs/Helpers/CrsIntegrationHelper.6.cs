@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CodeJam.Collections;
-using crs.Controllers;
 using Crs.Db;
 using crs.Helpers;
-using crs.Models.Integration.WellView;
-using crs.Models.WellView;
-using crs.Structures;
-using crs.Utils;
 using LinqToDB;
 using LinqToDB.Reflection;
 
@@ -74,7 +69,7 @@ namespace crs.Helpers
                         Console.CursorLeft = 0;
                     }
                     foreach (var batch in deletedTransactions.Split(100)) {
-                        db.Merge(batch);
+                        db.GetTable<CRS_SapTransaction>().Merge().Using(batch).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
                     }
 
                     Console.WriteLine("Фисация транзакции...");

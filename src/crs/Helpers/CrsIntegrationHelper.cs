@@ -9,9 +9,6 @@ using System.Text;
 using Crs.Db;
 using CodeJam;
 using CodeJam.Collections;
-using CodeJam.Strings;
-using CodeJam.Xml;
-using CodeJam.Reflection;
 using LinqToDB;
 using LinqToDB.Data;
 using NLog;
@@ -52,9 +49,9 @@ namespace crs.Helpers
                             }
                         }
                         foreach (var f in deleteObjects.Split(100))
-                            db.Merge(f);
+                            db.CRS_doc_object.Merge().Using(f).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
                         foreach (var f in deleteContracts.Split(100))
-                            db.Merge(f);
+                            db.CRS_doc_contract.Merge().Using(f).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
                         sb.AppendLine("Фисация транзакции...");
                         db.CommitTransaction();
                         sb.AppendLine("Готово!");

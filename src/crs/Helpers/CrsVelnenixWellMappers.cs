@@ -28,6 +28,8 @@ namespace crs.Helpers
                 WellName = well.wellName,
 
                 DrillRig = well.DrillRig,
+                BrigadeId = well.brigadeId,
+                BazOilId = well.bazOilId,
                 WellCategory = (WellCategoryEnum)well.categoryType,
 
                 DrillBegin = well.drillBeginActual,
@@ -61,6 +63,10 @@ namespace crs.Helpers
                 ExplorationCompanyName = well.explorationCompanyName,
                 DebitMass = well.debitMassActual,
                 DebitVolume = well.debitVolumeActual,
+                SpgVelnenixIdentity = well.spgVelnenixIdentity,
+                SpgRank = well.spgRank,
+                InvestProgName = well.investProgName,
+                InvestProgArea = well.investProgArea,
             };
 
         public static WellCardItem GetWellCardItem(

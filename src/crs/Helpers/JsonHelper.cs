@@ -4,7 +4,6 @@ using Crs.Db.Rdts.Tables;
 using LinqToDB;
 using Crs.Db;
 using CodeJam.Collections;
-using crs.Api.Contexts;
 using crs.Api;
 using Newtonsoft.Json;
 

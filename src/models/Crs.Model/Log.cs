@@ -6,7 +6,7 @@ namespace crs.Helpers {
   /// Для трассировки данных состояния сервисов
   /// </summary>
   [Serializable]
-  internal struct LogStruct {
+  public struct LogStruct {
     public DateTime TimeEvent { get; set; }
     public Guid IdModule { get; set; }
     public string NameUser { get; set; }
@@ -15,5 +15,13 @@ namespace crs.Helpers {
     public string Host { get; set; }
     public int Action { get; set; }
     public int Result { get; set; }
+    /// <summary>
+    /// Пользователь UDP (udp_Users.id)
+    /// </summary>
+    public int? UserId { get; set; }
+    /// <summary>
+    /// Сервис, записавший событие (ищется в udp_Modules.caption)
+    /// </summary>
+    public string Service { get; set; }
   }
 }

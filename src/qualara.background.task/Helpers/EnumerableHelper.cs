@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	public static class EnumerableHelper
 	{

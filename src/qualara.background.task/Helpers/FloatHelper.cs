@@ -1,6 +1,6 @@
 using System;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	public static class FloatHelper
 	{

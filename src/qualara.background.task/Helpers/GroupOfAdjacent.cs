@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	internal sealed class GroupOfAdjacent<TSource, TKey> : IGrouping<TKey, TSource>
 	{

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	public class KeyedCollectionEx<TKey, TItem> : KeyedCollection<TKey, TItem>
 	{

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace qualara.Helpers
+namespace crs.Helpers
 {
 	internal sealed class SelectorComparer<TKey, TItem> : IComparer<TItem>
 		where TKey : IComparable<TKey>

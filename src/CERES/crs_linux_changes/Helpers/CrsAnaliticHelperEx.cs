@@ -1,5 +1,4 @@
 using Crs.Db;
-using Crs.Db.Interviewing;
 using Crs.Db.Integration.Velnenix;
 using LinqToDB;
 using LinqToDB.Data;
@@ -10,21 +9,15 @@ using System.Linq;
 using System.Runtime.Caching;
 using System.Security.Principal;
 using System.Net.Sockets;
-using Prnt;
 using System.Collections.Concurrent;
 using NPOI;
 using NPOI.XWPF.Extractor;
 using CodeJam.Collections;
 using System.IO.Ports;
-using CrsExport.Helpers;
 using System.Dynamic;
-using CeresAPI.Models;
 using System.Security.Cryptography.X509Certificates;
 using System.ComponentModel.DataAnnotations;
-using CeresAPI.Helpers;
 using System.Data.Common;
-using CrsExport;
-using Crs.Db.Integration.Sap;
 
 namespace crs.Helpers
 {

@@ -1,6 +1,8 @@
 namespace crs.Helpers {
   using Api;
   using Crs.Db;
+  using Crs.Db.Integration.Velnenix;
+  using Crs.Db.Cache;
   using Microsoft.Win32.SafeHandles;
   using Model;
   using Model.Cache;
@@ -15,6 +17,7 @@ namespace crs.Helpers {
   using System.IO.Compression;
   using System.Linq;
   using System.Linq.Expressions;
+  using System.Reflection;
   using LinqToDB;
   using LinqToDB.Data;
   using System.Runtime.Caching;
@@ -161,7 +164,7 @@ namespace crs.Helpers {
 
     public static IEnumerable<TItem> CrsGetTableFromCache<TItem>(
       this DataConnection ctx,
-      Expression<Func<TItem, TItem>> selector,
+      Expression<Func<TItem, TItem>> selector = null,
       bool withNoExpand = false,
       Expression<Func<TItem, bool>> predicate = null,
       double? cacheMinutes = null) where TItem : class {
@@ -183,7 +186,7 @@ namespace crs.Helpers {
             cacheMinutes = 60;
           }
 
-          CrsHelper.CrsAddAbsoluteTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(cacheMinutes.Value));
+          MemoryCache.Default.Set(cacheKey, rsOut, CreateTableCachePolicy<TItem>(ctx, cacheMinutes.Value));
         }
       }
 
@@ -206,18 +209,28 @@ namespace crs.Helpers {
             cacheMinutes = 60;
           }
 
-          CrsHelper.CrsAddAbsoluteTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(cacheMinutes.Value));
+          MemoryCache.Default.Set(cacheKey, rsOut, CreateTableCachePolicy<TItem>(ctx, cacheMinutes.Value));
         }
       }
 
       return rsOut;
     }
 
+    /// <summary>
+    /// Политика кеша таблицы: срок хранения и монитор изменений таблицы по журналу DB_log_data
+    /// </summary>
+    private static CacheItemPolicy CreateTableCachePolicy<TItem>(DataConnection ctx, double cacheMinutes) where TItem : class {
+      var options = new DataOptions().UseConnectionString(ctx.DataProvider, ctx.ConnectionString);
+      var policy = new CacheItemPolicy { AbsoluteExpiration = DateTime.Now.AddMinutes(cacheMinutes) };
+      policy.ChangeMonitors.Add(new LogDataChangeMonitor<TItem>(() => new DataConnection(options)));
+      return policy;
+    }
+
     internal static WellInfo[] GetTblVelnenixWellFromCache(
       this CrsContext ctx,
       IIdentity identity,
-      bool withInnerData,
-      bool withDetailNpv, bool remapNpvCausersAndContractors,
+      bool withInnerData = false,
+      bool withDetailNpv = false, bool remapNpvCausersAndContractors = false,
       Expression<Func<CRS_velnenix_well, bool>> predicate = null,
       HashSet<Guid> selfAndChild = null
       ) {
@@ -248,6 +261,155 @@ namespace crs.Helpers {
 
 
 
+    /// <summary>
+    /// Сведения о скважинах: атрибуты CRS_velnenix_well, подрядчики по линиям,
+    /// помесячная статистика и НПВ (withInnerData), НПВ по инцидентам (withDetailNpv).
+    /// </summary>
+    public static WellInfo[] GetWellInfos(
+      this CrsContext ctx,
+      IIdentity identity = null,
+      bool withDetailNpv = false,
+      bool remapNpvCausersAndContractors = false,
+      Expression<Func<CRS_velnenix_well, bool>>[] predicates = null,
+      CRS_velnenix_well well = null,
+      bool withInnerData = false,
+      HashSet<Guid> selfAndChild = null) {
+      var query = identity == null ? ctx.CRS_velnenix_well : ctx.GetTableVelnenixWell(identity);
+      foreach (var predicate in predicates.CrsEmptyIfNull().Where(f => f != null)) {
+        query = query.Where(predicate);
+      }
+
+      if (well != null) {
+        query = query.Where(f => f.uidVelnenixGtm == well.uidVelnenixGtm);
+      }
+
+      if (selfAndChild != null) {
+        query = query.Where(f => ctx.CRS_velnenix_well_contractor
+          .Any(c => c.uidVelnenixGtm == f.uidVelnenixGtm && selfAndChild.Contains(c.uidContractor)));
+      }
+
+      var wells = query.Select(CrsVelnenixWellMappers.TblVelnenixWell2WellInfoExpression).ToArray();
+      var gtmIds = wells.Select(f => f.VelnenixGtmId).ToArray();
+      var company2Root = remapNpvCausersAndContractors ? ctx.CreateCompany2RootMap() : null;
+      Guid? RemapCompany(Guid? id) =>
+        id != null && company2Root != null && company2Root.TryGetValue(id.Value, out var root) ? root.Item1 : id;
+
+      var contractors = ctx.CRS_velnenix_well_contractor
+        .Where(f => gtmIds.Contains(f.uidVelnenixGtm))
+        .Select(f => new { f.uidVelnenixGtm, f.uidContractorLine, f.uidContractor })
+        .ToArray()
+        .ToLookup(f => f.uidVelnenixGtm);
+
+      ILookup<Guid, WellInfo.MonthStatItem> monthStat = null;
+      ILookup<Guid, WellInfo.NpvBalanceItem> npv = null;
+      ILookup<Guid, WellInfo.NpvItem> npvDetail = null;
+      if (withInnerData || withDetailNpv) {
+        var stat = ctx.CRS_well_stat_by_set.Where(f => gtmIds.Contains(f.uidGtm));
+        var incidents = (
+            from s in stat
+            where s.uidIncident != null
+            join i in ctx.wsr_losttime_incident on s.uidIncident equals i.dbid
+            group s by new { s.uidGtm, s.year, s.month, i.dbid, i.uidReason, i.uidCauserCompany, i.uidCauserCompanyLine }
+            into g
+            select new { g.Key, duration = g.Sum(f => f.duration) ?? 0 })
+          .ToArray();
+
+        if (withInnerData) {
+          monthStat = (
+              from s in stat
+              group s by new { s.uidGtm, s.year, s.month }
+              into g
+              select new {
+                g.Key.uidGtm,
+                item = new WellInfo.MonthStatItem {
+                  Year = g.Key.year,
+                  Month = g.Key.month,
+                  VmrDuration = g.Sum(f => f.uidCalculationSet == calculation_set.ВМР ? f.duration : 0) ?? 0,
+                  DrillingDuration = g.Sum(f => f.uidCalculationSet == calculation_set.Бурение ? f.duration : 0) ?? 0,
+                  ExplorationDuration = g.Sum(f => f.uidCalculationSet == calculation_set.Освоение ? f.duration : 0) ?? 0,
+                  Penetration = g.Sum(f => f.uidCalculationSet == calculation_set.Бурение ? f.penetration : 0) ?? 0,
+                  TotalPenetration = g.Sum(f => f.penetration) ?? 0,
+                }
+              })
+            .ToArray()
+            .OrderBy(f => f.item.Date)
+            .ToLookup(f => f.uidGtm, f => f.item);
+
+          var incidentIds = IncidentIds;
+          npv = incidents
+            .Select(f => new {
+              f.Key.uidGtm,
+              item = new WellInfo.NpvBalanceItem {
+                Year = f.Key.year,
+                Month = f.Key.month,
+                Duration = f.duration,
+                LostTimeReasonId = f.Key.uidReason,
+                CauserCompanyId = RemapCompany(f.Key.uidCauserCompany),
+                CauserCompanyLineId = f.Key.uidCauserCompanyLine,
+                IsIncident = incidentIds.Contains(f.Key.uidReason)
+              }
+            })
+            .ToLookup(f => f.uidGtm, f => f.item);
+        }
+
+        if (withDetailNpv) {
+          var reason2Root = ctx.CreateLostTimeReason2RootReasonMap();
+          npvDetail = incidents
+            .GroupBy(f => new { f.Key.uidGtm, f.Key.dbid, f.Key.uidReason, f.Key.uidCauserCompany, f.Key.uidCauserCompanyLine })
+            .Select(g => new {
+              g.Key.uidGtm,
+              item = new WellInfo.NpvItem {
+                Id = g.Key.dbid,
+                ReasonId = g.Key.uidReason,
+                RootReasonId = reason2Root.CrsGetValueOrDefault(g.Key.uidReason, g.Key.uidReason),
+                Causers = g.Key.uidCauserCompany == null && g.Key.uidCauserCompanyLine == null
+                  ? new WellInfo.NpvCauser[0]
+                  : new[] {
+                    new WellInfo.NpvCauser {
+                      CauserId = RemapCompany(g.Key.uidCauserCompany),
+                      CauserLineId = g.Key.uidCauserCompanyLine,
+                      Pc = 1
+                    }
+                  },
+                Stat = g.OrderBy(f => f.Key.year).ThenBy(f => f.Key.month)
+                  .Select(f => new WellInfo.NpvBalanceItem2 {
+                    Year = f.Key.year,
+                    Month = f.Key.month,
+                    Duration = TimeSpan.FromSeconds(f.duration)
+                  })
+                  .ToArray()
+              }
+            })
+            .ToLookup(f => f.uidGtm, f => f.item);
+        }
+      }
+
+      foreach (var wellInfo in wells) {
+        wellInfo.LineContractors = contractors[wellInfo.VelnenixGtmId]
+          .Select(f => new { f.uidContractorLine, uidContractor = RemapCompany(f.uidContractor).Value })
+          .Distinct()
+          .ToLookup(f => f.uidContractorLine, f => f.uidContractor);
+        if (monthStat != null) {
+          wellInfo.MonthStatItems = monthStat[wellInfo.VelnenixGtmId].ToArray();
+          wellInfo.NpvItems = npv[wellInfo.VelnenixGtmId].ToArray();
+        }
+
+        if (npvDetail != null) {
+          wellInfo.NpvItems2 = npvDetail[wellInfo.VelnenixGtmId].ToArray();
+        }
+      }
+
+      return wells;
+    }
+
+    /// <summary>
+    /// Статистика скважин по наборам, просуммированная по дням, месяцам или годам (функция БД)
+    /// </summary>
+    [Sql.TableFunction("get_stat_iv_well_stat_by_set_new", 1)]
+    public static IQueryable<CRS_well_stat_by_set> get_stat_iv_well_stat_by_set_new(this CrsContext ctx, GroupPeriodEnum period) {
+      return ctx.GetTable<CRS_well_stat_by_set>(null, (MethodInfo)MethodBase.GetCurrentMethod(), ctx, period);
+    }
+
     public static ILookup<Guid, string> GetVelnenixWell2SppLookup(
       this DataConnection ctx, IIdentity identity) {
       return ctx.GetSppWithVelnenixWellsQuery(identity)
@@ -259,7 +421,7 @@ namespace crs.Helpers {
     public static IEnumerable<REF_v_company> GetCompaniesFromCache(
   this DataConnection cn) {
       return cn.CrsGetTableFromCache(
-        (REF_v_company f) => new REF_v_company() {
+        selector: (REF_v_company f) => new REF_v_company() {
           dbid = f.dbid,
           uidParent = f.uidParent != f.dbid ? f.uidParent : null,
           name = f.name,
@@ -270,7 +432,7 @@ namespace crs.Helpers {
     public static IEnumerable<REF_company_line> GetCompanyLinesFromCache(
       this DataConnection cn) {
       return cn.CrsGetTableFromCache(
-        (REF_company_line f) => new REF_company_line() {
+        selector: (REF_company_line f) => new REF_company_line() {
           dbid = f.dbid,
           value = f.value,
           abbrValue = f.abbrValue,

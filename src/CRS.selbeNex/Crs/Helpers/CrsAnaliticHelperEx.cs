@@ -7,7 +7,6 @@ using Crs.Db;
 using static Crs.Db.DomainQueryHelper;
 using static crs.Helpers.CrsDataHelper;
 using Sap = Crs.Db.CRS_v_sap_transaction;
-using static crs.CrsConfigHelper;
 
 namespace crs.Helpers
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using Crs.Db;
-using CodeJam.Dates;
 using LinqToDB;
 
 namespace crs.Helpers {
@@ -43,13 +42,16 @@ namespace crs.Helpers {
                 .ToArray();
 
             // merge
-            return ctx.CRS_summary_data.Merge()
+            // Npgsql 4 не возвращает число строк MERGE: считаем заранее строки пакета, которые будут вставлены или изменены
+            var count = source.AsQueryable(ctx).Count(s => !ctx.CRS_summary_data.Any(t => t.uidCompany == s.uidCompany && t.uidParam == s.uidParam && t.year == s.year && t.month == s.month && t.value == s.value));
+            ctx.CRS_summary_data.Merge()
                 .Using(source)
                 .On((t, s) => t.uidCompany == s.uidCompany && t.uidParam == s.uidParam && t.year == s.year && t.month == s.month)
                 .InsertWhenNotMatched()
                 .UpdateWhenMatchedAnd((t, s) => t.value != s.value)
-                .DeleteWhenNotMatchedBySource()
                 .Merge();
+            // PostgreSQL 15: в MERGE нет WHEN NOT MATCHED BY SOURCE - удаляем отдельно
+            return count + ctx.CRS_summary_data.Where(t => !source.AsQueryable(ctx).Any(s => t.uidCompany == s.uidCompany && t.uidParam == s.uidParam && t.year == s.year && t.month == s.month)).Delete();
         }
 
         public class DzoRatingParam

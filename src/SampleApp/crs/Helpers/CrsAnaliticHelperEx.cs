@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using crs.Api;
-using crs.Api.ChartInfo;
+using static crs.Api.ChartInfo;
 using Crs.Db;
 using LinqToDB;
 using LinqToDB.Data;
-using MercuryProject;
 using NLog;
-using static crs.Helpers.CrsAnaliticHelper;
 
 namespace crs.Helpers
 {
@@ -208,7 +206,7 @@ namespace crs.Helpers
                 parametersSpecified = false;
             }
 
-            if (branchId == Guid.Empty || branchId == REF_well_owner.ПАО_SOLRONIA_НЕФТЬ)
+            if (branchId == Guid.Empty || branchId == REF_well_owner.ПАО_ГАЗПРОМ_НЕФТЬ)
                 branchId = null;
 
             CheckStartEndDates(ref start, ref end);
@@ -299,7 +297,7 @@ namespace crs.Helpers
             using (var db = CrsDataHelper.CreateWellsiteContext(null))
             {
                 var calculationSets = db
-                    .CrsGetTableFromCache((TblSapCalculationSet f) => f)
+                    .CrsGetTableFromCache(selector: (TblSapCalculationSet f) => f)
                     .Where(f => f.uidParent == null)
                     .ToList();
 

@@ -7,8 +7,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using crs.Api;
-using crs.Api.Filters;
-using crs.Db;
 using crs.DrillPlan;
 using Crs.Db;
 using LinqToDB;

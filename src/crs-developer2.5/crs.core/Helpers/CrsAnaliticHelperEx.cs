@@ -6,9 +6,6 @@ using System.Security.Principal;
 using CodeJam.Collections;
 using crs.Api;
 using Crs.Db;
-using Crs.Db.CalcCache;
-using Crs.Db.Caml;
-using Crs.Db.InfoModels;
 using Crs.Db.Rdts;
 using NLog;
 
@@ -294,6 +291,32 @@ namespace crs.Helpers
 			var k = (key - keySelector(prevStn).GetValueOrDefault()) / delta;
 			var valueDelta = valueSelector(curStn).GetValueOrDefault() - valueSelector(prevStn).GetValueOrDefault();
 			return valueSelector(prevStn).GetValueOrDefault() + valueDelta * k;
+		}
+
+		#endregion
+
+		#region GetActualOpsQuery
+
+		/// <summary>
+		/// Фактические операции бурения скважины (ГТМ) с глубинами начала и конца
+		/// </summary>
+		private static IQueryable<OperationInfo> GetActualOpsQuery(CrsContext ctx, Guid uidWell)
+		{
+			return from w in ctx.wsr_v_drill_base_work
+				where w.uidVelnenixGtm == uidWell
+				from sw in ctx.CRS_velnenix_well.Where(f => f.uidVelnenixGtm == w.uidVelnenixGtm).DefaultIfEmpty()
+				select new OperationInfo
+				{
+					UidOp = w.dbid,
+					UidWell = w.uidVelnenixGtm,
+					WellName = sw.wellName,
+					TimeBegin = w.timeBegin,
+					TimeEnd = w.timeEnd,
+					MdTop = w.mdStart,
+					MdBottom = w.mdFinal,
+					RefStage = w.uidStage,
+					UidLostTimeReason = w.uidLostTimeReason
+				};
 		}
 
 		#endregion

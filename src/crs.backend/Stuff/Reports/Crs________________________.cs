@@ -125,7 +125,7 @@ namespace crs.Reports
 			
 			var rltr2Root = CrsDataHelper.CreateLostTimeReason2RootReasonMap(ctx);
 
-			var wellInfos = CrsDataHelper.GetWellInfos(ctx, drilledByDate: true, intersectsPeriod: true);
+			var wellInfos = CrsDataHelper.GetWellInfos(ctx, withInnerData: true);
 			if (uidGtms != null)
 				wellInfos = wellInfos.Where(f => uidGtms.Contains(f.VelnenixGtmId)).ToArray();
 

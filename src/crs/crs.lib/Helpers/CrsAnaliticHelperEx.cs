@@ -3,9 +3,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using CodeJam;
-using crs.Api.ParameterOut;
+using static crs.Api.ParameterOut;
 using Crs.Db;
-using crs.Properties;
 
 namespace crs.Helpers
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using crs.Api;
 using crs.Common;
-using crs.Db;
+using Crs.Db;
 using LinqToDB;
 using LinqToDB.Common;
 using LinqToDB.Mapping;
@@ -45,11 +45,11 @@ namespace crs.Helpers
 					;
 
 					//Расчетный SPID (возможно достанется некорректный spid)
-					using (SqlConnection connection = new SqlConnection("server=db-server.example\\main;database=UDP_SYS;Integrated Security=SSPI;application name=crsAPI:InsertLog;Connection Timeout=3000"))
+					using (var connection = new Npgsql.NpgsqlConnection(Crs.Db.UdpContext.Settings.ConnectionStrings.DB_UdpSys.BaseConnectionString))
 					{
 						connection.Open();
 
-						using (var command =  new SqlCommand("select @@SPID", connection)) using (var reader = command.ExecuteReader())
+						using (var command =  new Npgsql.NpgsqlCommand("select pg_backend_pid()", connection)) using (var reader = command.ExecuteReader())
 						{
 							//Пока не нашел сигнального события, которое происходит после выполнения запроса LINQ, поэтому задержка
 							System.Threading.Thread.Sleep(100);
@@ -131,7 +131,7 @@ namespace crs.Helpers
 
 						if (entity != null)
 						{
-							var cdng_LocationInterval_notifyUIDList = appCfg.Settings.Настройки.cdng_LocationInterval_notifyUIDList;
+							var cdng_LocationInterval_notifyUIDList = appCfg.Настройки.cdng_LocationInterval_notifyUIDList;
 							var uidList = cdng_LocationInterval_notifyUIDList.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
 							foreach (var s in uidList)
@@ -174,6 +174,7 @@ namespace crs.Helpers
 
 		public static void belbetro_SendEMail(string SubjectPartName, string EMailBody)
 		{
+			SendEmail(SubjectPartName, EMailBody);
 		}
 	}
 }

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Security.Principal;
 using System.Web.Services;
 using Crs.Db;
-using Crs.Model;
-using Crs.Model.Infrastructure;
 using LinqToDB;
 using LinqToDB.Data;
 using Microsoft.VisualBasic.FileIO;

@@ -1,29 +1,18 @@
 using CodeJam;
 using CodeJam.Collections;
-using CodeJam.Strings;
 using Crs.Db;
-using Crs.Db.Integration.Smba;
-using Crs.Db.Integration.Smba.Wits;
-using Crs.Service.DrillPlan;
-using Crs.Service.WellSectionStatisticCore;
 using crs.model;
-using crs.model.agg;
-using crs.model.nz;
-using Crs.Service.DrillPlan.DocumentPlanning.DrillWellPlanning;
 using crs.Api;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Security.Principal;
-using Crs.Service.Prognoz.WellComplexEvent.DrillCrtEventDetection;
 using NLog;
 using System.Collections.Concurrent;
-using crs.Helpers.DailyOps;
 using LinqToDB;
 using LinqToDB.Data;
 using NzHelper = crs.Helpers.NzHelper;
-using NzProductionboardsService = crs.Service.NzProductionboardsService;
 
 namespace crs.Helpers
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.Caching;
+using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.Mapping;
 using Timer = System.Timers.Timer;
@@ -21,6 +22,7 @@ namespace Crs.Db.Cache
       _timer = new Timer(timerSpan) {AutoReset = true, Enabled = false};
       _timer.Elapsed += _timer_Elapsed;
       _timer.Start();
+      InitializationComplete();
     }
 
     public override string UniqueId => _uniqueId;

@@ -24,7 +24,7 @@ namespace crs.Helpers
             var velnenixWell = DomainQueryHelper.GetTableVelnenixWell(ctx, identity).FirstOrDefault(t=> t.uidVelnenixGtm == uidGtm);
             if (velnenixWell == null) return null;
 
-            CrsDataHelper.GetTblVelnenixWellFromCache(ctx, identity, true, false, chInc:true);
+            CrsDataHelper.GetTblVelnenixWellFromCache(ctx, identity, true, false, true);
             var taskWellInfo = Task.Run(() => ctx.GetWellInfoMergedResultJson(velnenixWell, identity));
 
             var taskCardGtm = Task.Run(() => ctx.GetCardAgreementItemsMergedResult(null, identity, uidGtm));
@@ -47,7 +47,7 @@ namespace crs.Helpers
 
             var parameters = GetParameterOuts(
                 identity, wellInfo.Well.DrillType, WellStateEnum.All,
-                timeBegin, timeEnd, Parameters, uidObj2:uidGtm
+                timeBegin, timeEnd, GetPhysParams().ToArray(), ParameterOut.PeriodGroupModeEnum.Total, ParameterOut.ObjectGroupModeEnum.VelnenixGtm, wellId:uidGtm
             );
 
             var ret = CrsVelnenixWellMappers.GetWellCardItem(
@@ -62,7 +62,7 @@ namespace crs.Helpers
             ret.Npv = new List<WellCardItem.WellNpvItem>();
             ret.NpvDuration = 0;
             ret.NpvPc = 0;
-            ret.Parameters = Parameters.Select(f => new ParameterOut
+            ret.Parameters = GetPhysParams().Select(f => new ParameterOut
             {
                 Parameter = f,
                 DisplayName = f,

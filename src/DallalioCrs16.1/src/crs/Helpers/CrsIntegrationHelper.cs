@@ -5,7 +5,6 @@ using System.Runtime.Caching;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Crs.Db;
-using Crs.Model;
 using CodeJam;
 using CodeJam.Collections;
 using LinqToDB;

@@ -30,8 +30,8 @@ namespace crs.Helpers
         /// <returns></returns>
         public static async Task<WellCardItem> GetWellCardAsync(this CrsContext ctx, IIdentity identity, Guid uidGtm)
         {
-            CRS_velnenix_well well = ctx.CRS_velnenix_well_v.Where(f => f.uidVelnenixGtm == uidGtm).FirstOrDefault();
-            return GetWellInfo(identity, well).toWellCardItem();
+            CRS_velnenix_well well = ctx.CRS_velnenix_well_v.Where(f => f.uidVelnenixGtm == uidGtm).FilterByRoles(identity, f => f.uidVelnenixCompany).FirstOrDefault();
+            return well == null ? null : GetWellInfo(identity, well).toWellCardItem();
         }
 
         private static WellInfoMergedResult GetWellInfo(IIdentity identity, CRS_velnenix_well well)
@@ -67,7 +67,7 @@ namespace crs.Helpers
 
                 List<WellCardItem.WellNpvItem> npvItems1 =
                     npvItems0.ToList()
-                    .Select(e => CrsDataHelper.GetRCDTrees(ctx, e.Key.LostTimeReasonId, e.Key.CauserCompanyId, e.Key.CauserCompanyLineId, rltrTable)).ToList();
+                    .Select(e => CrsDataHelper.GetRCDTrees(ctx, e.Key.LostTimeReasonId, e.Key.CauserCompanyId, e.Key.CauserCompanyLineId, rltrTable, e.duration)).ToList();
 
                 double totalNpvDuration = npvItems1.Sum(f => f.Duration);
                 double totalNpvDurationPc = totalDuration > 0 ? totalNpvDuration * 100 / totalDuration : 0;
@@ -107,7 +107,58 @@ namespace crs.Helpers
                 };
             }
         }
+
+        /// <summary>
+        /// Карточка скважины по сведениям о скважине (без документов, договоров, фин. и физ. показателей)
+        /// </summary>
+        internal static WellCardItem toWellCardItem(this WellInfoMergedResult wellResult)
+        {
+            var refDrillType = CrsDataHelper.CrsGetTableFromCache((CRS_ref_drill_type f) => f).ToDictionary(f => f.id, f => f.value);
+            var refCategoryType = CrsDataHelper.CrsGetTableFromCache((CRS_ref_category_type f) => f).ToDictionary(f => f.id, f => f.value);
+
+            return CrsVelnenixWellMappers.GetWellCardItem(
+                wellResult.Well.LocalityName, wellResult.Well.ClusterName, wellResult.Well.WellName,
+                wellResult, new RdItem[0], new PsdItem[0], new EdsItem[0], new ParameterOut[0], refDrillType,
+                new FinValuesResult { FinParameters = new ParameterOut[0], BenchItems = new BenchItem[0] }, refCategoryType,
+                new CardAgreementMergedResult { Cards = new CardAgreementInfo[0], UidSapWells = new string[0] });
+        }
+
+        /// <summary>
+        /// Сведения о скважине для карточки: подрядчики по линиям, НПВ по причинам и виновникам.
+        /// Читает в своем контексте (вызывается параллельно с другими частями карточки).
+        /// </summary>
+        public static WellInfoMergedResult GetWellInfoMergedResultJson(this CrsContext ctx, CRS_velnenix_well well, IIdentity identity)
+        {
+            return GetWellInfo(identity, well);
+        }
         #endregion
+
+        /// <summary>
+        /// СПП скважины и договоры SAP по ним (vendorIds - только договоры этих поставщиков, null - все).
+        /// Читает в своем контексте (вызывается параллельно с другими частями карточки).
+        /// </summary>
+        public static CardAgreementMergedResult GetCardAgreementItemsMergedResult(this CrsContext ctx, string[] vendorIds, IIdentity identity, Guid uidGtm)
+        {
+            var result = GetAgreementInfos(identity, uidGtm);
+            if (vendorIds != null)
+                result.Cards = result.Cards.Where(f => vendorIds.Contains(f.ContractorId)).ToArray();
+            return result;
+        }
+
+        /// <summary>
+        /// Фин. показатели, подтип ДН-7 и затраты SAP скважины (ГТМ), видимой пользователю.
+        /// Читает в своем контексте (вызывается параллельно с другими частями карточки).
+        /// </summary>
+        public static FinValuesResult GetFinValuesResult(this CrsContext ctx, IIdentity identity, Guid uidGtm)
+        {
+            CRS_velnenix_well velnenixWell;
+            using (var ctx0 = CrsDataHelper.CreateWellsiteContext())
+            {
+                velnenixWell = DomainQueryHelper.GetTableVelnenixWell(ctx0, identity).FirstOrDefault(f => f.uidVelnenixGtm == uidGtm);
+            }
+
+            return velnenixWell == null ? null : GetFinValues(identity, velnenixWell);
+        }
 
         private static CardAgreementMergedResult GetAgreementInfos(IIdentity identity, Guid uidGtm)
         {
@@ -138,12 +189,12 @@ namespace crs.Helpers
                     {
                         var costParams = CrsAnaliticHelperEx.GetCostParameters(identity)
                             .Where(p => p.strType == ParameterOut.ParamValueTypeEnum.Currency || p.strType == ParameterOut.ParamValueTypeEnum.Decimal)
-                            .Select(f => f.value).ToArray();
+                            .Select(f => f.Id).ToArray();
 
                         var wellParamValues =
                             GetCostParametersValues2(identity, (DrillTypeEnum)velnenixWell.drillType, 0, CrsDataHelper.MidanoMinDate, DateTime.Now, costParams, 0, ParameterOut.ObjectGroupModeEnum.ВсеДочерниеОбъекты, DateTime.Now,
                                 null, null, null, null, null, null, null, velnenixWell.uidVelnenixGtm)
-                                .DistinctBy(f => f.ParameterId).ToArray();
+                                .DistinctBy(f => f.Parameter).ToArray();
 
                         finParameters.AddRange(wellParamValues);
 

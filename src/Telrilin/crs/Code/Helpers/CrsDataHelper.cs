@@ -13,7 +13,6 @@ namespace crs.Helpers
 	using Crs.Db;
 	using Crs.Db.Integration.Velnenix;
 
-	using global::crs.Db.Integration.Velnenix;
 
 	using LinqToDB;
 	using LinqToDB.Data;
@@ -233,6 +232,26 @@ namespace crs.Helpers
 			{
 				return db.GetUserAcl(identity).GetAllowedSapBes().ToArray();
 			}
+		}
+
+		/// <summary>
+		/// Права пользователя: ДЗО и бизнес-единицы SAP из его профилей UDP.
+		/// Пользователю головного офиса (способ CERES) доступны все ДЗО.
+		/// </summary>
+		internal static ACL GetUserAcl(this CrsContext ctx, IIdentity identity)
+		{
+			var profiles = GetUserProfilesQuery(ctx, identity)
+				.Select(f => new { uidCompany = f.uidCompany.Value, f.Be })
+				.ToArray();
+			var dzos = profiles.Select(f => f.uidCompany).ToList();
+			if (DomainQueryHelper.Acl.UseCeresWay && (IsHeadOfficeUser(identity) || IsAdmin(identity)))
+			{
+				dzos.AddRange(ctx.REF_operator.Select(f => f.dbid));
+			}
+
+			var sapBes = profiles.Select(f => f.Be)
+				.Concat(ProjectDzos.Where(f => dzos.Contains(f.Item1)).Select(f => f.Item2));
+			return new ACL(dzos, sapBes);
 		}
 
 		public static bool CrsIsInRole(this IIdentity identity, IEnumerable<string> roles)

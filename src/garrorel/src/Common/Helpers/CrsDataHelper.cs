@@ -9,10 +9,8 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Web;
 using CodeJam;
-using CodeJam.Mapping;
 using crs.Api;
 using crs.Common;
-using crs.Db;
 using LinqToDB;
 using LinqToDB.Common;
 using Crs.Db;
@@ -65,7 +63,7 @@ namespace crs.Helpers
 		public static List<model.CompanyStructureItem> GetLocalities(this CrsContext ctx)
 		{
 			var ctxAllLocalities = ctx.v_locality_None
-				.GroupBy(f => f.uidLocality).ToArray();
+				.AsEnumerable().GroupBy(f => f.uidLocality).ToArray();
 
 			var allLocalities = ctxAllLocalities
 				.Select(f => new
@@ -206,7 +204,7 @@ namespace crs.Helpers
 				{
 					dbid = f.uidOrganization,
 					name = f.name,
-					uidType = v_company_structure.owner
+					uidType = Crs.Db.v_company_structure.owner
 				})
 				.ToList();
 			l.AddRange(allCompanies);
@@ -259,7 +257,7 @@ namespace crs.Helpers
 				.GroupBy(f => f.uidCluster)
 				.Select(f => new
 				{
-					dbid = f.Key.Value,
+					dbid = f.Key,
 					name = f.Select(s => s.clusterName).First(),
 					uidType = v_company_structure.well_cluster,
 					uidParent = f.Select(s => s.combinedLocalityId).FirstOrDefault(),

@@ -1,0 +1,209 @@
+-- Схема базы данных CRS для PostgreSQL: структура компании и расположение скважин (представления v_*, данные
+-- системы графиков буровых cdng_*), очередь уведомлений UDP_SYS
+-- (сущности src/source/Crs.Db/CompanyStructure.cs, Notification.cs). Выполняется после core.sql.
+-- Виды объектов структуры - константы Crs.Db.v_company_structure:
+--   company      10830b99-f298-4c99-ad7d-9d4ea6fe2d93    Field        8b220287-2a60-461e-834c-6a09052514b0
+--   OilField     50b277dd-d2f8-45a9-8165-7b19e3016731    well_cluster 563a4864-5ee3-4bab-98ba-000667a90761
+--   well         fa3fed01-3ca5-417c-b7c3-8fbde57b40b7    gtm          017864ee-a0f5-4855-9c56-d796e034c652
+--   owner        d4b5e19d-0ab9-41d8-85af-2a1d00ceb30e
+-- Идентификаторы, которые хранятся строкой ("uidEntity", "uidLocation"), пишутся в нижнем регистре:
+-- запросы сравнивают их с uuid::text (CrsDataHelper.GetCompanyStructure).
+
+-- Структура компании ------------------------------------------------------------------------------
+
+-- Строки структуры компании: скважина с кустом, месторождением и владельцем
+create table "cdng_company_structure" (
+  "dbid" uuid not null default '00000000-0000-0000-0000-000000000000',
+  "isCluster" boolean not null default false,
+  "uidType" uuid not null,
+  "wellName" text,
+  "uidCluster" uuid,
+  "clusterName" text,
+  "uidLocality" uuid not null,
+  "localityName" text,
+  "oilField" uuid not null,
+  "combinedLocalityId" uuid not null,
+  "uidCombinedLocalityClusters" uuid,
+  "uidOwnership" uuid not null,
+  "WellDBID" uuid,
+  "timeCreation" timestamp default now()
+);
+
+create index "IX_cdng_company_structure_uidLocality" on "cdng_company_structure" ("uidLocality");
+create index "IX_cdng_company_structure_uidCluster" on "cdng_company_structure" ("uidCluster");
+
+-- у одиночной скважины (не на кусте) куста нет: "uidCluster" = пустой Guid
+create view "v_company_structure" as
+select "dbid", "isCluster", "uidType", "wellName",
+       coalesce("uidCluster", '00000000-0000-0000-0000-000000000000') as "uidCluster",
+       "clusterName", "uidLocality", "localityName", "oilField", "combinedLocalityId",
+       "uidCombinedLocalityClusters", "uidOwnership", "WellDBID", "timeCreation"
+  from "cdng_company_structure";
+
+-- Месторождения (площади) и их операторы (владельцы); "uidType" - OilField или Field
+create table "cdng_locality" (
+  "uidLocality" uuid not null,
+  "localityName" text,
+  "uidType" uuid not null,
+  "uidOperator" uuid,
+  "timeCreation" timestamp default now(),
+  primary key ("uidLocality")
+);
+
+create view "v_locality_CompanyStructure" as
+select "uidLocality", "localityName", "uidType",
+       ("uidType" = '50b277dd-d2f8-45a9-8165-7b19e3016731') as "isOilField",
+       "uidOperator", "timeCreation"
+  from "cdng_locality";
+
+-- все месторождения, без отбора по виду
+create view "v_locality_None" as
+select "uidLocality", "localityName", "uidOperator", "timeCreation"
+  from "cdng_locality";
+
+-- организации (REF_company); "isUse" - организация владеет хотя бы одним месторождением
+create view "v_organization_LocalityOwner" as
+select c."dbid" as "uidOrganization",
+       c."name",
+       exists (select 1 from "cdng_locality" l where l."uidOperator" = c."dbid") as "isUse"
+  from "REF_company" c;
+
+-- Расположение скважин (система графиков буровых) --------------------------------------------------
+
+-- Стволы: сущность ствола, расположение (скважина как объект расположения: v_company_structure."WellDBID" или "dbid"),
+-- завершен ли ствол, текущий ли он
+create table "cdng_Hole" (
+  "uidEntity" text not null,
+  "uidLocation" text,
+  "isComplete" boolean not null default false,
+  "isCurrent" boolean not null default false
+);
+
+create index "IX_cdng_Hole_uidEntity" on "cdng_Hole" ("uidEntity");
+
+create view "v_Hole" as
+select "uidEntity", "uidLocation" from "cdng_Hole";
+
+create view "v_Hole_cui" as
+select "uidEntity", "isComplete", "isCurrent" from "cdng_Hole";
+
+-- Скважины: "idWell" - скважина как объект расположения, "uidLocation" - ее расположение (как у cdng_Hole), название,
+-- завершена ли, есть ли в графике буровых и в его операциях
+create table "cdng_well" (
+  "dbid" uuid not null,
+  "idWell" uuid not null,
+  "caption" text,
+  "uidLocation" text,
+  "isComplete" boolean not null default false,
+  "inRigSchedule" boolean not null default false,
+  "inRigScheduleOperation" boolean not null default false,
+  primary key ("dbid")
+);
+
+create index "IX_cdng_well_idWell" on "cdng_well" ("idWell");
+
+create view "v_well_CompleteStatus" as
+select "dbid", "uidLocation" from "cdng_well" where "isComplete";
+
+create view "v_well_WellByRigSchedule" as
+select "dbid", "uidLocation", "idWell", "caption" from "cdng_well" where "inRigSchedule";
+
+create view "v_well_byRigSheduleOperation" as
+select "dbid", "uidLocation" from "cdng_well" where "inRigScheduleOperation";
+
+-- Сущности системы графиков буровых
+create table "cdng_entity" (
+  "dbid" uuid not null,
+  "id" integer not null generated by default as identity,
+  primary key ("dbid"),
+  unique ("id")
+);
+
+-- Объекты расположения и их сущности
+create table "cdng_location" (
+  "id" uuid not null,
+  "entityId" uuid references "cdng_entity" ("dbid"),
+  primary key ("id")
+);
+
+create view "v_locationAll" as
+select "id", "entityId" from "cdng_location";
+
+-- Пользователи системы графиков буровых
+create table "belbetro_USERS" (
+  "ID" uuid not null,
+  primary key ("ID")
+);
+
+-- Таблицы базы UDP_SYS (в той же базе, см. core.sql) -----------------------------------------------
+
+-- Уведомления пользователей об изменении интервала расположения
+create table "cdng_LocationInterval_notify" (
+  "id" integer not null generated by default as identity,
+  "idLocation" integer not null,
+  "uidUser" uuid not null,
+  "uidInsertUser" uuid not null,
+  primary key ("id")
+);
+
+-- Интервалы расположения для пересчета
+create table "jobject_aid" (
+  "id" integer not null generated by default as identity,
+  "uidLocation" uuid not null,
+  "uidEntity" uuid,
+  "DateTimeStart" timestamp not null,
+  "DateTimeEnd" timestamp,
+  primary key ("id")
+);
+
+-- Очередь уведомлений: строки читает и рассылает внешняя служба уведомлений.
+-- "method" - Crs.Db.DeliveryMethod (1 - сообщением), "messageFormat" - Crs.Db.MessageFormat (0 - текст, 1 - HTML)
+create table "udp_Notification" (
+  "dbid" uuid not null,
+  "users" text,
+  "roles" text,
+  "method" integer not null,
+  "messageFormat" integer not null,
+  "subject" text,
+  "message" text,
+  "attachment1name" text,
+  "attachment1body" bytea,
+  "creatorName" text,
+  "editorName" text,
+  "timeCreation" timestamp not null,
+  "timeEditing" timestamp not null,
+  primary key ("dbid")
+);
+
+-- CMS: профили сотрудников компаний и карточки компаний (сущности src/source/Crs.Db/Integration/Cms.cs,
+-- читает Crs.Db.Integration.CmsHelper) -------------------------------------------------------------
+
+-- Профили сотрудников (заявки на доступ), выданные оператору (RefOperator.СМБ: 3f0c8d52-7b1e-4a36-9e54-2c9a61d7b0e8)
+-- для действия "operActionCode";
+-- "groups" - группы (роли) через ';' или ','
+create table "cms_OperProfile" (
+  "dbid" uuid not null,
+  "uidOperator" uuid not null,
+  "operActionCode" text not null,
+  "uidRootCompany" uuid not null,
+  "uidCompany" uuid not null,
+  "uname" text,
+  "EmailAddress" text,
+  "EmailSending" boolean not null default false,
+  "groups" text,
+  "DocId" uuid,
+  "DocNumber" text,
+  "DocDate" timestamp,
+  "timeCreation" timestamp,
+  "timeChanged" timestamp,
+  primary key ("dbid")
+);
+
+-- Карточки компаний; "profileType" - вид карточки (RefProfileType: 'company')
+create table "cms_CompanyCard" (
+  "uidCompany" uuid not null,
+  "uidRootCompany" uuid not null,
+  "name" text,
+  "profileType" text not null,
+  primary key ("uidCompany")
+);
