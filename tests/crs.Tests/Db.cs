@@ -10,7 +10,7 @@ using LinqToDB.Data;
 namespace crs.Tests
 {
 	/// <summary>
-	/// База данных тестов crs_test: создается по схеме один раз за прогон.
+	/// База данных тестов (crs_test по App.config): создается по схеме один раз за прогон.
 	/// </summary>
 	public static class Db
 	{
@@ -20,7 +20,11 @@ namespace crs.Tests
 			while (!File.Exists(Path.Combine(dir, "crs.slnx")))
 				dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
 			var script = Path.Combine(dir, "src", "source", "Crs.Db", "Schema", "create-db.sh");
-			var p = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" crs_test")
+			var database = new System.Data.Common.DbConnectionStringBuilder
+			{
+				ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings[DataContextFactory.CrsConnectionStringName].ConnectionString
+			}["Database"];
+			var p = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" {database}")
 			{
 				UseShellExecute = false,
 				RedirectStandardError = true,

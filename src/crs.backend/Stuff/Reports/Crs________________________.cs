@@ -110,7 +110,7 @@ namespace crs.Reports
 			row2.CreateCell(++lastCell).SetCellValue("НПВ, %");
 
 			var region = new CellRangeAddress(row1.RowNum, row1.RowNum, npv.ColumnIndex,
-				npv.ColumnIndex + 9);
+				npv.ColumnIndex + root.Count + 3);
 			sheet.AddMergedRegion(region);
 			return lastCell;
 		}
