@@ -65,9 +65,9 @@ namespace crs.Helpers
                     periodTuples =
                         EnumerableHelper
                             .Generate(start,
-                                dateTime => dateTime <= end,
+                                dateTime => dateTime < end,
                                 dateTime => dateTime.AddMonths(monthDelta),
-                                dateTime => Tuple.Create(dateTime, dateTime.AddMonths(monthDelta) - TimeSpan.FromDays(1)))
+                                dateTime => Tuple.Create(dateTime, dateTime.AddMonths(monthDelta)))
                             .ToArray();
                 }
                 var allWells =
@@ -589,12 +589,14 @@ namespace crs.Helpers
                                                     switch (parameter)
                                                     {
                                                         case "explorationDurationGs":
+                                                        case "testingDurationGs":
                                                             {
                                                                 v1 = planGsTotalExplDurationTs;
                                                                 count1 = planGsDistinctWellCount;
                                                                 break;
                                                             }
                                                         case "explorationDurationNns":
+                                                        case "testingDurationNns":
                                                             {
                                                                 v1 = planNnsTotalExplDurationTs;
                                                                 count1 = planNnsDistinctWellCount;

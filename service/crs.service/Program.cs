@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Threading;
@@ -10,7 +12,7 @@ using crs.Reports;
 namespace crs.Service
 {
     /// <summary>
-    /// Служба CRS: очередь построения отчетов (CRS_report).
+    /// Служба CRS: очередь построения отчетов (CRS_report) и загрузка пакетов интеграции.
     /// Работает до Ctrl+C или конца стандартного ввода.
     /// </summary>
     public static class Program
@@ -37,6 +39,9 @@ namespace crs.Service
                 }) { IsBackground = true }.Start();
 
                 BuildReportRunner.RunCheckNewReportTimer();
+                // пакеты SAP/Lotus из папки обмена Integration_Tmp
+                Directory.CreateDirectory(ConfigurationManager.AppSettings["Integration_Tmp"]);
+                CrsIntegrationHelper.RunCheckNewDataTimer();
                 Console.WriteLine("crs.service: запущена, отчеты: " + string.Join(", ", reports.Keys));
                 stop.Wait();
                 BuildReportRunner.StopCheckNewReportTimer();

@@ -918,13 +918,13 @@ namespace crs.Helpers
                            {
                              PlanId = g.Key.uidDrillPlan.Value,
                              PlannedWellId = g.Key.uidWell.Value,
-                             VmrTimeBegin = g.Where(f => f.uidWork == RefWorkItems.Монтаж).Select(f => f.beginDate).First(),
-                             VmrTimeEnd = g.Where(f => f.uidWork == RefWorkItems.Монтаж).Select(f => f.endDate).First(),
+                             VmrTimeBegin = g.Where(f => f.uidWork == RefWorkItems.Монтаж).Select(f => (DateTime?)f.beginDate).FirstOrDefault(),
+                             VmrTimeEnd = g.Where(f => f.uidWork == RefWorkItems.Монтаж).Select(f => (DateTime?)f.endDate).FirstOrDefault(),
                              DrillingTimeBegin = g.Where(f => f.uidWork == RefWorkItems.Бурение).Select(f => f.beginDate).First(),
                              DrillingTimeEnd = g.Where(f => f.uidWork == RefWorkItems.Бурение).Select(f => f.endDate).First(),
-                             ExplorationTimeBegin = g.Where(f => f.uidWork == RefWorkItems.Освоение).Select(f => f.beginDate).First(),
-                             ExplorationTimeEnd = g.Where(f => f.uidWork == RefWorkItems.Освоение).Select(f => f.endDate).First(),
-                             ExploitationTimeBegin = g.Where(f => f.uidWork == RefWorkItems.ВводВЭксплуатацию).Select(f => f.beginDate).First(),
+                             ExplorationTimeBegin = g.Where(f => f.uidWork == RefWorkItems.Освоение).Select(f => (DateTime?)f.beginDate).FirstOrDefault(),
+                             ExplorationTimeEnd = g.Where(f => f.uidWork == RefWorkItems.Освоение).Select(f => (DateTime?)f.endDate).FirstOrDefault(),
+                             ExploitationTimeBegin = g.Where(f => f.uidWork == RefWorkItems.ВводВЭксплуатацию).Select(f => (DateTime?)f.beginDate).FirstOrDefault(),
                            };
       return wellDatesQuery;
     }
@@ -1102,7 +1102,7 @@ namespace crs.Helpers
     internal static DrillPlanWellMonth[] GetDrillPlanWellMonths(CrsContext ctx, IIdentity identity,
       DrillTypeEnum drillType, DateTime start, DateTime end, bool withCost)
     {
-      var key = "GetDrillPlanWellMonths$" + identity.Name;
+      var key = "GetDrillPlanWellMonths$" + identity.Name + "$" + drillType + "$" + start.Year + "$" + end.Year + "$" + withCost;
       var result = MemoryCache.Default.CrsGetData<DrillPlanWellMonth[]>(key);
       if (result == null)
       {

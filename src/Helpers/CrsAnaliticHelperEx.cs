@@ -38,7 +38,7 @@ namespace crs.Helpers
           {
             Tuple.Create(start, end)
           }
-          : EnumerableHelper.Generate(start, i => i <= end, a => a.AddMonths(monthDelta),
+          : EnumerableHelper.Generate(start, i => i < end, a => a.AddMonths(monthDelta),
             i => Tuple.Create(i, i.AddMonths(monthDelta))).ToArray();
         var nzWellLookup = db.CrsGetTableFromCache<CRS_iv_nz_well>(f => f).ToLookup(f => f.uidNarZakazWell);
         Func<WellInfo, string> idSelector;
@@ -189,7 +189,7 @@ namespace crs.Helpers
               var planWellCount003 = plans003.Length;
               if (planWellCount003 > 0)
               {
-                res002.PlanValue = planCost002 / planWellCount003;
+                res002.PlanValue = planCost002 / 1000000 / planWellCount003;
               }
               res002.ComputedFrom = new[]
               {

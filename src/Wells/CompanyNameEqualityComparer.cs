@@ -16,7 +16,7 @@ namespace crs.Common
             var yAbbr = CrsAnaliticHelperEx.NormalizeCompanyName(y.abbrName);
 
             return string.Equals(xName, yName, StringComparison.InvariantCultureIgnoreCase)
-                   || string.Equals(xAbbr, yAbbr, StringComparison.InvariantCultureIgnoreCase);
+                   || xAbbr != null && string.Equals(xAbbr, yAbbr, StringComparison.InvariantCultureIgnoreCase);
         }
 
         public int GetHashCode(REF_company obj)

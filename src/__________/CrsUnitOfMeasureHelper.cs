@@ -59,7 +59,7 @@ namespace crs.Helpers
 
                         var unconfirmedDocuments =
                             unconfirmedAmmounts.FirstOrDefault(
-                                t => t.WellId == item.Key && t.UnitOfMeasure == unitOfMeasureGroup.Key);
+                                t => t.WellId == item.Key && (t.UnitOfMeasure ?? string.Empty) == unitOfMeasureGroup.Key);
 
                         targetRow.UnconfirmedDocumentsAmmount = unconfirmedDocuments?.Ammount ?? 0;
                     }

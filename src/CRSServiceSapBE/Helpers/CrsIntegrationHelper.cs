@@ -132,9 +132,9 @@ namespace crs.Helpers
                 .Select(f => new { f.Key.uidVelnenixCompany, f.First().uidVelnenixGtm })
                 .ToLookup(f => f.uidVelnenixCompany, f => f.uidVelnenixGtm);
 
-            var sapWells = crsSapSpps.Where(f => !f.notCostSpp && !f.manualVelnenixWell).ToLookup(f => iniFile.CorrectLocation(f.Location), StringComparer.InvariantCultureIgnoreCase);
+            var sapWells = crsSapSpps.Where(f => !f.notCostSpp && !f.manualVelnenixWell).ToLookup(f => GetNormalName(iniFile.CorrectLocation(f.Location) ?? "", v_company_structure.OilField), StringComparer.InvariantCultureIgnoreCase);
             {
-                var todoUnnamedLocalities = CrsHelper.CrsToHashSet(velnenixActiveWells.Select(f => f.localityName).Where(f => f != null).Select(f => f.Trim()), StringComparer.InvariantCultureIgnoreCase);
+                var todoUnnamedLocalities = CrsHelper.CrsToHashSet(velnenixActiveWells.Select(f => f.localityName).Where(f => f != null).Select(f => GetNormalName(f, v_company_structure.OilField)), StringComparer.InvariantCultureIgnoreCase);
                 AddUnnamedLocalities(crsSapSpps.Select(f => f.Location).Where(f => f != null).Distinct().ToArray(), iniFile, "Sap", todoUnnamedLocalities);
             }
 

@@ -51,8 +51,8 @@ namespace crs.Helpers
 					{
 						CrsHelper.SafeExecute(() => TryUpdateEkuBrdSvcNames(ctx, currentIdentity, ref updatedRows));
 						CrsHelper.SafeExecute(() => UpdateSapVendors(ctx, currentIdentity, ref updatedRows));
-						CrsHelper.SafeExecute(() => UpdateSpps(ctx, currentIdentity, ref updatedRows));
 						CrsHelper.SafeExecute(() => UpdateCostCategories(ctx, currentIdentity, ref updatedRows));
+						CrsHelper.SafeExecute(() => UpdateSpps(ctx, currentIdentity, ref updatedRows));
 
 						_lastSetTableChangeTime = DateTime.Now;
 						CrsDataHelper.LogEvent(currentIdentity, CeresModule.SvcId, CeresModule.SvcName, "[Интеграция] с SAP выполнена успешно.");
@@ -83,7 +83,7 @@ namespace crs.Helpers
 
 					var lastSppChangeTime = ctx.CRS_sap_spp.Select(f => (DateTime?)f.timeEditing).ToArray().Max();
 
-					if(lastSppChangeTime > _lastSppTableChangeTime)
+					if(lastSppChangeTime > (_lastSppTableChangeTime ?? DateTime.MinValue))
 					{
 						CrsHelper.SafeExecute(() => MatchSapWells(ctx, ref updatedRows));
 						_lastSppTableChangeTime = DateTime.Now;
@@ -149,7 +149,7 @@ namespace crs.Helpers
 					using(var ctx = CrsDataHelper.CreateUdpsysContext())
 					{
 						ctx.BeginTransaction();
-						ctx.udp_IntegrationLog.Where(log => log.status == 1 /*В процессе*/).Where(log => (nowDate - log.startDate).TotalMinutes >= 10).Update(log => new udp_IntegrationLog
+						ctx.udp_IntegrationLog.Where(log => log.status == 1 /*В процессе*/).Where(log => (nowDate.ToUniversalTime() - log.startDate).TotalMinutes >= 10).Update(log => new udp_IntegrationLog
 						{
 							id          = log.id,
 							status      = 3 /*Ошибка*/,
@@ -219,6 +219,21 @@ namespace crs.Helpers
 
 		private static void TryUpdateEkuBrdSvcNames(CrsContext ctx, WindowsIdentity currentIdentity, ref int updatedRows)
 		{
+			// проводкам без наименования услуги ЕКУБРД — последнее известное наименование услуги с тем же кодом
+			var names = ctx.CRS_SapTransaction
+				.Where(f => f.EkubrdService != null && f.EkubrdServiceName != null && f.EkubrdServiceName != "")
+				.Select(f => new { f.EkubrdService, f.EkubrdServiceName, f.timeEditing })
+				.ToArray()
+				.GroupBy(f => f.EkubrdService)
+				.Select(g => g.OrderByDescending(f => f.timeEditing).First());
+
+			foreach (var name in names)
+			{
+				updatedRows += ctx.CRS_SapTransaction
+					.Where(f => f.EkubrdService == name.EkubrdService && (f.EkubrdServiceName == null || f.EkubrdServiceName == ""))
+					.Set(f => f.EkubrdServiceName, name.EkubrdServiceName)
+					.Update();
+			}
 		}
 
 		public static void DeleteSapDuplicates()

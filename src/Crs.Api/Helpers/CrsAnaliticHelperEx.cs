@@ -173,7 +173,7 @@ namespace crs.Helpers
 
 		private static WellInfo[] GetVelnenixWellsCollection2(IIdentity identity, DrillTypeEnum drillType, WellStateEnum wellState, DateTime start, DateTime end, DateTime now, Dn7GsEnum? dn7Gs, Dn7NnsEnum? dn7Nns, WellCategoryEnum? categories, Dn7WellTypeEnum? profiles, Guid? branchId, Guid? localityId, Guid? clusterId, Guid? wellId, CrsContext ctx, bool forCostData)
 		{
-			var wells = CrsDataHelper.GetTblVelnenixWellFromCache(ctx, identity, true, false, true, null, null).Where(f=>CrsDataHelper.IncludedVelnenixDzo.Contains(f.VelnenixDzoId))
+			var wells = CrsDataHelper.GetTblVelnenixWellFromCache(ctx, identity, true, true, true, null, null).Where(f=>CrsDataHelper.IncludedVelnenixDzo.Contains(f.VelnenixDzoId))
 				.Where(f => drillType == DrillTypeEnum.Undefined || f.DrillType == drillType)
 				.Where(f => (!profiles.HasValue || profiles.Value == f.Dn7WellType))
 				.Where(f => (!categories.HasValue || categories.Value == f.WellCategory))

@@ -191,7 +191,7 @@ namespace crs.Helpers {
 			CRS_nsi_well_cluster[] nsiTblClusters,
 			CRS_nsi_well[] nsiTblWells) {
 			var result = new Dictionary<string, CompanyStructure>();
-			foreach (var f in nsiTblFields.Select(f => new CompanyStructure {
+			foreach (var f in nsiTblOilFields.CrsEmptyIfNull().Select(f => new CompanyStructure {
 				Dbid = f.Code,
 				Name = f.Name,
 				UidType = v_company_structure.OilField
@@ -239,7 +239,7 @@ namespace crs.Helpers {
 					}
 				}
 				foreach (var well in nsiWellByLicense[nsiOilField.Code].OrderBy(f => ExtractNumber(f.Name))) {
-					if (!res.Contains(well.Code)) {
+					if (!result.ContainsKey(well.Code)) {
 						result.Add(well.Code, new CompanyStructure {
 							Dbid = well.Code,
 							UidParent = well.LicenseArea,

@@ -306,7 +306,7 @@ namespace crs.Helpers
                         string posServiceName = null;
                         string posServiceDescription = null;
 
-                        for (var iRow = 16; iRow < sheet.LastRowNum; iRow++)
+                        for (var iRow = 16; iRow <= sheet.LastRowNum; iRow++)
                         {
                             var row = sheet.GetRow(iRow);
 
@@ -358,7 +358,7 @@ namespace crs.Helpers
                                 if (!string.IsNullOrWhiteSpace(row.GetStringCellValue(2)) && newServiceDescription != "0")
                                     posServiceDescription = newServiceDescription;
 
-                                var totalValue = sheet.GetNumericCellValue("X" + (iRow - 2));
+                                var totalValue = sheet.GetNumericCellValue("X" + (iRow + 1));
 
                                 if (totalValue.HasValue)
                                 {

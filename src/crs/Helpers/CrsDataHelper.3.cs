@@ -49,6 +49,13 @@ namespace crs.Helpers
 						f.VelnenixWellName = velnenixWells[(Guid)f.VelnenixGtmId].WellName;
 					}
 
+					var setNames = sapSets.GetCostCategoryName(f.UidSet, f.UidSubSet);
+					f.SetName = setNames.Item1;
+					f.SubSetName = setNames.Item2;
+					var sapVendor = sapVendors.CrsGetValueOrDefault(f.SapContractorId ?? "");
+					f.SapContractorName = sapVendor?.VendorName;
+					f.VelnenixContractorId = sapVendor?.uidVelnenixCompany;
+
 					var prevSapVendor = ctx.GetPrevSapVendorOrVendor(f.SapContractorId, f.ContractId);
 
 					if (prevSapVendor == null)

@@ -120,9 +120,10 @@ namespace crs.Helpers
 			return query.Where(f => f.uidVelnenixGtm != null)
 				.Select(f => new { uidVelnenixGtm = f.uidVelnenixGtm.Value, f.Ammount })
 				.GroupBy(f => f.uidVelnenixGtm)
+				.Select(g => new { g.Key, Ammount = g.Sum(f => f.Ammount) })
 				.ToDictionary(
 					g => g.Key,
-					g => (double)g.Sum(f => f.Ammount));
+					g => (double)g.Ammount);
 		}
 
 
@@ -145,7 +146,7 @@ namespace crs.Helpers
 			ICollection<Guid> mtos)
 		{
 			var query =
-				from spp in spps.DefaultIfEmpty()
+				from spp in spps
 				group spp by spp.uidPosition
 					into g
 					select new

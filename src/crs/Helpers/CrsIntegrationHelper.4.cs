@@ -53,12 +53,12 @@ namespace crs.Helpers
                         //Разбор массива контрактов
                         if (xmlString.Contains("ArrayOfTblSapContract"))
                             xmlString =
-                                xmlString.Replace("ArrayOfTblSapContract", "ArrayOfCrs_SapContract")
+                                xmlString.Replace("ArrayOfTblSapContract", "ArrayOf" + typeof(TTable).Name)
                                     .Replace("TblSapContract", typeof(TTable).Name);
                         //Разбор массива транзакций
                         if (xmlString.Contains("ArrayOfTblSapTransaction"))
                             xmlString =
-                                xmlString.Replace("ArrayOfTblSapTransaction", "ArrayOfCrs_SapTransaction")
+                                xmlString.Replace("ArrayOfTblSapTransaction", "ArrayOf" + typeof(TTable).Name)
                                     .Replace("TblSapTransaction", typeof(TTable).Name);
                         var items = CrsHelper.DeserializeFromXmlString<TTable[]>(xmlString);
                         if (aggregate != null) items = aggregate.Invoke(items);

@@ -153,7 +153,7 @@ namespace crs.Helpers
             if (double.TryParse (bwModel.ZSTAVKA_NDS, NumberStyles.Number, CultureInfo.InvariantCulture, out double nds) &&
                double.TryParse(bwModel.ZZDOG_COST_N, NumberStyles.Number, CultureInfo.InvariantCulture, out double costN))
             {
-                vatValue = (nds * 0.01f) * costN;
+                vatValue = (nds * 0.01) * costN;
             }
 
             return vatValue;

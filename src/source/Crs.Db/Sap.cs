@@ -83,14 +83,14 @@ namespace Crs.Db
     public Guid? calculatedSubCategory { get; set; }
 
     /// <summary>
-    /// Содержимое проводки без служебных полей (кто и когда загрузил) одной строкой:
-    /// у одинаковых по существу проводок строки равны.
+    /// Содержимое проводки без служебных полей (кто и когда загрузил) и без исходного документа одной строкой:
+    /// у одинаковых по существу проводок строки равны (дубли позиции различаются только исходным документом).
     /// </summary>
     public string Attach()
     {
       return string.Join("|", new object[]
       {
-        WorkBreakdownStructure, SourceDocument, DocumentNumber, PositionCode, TransactionDate, Period, Group, Well,
+        WorkBreakdownStructure, DocumentNumber, PositionCode, TransactionDate, Period, Group, Well,
         Deposit, DepositName, Ammount, Quantity, UnitOfMeasure, CostCategory, CostCategoryName, CostItem, CostItemName,
         EkubrdService, EkubrdServiceName, DeletionMark, UnconfirmedPurchaseDocument, ChargeDate, DocumentDate, Contractor,
         ContractorName, ExternalContract, ChargeDocumentMark, ActDate, DeliveryDate, DzoCode, DzoName, WellType,

@@ -146,7 +146,7 @@ namespace crs.Helpers
 		public static string NormalizeCompanyName(string s1)
 		{
 			// При ручном вводе может содержать двойные пробелы, переносы строки и т.д.
-			return s1.Trim()
+			return s1?.Trim()
 				.Replace("ООО ", string.Empty)
 				.Replace("ОАО ", string.Empty)
 				.Replace("ЗАО ", string.Empty)

@@ -5,8 +5,8 @@ namespace Crs.Db.Enums
   /// </summary>
   public enum IntegrationStatus
   {
-    InProcess = 0,
-    Successed = 1,
-    Failed = 2,
+    InProcess = 1,
+    Successed = 2,
+    Failed = 3,
   }
 }

@@ -201,8 +201,8 @@ namespace crs.Helpers
                     if (field == null) continue;
 
                     var refPlanWellData = refWellMap.GetValueOrDefault(well.Id);
-                    var refClusterData = refClusterMap.GetValueOrDefault(clusterPart.Id);
-                    var refLocalityData = refLocalityMap.GetValueOrDefault(clusterPart.Id);
+                    var refClusterData = refClusterMap.GetValueOrDefault(cluster.Id);
+                    var refLocalityData = refLocalityMap.GetValueOrDefault(field.Id);
                     var refCompany = refCompanyMap.GetValueOrDefault(dp.uidCompany);
 
                     var rig = planRigMap.GetValueOrDefault(clusterPart.RigModelId ?? Guid.Empty);

@@ -66,6 +66,7 @@ namespace crs.Helpers
                         name = i.name,
                         locName = Guid.NewGuid(),
                         uidParent = i.uidParent,
+                        isMto = i.isMto,
                         creatorName = identity.Name,
                         editorName = identity.Name,
                         timeCreation = DateTime.Now,
