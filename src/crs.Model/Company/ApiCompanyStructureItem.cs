@@ -1,21 +1,10 @@
-using System;
-
 namespace crs.Api
 {
   /// <summary>
-  ///   Объект структуры компании (месторождение, куст, скважина, владелец) для выдачи по API
+  ///   Объект структуры компании (месторождение, куст, скважина, владелец) для выдачи по API:
+  ///   тот же объект, что crs.model.CompanyStructureItem
   /// </summary>
-  public class CompanyStructureItem
+  public class CompanyStructureItem : crs.model.CompanyStructureItem
   {
-    public Guid dbid { get; set; }
-    public string name { get; set; }
-
-    /// <summary>
-    ///   Тип объекта (v_company_structure.OilField, well_cluster, well, owner, ...)
-    /// </summary>
-    public Guid uidType { get; set; }
-
-    public Guid? uidParent { get; set; }
-    public DateTime? timeCreation { get; set; }
   }
 }
