@@ -30,6 +30,13 @@ namespace crs.Helpers {
 			return dataConnection.GetTable<T>().Delete();
 		}
 
+		/// <summary>
+		/// MERGE по первичному ключу: совпавшие строки обновляются, новые вставляются
+		/// </summary>
+		public static int Merge<T>(this DataConnection dataConnection, IEnumerable<T> source) where T : class {
+			return dataConnection.GetTable<T>().Merge().Using(source).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
+		}
+
 		public static TResult[] LoadFromNsi<TService, TGroup, TResult>(
 			Func<TService, DirectoryRequest, TGroup> action, 
 			Func<TGroup, TResult[]> resultSelector, 

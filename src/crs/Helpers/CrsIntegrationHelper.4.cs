@@ -67,7 +67,7 @@ namespace crs.Helpers
                             foreach (var item in buffer)
                                 initNew(item, DateTime.Now, windowsIdentity);
                             operationOnBuffer?.Invoke(buffer, db);
-                            db.GetTable<TTable>().Merge().Using(buffer).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
+                            db.Merge(buffer);
                         }
                         File.Delete(fileName);
                     }

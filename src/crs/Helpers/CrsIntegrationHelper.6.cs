@@ -69,7 +69,7 @@ namespace crs.Helpers
                         Console.CursorLeft = 0;
                     }
                     foreach (var batch in deletedTransactions.Split(100)) {
-                        db.GetTable<CRS_SapTransaction>().Merge().Using(batch).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
+                        db.Merge(batch);
                     }
 
                     Console.WriteLine("Фисация транзакции...");

@@ -49,9 +49,9 @@ namespace crs.Helpers
                             }
                         }
                         foreach (var f in deleteObjects.Split(100))
-                            db.CRS_doc_object.Merge().Using(f).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
+                            db.Merge(f);
                         foreach (var f in deleteContracts.Split(100))
-                            db.CRS_doc_contract.Merge().Using(f).OnTargetKey().UpdateWhenMatched().InsertWhenNotMatched().Merge();
+                            db.Merge(f);
                         sb.AppendLine("Фисация транзакции...");
                         db.CommitTransaction();
                         sb.AppendLine("Готово!");
