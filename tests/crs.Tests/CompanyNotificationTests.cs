@@ -29,8 +29,7 @@ namespace crs.Tests
 		static CrsContext CompanyStructure()
 		{
 			var ctx = Db.Crs(typeof(REF_company));
-			foreach (var t in new[] { "cdng_company_structure", "cdng_locality", "cdng_Hole", "cdng_well" })
-				ctx.Execute($"delete from \"{t}\"");
+			Db.Clean(ctx, "cdng_company_structure", "cdng_locality", "cdng_Hole", "cdng_well");
 			ctx.Insert(new REF_company { dbid = Owner, name = "ДЗО-1" });
 			ctx.Insert(new REF_company { dbid = Guid.NewGuid(), name = "Без месторождений" });
 			ctx.Execute("insert into \"cdng_locality\" (\"uidLocality\", \"localityName\", \"uidType\", \"uidOperator\") values (@l, 'Южное', @t, @o)",
@@ -246,8 +245,7 @@ namespace crs.Tests
 		{
 			using (var ctx = Db.Crs(typeof(cdng_LocationInterval_notify), typeof(jobject_aid), typeof(belbetro_USERS)))
 			{
-				foreach (var t in new[] { "cdng_location", "cdng_entity", "cdng_well" })
-					ctx.Execute($"delete from \"{t}\"");
+				Db.Clean(ctx, "cdng_location", "cdng_entity", "cdng_well");
 				var location = Guid.NewGuid();
 				var entity = new cdng_entity { dbid = Guid.NewGuid(), id = 77 };
 				ctx.Insert(entity);

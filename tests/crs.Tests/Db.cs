@@ -55,9 +55,18 @@ namespace crs.Tests
 			foreach (var key in MemoryCache.Default.Select(f => f.Key).ToArray())
 				MemoryCache.Default.Remove(key);
 			var ctx = new CrsContext();
-			foreach (var t in clean)
-				ctx.Execute($"delete from \"{ctx.MappingSchema.GetEntityDescriptor(t).TableName}\"");
+			Clean(ctx, clean.Select(t => ctx.MappingSchema.GetEntityDescriptor(t).TableName).ToArray());
 			return ctx;
+		}
+
+		/// <summary>
+		/// Очищает таблицы вместе с ссылающимися на них (что бы ни оставили другие тесты); представления — через delete
+		/// </summary>
+		public static void Clean(DataConnection ctx, params string[] tables)
+		{
+			foreach (var t in tables)
+				ctx.Execute(ctx.Execute<bool>("select exists (select from pg_views where viewname = @t)", new DataParameter("t", t))
+					? $"delete from \"{t}\"" : $"truncate table \"{t}\" cascade");
 		}
 	}
 }

@@ -75,8 +75,7 @@ namespace crs.Tests
 
 		static void Clean(DataConnection ctx)
 		{
-			foreach (var table in Tables)
-				ctx.Execute($"delete from \"{table}\"");
+			Db.Clean(ctx, Tables);
 		}
 
 		const string Sql = @"
