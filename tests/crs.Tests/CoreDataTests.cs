@@ -142,6 +142,16 @@ namespace crs.Tests
 				var reader = AddUser(ctx, "reader", ("CRS_PHYSIC_READER", Dzo1, "1000"), ("CRS_FIN_READER", null, null));
 				var hq = AddUser(ctx, "boss", ("MIDANO_HQ", null, null));
 				var nobody = new GenericIdentity("nobody");
+				// доменное имя: обратная косая черта — обычный символ, регистр не важен
+				AddUser(ctx, @"CORP\sidorov", ("CRS_PHYSIC_READER", Dzo2, "2000"));
+				var domainUser = new GenericIdentity(@"corp\SIDOROV");
+				Assert.Equal(new[] { "CRS_PHYSIC_READER" }, CrsDataHelper.GetRolesForUser(domainUser));
+				Assert.Equal(new[] { Dzo2 }, CrsDataHelper.GetAllowedDzo(domainUser));
+				Assert.Equal(new[] { "2000" }, CrsDataHelper.GetAllowedBusinesItem(domainUser));
+				Assert.True(CrsDataHelper.GetUserInfo(domainUser).CanViewPhysData);
+				CrsDataHelper.LogEvent(domainUser, CeresModule.WebId, CeresModule.WebName, "Вход");
+				CrsDataHelper.FlushDbLog();
+				Assert.Equal(@"CORP\sidorov", ctx.GetTable<udp_Users>().Single(f => f.id == ctx.GetTable<udp_Log>().Single(l => l.msgText == "Вход").idUser).name);
 
 				Assert.Equal(new[] { "CRS_PHYSIC_READER", "CRS_FIN_READER" }, CrsDataHelper.GetRolesForUser(reader).OrderByDescending(f => f).ToArray());
 				Assert.True(reader.IsPhysicReader());

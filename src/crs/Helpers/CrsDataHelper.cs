@@ -281,7 +281,7 @@ namespace crs.Helpers
             {
                 var lookup = udpsysCtx.udp_Users.Where(f => f.name != null).Select(f => new {f.id, f.name}).ToArray()
                     .DistinctBy(f => f.name, StringComparer.InvariantCultureIgnoreCase)
-                    .ToDictionary(f => f.name, f => f.id);
+                    .ToDictionary(f => f.name, f => f.id, StringComparer.InvariantCultureIgnoreCase);
                 var modulesArr = arr.Select(f => f.IdModule).Distinct().ToArray();
                 var modules = CrsGetTableFromCache<Guid, udp_Modules>(udpsysCtx, f => f.idf);
 

@@ -7,6 +7,7 @@ namespace Crs.Db
   {
     [PrimaryKey]
     public int id { get; set; }
+    [Column(DbType = "citext")]
     public string name { get; set; }
     public string person { get; set; }
     public bool isActive { get; set; } = true;

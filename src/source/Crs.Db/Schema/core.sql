@@ -142,9 +142,12 @@ create table "CRS_well_stat_by_set" (
 );
 
 
+-- Имена пользователей (DOMAIN\name) сравниваются без учета регистра, как в SQL Server
+create extension if not exists citext;
+
 create table "udp_Users" (
   "id" integer not null,
-  "name" text,
+  "name" citext,
   "person" text,
   "isActive" boolean not null default true,
   primary key ("id")
