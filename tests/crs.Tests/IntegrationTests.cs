@@ -521,20 +521,22 @@ namespace crs.Tests
 				a.EndDate = new DateTime(2200, 1, 1);
 				var unknownBranch = Agreement("L-2", "Доп. соглашение 1", "9999");
 				var noBranch = Agreement("L-3", "Без подразделения", " ");
+				// после пропущенного договора (транзакция открыта) следующий пишется
+				var afterSkipped = Agreement("L-4", "124/2020", "1000");
 
-				CrsIntegrationHelper.InsertOrUpdate(new[] { a, unknownBranch, noBranch }, From, To);
+				CrsIntegrationHelper.InsertOrUpdate(new[] { a, unknownBranch, noBranch, afterSkipped }, From, To);
 				a.LotusUrl = "notes://L-1/v2";
 				a.ValueNoNDS = 2000;
 				CrsIntegrationHelper.InsertOrUpdate(new[] { a }, From, To);
 
 				var docs = ctx.CRS_doc_contract.OrderBy(f => f.lotusDocumentID).ToArray();
-				Assert.Equal(new[] { "L-1", "L-2" }, docs.Select(f => f.lotusDocumentID));
+				Assert.Equal(new[] { "L-1", "L-2", "L-4" }, docs.Select(f => f.lotusDocumentID));
 				Assert.Equal(((Guid?) Dzo1, (DateTime?) null, new DateTime(2099, 1, 1), 2000d, "1000", new DateTime(2020, 2, 2)),
 					(docs[0].uidVelnenixCompany, docs[0].lotusSignatureDate, docs[0].lotusFinalDate.Value, docs[0].lotusPrice.Value, docs[0].lotusBranchCode, docs[0].lotusDzoSignatureDate.Value));
 				Assert.Equal((Guid?) Guid.Empty, docs[1].uidVelnenixCompany);
 				Assert.Equal(("123/2020", "notes://L-1/v2"), ctx.CRS_doc_object.Where(f => f.dbid == docs[0].dbid).Select(f => Tuple.Create(f.name, f.fileLink)).Single().ToValueTuple());
 				var runs = ctx.GetTable<udp_IntegrationLog>().Where(f => f.serviceId == CeresModule.AgreementServiceAppId).OrderBy(f => f.startDate).ToArray();
-				Assert.Equal(new[] { 2, 1 }, runs.Select(f => f.updatedRows));
+				Assert.Equal(new[] { 3, 1 }, runs.Select(f => f.updatedRows));
 				Assert.All(runs, f => Assert.Equal((int) IntegrationStatus.Successed, f.status));
 				CrsDataHelper.FlushDbLog();
 				Assert.Contains(ctx.GetTable<udp_Log>(), f => f.msgText == "[Интеграция] с СЭД Lotus выполнена успешно.");

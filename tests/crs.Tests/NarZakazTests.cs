@@ -227,6 +227,8 @@ namespace crs.Tests
 				var a = Book();
 				var b = Book(brokenComplex: "2. Бурение скв.");
 
+				// испорченная книга оставляет транзакцию открытой: следующий вызов откатывает ее и начинает новую
+				Assert.Throws<InvalidDataException>(() => NzHelper.AddOrBindNarZakaz(ctx, User, obj1, "bad.xlsx", new byte[] { 1, 2, 3 }, false));
 				NzHelper.AddOrBindNarZakaz(ctx, User, obj1, "a.xlsx", a, false);
 				NzHelper.AddOrBindNarZakaz(ctx, User, obj1, "a.xlsx", a, false);
 				NzHelper.AddOrBindNarZakaz(ctx, User, obj2, "a2.xlsx", a, false);

@@ -6,7 +6,7 @@ namespace Crs.Db
   /// <summary>
   /// База данных CRS
   /// </summary>
-  public partial class CrsContext : DataConnection
+  public partial class CrsContext : CrsDataConnection
   {
     public CrsContext() : base(DataContextFactory.CrsConnectionStringName)
     {

@@ -8,7 +8,7 @@ namespace Crs.Db
   /// <summary>
   /// База данных UDP_SYS: пользователи, профили, модули, журналы
   /// </summary>
-  public partial class UdpContext : DataConnection
+  public partial class UdpContext : CrsDataConnection
   {
     public UdpContext() : base(DataContextFactory.UdpsysConnectionStringName)
     {
