@@ -153,6 +153,11 @@ namespace crs.Tests
 				var w = Costs(ctx);
 				Spp(ctx, "SPP-N", "1000", null);
 				Tr(ctx, "SPP-N", 20, Jan);
+				ctx.GetTable<CRS_sap_spp>().Where(f => f.uidSpp == "SPP-1").Set(f => f.dn7Type, (int) Dn7WellTypeEnum.Gs).Set(f => f.dn7SubType, (int) Dn7GsEnum.Fund).Update();
+				// договор C-1 не менял поставщика; у C-2 поставщик сменился на V3 другой компании
+				Vendor(ctx, "V3", "Новый подрядчик", Guid.NewGuid());
+				foreach (var (contract, vendor, start) in new[] { ("C-1", "V1", Jan), ("C-2", "V2", Jan), ("C-2", "V3", new DateTime(2020, 3, 1)) })
+					ctx.Insert(new CRS_SapContract { PurchaseDocument = contract, PurchaseDocumentItem = vendor, Vendor = vendor, StartDate = start, timeCreation = Jan, timeEditing = Jan });
 
 				var rows = ctx.GetIvSapAmmountBySet(reader);
 				Assert.Equal(new[] { 30d, 40d, 150d }, rows.Select(f => f.Ammount).OrderBy(f => f));
@@ -163,6 +168,8 @@ namespace crs.Tests
 				Assert.Equal(("Бурение", "Услуги бурового подрядчика"), (day.SetName, day.SubSetName));
 				Assert.Equal("Буровик", day.SapContractorName);
 				Assert.Equal(Contractor, day.VelnenixContractorId);
+				Assert.Equal(("SPP-1", (int?) Dn7WellTypeEnum.Gs, (int?) Dn7GsEnum.Fund, "Фонд", "ГС"), (day.SppName, day.Dn7Type, day.Dn7SubType, day.Dn7TypeName, day.Dn7SubTypeName));
+				Assert.Equal("Новый подрядчик [!!! ЗАПИСЬ НЕ АКТУАЛИЗИРОВАНА !!! дата актуальной записи: 01.03.2020!!!]", rows.Single(f => f.Ammount == 40).ContractorAcc);
 
 				Assert.Equal(4, ctx.GetIvSapAmmountBySet(reader, includeWithoutVelnenix: true).Length);
 				Assert.Equal(new[] { 30d }, ctx.GetIvSapAmmountBySet(reader, null, Jan.AddDays(1), new DateTime(2020, 2, 1)).Select(f => f.Ammount));

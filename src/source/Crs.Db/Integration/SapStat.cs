@@ -27,8 +27,8 @@ namespace Crs.Db
     public string ContractId { get; set; }
     /// <summary>Код БЕ (ДЗО) SAP</summary>
     public string SapDzoCode { get; set; }
-    /// <summary>Компания (балансовая единица) СМБ</summary>
-    public Guid? CoCodeId { get; set; }
+    /// <summary>Компания СМБ поставщика строки (сверяется с поставщиком договора) — то же, что VelnenixContractorId</summary>
+    public Guid? CoCodeId => VelnenixContractorId;
 
     /// <summary>Категория затрат (TblSapCalculationSet.dbid)</summary>
     public Guid UidSet { get; set; }
@@ -48,8 +48,8 @@ namespace Crs.Db
     public string InvestProgName { get; set; }
     public string AreaName { get; set; }
 
-    /// <summary>Предыдущий СПП (при переносе затрат)</summary>
-    public string PrevSapSPP { get; set; }
+    /// <summary>СПП строки (сравнивается с СПП предыдущей строки) — то же, что WorkBreakdownStructure</summary>
+    public string PrevSapSPP => WorkBreakdownStructure;
     public string SppName { get; set; }
     public int? Dn7Type { get; set; }
     public int? Dn7SubType { get; set; }
