@@ -420,7 +420,8 @@ namespace crs.Helpers
             var months = new List<Tuple<DateTime, WellInfoCalculator.CalculationResult>>();
             for (var t = new DateTime(start.Year, start.Month, 1); t < end; t = t.AddMonths(1))
                 months.Add(Tuple.Create(t, lineWells.Calculate(WellStateEnum.Drilling, t, t.AddMonths(1), null)));
-            var monthCount = Math.Max(months.Count, 1);
+            // среднемесячные — по длине [start, end) в месяцах, где бы окно ни начиналось
+            var monthCount = Math.Max(Math.Round((end - start).TotalDays * 12 / 365.25), 1);
             var total = lineWells.Calculate(WellStateEnum.Drilling, start, end, null);
 
             ParameterOut Create(string parameter, string displayName, string uom, double trendValue,
