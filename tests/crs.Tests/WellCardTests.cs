@@ -322,6 +322,9 @@ insert into ""CRS_ref_well"" (""dbid"", ""name"", ""uidDrillPlan"", ""uidWSWell"
 				// предыдущее окно второго квартала (31.12-01.04) задевает четыре месяца, но длиной в три: 3000 м за 3 месяца
 				var q2 = ctx.GetContractorCard2(WellCardData.Reader, WellCardData.Contractor, new DateTime(2023, 4, 1), new DateTime(2023, 6, 30));
 				Assert.Equal(1000, q2.LineInfos.Single(f => f.LineId == WellCardData.DrillLine).Parameters.Single(f => f.Parameter == "penetration").PrevTrendValue);
+				// окно в два месяца (не месяц, квартал или год): предыдущее — 30.01-01.04 того же года, 1500 м за 2 месяца
+				var aprMay = ctx.GetContractorCard2(WellCardData.Reader, WellCardData.Contractor, new DateTime(2023, 4, 1), new DateTime(2023, 5, 31));
+				Assert.Equal(750, aprMay.LineInfos.Single(f => f.LineId == WellCardData.DrillLine).Parameters.Single(f => f.Parameter == "penetration").PrevTrendValue);
 				// затраты SAP по поставщикам подрядчика и его дочки (без другой компании)
 				Assert.Equal(2000000m, card.AmountTotal);
 				Assert.Equal(new[] { 1500000d, 500000d }, drilling.FinParameters.Select(f => f.Ammount).OrderByDescending(f => f).ToArray());

@@ -124,7 +124,7 @@ namespace crs.Helpers
                 GetPrevStartEnd(start, end, period, true, out var prevStart, out var prevEnd);
 
                 var prevPeriodWells = CrsHelper.CrsToKeyedCollection(
-                    wells.Where(f => f.Between(prevStart, prevEnd)),
+                    wells.Where(f => f.Between(start.AddDays(-(end - start).TotalDays), start)), // окно prevParameters (7863), а не год назад при нестандартном периоде
                     f => f.VelnenixGtmId);
                 
                 
