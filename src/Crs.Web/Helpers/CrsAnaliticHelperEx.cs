@@ -119,12 +119,13 @@ namespace crs.Helpers
 
 
                 var currentDrilledWells = CrsHelper.CrsToHashSet(currentTimeRangeWells.Select(f => f.VelnenixGtmId));
-                var period = GetPeriod(start, end);
                 
-                GetPrevStartEnd(start, end, period, true, out var prevStart, out var prevEnd);
+                // предыдущий интервал той же длины, что выбран пользователем, сразу перед ним (7863; не год назад при нестандартном периоде)
+                var prevStart = start.AddDays(-(end - start).TotalDays);
+                var prevEnd = start;
 
                 var prevPeriodWells = CrsHelper.CrsToKeyedCollection(
-                    wells.Where(f => f.Between(start.AddDays(-(end - start).TotalDays), start)), // окно prevParameters (7863), а не год назад при нестандартном периоде
+                    wells.Where(f => f.Between(prevStart, prevEnd)),
                     f => f.VelnenixGtmId);
                 
                 
@@ -186,11 +187,10 @@ namespace crs.Helpers
                 {
                     var parameters = InnerGetMonthParams(currentTimeRangeWells, i.DrillType, i.LineId ?? Guid.Empty, start, end);
 
-                    var dw = end - start;
                     var prevParameters = InnerGetMonthParams(prevPeriodWells,
                         i.DrillType, i.LineId ?? Guid.Empty,
-                        start.AddDays(-dw.TotalDays),
-                        end.AddDays(-dw.TotalDays));
+                        prevStart,
+                        prevEnd);
 // 7863 as of 19.11.2024
 // новым положением, не явно взятом из кода является:
 // Период для расчет среднемесячных показателей за предыдущий интервал должен быть равным периоду,  величина которого выбирается в фильтре пользователем.
