@@ -412,7 +412,7 @@ namespace crs.Helpers
         public static string ComputeHashAsString(this HashAlgorithm hashAlgorithm, byte[] buffer)
         {
             var hash = hashAlgorithm.ComputeHash(buffer);
-            return string.Join("", hash.Select(a => a.ToString("X")));
+            return string.Join("", hash.Select(a => a.ToString("X2")));
         }
 
         /// <summary>

@@ -260,7 +260,7 @@ namespace crs.Tests
 				Assert.Equal(2, notify.Length);
 				Assert.All(notify, f => Assert.Equal((77, Guid.Parse(ConfigurationManager.AppSettings["uidCurrentUser"])), (f.idLocation, f.uidInsertUser)));
 				var aid = ctx.jobject_aid.ToArray();
-				Assert.Equal(2, aid.Length);
+				Assert.Single(aid);
 				Assert.All(aid, f => Assert.Equal((location, (Guid?)entity.dbid, new DateTime(2021, 3, 4), (DateTime?)new DateTime(2021, 3, 10)), (f.uidLocation, f.uidEntity, f.DateTimeStart, f.DateTimeEnd)));
 			}
 		}

@@ -101,6 +101,12 @@ namespace crs.Tests
 				// модуль заведен с наименованием
 				Assert.Equal(CeresModule.WebName, ctx.GetTable<udp_Items>().Single().name);
 
+				// незарегистрированный модуль заводится с переданным наименованием
+				var module = Guid.NewGuid();
+				CrsDataHelper.LogEvent(identity, module, "Модуль теста", "Событие модуля");
+				CrsDataHelper.FlushDbLog();
+				Assert.Equal("Модуль теста", ctx.GetTable<udp_Items>().Single(f => f.id == ctx.GetTable<udp_Modules>().Single(m => m.idf == module).id).name);
+
 				Assert.Throws<ArgumentNullException>(() => CrsDataHelper.LogEvent(null, CeresModule.WebId, CeresModule.WebName, "x"));
 				Assert.Throws<ArgumentNullException>(() => CrsDataHelper.LogEvent(identity, CeresModule.WebId, CeresModule.WebName, null));
 			}
@@ -145,6 +151,9 @@ namespace crs.Tests
 				// доменное имя: обратная косая черта — обычный символ, регистр не важен
 				AddUser(ctx, @"CORP\sidorov", ("CRS_PHYSIC_READER", Dzo2, "2000"));
 				var domainUser = new GenericIdentity(@"corp\SIDOROV");
+				// подчеркивание в имени — обычный символ: роли другого пользователя не достаются
+				AddUser(ctx, "ivanXpetrov", ("CRS_FIN_READER", null, null));
+				Assert.Equal(new[] { "CRS_PHYSIC_READER" }, CrsDataHelper.GetRolesForUser(AddUser(ctx, "ivan_petrov", ("CRS_PHYSIC_READER", null, null))));
 				Assert.Equal(new[] { "CRS_PHYSIC_READER" }, CrsDataHelper.GetRolesForUser(domainUser));
 				Assert.Equal(new[] { Dzo2 }, CrsDataHelper.GetAllowedDzo(domainUser));
 				Assert.Equal(new[] { "2000" }, CrsDataHelper.GetAllowedBusinesItem(domainUser));
@@ -224,6 +233,9 @@ namespace crs.Tests
 				Assert.Equal("Б", CrsDataHelper.GetCompanyLinesFromCache(ctx).Single().abbrValue);
 				Assert.Same(CrsDataHelper.GetCompanyLinesFromCache(ctx), CrsDataHelper.GetCompanyLinesFromCache(ctx));
 				var keyed = CrsDataHelper.CrsGetTableFromCache<Guid, REF_company_line>(ctx, f => f.dbid);
+				// другой выбор столбцов или отбор — не тот же снимок кеша
+				Assert.Equal(root, CrsDataHelper.CrsGetTableFromCache<REF_v_company>(ctx, f => f).Single(f => f.dbid == root).uidParent);
+				Assert.Single(CrsDataHelper.CrsGetTableFromCache<REF_v_company>(ctx, f => f, predicate: f => f.dbid == root));
 				Assert.Equal("Бурение", keyed[line].value);
 
 				var accident = Guid.NewGuid();
@@ -277,10 +289,14 @@ namespace crs.Tests
 			Assert.Equal(Tuple.Create("L1", "L2b", "L3b", "L4b"), tree.GetNpvTuple(g(6)));
 			Assert.Equal("L2", tree.GetNpvTuple(g(2)).Item3);
 			Assert.Equal("L1", tree.GetNpvTuple(g(1)).Item2);
+			// совпадение на уровне 2 или 1: все нижние уровни — найденный
+			Assert.Equal(Tuple.Create("L1", "L2", "L2", "L2"), tree.GetNpvTuple(g(2)));
+			Assert.Equal(Tuple.Create("L1", "L1", "L1", "L1"), tree.GetNpvTuple(g(1)));
 			Assert.Equal("", tree.GetNpvTuple(Guid.NewGuid()).Item1);
 			var ids = tree.GetNpvTupleWithIds(g(5));
 			Assert.Equal(g(1), ids.Item1);
 			Assert.Equal(g(5), ids.Item5);
+			Assert.Equal((g(5), "L2b"), (ids.Item7, ids.Rest.Item1));
 			Assert.Throws<ArgumentOutOfRangeException>(() => tree.GetNpvTupleWithIds(Guid.NewGuid()));
 			var level1 = tree.GetAllDbidForLevel1(g(1));
 			Assert.Equal(7, level1.Count);

@@ -362,6 +362,18 @@ namespace crs.Tests
 				Assert.Empty(ctx.GetPlannedWellInfos(user, yearBegin: 2021));
 				Assert.Empty(ctx.GetPlannedWellInfos(user, planStatus: DrillPlanStatus.Draft));
 				Assert.Throws<ArgumentOutOfRangeException>(() => ctx.GetPlannedWellInfos(user, 2021, 2020));
+
+				// скважина без фактической связывается через утвержденный план следующего вида: его скважина ссылается на нее
+				var next = Plan(G(1, 4), CoreDataTests.Dzo1);
+				var xml = PlanXml();
+				xml.DrillWell.Add(new DrillPlanWell { Id = G(2, 3), Name = "2П", ClusterId = Cluster, PrevPlanWellId = Well2, VelnenixWellId = G(7, 2) });
+				xml.DrillPartWell.Add(new DrillPlanPartWell { Id = G(3, 3), WellId = G(2, 3), PartId = ClusterPart, IsActive = true });
+				(next.status, next.dataContent) = (2, xml.SerializeXml());
+				ctx.Insert(next);
+				Assert.Equal(G(7, 2), ctx.GetPlannedWellInfos(user, planId: Plan1).Single(f => f.VelnenixGtmId == Part2).ActualVelnenixWellId);
+				// ДЗО плана нет в справочнике: скважины без наименования ДЗО
+				ctx.GetTable<CRS_ref_structure_company>().Delete();
+				Assert.All(ctx.GetPlannedWellInfos(user, planId: Plan1), f => Assert.Null(f.DzoShortName));
 			}
 		}
 

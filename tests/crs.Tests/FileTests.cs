@@ -47,7 +47,7 @@ namespace crs.Tests
 			using (var md5 = MD5.Create())
 			{
 				var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes("abc"));
-				Assert.Equal(string.Join("", bytes.Select(f => f.ToString("X"))), md5.ComputeHash("abc"));
+				Assert.Equal(string.Join("", bytes.Select(f => f.ToString("X2"))), md5.ComputeHash("abc"));
 			}
 		}
 

@@ -436,7 +436,7 @@ namespace crs.Tests
 				Assert.Equal(("ГРП", Environment.UserName, "Услуги ГРП"), (sets[TblSapCalculationSet.Грп].name, sets[TblSapCalculationSet.Грп].creatorName, sets[TblSapCalculationSet.ГрпУслуги].name));
 				// справочники в кеше
 				var keys = MemoryCache.Default.Select(f => f.Key).ToArray();
-				Assert.All(new[] { nameof(REF_locality), nameof(REF_company_line), nameof(REF_v_company) }, t => Assert.Contains(keys, k => k.EndsWith("." + t)));
+				Assert.All(new[] { nameof(REF_locality), nameof(REF_company_line), nameof(REF_v_company) }, t => Assert.Contains(keys, k => k.Contains("." + t + "$")));
 			}
 		}
 

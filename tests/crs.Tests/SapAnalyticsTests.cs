@@ -175,6 +175,9 @@ namespace crs.Tests
 				Assert.Equal(new[] { 30d }, ctx.GetIvSapAmmountBySet(reader, null, Jan.AddDays(1), new DateTime(2020, 2, 1)).Select(f => f.Ammount));
 				Assert.Equal(new[] { 40d }, ctx.GetIvSapAmmountBySet(reader, predicate: f => f.UidSet == TblSapCalculationSet.Вмр).Select(f => f.Ammount));
 				Assert.Empty(ctx.GetIvSapAmmountBySet(reader, new[] { Guid.NewGuid() }));
+				// даты поставщиков договора неизвестны: поставщик по справочнику
+				ctx.GetTable<CRS_SapContract>().Set(f => f.StartDate, (DateTime?) null).Update();
+				Assert.Equal("Буровик", ctx.GetIvSapAmmountBySet(reader).Single(f => f.Ammount == 150).ContractorAcc);
 			}
 		}
 

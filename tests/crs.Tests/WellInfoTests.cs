@@ -126,6 +126,8 @@ namespace crs.Tests
 				var reader = CoreDataTests.AddUser(ctx, "reader", ("CRS_PHYSIC_READER", CoreDataTests.Dzo2, "2000"));
 				Assert.Equal(new[] { "202" }, ctx.GetTblVelnenixWellFromCache(reader).Select(f => f.WellName));
 				Assert.Equal(2, ctx.GetTblVelnenixWellFromCache(null).Length);
+				// отбор по условию не берет из кеша и не кладется в него
+				Assert.Equal(new[] { "101" }, ctx.GetTblVelnenixWellFromCache(null, predicate: f => f.wellName == "101").Select(f => f.WellName));
 				Assert.Equal(new[] { "202", "203" }, ctx.GetTableVelnenixWell(reader).Select(f => f.wellName).OrderBy(f => f));
 			}
 		}

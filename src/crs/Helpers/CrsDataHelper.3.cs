@@ -67,7 +67,7 @@ namespace crs.Helpers
 						var crsSapVendors = prevSapVendor.crsSapVendors;
 						var crsSapVendor = crsSapVendors.Where(g => g.dt != null).OrderByDescending(g => g.dt).FirstOrDefault();
 
-						if (crsSapVendors.Count != 0)
+						if (crsSapVendor != null)
 						{
 							f.ContractorAcc = crsSapVendor != null && f.CoCodeId != null &&
 							                 companyMap.ContainsKey((Guid)f.CoCodeId) &&

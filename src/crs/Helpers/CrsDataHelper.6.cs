@@ -23,10 +23,10 @@ namespace crs.Helpers
 				return Tuple.Create(u3.L1Dbid, u3.L1Value, u3.L2Dbid, u3.L2Value, u3.L3Dbid, u3.L3Value, u3.L4Dbid, u3.L4Value);
 			var u2 = rltrTable.FirstOrDefault(f => f.L2Dbid == guid);
 			if (u2 != null)
-				return Tuple.Create(u2.L1Dbid, u2.L1Value, u2.L2Dbid, u2.L2Value, u2.L2Dbid, u2.L2Value, u2.L4Dbid, u2.L4Value);
+				return Tuple.Create(u2.L1Dbid, u2.L1Value, u2.L2Dbid, u2.L2Value, u2.L2Dbid, u2.L2Value, u2.L2Dbid, u2.L2Value);
 			var u1 = rltrTable.FirstOrDefault(f => f.L1Dbid == guid);
 			if (u1 != null)
-				return Tuple.Create(u1.L1Dbid, u1.L1Value, u1.L1Dbid, u1.L1Value, u1.L1Dbid, u1.L1Value, u1.L4Dbid, u1.L4Value);
+				return Tuple.Create(u1.L1Dbid, u1.L1Value, u1.L1Dbid, u1.L1Value, u1.L1Dbid, u1.L1Value, u1.L1Dbid, u1.L1Value);
 			throw new ArgumentOutOfRangeException(nameof(guid));
 		}
 

@@ -169,6 +169,11 @@ namespace crs.Helpers
                 throw new ArgumentNullException(nameof(message));
             }
 
+            if (moduleName != null && !Modules.Items.ContainsKey(idModule))
+            {
+                RegisterModule(idModule, moduleName);
+            }
+
             return CrsHelper.SafeExecute(() => LogEvent(identity.Name, idModule, message, errorMessage, hostName,
                 action, msgType));
         }
@@ -194,10 +199,13 @@ namespace crs.Helpers
                 throw new ArgumentNullException(nameof(message));
             }
 
-            if (_flushLogTimer == null)
+            lock (LazyPersistentDictionary)
             {
-                _flushLogTimer = new Timer(
-                    FlushDbLog, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+                if (_flushLogTimer == null)
+                {
+                    _flushLogTimer = new Timer(
+                        f => CrsHelper.SafeExecute(() => FlushDbLog(f)), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+                }
             }
 
             if (string.IsNullOrWhiteSpace(errorMessage))
@@ -220,7 +228,12 @@ namespace crs.Helpers
                 Result = (int) msgType.Value,
             };
 
-            PersistentLog[logItem.TimeEvent] = logItem;
+            // ключ - время события; события одного такта времени получают следующие такты
+            var key = logItem.TimeEvent;
+            while (!((ConcurrentDictionary<DateTime, LogStruct>) PersistentLog).TryAdd(key, logItem))
+            {
+                key = key.AddTicks(1);
+            }
 
             var cnt = PersistentLog.Count;
 
@@ -229,7 +242,7 @@ namespace crs.Helpers
                 return (int) msgType.Value;
             }
 
-            var lastDt = PersistentLog.Keys.Max(f => (DateTime?) f);
+            var lastDt = PersistentLog.Keys.Min(f => (DateTime?) f);
             var dt = DateTime.UtcNow;
             var timeSpan = lastDt.HasValue ? (TimeSpan?) (dt - lastDt.GetValueOrDefault()) : null;
 
@@ -238,8 +251,11 @@ namespace crs.Helpers
                 return (int) msgType.Value;
             }
 
-            var items = PersistentLog.Values.ToArray();
-            PersistentLog.Clear();
+            var items = PersistentLog.ToArray();
+            foreach (var item in items)
+            {
+                PersistentLog.Remove(item);
+            }
 
             ThreadPool.QueueUserWorkItem(
                 f =>
@@ -253,22 +269,25 @@ namespace crs.Helpers
                         CrsHelper.WriteException(Log, e);
                     }
                 },
-                items);
+                items.Select(f => f.Value).ToArray());
 
             return (int) msgType.Value;
         }
 
         public static void FlushDbLog(object state = null)
         {
-            var arr = PersistentLog.Values.ToArray();
-            PersistentLog.Clear();
+            var arr = PersistentLog.ToArray();
+            foreach (var item in arr)
+            {
+                PersistentLog.Remove(item);
+            }
 
             if (!arr.Any())
             {
                 return;
             }
 
-            FlushDbLog( arr);
+            FlushDbLog( arr.Select(f => f.Value).ToArray());
         }
 
         private static void FlushDbLog(LogStruct[] arr)

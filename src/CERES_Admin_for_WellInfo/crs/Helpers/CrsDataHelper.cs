@@ -168,8 +168,8 @@ namespace crs.Helpers {
       bool withNoExpand = false,
       Expression<Func<TItem, bool>> predicate = null,
       double? cacheMinutes = null) where TItem : class {
-      var cacheKey = String.Join("$", typeof(CrsDataHelper), typeof(TItem));
-      var rsOut = CrsHelper.CrsGetData<TItem[]>(MemoryCache.Default, cacheKey);
+      var cacheKey = String.Join("$", typeof(CrsDataHelper), typeof(TItem), selector, withNoExpand);
+      var rsOut = predicate == null ? CrsHelper.CrsGetData<TItem[]>(MemoryCache.Default, cacheKey) : null;
       if (rsOut == null) {
         lock (Type2LockerDictionary.GetOrAdd(typeof(TItem), new object())) {
           var src = (withNoExpand ? GetTableWithNoExpand<TItem>(ctx) : ctx.GetTable<TItem>());
@@ -186,7 +186,9 @@ namespace crs.Helpers {
             cacheMinutes = 60;
           }
 
-          MemoryCache.Default.Set(cacheKey, rsOut, CreateTableCachePolicy<TItem>(ctx, cacheMinutes.Value));
+          if (predicate == null) {
+            MemoryCache.Default.Set(cacheKey, rsOut, CreateTableCachePolicy<TItem>(ctx, cacheMinutes.Value));
+          }
         }
       }
 
@@ -235,12 +237,15 @@ namespace crs.Helpers {
       HashSet<Guid> selfAndChild = null
       ) {
       var cacheKey = $"{nameof(CrsDataHelper)}${nameof(WellInfo)}${withInnerData}${withDetailNpv}${remapNpvCausersAndContractors}";
-      var rsOut = CrsHelper.CrsGetData<WellInfo[]>(MemoryCache.Default, cacheKey);
+      var filtered = predicate != null || selfAndChild != null;
+      var rsOut = filtered ? null : CrsHelper.CrsGetData<WellInfo[]>(MemoryCache.Default, cacheKey);
       if (rsOut == null) {
         rsOut = GetWellInfos(ctx, null, withDetailNpv, remapNpvCausersAndContractors,
             new Expression<Func<CRS_velnenix_well, bool>>[] { f => f.isActiveGtm, predicate }, null, withInnerData, selfAndChild)
           .ToArray();
-        CrsHelper.CrsAddSlidingTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(10));
+        if (!filtered) {
+          CrsHelper.CrsAddSlidingTime(MemoryCache.Default, cacheKey, rsOut, TimeSpan.FromMinutes(10));
+        }
 
       }
 
@@ -565,12 +570,12 @@ namespace crs.Helpers {
       r = rltrTable
         .FirstOrDefault(f => f.L2Dbid == guid);
       if (r != null) {
-        return Tuple.Create(r.L1Value, r.L2Value, r.L2Value, r.L4Value);
+        return Tuple.Create(r.L1Value, r.L2Value, r.L2Value, r.L2Value);
       }
       r = rltrTable
         .FirstOrDefault(f => f.L1Dbid == guid);
       if (r != null) {
-        return Tuple.Create(r.L1Value, r.L1Value, r.L1Value, r.L4Value);
+        return Tuple.Create(r.L1Value, r.L1Value, r.L1Value, r.L1Value);
       }
 
       return Tuple.Create(string.Empty, string.Empty, string.Empty, string.Empty);

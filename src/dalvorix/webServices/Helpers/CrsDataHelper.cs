@@ -152,19 +152,19 @@ namespace crs.Helpers
 								};
 
 								udpcContent.InsertWithIdentity(LocationInterval_notify);
-
-								var jobject_aid = new jobject_aid()
-								{
-									uidLocation = uidLocation
-									,
-									uidEntity = entityId
-									,
-									DateTimeStart = datetBeg.Date
-									,
-									DateTimeEnd = datetEnd
-								};
-								udpcContent.InsertWithIdentity(jobject_aid);
 							}
+
+							var jobject_aid = new jobject_aid()
+							{
+								uidLocation = uidLocation
+								,
+								uidEntity = entityId
+								,
+								DateTimeStart = datetBeg.Date
+								,
+								DateTimeEnd = datetEnd
+							};
+							udpcContent.InsertWithIdentity(jobject_aid);
 						}
 					}
 				}

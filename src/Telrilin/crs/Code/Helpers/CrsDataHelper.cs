@@ -56,14 +56,14 @@ namespace crs.Helpers
 				ctx.CRS_doc_object.Delete(f => f.dbid == key);
 			}
 
+			ctx.CommitTransaction();
+
 			var docId = Path.Combine(PsdRoot, key.ToString("B"));
 
 			if (Directory.Exists(docId))
 			{
 				FileSystem.DeleteDirectory(docId, DeleteDirectoryOption.DeleteAllContents);
 			}
-
-			ctx.CommitTransaction();
 		}
 
 
@@ -145,7 +145,7 @@ namespace crs.Helpers
 				using (var db = CreateUdpsysContext())
 				{
 					var q = from u in db.GetActiveUsersQuery()
-							where Sql.Like(u.name, userName, '\u0001') // как в SQL Server: обратная косая черта — обычный символ
+							where u.name == userName
 							join u2P in db.GetTable<udp_UserProfiles>() on u.id equals u2P.idUser
 							join p in db.GetTable<udp_Profiles>() on u2P.idProfile equals p.id
 							select p.name;

@@ -118,10 +118,9 @@ namespace crs.Helpers
                     var allDrillPlans = CrsPlanHelperEx.GetDrillPlans(ctx,identity);
                     var drillPlans = allDrillPlans
                         .Where(f => f.PlanTypeId != DrillPlanType.DocumentIn && f.PlanYear == dp.year && f.PlanStatus == DrillPlanStatusEnum.Approved)
-                        .Where(f => f.PlanId == dp.dbid)
                         .ToArray();
 
-                    var currentPlan = drillPlans.FirstOrDefault();
+                    var currentPlan = drillPlans.FirstOrDefault(f => f.PlanId == dp.dbid);
 
                     if (currentPlan != null)
                     {
@@ -242,7 +241,7 @@ namespace crs.Helpers
                         ? WellCategoryEnum.Gas
                         : WellCategoryEnum.Oil;
 
-                    plannedWellInfo.DzoShortName = refCompany.Name;
+                    plannedWellInfo.DzoShortName = refCompany?.Name;
 
                     plannedWellInfo.DrillType = dp.uidKind == 3 ? DrillTypeEnum.Exploratory : dp.uidKind == 2 ? DrillTypeEnum.Horizontal : DrillTypeEnum.Directional;
 
