@@ -43,6 +43,7 @@ namespace crs.Api
     /// </summary>
     public NpvItem[] NpvItems2 { get; set; } = System.Array.Empty<NpvItem>();
 
+    [JsonProperty]
     public NpvBalanceItem[] NpvItems { private get; set; } = System.Array.Empty<NpvBalanceItem>();
 
     /// <summary>

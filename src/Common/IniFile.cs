@@ -139,10 +139,10 @@ namespace crs.Common
                     var k = s.IndexOf('=');
                     if (k >= 0)
                     {
-                        var secName = s.Substring(0, k);
+                        var secName = s.Substring(0, k).Trim();
                         if (!curSec.ContainsKey(secName))
                         {
-                            var secValue = s.Substring(k + 1);
+                            var secValue = s.Substring(k + 1).Trim();
                             curSec.Add(secName, secValue);
                         }
                     }

@@ -42,7 +42,8 @@ namespace crs.Common
                 return 0;
             }
 
-            return ReplaceAll(obj).ToLowerInvariant().GetHashCode();
+            // Equals признает равными и имена, одно из которых входит в другое: согласованный с ним хеш только общий
+            return 0;
         }
 
         private static string ReplaceAll(string str)

@@ -457,7 +457,7 @@ namespace crs.Helpers
             }
             catch
             {
-                return result;
+                throw;
             }
         }
         /// <summary>

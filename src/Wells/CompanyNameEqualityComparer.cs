@@ -16,14 +16,13 @@ namespace crs.Common
             var yAbbr = CrsAnaliticHelperEx.NormalizeCompanyName(y.abbrName);
 
             return string.Equals(xName, yName, StringComparison.InvariantCultureIgnoreCase)
-                   || xAbbr != null && string.Equals(xAbbr, yAbbr, StringComparison.InvariantCultureIgnoreCase);
+                   || !string.IsNullOrEmpty(xAbbr) && string.Equals(xAbbr, yAbbr, StringComparison.InvariantCultureIgnoreCase);
         }
 
         public int GetHashCode(REF_company obj)
         {
-            var xName = CrsAnaliticHelperEx.NormalizeCompanyName(obj.name) ?? "";
-            var xAbbr = CrsAnaliticHelperEx.NormalizeCompanyName(obj.abbrName) ?? "";
-            return (xName + xAbbr).GetHashCode();
+            // Equals признает равными по наименованию или по сокращению: согласованный с ним хеш только общий
+            return 0;
         }
 
         internal static readonly CompanyNameEqualityComparer Default = new CompanyNameEqualityComparer();

@@ -39,6 +39,8 @@ namespace crs.Tests
 			Assert.True(c.Equals("KM-12 (OOO)", "км 12 ооо"));
 			Assert.Equal(c.GetHashCode("KM-12 (OOO)"), c.GetHashCode("км 12 ооо"));
 			Assert.True(c.Equals("Буровая компания Восток", "Восток"));
+			// имя, входящее в другое, совпадает и в хешируемых наборах
+			Assert.Single(new[] { "Буровая компания Восток", "Восток" }.Distinct(c));
 			Assert.False(c.Equals("Восток", "Запад"));
 			Assert.False(c.Equals("Восток", null));
 			Assert.True(c.Equals(null, null));
@@ -62,6 +64,7 @@ namespace crs.Tests
 				"Key without value",
 				"[Ois]",
 				"A=B=C",
+				"Spaced = с пробелами",
 			});
 			try
 			{
@@ -76,6 +79,7 @@ namespace crs.Tests
 				Assert.Equal(DayOfWeek.Friday, ini.ReadValue<DayOfWeek>("Sap", "Kind"));
 				Assert.Equal("", ini.ReadString("Sap", "Key without value"));
 				Assert.Equal("B=C", ini.ReadString("Ois", "A"));
+				Assert.Equal("с пробелами", ini.ReadString("Ois", "Spaced"));
 				Assert.Throws<FormatException>(() => ini.ReadValue<int>("Sap", "Name"));
 
 				ini.WriteValue("New", "Value", 3.5.ToString(System.Globalization.CultureInfo.InvariantCulture));

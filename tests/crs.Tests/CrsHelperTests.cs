@@ -112,8 +112,9 @@ namespace crs.Tests
 		public void KeyedCollectionsAndDictionaries()
 		{
 			var items = new[] { new Item { Id = 1, Name = "a" }, new Item { Id = 2, Name = "b" }, new Item { Id = 1, Name = "c" } };
-			var keyed = items.CrsToKeyedCollection(f => f.Id);
-			// повтор ключа прерывает заполнение, собранное остается
+			// повтор ключа — ошибка, а не молча урезанная коллекция
+			Assert.Throws<ArgumentException>(() => items.CrsToKeyedCollection(f => f.Id));
+			var keyed = items.Take(2).CrsToKeyedCollection(f => f.Id);
 			Assert.Equal(2, keyed.Count);
 			Assert.True(keyed.CrsTryGetValue(2, out var b));
 			Assert.Equal("b", b.Name);

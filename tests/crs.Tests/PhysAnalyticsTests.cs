@@ -336,6 +336,8 @@ namespace crs.Tests
 				Assert.Equal(new[] { "ООО \"Ромашка\"", "Лютик", "Василек" }, companies.Distinct(CompanyNameEqualityComparer.Default).Select(f => f.name));
 				Assert.False(CompanyNameEqualityComparer.Default.Equals(companies[2], companies[3]));
 				Assert.True(CompanyNameEqualityComparer.Default.Equals(companies[0], new REF_company { name = "Иное", abbrName = "ромашка" }));
+				// то же наименование при разных сокращениях — одна компания и в Distinct
+				Assert.Single(new[] { companies[0], new REF_company { name = "Ромашка" } }.Distinct(CompanyNameEqualityComparer.Default));
 			}
 		}
 

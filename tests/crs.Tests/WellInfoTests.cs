@@ -6,6 +6,7 @@ using Crs.Db;
 using Crs.Db.Integration.Velnenix;
 using LinqToDB;
 using LinqToDB.Data;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace crs.Tests
@@ -102,6 +103,9 @@ namespace crs.Tests
 				Assert.Equal(7200, npv.Duration);
 				Assert.Equal(contractor, npv.CauserCompanyId);
 				Assert.Equal(reason, npv.LostTimeReasonId);
+				// НПВ сохраняется при json-сериализации для кеша
+				var cached = JsonConvert.DeserializeObject<WellInfo>(JsonConvert.SerializeObject(new WellInfo { NpvItems = new[] { npv } }));
+				Assert.Equal(7200, cached.GetNpvItems().Single().Duration);
 				Assert.Empty(info.GetNpvItems(new DateTime(2020, 2, 1), new DateTime(2020, 3, 1)));
 				var detail = info.NpvItems2.Single();
 				Assert.Equal(root, detail.RootReasonId);

@@ -39,9 +39,9 @@ namespace crs.Helpers
 		public static string GetDescription<T>(this T source)
 		{
 			var fi = source.GetType().GetField(source.ToString());
-			var attributes = (DescriptionAttribute[])fi.GetCustomAttributes(
+			var attributes = (DescriptionAttribute[])fi?.GetCustomAttributes(
 				typeof(DescriptionAttribute), false);
-			return attributes.Length > 0 ? attributes[0].Description : source.ToString();
+			return attributes?.Length > 0 ? attributes[0].Description : source.ToString();
 		}
 
 		[Obsolete("Use System.Linq.Enumerable.Concat method")]
@@ -64,7 +64,7 @@ namespace crs.Helpers
 			foreach (var item in source) {
 				var key = keySelector(item);
 				if (lastKeyInitialized) {
-					if (!key.Equals(lastKey)) {
+					if (!EqualityComparer<TKey>.Default.Equals(key, lastKey)) {
 						yield return new GroupOfAdjacent<TSource, TKey>(currentList, lastKey);
 						currentList = new List<TSource> {item};
 						lastKey = key;

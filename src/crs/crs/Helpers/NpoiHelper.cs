@@ -37,7 +37,7 @@ namespace crs.Helpers
 				case TypeCode.UInt32:
 				case TypeCode.Int64:
 				case TypeCode.UInt64:
-					cell.SetCellValue(Convert.ToInt32(value));
+					cell.SetCellValue(Convert.ToDouble(value));
 					break;
 				default:
 					cell.SetCellValue(value.ToString());
@@ -68,7 +68,7 @@ namespace crs.Helpers
 				case TypeCode.UInt32:
 				case TypeCode.Int64:
 				case TypeCode.UInt64:
-					cell.SetCellValue(Convert.ToInt32(value));
+					cell.SetCellValue(Convert.ToDouble(value));
 					break;
 				default:
 					cell.SetCellValue(value.ToString());
