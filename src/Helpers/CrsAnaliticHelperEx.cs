@@ -80,7 +80,7 @@ namespace crs.Helpers
           res.Add(res001);
           var filteredWells = velnenixWells
             .SelectMany(f => gtmCostLookup[f.VelnenixGtmId])
-            .Where(f => setsIds == null || setsIds[0] == f.UidSet).ToArray();
+            .Where(f => setsIds == null || setsIds.Contains(f.UidSet)).ToArray();
           var sas = wellState == WellStateEnum.Drilling
             ? filteredWells.GroupBy(f => f.Date).Select(g => new DailyValues<IvSapAmmountBySet>
             {
@@ -241,7 +241,8 @@ namespace crs.Helpers
                   nzWellOfGrps = nzWellOfGrps.Where(f => CrsHelper.CrsVbLike("*освоени*", f.complexName))
                     .ToArray();
                 }
-                res002.PlanValue = nzWellOfGrps.Select(f => f.Ammount).Sum().GetValueOrDefault() / 1000000;
+                res002.PlanValue = nzWellOfGrps.Select(f => f.Ammount).Sum().GetValueOrDefault() / 1000000
+                  / Math.Max(1, nzWellOfGrps.Select(f => f.uidNarZakazWell).Distinct().Count());
               }
             }
           }

@@ -449,6 +449,7 @@ namespace crs.Tests
 				ctx.Insert(new REF_company { dbid = c2, name = "Сервис", fullName = "АО Сервис" });
 				ctx.Insert(new REF_company { dbid = c3, name = "НС", fullName = "Нефтесервис" });
 				ctx.Insert(new REF_company { dbid = c4, name = "АО НС", fullName = "АО Нефтесервис" });
+				ctx.Insert(new REF_company { dbid = Guid.NewGuid(), name = "Без полного наименования" });
 				ctx.Insert(new DB_map { srcDbid = old, dstTable = "REF_company", dstDbid = c2 });
 				for (var i = 0; i < 2; i++)
 					ctx.Insert(new CRS_velnenix_well_contractor { dbid = Guid.NewGuid(), uidVelnenixGtm = Guid.NewGuid(), uidContractor = c4, uidContractorLine = Guid.NewGuid() });

@@ -379,6 +379,10 @@ namespace crs.Tests
 				Assert.Equal(new[] { (D(2020, 1, 1), 0.0, 0, false), (D(2020, 1, 1, 12), 1000, 0, true), (D(2020, 1, 3, 12), 1000, 0, true), (D(2020, 1, 4), 1500, 0, true),
 					(D(2020, 1, 4, 6), 1200, 1, false), (D(2020, 1, 4, 8), 900, 1, false) }, items.Select(f => (f.Day, f.Depth, f.CntDeltaDepth, f.IsDeltaDepthPositive)));
 				Assert.All(items, f => Assert.Equal("A", f.Name));
+				// у первой операции нет глубины кровли: начальная точка на глубине 0
+				var noTop = O(1, 0, 12, 0, 1000);
+				noTop.MdTop = null;
+				Assert.Equal(0.0, Private<DayDepthItem[]>("GetDayDepthItems", new List<Op> { noTop })[0].Depth);
 
 				// глубина долота из базы RDTS ствола за интервалы без изменения забоя не менее суток
 				var wellbore = Guid.NewGuid();

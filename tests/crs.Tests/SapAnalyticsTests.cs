@@ -204,6 +204,9 @@ namespace crs.Tests
 				var vmr = bench.Single(f => f.ContractId == "C-2");
 				Assert.Null(vmr.LotusLink);
 				Assert.False(vmr.HasSapVelnenixRelation);
+				// проводка без поставщика остается в бенче, без связи SAP-Velnenix
+				Tr(ctx, "SPP-1", 10, Jan, TblSapCalculationSet.Бурение, TblSapCalculationSet.БурениеСервисы, contractor: null, contract: "C-3");
+				Assert.False(ctx.GetWellBenchQuery(reader, w.uidVelnenixGtm).AssignSapVelnenixRelation().Single(f => f.ContractId == "C-3").HasSapVelnenixRelation);
 
 				var ids = new List<string> { "C-1", "C-2" };
 				Assert.Equal(new Dictionary<string, string> { ["C-1"] = "USD" }, CrsAnaliticHelperEx.GetContractCurrencies(ids));
@@ -221,7 +224,7 @@ namespace crs.Tests
 				var reader = Reader(ctx);
 				var nzWell = NarZakaz(ctx, ("ВМР", 6e6), ("Бурение", 10e6));
 				var w1 = Costs(ctx, 100000, f => f.uidNarZakazWell = nzWell);
-				var w2 = Well(ctx, "102", f => f.profileType = (int)Dn7WellTypeEnum.Nns);
+				var w2 = Well(ctx, "102", f => { f.profileType = (int)Dn7WellTypeEnum.Nns; f.uidNarZakazWell = NarZakaz(ctx, ("Бурение", 10e6)); });
 				Spp(ctx, "SPP-2", "1000", w2);
 				Tr(ctx, "SPP-2", 6000000, new DateTime(2020, 3, 1), TblSapCalculationSet.Бурение, TblSapCalculationSet.БурениеУслугиБуровогоПодрядчика);
 				Tr(ctx, "SPP-1", 2000000, new DateTime(2019, 5, 1), TblSapCalculationSet.Бурение, TblSapCalculationSet.БурениеУслугиБуровогоПодрядчика);
@@ -252,7 +255,7 @@ namespace crs.Tests
 				var obj = Assert.Single(drilling.Objects);
 				Assert.Equal((CoreDataTests.Dzo1.ToString(), "ДЗО", 13d, 2020), (obj.ObjId, obj.DisplayName, obj.Value, obj.Year));
 				Assert.Equal(new[] { 26e6, 2 }, obj.ComputedFrom.Select(f => f.Value));
-				// план по наряд-заказу, млн руб.
+				// план по наряд-заказу, млн руб. на скважину наряд-заказа (у обеих скважин бурение по 10 млн руб.)
 				Assert.Equal(10, obj.PlanValue);
 				Assert.Equal(6, res[Id(TblSapCalculationSet.Вмр)].Objects.Single().PlanValue);
 				Assert.Equal(2, res[Id(TblSapCalculationSet.Вмр)].TrendValue);
@@ -291,6 +294,11 @@ namespace crs.Tests
 				Assert.All(res.Objects, f => Assert.Equal(("101", w1.uidVelnenixGtm.ToString()), (f.DisplayName, f.ObjId)));
 				Assert.Equal(18, res.TrendValue);
 				Assert.Equal(18, res.Contractors.Single().Value);
+				// показатель из двух наборов затрат: бурение (январь) и ВМР (февраль) - оба в значении и подрядчиках
+				CrsAnaliticHelperEx.GetCostParameters(reader).Single(f => f.Id == gsDrilling).SetsIds = new[] { TblSapCalculationSet.Бурение, TblSapCalculationSet.Вмр };
+				res = CrsAnaliticHelperEx.GetFinParameterOuts(reader, DrillTypeEnum.Bur, WellStateEnum.InConstruct, new DateTime(2020, 1, 1), new DateTime(2020, 2, 29),
+					new[] { gsDrilling }, ParameterOut.PeriodGroupModeEnum.Month, ParameterOut.ObjectGroupModeEnum.VelnenixGtm).Single();
+				Assert.Equal((22d, 2), (res.TrendValue, res.Contractors.Count()));
 			}
 		}
 

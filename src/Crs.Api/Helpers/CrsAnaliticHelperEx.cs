@@ -64,7 +64,7 @@ namespace crs.Helpers
 				var o = new DayDepthItem
 				{
 					Day = firstOp.TimeBegin.Value,
-					Depth = firstOp.MdTop.Value,
+					Depth = firstOp.MdTop.GetValueOrDefault(),
 					Name = firstOp.WellName
 				};
 				res.Insert(0, o);

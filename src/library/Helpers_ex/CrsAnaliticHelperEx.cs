@@ -69,7 +69,7 @@ namespace crs.Helpers
 			var agreements = GetAgreementItems();
 			var ext2Agreement =
 				agreements.Select(f => new { externalID = CrsIntegrationHelper.NormalizeContractId(f.externalID), f.link }).ToList();
-			ext2Agreement.AddRange(agreements.Where(f => f.LinkedDocs != null).Select(f => new { externalID = CrsIntegrationHelper.NormalizeContractId(f.externalID), f.link }));
+			ext2Agreement.AddRange(agreements.Where(f => f.LinkedDocs != null).SelectMany(f => f.LinkedDocs.Select(d => new { externalID = CrsIntegrationHelper.NormalizeContractId(d.externalID), f.link })));
 			var ext2link = ext2Agreement.DistinctBy(f => f.externalID).ToDictionary(f => f.externalID, f => f.link);
 			foreach (var benchItem in allBenchItems)
 			{
@@ -89,9 +89,9 @@ namespace crs.Helpers
 						.Distinct()
 						.ToArray();
 
-				foreach (var benchItem in allBenchItems.Where(t => !string.IsNullOrEmpty(t.ContractorId)))
+				foreach (var benchItem in allBenchItems)
 				{
-					benchItem.HasSapVelnenixRelation = sapVendors.Contains(benchItem.ContractorId);
+					benchItem.HasSapVelnenixRelation = !string.IsNullOrEmpty(benchItem.ContractorId) && sapVendors.Contains(benchItem.ContractorId);
 					yield return benchItem;
 				}
 			}

@@ -79,7 +79,7 @@ namespace crs.Helpers
                                 var compnay = ((DataConnection)ctx).GetTable<REF_company>()
                                     .FirstOrDefault(t => t.dbid == newVelnenixVendor);
 
-                                notStProcessedSapVelnenixItem.Add(compnay.fullName);
+                                notStProcessedSapVelnenixItem.Add(compnay?.fullName);
                             }
                         }
 
@@ -87,7 +87,7 @@ namespace crs.Helpers
                             continue;
 
                         var velnenixVendors = mapVelnenixCompany.Values
-                            .Where(f => sapVendor.VendorName.Contains(f.fullName)).ToArray();
+                            .Where(f => f.fullName != null && sapVendor.VendorName.Contains(f.fullName)).ToArray();
 
                         switch (velnenixVendors.Length)
                         {

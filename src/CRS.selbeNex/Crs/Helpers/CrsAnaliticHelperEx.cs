@@ -73,14 +73,16 @@ namespace crs.Helpers
                     .Where(f => start <= f.TransactionDate && f.TransactionDate < end)
                     .Where(f => f.DrillType == (int)drillType);
                 
-                if (localityId != null)
+                if (localityId != null || clusterId != null || wellId != null)
                 {
                     var spps = CrsHelper.CrsToHashSet(database.CRS_sap_spp
                         .Join(
                             database.GetTableVelnenixWell(identity), spp => spp.uidVelnenixGtm.Value, sw => sw.uidVelnenixGtm,
                             (spp, sw) => new { spp, sw }
                         )
-                        .Where(h => h.sw.uidVelnenixLocality == localityId.Value)
+                        .Where(h => localityId == null || h.sw.uidVelnenixLocality == localityId)
+                        .Where(h => clusterId == null || h.sw.uidVelnenixCluster == clusterId)
+                        .Where(h => wellId == null || h.sw.uidVelnenixGtm == wellId)
                         .Select(h => h.spp.uidSpp));
                     dataTransactions = dataTransactions.Where(f => spps.Contains(f.WorkBreakdownStructure));
                 }

@@ -60,9 +60,9 @@ namespace crs.Helpers
 				{
 					var prevOd = prevPo.Objects.FirstOrDefault(f => f.ObjId == od.ObjId && f.Year == od.Year - 1 && f.Quarter == od.Quarter && f.Month == od.Month);
 					if (prevOd == null) continue;
-					od.PrevValue = prevOd.Value;
-					od.DeltaValue = od.Value - prevOd.Value;
-					od.DeltaPc = CalculatePc(po.Parameter, od.Value, od.PrevValue, -9999999d);
+					od.PrevValue = FloatHelper.Round(prevOd.Value, decimals);
+					od.DeltaValue = FloatHelper.Round(od.Value - prevOd.Value, decimals);
+					od.DeltaPc = FloatHelper.Round(CalculatePc(po.Parameter, od.Value, prevOd.Value, -9999999d), 1);
 				}
 				if (!ParMin2ColorMap.TryGetValue(po.Parameter, out var min))
 				{
