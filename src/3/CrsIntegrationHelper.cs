@@ -124,6 +124,8 @@ namespace crs.Helpers
                     CrsHelper.FlushLog();
                 }
 
+                foreach (var name in velnenixUnknownLocalitiesNames)
+                    allLog.AppendLine(name);
                 crsIssues.AppendLine().AppendLine(allLog.ToString());
                 CrsHelper.WriteEntry(Log, crsIssues.ToString());
                 CrsHelper.FlushLog();

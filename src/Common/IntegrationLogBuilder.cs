@@ -28,6 +28,7 @@ namespace crs.Common
 
         public void Fail(string logInfo)
         {
+            this.Log.endDate = DateTime.UtcNow;
             this.Log.status = (int)IntegrationStatus.Failed;
             this.Log.logInfo = logInfo;
             this.Log.message = this.CreateMessage();

@@ -17,7 +17,7 @@ namespace crs.Helpers {
         public static readonly Dictionary<string, Regex[]> DefaultWithClusterMap = new Dictionary<string, Regex[]> {
             {
                 "1020", new[] {
-                    new Regex("^(?<ln>.+нее|.+кое|.+ное)\\s+Куст\\s+(?<cn>\\d+\\w*|\\d+\\w*\\.\\d+)\\s+(.+)*сква\\w+\\s+(?<wn>\\d+\\w*)",
+                    new Regex("^(?<ln>.+нее|.+кое|.+ное)\\s+Куст\\s+(?<cn>\\d+\\w*|\\d+\\w*\\.\\d+)\\s+(.+)?сква\\w+\\s+(?<wn>\\d+\\w*)",
                         RegexOptions),
                     new Regex("^(?<ln>([\\w-]+)_|\\.|-)(?<cn>\\d+\\w*)(_|\\.|-)(?<wn>\\d+\\w*)\\s+.*", RegexOptions),
                 }
@@ -84,7 +84,7 @@ namespace crs.Helpers {
             {
                 "1020", new[] {
                     new Regex(
-                        "^(?<ln>.+нее|.+кое|.+ний|.+ное|ЮКМ)\\s+(.+)*скв(\\s|\\.|\\w+)\\s+(?<wn>(№)*\\d+\\w*)",
+                        "^(?<ln>.+нее|.+кое|.+ний|.+ное|ЮКМ)\\s+(.+)?скв(\\s|\\.|\\w+)\\s+(?<wn>(№)*\\d+\\w*)",
                         RegexOptions),
                 }
             },

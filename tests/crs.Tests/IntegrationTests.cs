@@ -146,6 +146,9 @@ namespace crs.Tests
 				Assert.Contains(log, f => f.Contains("Диапазон загрузки проводок САП") && f.Contains("записей: 1") && f.Contains("ООО Буровик"));
 				Assert.Contains(log, f => f.Contains("Диапазон загрузки договоров САП"));
 				Assert.Contains(log, f => f.Contains("RequestId : Поле ZZDOG_NUM пустое") && f.Contains("Поле ZZBUKRS не найдено. Текущее значение: 7777"));
+
+				// пакет, который не удалось записать (символ, недопустимый в XML), — ошибка для вызывающей стороны, а не успех
+				Assert.Throws<InvalidOperationException>(() => CrsIntegrationHelper.InsertOrUpdate2(new[] { new BwModel { DOKNR = "BW-3", ZZDOG_NUM = "5/2020\v", ZZBUKRS = "1000" } }));
 			}
 		}
 
@@ -418,6 +421,12 @@ namespace crs.Tests
 					ctx.Insert(Spp("1000071.30101-0000-0101", f => { f.ParsedDepositName = "Южно-Приобское"; f.ParsedClusterName = "5"; f.ParsedWellName = "101"; }));
 					ctx.Insert(Spp("1000071.30102-0000-0102", f => { f.ParsedDepositName = "Южно-Приобское"; f.ParsedWellName = "101"; f.manualVelnenixWell = true; f.uidVelnenixGtm = w2.uidVelnenixGtm; }));
 					ctx.Insert(Spp("1000071.30102-0000-0303", f => f.uidVelnenixGtm = deleted.uidVelnenixGtm));
+					// метка цели бурения (Н) в номере без скважины с этим номером: первая нагнетательная скважина не подходит
+					ctx.Insert(Spp("1000071.30115-0000-0505", f => { f.ParsedDepositName = "Южно-Приобское"; f.ParsedClusterName = "5"; f.ParsedWellName = "505Н"; }));
+					// две скважины ДЗО с одним номером: СПП чужой БЕ (2000) с тем же номером к ним не привязывается
+					ctx.Insert(WellInfoTests.Well(Dzo1, "404", f => { f.localityName = "Южно-Приобское"; f.clusterName = "5"; f.drillType = (int) DrillTypeEnum.EvaluationProduction; }));
+					ctx.Insert(WellInfoTests.Well(Dzo1, "404", f => { f.localityName = "Восточное"; f.clusterName = "7"; f.drillType = (int) DrillTypeEnum.EvaluationProduction; }));
+					ctx.Insert(Spp("2000071.30102-0000-0404", f => { f.DzoCode = "2000"; f.ParsedDepositName = "Западное"; f.ParsedClusterName = "9"; f.ParsedWellName = "404"; }));
 
 					var n = 0;
 					Assert.True(CrsIntegrationHelper.MatchSapWells((object) null, ref n));
@@ -428,6 +437,8 @@ namespace crs.Tests
 					Assert.Null(links["1000071.30101-0000-0101"]);
 					Assert.Equal(w2.uidVelnenixGtm, links["1000071.30102-0000-0102"]);
 					Assert.Null(links["1000071.30102-0000-0303"]);
+					Assert.Null(links["1000071.30115-0000-0505"]);
+					Assert.Null(links["2000071.30102-0000-0404"]);
 					Assert.True(n >= 3, n.ToString());
 					// сопоставление из карты сохраняется
 					Assert.Contains("Вост. м/р=Восточное", File.ReadAllText(IniPath));
@@ -562,12 +573,18 @@ namespace crs.Tests
 				var d2 = Doc("D2", "Доп. соглашение №2", "Доп. соглашение", "D1");
 				var oldDup = Doc("L-9", "55/2020", "Договор", null, new DateTime(2020, 1, 1));
 				var newDup = Doc("L-9", "55/2020 изм.", "Договор", null, new DateTime(2020, 6, 1));
+				// два доп. соглашения ссылаются друг на друга как на базовые: поиск родителя завершается
+				Doc("C1", "Доп. соглашение №3", "Доп. соглашение", "C2");
+				Doc("C2", "Доп. соглашение №4", "Доп. соглашение", "C1");
+				// базового документа нет в CRS: доп. соглашение не становится своим родителем
+				var orphan = Doc("D9", "Доп. соглашение №9", "Доп. соглашение", "NONE");
 
-				Assert.True(CrsIntegrationHelper.UpdateContractParents(null));
+				var run = System.Threading.Tasks.Task.Run(() => CrsIntegrationHelper.UpdateContractParents(null));
+				Assert.True(run.Wait(TimeSpan.FromMinutes(1)) && run.Result);
 				CrsIntegrationHelper.DeleteLotusDuplicates();
 
 				var parents = ctx.CRS_doc_contract.ToDictionary(f => f.dbid, f => f.uidParent);
-				Assert.Equal(((Guid?) null, (Guid?) p.dbid, (Guid?) p.dbid), (parents[p.dbid], parents[d1.dbid], parents[d2.dbid]));
+				Assert.Equal(((Guid?) null, (Guid?) p.dbid, (Guid?) p.dbid, (Guid?) null), (parents[p.dbid], parents[d1.dbid], parents[d2.dbid], parents[orphan.dbid]));
 				Assert.Equal(newDup.dbid, ctx.CRS_doc_contract.Single(f => f.lotusDocumentID == "L-9").dbid);
 				Assert.Equal(new[] { "55/2020 изм." }, ctx.CRS_doc_object.Where(f => f.dbid == newDup.dbid || f.dbid == oldDup.dbid).Select(f => f.name));
 				Assert.Equal(new[] { "12342020", "", "ABCDEF" }, new[] { "12/34-2020", null, "A.B'C:D;E_F" }.Select(CrsIntegrationHelper.NormalizeContractId));
@@ -585,9 +602,13 @@ namespace crs.Tests
 				ctx.Insert(Tr(Spp1, "D1", 100, f => f.SourceDocument = "SRC-1"));
 				ctx.Insert(Tr(Spp1, "D2", 100));
 				ctx.Insert(Tr(Spp1, "D2", 70, f => f.SourceDocument = "X"));
+				// у дублей D3 та же позиция есть и с неподтвержденным документом закупки: она не дубль и остается
+				ctx.Insert(Tr(Spp1, "D3", 100));
+				ctx.Insert(Tr(Spp1, "D3", 100, f => f.SourceDocument = "SRC-3"));
+				ctx.Insert(Tr(Spp1, "D3", 100, f => { f.SourceDocument = "U"; f.UnconfirmedPurchaseDocument = "4500000009"; }));
 				ctx.Insert(new CRS_SapContract { PurchaseDocument = "45", PurchaseDocumentItem = "1", timeCreation = DateTime.Now, timeEditing = DateTime.Now });
 				var stdin = Console.In;
-				Console.SetIn(new StringReader("n\n"));
+				Console.SetIn(new StringReader("n\ny\n"));
 				try
 				{
 					CrsIntegrationHelper.DeleteSapDuplicates();
@@ -600,6 +621,7 @@ namespace crs.Tests
 				var d1 = ctx.CRS_SapTransaction.Where(f => f.DocumentNumber == "D1").ToArray();
 				Assert.Equal("SRC-1", d1.Single().SourceDocument);
 				Assert.Equal(2, ctx.CRS_SapTransaction.Count(f => f.DocumentNumber == "D2"));
+				Assert.Equal(new[] { "SRC-3", "U" }, ctx.CRS_SapTransaction.Where(f => f.DocumentNumber == "D3").OrderBy(f => f.SourceDocument).Select(f => f.SourceDocument));
 				Assert.Equal(1, ctx.CRS_SapContract.Count());
 			}
 		}
@@ -619,6 +641,12 @@ namespace crs.Tests
 			Assert.Equal(((Guid?) Dzo1, (Guid?) null), (CrsIntegrationHelper.TryGetVelnenixCompanyFromSapBe("1000"), CrsIntegrationHelper.TryGetVelnenixCompanyFromSapBe("9999")));
 			Assert.Equal(new[] { "2000" }, CrsIntegrationHelper.GetSapBeFromVelnenixCompany(CoreDataTests.Dzo2));
 			Assert.Empty(CrsIntegrationHelper.GetSapBeFromVelnenixCompany(Guid.NewGuid()));
+			// шаблоны ДЗО 1020: длинное имя без слова «скважина» отвергается быстро, разбор имени прежний
+			var name = "Южное Куст 5 " + new string('x', 40);
+			foreach (var r in new[] { SppHelper.DefaultWithClusterMap["1020"][0], SppHelper.DefaultWoClusterMap["1020"][0] })
+				Assert.False(new System.Text.RegularExpressions.Regex(r.ToString(), r.Options, TimeSpan.FromSeconds(5)).IsMatch(name));
+			var m = SppHelper.DefaultWithClusterMap["1020"][0].Match("Южное Куст 5 Бурение скважины 101");
+			Assert.Equal(("Южное", "5", "101"), (m.Groups["ln"].Value, m.Groups["cn"].Value, m.Groups["wn"].Value));
 		}
 
 		// --- 8. НСИ ---
@@ -702,6 +730,7 @@ namespace crs.Tests
 			{
 				ctx.Insert(new CRS_nsi_field { Code = "F1", Name = "Южно-Приобское месторождение" });
 				ctx.Insert(new CRS_nsi_field { Code = "F0", Name = "#Техническая запись" });
+				ctx.Insert(new CRS_nsi_field { Code = "F2", Name = "Восточное месторождение" });
 				ctx.Insert(new CRS_nsi_well_cluster { Code = "C5", Name = "Куст 5", Owner = "F1" });
 				ctx.Insert(new CRS_nsi_well_cluster { Code = "C7", Name = "Куст 7", Owner = "F1" });
 				CRS_nsi_well NsiWell(string code, string group, string deposit, string license) =>
@@ -709,11 +738,15 @@ namespace crs.Tests
 				ctx.Insert(NsiWell("W101", "C5", "F1", "F1"));
 				ctx.Insert(NsiWell("W102", null, "F1", "F1"));
 				ctx.Insert(NsiWell("W103", null, null, "F1"));
+				// лицензионный участок — одно месторождение, залежь (или куст) — другое
+				ctx.Insert(NsiWell("W104", null, "F2", "F1"));
+				ctx.Insert(NsiWell("W105", "C5", "F1", "F2"));
 
 				var structure = (CS[]) Call("GetNsiCompanyStructureFromDb", ctx);
 
 				Assert.Equal(
-					new[] { ("C5", "F1", "Куст 5"), ("C7", "F1", "Куст 7"), ("F1", null, "Южно-Приобское месторождение"), ("W101", "C5", "101"), ("W102", "F1", "102"), ("W103", "F1", "103") },
+					new[] { ("C5", "F1", "Куст 5"), ("C7", "F1", "Куст 7"), ("F1", null, "Южно-Приобское месторождение"), ("F2", null, "Восточное месторождение"),
+						("W101", "C5", "101"), ("W102", "F1", "102"), ("W103", "F1", "103"), ("W104", "F2", "104"), ("W105", "C5", "105") },
 					structure.OrderBy(f => f.Dbid).Select(f => (f.Dbid, f.UidParent, f.Name)));
 				Assert.Equal(v_company_structure.well, structure.Single(f => f.Dbid == "W102").UidType);
 
@@ -739,7 +772,7 @@ namespace crs.Tests
 					ctx.Insert(new NsiStageRow { Code = "1" });
 					ctx.Insert(new NsiStageRow { Code = "2" });
 					Assert.Equal((2, 0), (ctx.DeleteIfNoPrimaryKey<NsiStageRow>(), ctx.DeleteIfNoPrimaryKey<CRS_nsi_well>()));
-					Assert.Equal((0, 3), (ctx.GetTable<NsiStageRow>().Count(), ctx.CRS_nsi_well.Count()));
+					Assert.Equal((0, 5), (ctx.GetTable<NsiStageRow>().Count(), ctx.CRS_nsi_well.Count()));
 				}
 				finally
 				{

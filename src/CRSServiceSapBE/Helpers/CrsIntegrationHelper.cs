@@ -55,8 +55,8 @@ namespace crs.Helpers
             //match well
             foreach (var sap in sapWithSppWith.Where(f => VelnenixIntegrationHelper.TryGetDrillType(f.wellName, out _)))
             {
-                var band = velnenixWithSppWith.FirstOrDefault(f => f.drillType == sap.drillType)
-                           ?? velnenixWithSppWith.FirstOrDefault(f => f.drillType == DrillTypeEnum.NTL);
+                var band = velnenixWithSppWith.FirstOrDefault(f => f.wellName == sap.wellName && f.drillType == sap.drillType)
+                           ?? velnenixWithSppWith.FirstOrDefault(f => f.wellName == sap.wellName && f.drillType == DrillTypeEnum.NTL);
                 if (band != null)
                 {
                     updatedRowsPrev += ctx.CRS_sap_spp
@@ -177,7 +177,7 @@ namespace crs.Helpers
 
                 var dzoCodes = GetSapBeFromVelnenixCompany(velnenixWell.uidVelnenixCompany);
 
-                foreach (var sap in crsSapSpps.Where(f => f.uidVelnenixGtm == null && Crs.CrsSapBeTypeEnum.Any.HasFlag(dzoCodes))
+                foreach (var sap in crsSapSpps.Where(f => f.uidVelnenixGtm == null && GetSapBeType(f.DzoCode).HasFlag(dzoCodes))
                     .Where(f => f.ParsedWellName != null)
                     .Where(f => f.ParsedClusterName != null && f.ParsedDepositName != null)
                     .ToArray())

@@ -35,7 +35,7 @@ namespace crs.Helpers
 			var currentIdentity = WindowsIdentity.GetCurrent();
 			var integrationLogBuilder = new IntegrationLogBuilder(CeresModule.SapTransactionServiceAppId, "Веб-служба интеграции САПФИР");
 			if(isForcedRun)
-				CrsDataHelper.FlushIntegrationLog(integrationLogBuilder);
+				CrsHelper.SafeExecute(() => CrsDataHelper.FlushIntegrationLog(integrationLogBuilder));
 
 			try
 			{
@@ -100,10 +100,10 @@ namespace crs.Helpers
 			}
 			finally
 			{
-				CrsDataHelper.FlushDbLog();
+				CrsHelper.SafeExecute(() => CrsDataHelper.FlushDbLog());
 
 				if(integrationLogBuilder.IsFail || integrationLogBuilder.IsSuccess || isForcedRun)
-					CrsDataHelper.FlushIntegrationLog(integrationLogBuilder);
+					CrsHelper.SafeExecute(() => CrsDataHelper.FlushIntegrationLog(integrationLogBuilder));
 
 				Monitor.Exit(TimerLocker);
 			}

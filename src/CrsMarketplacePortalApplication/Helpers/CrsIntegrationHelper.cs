@@ -81,7 +81,7 @@ namespace crs.Helpers
 							"well.dbid	ДО	Месторождение	Куст	Скважина	Начало бурения	Окончание бурения	СМБ	SAP");
 					}
 
-					mismatchDrilltype.AppendFormat(
+					mismatchDrilltype.Append(
 							string.Join("\t", velnenixWell.uidVelnenixGtm, velnenixWell.dzoShortName, velnenixWell.localityName, velnenixWell.isInCluster ? velnenixWell.clusterName : "", velnenixWell.wellName, velnenixWell.drillBeginActual, velnenixWell.drillEndActual,
 								CrsHelper.GetEnumDisplayName((DrillTypeEnum) velnenixWell.drillType),
 								CrsHelper.GetEnumDisplayName(SppHelper.DrillType(sppRow))))

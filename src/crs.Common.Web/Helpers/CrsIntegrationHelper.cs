@@ -226,23 +226,23 @@ namespace crs.Helpers {
 						UidType = v_company_structure.well_cluster
 					});
 					foreach (var well in nsiWellByPad[pad.Code]) {
-						result.Add(well.Code, new CompanyStructure {
+						result[well.Code] = new CompanyStructure {
 							Dbid = well.Code,
 							UidParent = pad.Code,
 							Name = well.ShaftGeologicalNumber,
 							UidType = v_company_structure.well
-						});
+						};
 						res.Add(well.Code);
 					}
 				}
 				foreach (var well in nsiWellByOilField[nsiOilField.Code].OrderBy(f => ExtractNumber(f.Name))) {
 					if (!res.Contains(well.Code)) {
-						result.Add(well.Code, new CompanyStructure {
+						result[well.Code] = new CompanyStructure {
 							Dbid = well.Code,
 							UidParent = well.Deposit,
 							Name = well.ShaftGeologicalNumber,
 							UidType = v_company_structure.well
-						});
+						};
 					}
 				}
 				foreach (var well in nsiWellByLicense[nsiOilField.Code].OrderBy(f => ExtractNumber(f.Name))) {
@@ -354,7 +354,7 @@ namespace crs.Helpers {
 			if (uidType == v_company_structure.OilField ||
 				uidType == v_company_structure.Field) {
 				var stops = new[] {
-					"мр-е",
+					"мре",
 					"м/р",
 					"м\\р",
 					"месторождение",

@@ -177,7 +177,8 @@ namespace crs.Helpers
                         sb.AppendLine("Обновлены договора: " +
                                       string.Join(";", updDocuments.OrderBy(f => f)));
                     }
-                    log.Success(newDocuments.Count + updDocuments.Count);
+                    if (!log.IsFail)
+                        log.Success(newDocuments.Count + updDocuments.Count);
                 }
             }
             catch (Exception err)
@@ -238,16 +239,17 @@ namespace crs.Helpers
                     foreach (var dop in dops)
                     {
                         var companyItems = allItems
-                            .Where(f => f.lotusBranchCode == dop.lotusBranchCode)
+                            .Where(f => f.lotusBranchCode == dop.lotusBranchCode && f.dbid != dop.dbid)
                             .ToArray();
                         var parentItem = companyItems.FirstOrDefault(f => f.lotusDocumentID == dop.lotusBaseDocumentID);
 
                         // Вложенные дополнительные соглашения. Что бы трудно было найти нормального родителя.
                         var current = dop;
+                        var visited = new HashSet<string> { dop.lotusDocumentID };
                         while (!string.IsNullOrWhiteSpace(parentItem?.lotusBaseDocumentID))
                         {
                             current = companyItems.FirstOrDefault(f => f.lotusDocumentID == current.lotusBaseDocumentID);
-                            if (current == null || current.lotusDocumentID == current.lotusBaseDocumentID)
+                            if (current == null || current.lotusDocumentID == current.lotusBaseDocumentID || !visited.Add(current.lotusDocumentID))
                                 break;
                             parentItem = current;
                         }

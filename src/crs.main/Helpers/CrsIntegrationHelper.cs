@@ -173,7 +173,8 @@ namespace crs.Helpers
                 else
                 {
                     if (comps.Any(c => !string.Equals(c.F1(tbl), c.F2(sppInfo), StringComparison.InvariantCulture)) ||
-                        sppInfo.maxTransactionDate != tbl.maxTransactionDate || sppInfo.minTransactionDate != tbl.minTransactionDate)
+                        sppInfo.maxTransactionDate != tbl.maxTransactionDate || sppInfo.minTransactionDate != tbl.minTransactionDate ||
+                        wellType != tbl.sapWellType || sppInfo.dn7Type != tbl.dn7Type || sppInfo.dn7SubType != tbl.dn7SubType)
                     {
                         int upd = ctx.CRS_sap_spp.Where(f => f.uidSpp == sppInfo.uidSpp).Update(f => new CRS_sap_spp
                         {

@@ -74,7 +74,7 @@ namespace crs.Helpers
             var lookup2 = ctx.CRS_SapContract.Where(f => f.Vendor != null && f.VendorName != null).Select(f =>
                 new { code = f.Vendor, name = f.VendorName, f.timeEditing }).ToLookup(f => f.code, f => new { f.name, f.timeEditing });
 
-            var array = lookup1.Concat(lookup2).ToArray();
+            var array = lookup1.Concat(lookup2).SelectMany(g => g, (g, f) => new { g.Key, f }).ToLookup(f => f.Key, f => f.f).ToArray();
 
             updatedRows += array.Length;
 

@@ -106,6 +106,7 @@ namespace crs.Helpers
                 CrsDataHelper.LogEvent (identity, CeresModule.SapTransactionServiceAppId, "Веб-служба интеграции САПФИР",
                     sbLogMsg.ToString (),
                     ex.ToDiagnosticString ());
+                throw;
             }
             finally
             {

@@ -45,7 +45,8 @@ namespace crs.Helpers
                         var trans = db.CRS_SapTransaction.Where(f =>
                             f.WorkBreakdownStructure == duplicate.WorkBreakdownStructure &&
                             f.DocumentNumber == duplicate.DocumentNumber &&
-                            f.PositionCode == duplicate.PositionCode);
+                            f.PositionCode == duplicate.PositionCode &&
+                            f.UnconfirmedPurchaseDocument == null);
 
 
                         var array = trans.ToArray();

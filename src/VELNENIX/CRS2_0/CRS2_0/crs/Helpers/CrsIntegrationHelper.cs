@@ -208,6 +208,7 @@ namespace crs.Helpers
                 CrsDataHelper.LogEvent(identity, CeresModule.SapTransactionServiceAppId, "Веб-служба интеграции САПФИР",
                     logInfo.ToString(),
                     ex.ToDiagnosticString());
+                throw;
             }
             finally
             {
@@ -285,6 +286,7 @@ namespace crs.Helpers
                 CrsHelper.WriteException(Log, ex, ex.ToDiagnosticString());
                 CrsDataHelper.LogEvent(identity, CeresModule.SapTransactionServiceAppId, "Веб-служба интеграции САПФИР", logInfo.ToString(),
                     ex.ToDiagnosticString());
+                throw;
             }
             finally
             {
