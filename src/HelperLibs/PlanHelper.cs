@@ -522,13 +522,13 @@ namespace crs.Helpers
     public static DrillPlanItem[] GetDrillPlans(CrsContext ctx, [NotNull] IIdentity identity)
     {
       var data = GetDrillPlansQuery(ctx, identity).ToArray();
-      foreach (var plan in data.OrderBy(f => f.PlanDrillType).ThenBy(f => f.PlanTypeName).ThenBy(f => f.PlanName))
+      foreach (var plan in data)
       {
         plan.PlanTypeName = plan.PlanTypeId.GetEnumDisplayName();
         plan.PlanStatusName = plan.PlanStatus.GetEnumDisplayName();
         plan.PlanDrillTypeName = plan.PlanDrillType.GetEnumDisplayName();
       }
-      return data;
+      return data.OrderBy(f => f.PlanDrillType).ThenBy(f => f.PlanTypeName).ThenBy(f => f.PlanName).ToArray();
     }
 
     [NotNull, ItemNotNull]

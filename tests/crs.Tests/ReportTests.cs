@@ -183,6 +183,18 @@ namespace crs.Tests
 				var bytes = CrsБалансПвНпвПоПодрядчикам.CreatePvNpvByContractorsReport(reader, new[] { w1.uidVelnenixGtm }, new DateTime(2020, 1, 1), new DateTime(2020, 2, 1), "en-US");
 				var english = new XSSFWorkbook(new MemoryStream(bytes)).GetSheet("За период");
 				Assert.Equal("January 2020", english.GetRow(0).GetCell(18).StringCellValue);
+
+				// НПВ по вине материнской компании подрядчика считается в строке подрядчика
+				var holding = Guid.NewGuid();
+				ctx.Insert(new REF_company { dbid = holding, name = "Холдинг" });
+				ctx.GetTable<REF_company>().Where(f => f.abbrName == "БК").Set(f => f.uidParent, holding).Update();
+				var byHolding = Guid.NewGuid();
+				ctx.Insert(new wsr_losttime_incident { dbid = byHolding, timeBegin = new DateTime(2020, 1, 16), uidReason = ctx.GetTable<REF_losttime_reason>().Single(f => f.value == "Аварии").dbid, uidCauserCompany = holding, uidCauserCompanyLine = ref_company_line.бурение_скважин });
+				WellInfoTests.Stat(ctx, w1.uidVelnenixGtm, new DateTime(2020, 1, 16), calculation_set.Бурение, 86400, 0, byHolding);
+				Db.Crs().Dispose(); // сброс кеша справочника компаний
+				period = new XSSFWorkbook(new MemoryStream(builder.BuildReport(new ReportBuilderArg { DtMinInclusive = new DateTime(2020, 1, 1), DtMaxExclusive = new DateTime(2020, 3, 1) }).Body)).GetSheet("За период");
+				drilling = Enumerable.Range(2, period.LastRowNum - 1).Select(period.GetRow).Single(f => f.GetCell(9).StringCellValue == "БК");
+				Assert.Equal((1d, 2d), (drilling.GetCell(12).NumericCellValue, drilling.GetCell(14).NumericCellValue));
 			}
 		}
 

@@ -317,7 +317,9 @@ namespace crs.Reports
 
 						
 					var timesNpvGroupByRoot = npvItems.Where(f =>
-						wellContractorLine.uidContractor == f.CauserCompanyId && wellContractorLine.uidLine == f.CauserCompanyLineId).ToArray();
+						wellContractorLine.uidContractor == f.CauserCompanyId && wellContractorLine.uidLine == f.CauserCompanyLineId ||
+						!contractorLines.Any(c => c.uidContractor == f.CauserCompanyId && c.uidLine == f.CauserCompanyLineId) &&
+						contractorLines.First(c => c.uidParent == f.CauserCompanyId) == wellContractorLine).ToArray();
 
 					var j = 11;
 					foreach (var t in headerNpvRoot)

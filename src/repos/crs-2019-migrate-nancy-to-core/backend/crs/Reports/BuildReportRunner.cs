@@ -77,11 +77,11 @@ namespace crs.Reports
 
             var timeNow = DateTime.Now;
             var diff = _lastCheckTime.HasValue ? timeNow - _lastCheckTime.Value : (TimeSpan?) null;
-            _lastCheckTime = DateTime.Now;
 
             // Не выполняем в так часто
             if (diff.HasValue && diff.Value <= _checkInterval)
                 return;
+            _lastCheckTime = DateTime.Now;
 
             if (!Monitor.TryEnter(TimerLocker))
                 return;
