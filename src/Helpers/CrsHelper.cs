@@ -447,18 +447,11 @@ namespace crs.Helpers
         public static KeyedCollection<TKey, TItem> CrsToKeyedCollection<TKey, TItem>(this IEnumerable<TItem> src, Func<TItem, TKey> keySelector)
         {
             var result = new KeyedCollectionEx<TKey, TItem>(keySelector);
-            try
+            foreach (TItem item in src)
             {
-                foreach (TItem item in src)
-                {
-                    result.Add(item);
-                }
-                return result;
+                result.Add(item);
             }
-            catch
-            {
-                throw;
-            }
+            return result;
         }
         /// <summary>
         /// Метод безопасных выборок для <see cref="KeyedCollection{TKey,TItem}"/>

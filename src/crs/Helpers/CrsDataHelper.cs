@@ -251,11 +251,7 @@ namespace crs.Helpers
                 return (int) msgType.Value;
             }
 
-            var items = PersistentLog.ToArray();
-            foreach (var item in items)
-            {
-                PersistentLog.Remove(item);
-            }
+            var items = TakePersistentLog();
 
             ThreadPool.QueueUserWorkItem(
                 f =>
@@ -269,25 +265,35 @@ namespace crs.Helpers
                         CrsHelper.WriteException(Log, e);
                     }
                 },
-                items.Select(f => f.Value).ToArray());
+                items);
 
             return (int) msgType.Value;
         }
 
         public static void FlushDbLog(object state = null)
         {
-            var arr = PersistentLog.ToArray();
-            foreach (var item in arr)
-            {
-                PersistentLog.Remove(item);
-            }
+            var arr = TakePersistentLog();
 
             if (!arr.Any())
             {
                 return;
             }
 
-            FlushDbLog( arr.Select(f => f.Value).ToArray());
+            FlushDbLog( arr);
+        }
+
+        /// <summary>
+        /// Забирает из буфера накопленные события; добавленные после снимка остаются до следующего сброса
+        /// </summary>
+        private static LogStruct[] TakePersistentLog()
+        {
+            var items = PersistentLog.ToArray();
+            foreach (var item in items)
+            {
+                PersistentLog.Remove(item);
+            }
+
+            return items.Select(f => f.Value).ToArray();
         }
 
         private static void FlushDbLog(LogStruct[] arr)
