@@ -19,7 +19,7 @@ namespace crs.Tests
 			var dir = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(dir, "crs.slnx")))
 				dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-			var script = Path.Combine(dir, "src", "source", "Crs.Db", "Schema", "create-db.sh");
+			var script = Path.Combine(dir, "src", "Crs.Db", "Schema", "create-db.sh");
 			var database = new System.Data.Common.DbConnectionStringBuilder
 			{
 				ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings[DataContextFactory.CrsConnectionStringName].ConnectionString

@@ -1,5 +1,5 @@
 -- Схема базы данных CRS для PostgreSQL: наряд-заказы (просьбники) скважин
--- (сущности src/source/Crs.Db/NarZakaz.cs, разбор и загрузка: crs.Helpers.NzHelper). Выполняется после core.sql и drillplan.sql.
+-- (сущности src/Crs.Db/NarZakaz.cs, разбор и загрузка: crs.Helpers.NzHelper). Выполняется после core.sql и drillplan.sql.
 -- На скважины наряд-заказа ссылаются CRS_ref_well."uidNarZakazWell" и CRS_velnenix_well."uidNarZakazWell" (без внешнего ключа:
 -- NzHelper.DeleteNarZakaz обнуляет ссылку справочника скважин сам).
 

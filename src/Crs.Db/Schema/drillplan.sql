@@ -1,4 +1,4 @@
--- Схема базы данных CRS для PostgreSQL: планы бурения (сущности src/source/Crs.Db/DrillPlan.cs).
+-- Схема базы данных CRS для PostgreSQL: планы бурения (сущности src/Crs.Db/DrillPlan.cs).
 -- Выполняется после core.sql.
 
 -- Планы бурения. Документ плана - XML crs.model.DrillPlanEditor.Plan.DrillPlanDatas в "dataContent".

@@ -1,6 +1,6 @@
 -- Схема базы данных CRS для PostgreSQL: интеграция с SAP (проводки, договоры, поставщики, СПП, наборы затрат),
 -- СЭД Lotus (договоры), НСИ и OIS Production. Выполняется после core.sql (нужна таблица "CRS_velnenix_well").
--- Имена таблиц и столбцов — как у классов и свойств Crs.Db (src/source/Crs.Db/Sap.cs, Integration/Nsi.cs, Integration/Ois.cs).
+-- Имена таблиц и столбцов — как у классов и свойств Crs.Db (src/Crs.Db/Sap.cs, Integration/Nsi.cs, Integration/Ois.cs).
 
 create table "CRS_SapTransaction" (
   "WorkBreakdownStructure" text,

@@ -1,6 +1,6 @@
 -- Схема базы данных CRS для PostgreSQL: структура компании и расположение скважин (представления v_*, данные
 -- системы графиков буровых cdng_*), очередь уведомлений UDP_SYS
--- (сущности src/source/Crs.Db/CompanyStructure.cs, Notification.cs). Выполняется после core.sql.
+-- (сущности src/Crs.Db/CompanyStructure.cs, Notification.cs). Выполняется после core.sql.
 -- Виды объектов структуры - константы Crs.Db.v_company_structure:
 --   company      10830b99-f298-4c99-ad7d-9d4ea6fe2d93    Field        8b220287-2a60-461e-834c-6a09052514b0
 --   OilField     50b277dd-d2f8-45a9-8165-7b19e3016731    well_cluster 563a4864-5ee3-4bab-98ba-000667a90761
@@ -175,7 +175,7 @@ create table "udp_Notification" (
   primary key ("dbid")
 );
 
--- CMS: профили сотрудников компаний и карточки компаний (сущности src/source/Crs.Db/Integration/Cms.cs,
+-- CMS: профили сотрудников компаний и карточки компаний (сущности src/Crs.Db/Integration/Cms.cs,
 -- читает Crs.Db.Integration.CmsHelper) -------------------------------------------------------------
 
 -- Профили сотрудников (заявки на доступ), выданные оператору (RefOperator.СМБ: 3f0c8d52-7b1e-4a36-9e54-2c9a61d7b0e8)
