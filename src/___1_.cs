@@ -76,11 +76,11 @@ namespace crs.Helpers
                 #region WellInfo calculation
                 var phys1Wells =
                     allWells
-                        .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys1)
+                        .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Gs)
                         .ToArray();
                 var phys2Wells =
                     allWells
-                        .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys2)
+                        .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Nns)
                         .ToArray();
 
                 var totalResult = WellInfoCalculator
@@ -206,14 +206,14 @@ namespace crs.Helpers
                             case "penetrationGs":
                             case "drillingDurationGs":
                                 {
-                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys1).ToArray();
+                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Gs).ToArray();
                                     goto case "npv";
                                 }
                             case "ropNns":
                             case "penetrationNns":
                             case "drillingDurationNns":
                                 {
-                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys2).ToArray();
+                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Nns).ToArray();
                                     goto case "npv";
                                 }
                             case "explorationDuration":
@@ -227,23 +227,23 @@ namespace crs.Helpers
                             case "explorationDurationGs":
                             case "testingDurationGs":
                                 {
-                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys1).ToArray();
+                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Gs).ToArray();
                                     goto case "npv";
                                 }
                             case "explorationDurationNns":
                             case "testingDurationNns":
                                 {
-                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys2).ToArray();
+                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Nns).ToArray();
                                     goto case "npv";
                                 }
                             case "buildingDurationGs":
                                 {
-                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys1).ToArray();
+                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Gs).ToArray();
                                     goto case "npv";
                                 }
                             case "buildingDurationNns":
                                 {
-                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys2).ToArray();
+                                    tupleWells = tupleWells.Where(f => f.Dn7WellType == Dn7WellTypeEnum.Nns).ToArray();
                                     goto case "npv";
                                 }
                             case "enteredWells":
@@ -301,7 +301,7 @@ namespace crs.Helpers
                                         var planTotalExplDurationTs = TimeSpan.FromSeconds(objPlanedWells.Sum(f => f.ExplorationDuration));
                                         var planDistinctWellCount = objPlanedWells.Select(f => f.PlannedWellId).Distinct().Count();
 
-                                        var planGsWells = objPlanedWells.Where(f => f.WellType == Dn7WellTypeEnum.Phys1).ToArray();
+                                        var planGsWells = objPlanedWells.Where(f => f.WellType == Dn7WellTypeEnum.Gs).ToArray();
                                         var planGsTotalP = planGsWells.Sum(f => f.Penetration);
                                         // ReSharper disable once NotAccessedVariable
                                         var planGsTotalVmrTs = TimeSpan.FromSeconds(planGsWells.Sum(f => f.VmrDuration));
@@ -311,7 +311,7 @@ namespace crs.Helpers
                                         var planGsTotalExplDurationTs = TimeSpan.FromSeconds(planGsWells.Sum(f => f.ExplorationDuration));
                                         var planGsDistinctWellCount = planGsWells.Select(f => f.PlannedWellId).Distinct().Count();
 
-                                        var planNnsWells = objPlanedWells.Where(f => f.WellType == Dn7WellTypeEnum.Phys2).ToArray();
+                                        var planNnsWells = objPlanedWells.Where(f => f.WellType == Dn7WellTypeEnum.Nns).ToArray();
                                         var planNnsTotalP = planNnsWells.Sum(f => f.Penetration);
                                         // ReSharper disable once NotAccessedVariable
                                         var planNnsTotalVmrTs = TimeSpan.FromSeconds(planNnsWells.Sum(f => f.VmrDuration));
@@ -926,7 +926,7 @@ namespace crs.Helpers
                             .ToArray();
                     var gsDrillContractors =
                         allWells
-                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys1)
+                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Gs)
                             .GroupBy(f => new
                             {
                                 f.DrillCompanyId,
@@ -938,7 +938,7 @@ namespace crs.Helpers
                             .ToArray();
                     var nnsDrillContractors =
                         allWells
-                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys2)
+                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Nns)
                             .GroupBy(f => new
                             {
                                 f.DrillCompanyId,
@@ -960,7 +960,7 @@ namespace crs.Helpers
                             .ToArray();
                     var gsExplContractors =
                         allWells
-                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys1)
+                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Gs)
                             .GroupBy(f => new
                             {
                                 ExplorationCompanyName = (f.ExplorationCompanyName ?? "").Trim(),
@@ -971,7 +971,7 @@ namespace crs.Helpers
                             .ToArray();
                     var nnsExplContractors =
                         allWells
-                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Phys2)
+                            .Where(f => f.Dn7WellType == Dn7WellTypeEnum.Nns)
                             .GroupBy(f => new
                             {
                                 ExplorationCompanyName = (f.ExplorationCompanyName ?? "").Trim(),

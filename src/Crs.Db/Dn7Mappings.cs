@@ -10,7 +10,7 @@ namespace Crs.Db
   /// </summary>
   public static class Dn7Mappings
   {
-    public static readonly IDictionary<int, IDictionary<int, string>> CrsDcn7TypeMap = new Dictionary<int, IDictionary<int, string>>
+    public static readonly IDictionary<int, IDictionary<int, string>> CrsDn7TypeMap = new Dictionary<int, IDictionary<int, string>>
     {
       [(int) Dn7WellTypeEnum.Gs] = Create(Dn7WellTypeEnum.Gs, Enum.GetValues(typeof(Dn7GsEnum)).Cast<Dn7GsEnum>().ToDictionary(f => (int) f, f => f.GetEnumDisplayName())),
       [(int) Dn7WellTypeEnum.Nns] = Create(Dn7WellTypeEnum.Nns, Enum.GetValues(typeof(Dn7NnsEnum)).Cast<Dn7NnsEnum>().Where(f => f != Dn7NnsEnum.None).ToDictionary(f => (int) f, f => f.GetEnumDisplayName())),

@@ -41,22 +41,9 @@ namespace Crs.Db
   {
     [Display(Name = "Горизонтальная", ShortName = "ГС")]
     Gs = 1,
-    Phys1 = Gs,
-    Гс = Gs,
-    ГС = Gs,
-    Горизонтальная = Gs,
-    ВертикальнаяОнш = Gs,
-    DrillingGas = Gs,
-    Нефтегазовая = Gs,
-    Dev = Gs,
 
     [Display(Name = "Наклонно-направленная", ShortName = "ННС")]
     Nns = 2,
-    Phys2 = Nns,
-    Ннс = Nns,
-    ННС = Nns,
-    Наклонно_направленная = Nns,
-    Search = Nns,
   }
 
   /// <summary>
@@ -115,7 +102,7 @@ namespace Crs.Db
     [Display(Name = "Венд")]
     Vends = 4,
     [Display(Name = "Юра")]
-    OrUra = 5,
+    Yura = 5,
     [Display(Name = "Баженовская свита")]
     Bazen = 6,
     [Display(Name = "Палеозой")]

@@ -294,7 +294,7 @@ namespace Crs.Db
   public class TblSapCalculationSet : ITblBase
   {
     /// <summary>Стоимость строительства скважины: все наборы (строки в таблице нет)</summary>
-    public static readonly Guid СтроительствоСксважины = new Guid("3C7A2E10-5B1D-4E8F-A9C0-7D2B6E4F1A00");
+    public static readonly Guid СтроительствоСкважины = new Guid("3C7A2E10-5B1D-4E8F-A9C0-7D2B6E4F1A00");
     /// <summary>Затраты без категории: «Прочие» / «Нераспределено» (строки в таблице нет)</summary>
     public static readonly Guid СтроительствоСкважиныПрочие = new Guid("3C7A2E10-5B1D-4E8F-A9C0-7D2B6E4F1A01");
 

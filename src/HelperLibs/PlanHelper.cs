@@ -564,7 +564,7 @@ namespace crs.Helpers
           goto case ParameterOut.ObjectGroupModeEnum.Всего;
         case ParameterOut.ObjectGroupModeEnum.ТипСкважины:
           planData = planData
-            .Where(f => (f.WellType == Dn7WellTypeEnum.Нефтегазовая
+            .Where(f => (f.WellType == Dn7WellTypeEnum.Gs
                 ? ((Dn7GsEnum)f.Dn7Subtype).ToString()
                 : ((Dn7NnsEnum)f.Dn7Subtype).ToString()) == objKeyId)
             .ToArray();

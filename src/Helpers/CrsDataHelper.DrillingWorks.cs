@@ -45,7 +45,7 @@ namespace crs.Helpers
 			{
 				var iPartWells = 0;
 				var partWellId = partWells[iPartWells];
-				var lastPartWell = worksMerged.LastOrDefault(); // find dirilling-work (well is exists, but not drill'ed yet)
+				var lastWorksGroup = worksMerged.LastOrDefault(); // find dirilling-work (well is exists, but not drill'ed yet)
 				foreach (var worksGroup in worksMerged)
 				{
 					if (iPartWells <= partWells.Count - 1)
@@ -66,7 +66,7 @@ namespace crs.Helpers
 
 					result.VelnenixWorks.Add(planWork);
 
-					if (worksGroup == lastPartWell)
+					if (worksGroup == lastWorksGroup)
 					{
 						if (firstWork?.DrillBeginActual != null && (firstWork == null || firstWork.DrillEndActual == null))
 						{

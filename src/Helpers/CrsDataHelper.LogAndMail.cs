@@ -117,7 +117,7 @@ namespace crs.Helpers
 		{
 			using (CrsContext ctx = new CrsContext())
 			{
-				using (CrsContext udpcContent = new CrsContext(UdpContext.Settings.ConnectionStrings.DB_UdpSys.ProviderName, UdpContext.Settings.ConnectionStrings.DB_UdpSys.BaseConnectionString))
+				using (CrsContext udpContext = new CrsContext(UdpContext.Settings.ConnectionStrings.DB_UdpSys.ProviderName, UdpContext.Settings.ConnectionStrings.DB_UdpSys.BaseConnectionString))
 				{
 
 					var locationCaption = ctx.v_well_WellByRigSchedule.FirstOrDefault(f => f.idWell == uidLocation)
@@ -151,7 +151,7 @@ namespace crs.Helpers
 									uidInsertUser = appCfg.Настройки.uidCurrentUser
 								};
 
-								udpcContent.InsertWithIdentity(LocationInterval_notify);
+								udpContext.InsertWithIdentity(LocationInterval_notify);
 							}
 
 							var jobject_aid = new jobject_aid()
@@ -164,7 +164,7 @@ namespace crs.Helpers
 								,
 								DateTimeEnd = datetEnd
 							};
-							udpcContent.InsertWithIdentity(jobject_aid);
+							udpContext.InsertWithIdentity(jobject_aid);
 						}
 					}
 				}

@@ -14,14 +14,14 @@ namespace crs.Helpers
 {
     public static partial class CrsDataHelper
     {
-        public static void AfterLoadProcessing(DrillPlanDatas data, IEnumerable<CrsRefWellPlanAuxData> refWellPlanAudDataItems)
+        public static void AfterLoadProcessing(DrillPlanDatas data, IEnumerable<CrsRefWellPlanAuxData> refWellPlanAuxDataItems)
         {
             if (data == null)
             {
                 throw new ArgumentNullException(nameof(data));
             }
 
-            data.DrillWell.Join(refWellPlanAudDataItems, planWell => planWell.Id, refWell => refWell.Dbid, (planWell, refWell) => new { planWell, refWell }).ToList().ForEach(i =>
+            data.DrillWell.Join(refWellPlanAuxDataItems, planWell => planWell.Id, refWell => refWell.Dbid, (planWell, refWell) => new { planWell, refWell }).ToList().ForEach(i =>
             {
                 i.planWell.VelnenixWellId = i.refWell.UidWSWell;
             });

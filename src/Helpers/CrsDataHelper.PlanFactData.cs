@@ -119,7 +119,7 @@ namespace crs.Helpers
 
             //Теоретически, операций получается не особо много... тысячи десятки... Поэтому вся нижележащая конструкция терпима по скорости, однако при увеличении количества операций - может занимать порядочное время.
             //верхнеуровневые
-            var getWellBalanceDataItems = 
+            var factOperations = 
                 ctx
                 .GetWellBalanceDataItems(velnenixWells)
                 .ToLookup(i => i.UidVelnenixGtm);
@@ -131,7 +131,7 @@ namespace crs.Helpers
                 var penetrationStats = new List<VelnenixPenetrationStat>();
                 foreach (var drillWell in res.DrillWell.Where(i => i.VelnenixWellId != null))
                 {
-                    var factWork = ProcessDrilling(getWellBalanceDataItems, res, penetrationStats, drillWell);
+                    var factWork = ProcessDrilling(factOperations, res, penetrationStats, drillWell);
 
                     OtherWorks(res, drillWell, factWork);
                 }

@@ -27,7 +27,7 @@ namespace crs.Helpers
 			if (logBuilder != null)
 			{
 				var q = from f in ctx.CRS_document2object where f.uidDocument == key select f;
-				var uidDocType = q.Join(
+				var docTypeName = q.Join(
 					ctx.CRS_doc_object,
 					d2o => d2o.uidDocument,
 					d => d.dbid,
@@ -36,7 +36,7 @@ namespace crs.Helpers
 						h => h.d.uidDocType,
 						rdt => rdt.dbid,
 						(h, rdt) => rdt.value).FirstOrDefault();
-				logBuilder.AppendFormat("Удаление документа {0}", uidDocType);
+				logBuilder.AppendFormat("Удаление документа {0}", docTypeName);
 				var wellId = (from f in ctx.CRS_document2object where f.uidDocument == key select f.uidObject).FirstOrDefault();
 				var well = GetWellPathName(ctx, new[] { wellId }).FirstOrDefault();
 				if (well != null)
@@ -58,11 +58,11 @@ namespace crs.Helpers
 
 			ctx.CommitTransaction();
 
-			var docId = Path.Combine(PsdRoot, key.ToString("B"));
+			var docFolder = Path.Combine(PsdRoot, key.ToString("B"));
 
-			if (Directory.Exists(docId))
+			if (Directory.Exists(docFolder))
 			{
-				FileSystem.DeleteDirectory(docId, DeleteDirectoryOption.DeleteAllContents);
+				FileSystem.DeleteDirectory(docFolder, DeleteDirectoryOption.DeleteAllContents);
 			}
 		}
 
@@ -362,8 +362,8 @@ namespace crs.Helpers
 
 		public static bool IsDeveloper(this IIdentity identity)
 		{
-			string[] developrLogin = new[] { "DEV-WORKSTATION", "dev_user" };
-			return identity.IsAuthenticated && developrLogin.Any(f => identity.Name.IndexOf(f, 0, StringComparison.InvariantCultureIgnoreCase) >= 0);
+			string[] developerLogins = new[] { "DEV-WORKSTATION", "dev_user" };
+			return identity.IsAuthenticated && developerLogins.Any(f => identity.Name.IndexOf(f, 0, StringComparison.InvariantCultureIgnoreCase) >= 0);
 		}
 
 		internal static IEnumerable<WellInfo> FilterByRoles(this IEnumerable<WellInfo> src, IIdentity identity)

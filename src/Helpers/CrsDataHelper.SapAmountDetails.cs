@@ -89,9 +89,9 @@ namespace crs.Helpers
 
 					prevSpp = sppMap.CrsGetValueOrDefault(f.PrevSapSPP ?? "");
 
-					f.Dn7TypeName = Dn7Mappings.CrsDcn7TypeMap.CrsGetValueOrDefault(f.Dn7Type ?? 0)?.CrsGetValueOrDefault(f.Dn7SubType ?? 0);
+					f.Dn7TypeName = Dn7Mappings.CrsDn7TypeMap.CrsGetValueOrDefault(f.Dn7Type ?? 0)?.CrsGetValueOrDefault(f.Dn7SubType ?? 0);
 
-					f.Dn7SubTypeName = Dn7Mappings.CrsDcn7TypeMap.CrsGetValueOrDefault(f.Dn7Type ?? 0)?.CrsGetValueOrDefault(0);
+					f.Dn7SubTypeName = Dn7Mappings.CrsDn7TypeMap.CrsGetValueOrDefault(f.Dn7Type ?? 0)?.CrsGetValueOrDefault(0);
 
 					if (f.Dn7Type == null)
 						f.Dn7TypeName = null;

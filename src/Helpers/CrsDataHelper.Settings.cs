@@ -99,7 +99,7 @@ namespace crs.Helpers
         {
             Log = LogManager.GetCurrentClassLogger();
             LazyUdpDbName = new Lazy<string>(() => GetDatabaseName(SysDefaultConnectionStringName));
-            LazyPersistentDictionary = new Lazy<IDictionary<DateTime, LogStruct>>(CreatePersisentLog);
+            LazyPersistentDictionary = new Lazy<IDictionary<DateTime, LogStruct>>(CreatePersistentLog);
             LazyIncidentIds = new Lazy<Guid[]>(GetIncidentIds);
             LazyProjectDzos = new Lazy<Tuple<Guid, string>[]>(ParseProjectDzos);
             LazyRootCompany = new Lazy<Guid>(GetRootCompany);
@@ -286,12 +286,12 @@ namespace crs.Helpers
         /// <param name="companies"></param>
         public static IDictionary<Guid, Tuple<Guid, string>> CreateCompany2RootMap(this IEnumerable<REF_v_company> companies)
         {
-            var uids = companies.ToArray();
-            foreach (var company in uids.Where(company => company.dbid == company.uidParent))
+            var companyArray = companies.ToArray();
+            foreach (var company in companyArray.Where(company => company.dbid == company.uidParent))
             {
                 company.uidParent = null;
             }
-            var all = uids.ToDictionary(f => f.dbid);
+            var all = companyArray.ToDictionary(f => f.dbid);
             var result = new Dictionary<Guid, Tuple<Guid, string>>();
             foreach (var i in all)
             {

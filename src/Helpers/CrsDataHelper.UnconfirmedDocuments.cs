@@ -67,7 +67,7 @@ namespace crs.Helpers
                 var velnenix = GetTblVelnenixWellFromCache(db, identity).ToDictionary(f => f.VelnenixGtmId);
                 var sapSets = CrsGetTableFromCache<Guid, TblSapCalculationSet>(db, f => f.dbid, false, null);
                 // group by
-                var sapravki = (
+                var spravki = (
                         from o in joined
                         let name = GetCostCategoryName(sapSets, o.calculatedCategory, o.calculatedSubCategory)
                         select new
@@ -95,7 +95,7 @@ namespace crs.Helpers
                             WellId = f.WellId,
                         }).Select(g =>
                         {
-                            var spss = new SpravkaONachslenii
+                            var spravka = new SpravkaONachslenii
                             {
                                 SapDzoCode = g.Key.DzoCode,
                                 UidSet = g.Key.UidSet,
@@ -110,17 +110,17 @@ namespace crs.Helpers
                             var infoVelnenix = CrsHelper.CrsGetValueOrDefault(velnenix, g.Key.WellId, null);
                             if (infoVelnenix != null)
                             {
-                                spss.DzoName = infoVelnenix.DzoShortName;
-                                spss.LocalityName = infoVelnenix.LocalityName;
-                                spss.ClusterName = infoVelnenix.ClusterName;
-                                spss.WellName = infoVelnenix.WellName;
-                                spss.WellId = g.Key.WellId;
+                                spravka.DzoName = infoVelnenix.DzoShortName;
+                                spravka.LocalityName = infoVelnenix.LocalityName;
+                                spravka.ClusterName = infoVelnenix.ClusterName;
+                                spravka.WellName = infoVelnenix.WellName;
+                                spravka.WellId = g.Key.WellId;
                             }
-                            return spss;
+                            return spravka;
                         })
                     .Where(f => f != null && f.Ammount > 0d && FloatHelper.IsZero(f.Ammount) == false);
 
-                return sapravki.ToArray();
+                return spravki.ToArray();
             }
         }
     }

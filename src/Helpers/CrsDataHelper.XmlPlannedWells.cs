@@ -74,7 +74,7 @@ namespace crs.Helpers
                 var clusterPartMap = data.ClusterPartMap;
                 var fieldMap = data.FieldMap;
                 var drillcMap = data.RefContractorDrilling.ToDictionary(f => f.Id, f => f.Name);
-                var completemap = data.RefContractorCompletion.ToDictionary(f => f.Id, f => f.Name);
+                var completeMap = data.RefContractorCompletion.ToDictionary(f => f.Id, f => f.Name);
                 var dBrigadeMap = data.RefBrigadeDrilling.ToDictionary(f => f.Id, f => f.Name);
                 var completeBrigadeMap = data.RefBrigadeCompletion.ToDictionary(f => f.Id, f => f.Name);
                 var drillStatistics = data.DrillStatistic;
@@ -86,7 +86,7 @@ namespace crs.Helpers
                     gtmStatistic = data.CreateDrillPlanStatistics().ToLookup(f => f.PartWellId);
                 }
 
-                var movmentMap =
+                var movementMap =
                     data.RefMovement.DistinctBy(f => f.Id)
                         .ToDictionary(f => f.Id, f => f.Distance);
 
@@ -105,15 +105,15 @@ namespace crs.Helpers
                             actualVelnenixWell= data.WellMap.GetValueOrDefault(dpw.WellId)?.VelnenixWellId
                         });
 
-                var drillPlanpPartWellsWithoutActualVelnenixWellIdArray =  drillPlanPartWellsWithoutActualVelnenixWellIdQuery
+                var drillPlanPartWellsWithoutActualVelnenixWellIdList =  drillPlanPartWellsWithoutActualVelnenixWellIdQuery
                     .Where(f=>!f.actualVelnenixWell.HasValue)
                     .ToArray()
                     .Select(f=> new Tuple<Guid,Guid,Guid?,bool>(f.ID,f.WellId,f.actualVelnenixWell,false))
                     .ToList();
 
-                var zeroDrillWells = drillPlanpPartWellsWithoutActualVelnenixWellIdArray.Select(f => f.Item2).ToArray();
+                var zeroDrillWells = drillPlanPartWellsWithoutActualVelnenixWellIdList.Select(f => f.Item2).ToArray();
 
-                if (drillPlanpPartWellsWithoutActualVelnenixWellIdArray.Any())
+                if (drillPlanPartWellsWithoutActualVelnenixWellIdList.Any())
                 {
                     var allDrillPlans = CrsPlanHelperEx.GetDrillPlans(ctx,identity);
                     var drillPlans = allDrillPlans
@@ -131,8 +131,8 @@ namespace crs.Helpers
 
                         if (nextDrillPlanArray.Any())
                         {
-                            var nextDtIds = nextDrillPlanArray.Select(x => x.PlanId);
-                            var nextPlan = ctx.CRS_v_drill_plan.Where(x => nextDtIds.Contains(x.dbid));
+                            var nextPlanIds = nextDrillPlanArray.Select(x => x.PlanId);
+                            var nextPlan = ctx.CRS_v_drill_plan.Where(x => nextPlanIds.Contains(x.dbid));
 
                             var nextPlanDatas = ReadDrillPlanDatasWithFactDataMass(ctx, nextPlan, identity, refWellData);
 
@@ -142,7 +142,7 @@ namespace crs.Helpers
 
                                 var nextData = nextPlanDatas.Single(x => x.PlanId == nextPlanArrayElement.PlanId);
 
-                                var dict = nextData.DrillWell
+                                var links = nextData.DrillWell
                                     .Join(
                                         nextData.DrillPartWell,
                                         w => w.Id,
@@ -153,16 +153,16 @@ namespace crs.Helpers
                                         new Tuple<Guid, Guid, Guid?>(a.w.Id, a.w.PrevPlanWellId.Value, nextData.WellMap.GetValueOrDefault(a.prtW.WellId)?.VelnenixWellId))
                                     .ToArray();
 
-                                for (var i1 = 0; i1 < dict.Length; i1++)
+                                for (var i1 = 0; i1 < links.Length; i1++)
                                 {
-                                    var linkVal = dict[i1];
-                                    var item = drillPlanpPartWellsWithoutActualVelnenixWellIdArray
+                                    var linkVal = links[i1];
+                                    var item = drillPlanPartWellsWithoutActualVelnenixWellIdList
                                         .FirstOrDefault(f => f.Item2 == linkVal.Item2 && !f.Item4);
                                     if(item!=null)
                                     {
                                         var value = new Tuple<Guid, Guid, Guid?, bool>(item.Item1, linkVal.Item1, linkVal.Item3, linkVal.Item3.HasValue);
-                                        drillPlanpPartWellsWithoutActualVelnenixWellIdArray.Remove(item);
-                                        drillPlanpPartWellsWithoutActualVelnenixWellIdArray.Add(value);
+                                        drillPlanPartWellsWithoutActualVelnenixWellIdList.Remove(item);
+                                        drillPlanPartWellsWithoutActualVelnenixWellIdList.Add(value);
                                     }
                                 }
                             }
@@ -170,7 +170,7 @@ namespace crs.Helpers
                     }
                 }
 
-                var yearWells = drillPlanpPartWellsWithoutActualVelnenixWellIdArray
+                var yearWells = drillPlanPartWellsWithoutActualVelnenixWellIdList
                         .Select(f => new { ID = f.Item1, ActualWell = f.Item3 })
                         .DistinctBy(f => f.ID).ToDictionary(f => f.ID);
 
@@ -263,7 +263,7 @@ namespace crs.Helpers
                     plannedWellInfo.DrillCompanyId = clusterPart.ContractorDrillingId;
                     plannedWellInfo.DrillCompanyName = drillcMap.GetValueOrDefault(clusterPart.ContractorDrillingId ?? Guid.Empty);
                     plannedWellInfo.DrillBrigade = dBrigadeMap.GetValueOrDefault(clusterPart.BrigadeDrillingId ?? Guid.Empty);
-                    plannedWellInfo.OsvContractor = completemap.GetValueOrDefault(clusterPart.ContractorCompletionId ?? Guid.Empty);
+                    plannedWellInfo.OsvContractor = completeMap.GetValueOrDefault(clusterPart.ContractorCompletionId ?? Guid.Empty);
                     plannedWellInfo.OsvBrigade = completeBrigadeMap.GetValueOrDefault(clusterPart.BrigadeCompletionId ?? Guid.Empty);
 
                     plannedWellInfo.DpGeoTarget = gtm.Item.FormationId;
@@ -299,13 +299,13 @@ namespace crs.Helpers
                             CrsHelper.WriteEntry(Log,JsonHelper.FormatJson(refWellKind));
                         }
                         
-                        plannedWellInfo.Dn7WellType = refWellKind.IsGs || refWellKind.IsMz ? Dn7WellTypeEnum.Dev : Dn7WellTypeEnum.Search;
+                        plannedWellInfo.Dn7WellType = refWellKind.IsGs || refWellKind.IsMz ? Dn7WellTypeEnum.Gs : Dn7WellTypeEnum.Nns;
                         var wellType = plannedWellInfo.Dn7WellType;
 
                         var geoTarget = GeoTargetEnum.Vends;
                         if (gtm.Item.FormationId == GeoTarget.Yura)
                         {
-                            geoTarget = GeoTargetEnum.OrUra;
+                            geoTarget = GeoTargetEnum.Yura;
                         }
                         else if (gtm.Item.FormationId == GeoTarget.Bazen)
                         {
@@ -336,7 +336,7 @@ namespace crs.Helpers
                         BeginDate = f.BeginDate.Value,
                         EndDate = f.EndDate.Value,
                         WorkName = f.Kind.ToString(),
-                        Movement = f.Kind == DrillPlanWorkKind.MovementTurnKey ? movmentMap.GetValueOrDefault(well.MovementId ?? Guid.Empty) : null,
+                        Movement = f.Kind == DrillPlanWorkKind.MovementTurnKey ? movementMap.GetValueOrDefault(well.MovementId ?? Guid.Empty) : null,
                         Metrage = f.Kind == DrillPlanWorkKind.DrillClusterWell ? f.Metrage : null
                     }).OrderBy(f => f.BeginDate).ToList();
 
@@ -452,15 +452,15 @@ namespace crs.Helpers
 
                     if (firstWork != null)
                     {
-                        var сommissionYear = firstWork.BeginDate.Year;
-                        var сommissionMonth = firstWork.BeginDate.Month;
+                        var commissionYear = firstWork.BeginDate.Year;
+                        var commissionMonth = firstWork.BeginDate.Month;
 
-                        if (plannedWellInfo.MonthStatItems.All(f => f.Year != сommissionYear || f.Month != сommissionMonth))
+                        if (plannedWellInfo.MonthStatItems.All(f => f.Year != commissionYear || f.Month != commissionMonth))
                         {
                             var statItem = new WellInfo.MonthStatItem()
                             {
-                                Year = сommissionYear,
-                                Month = сommissionMonth,
+                                Year = commissionYear,
+                                Month = commissionMonth,
                                 Penetration = 0.0,
                                 VmrDuration = 0,
                                 DrillingDuration = 0,

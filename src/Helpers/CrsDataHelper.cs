@@ -517,7 +517,7 @@ namespace crs.Helpers
             Modules.Items[id] = name;
         }
 
-        private static IDictionary<DateTime, LogStruct> CreatePersisentLog()
+        private static IDictionary<DateTime, LogStruct> CreatePersistentLog()
         {
             return new ConcurrentDictionary<DateTime, LogStruct>();
         }

@@ -27,7 +27,7 @@ namespace crs.Tests
 			Assert.Equal("Горизонтальная", Dn7WellTypeEnum.Gs.GetEnumDisplayName());
 			Assert.Equal("ГС", Dn7WellTypeEnum.Gs.GetEnumDisplayName(true));
 			// синоним значения берет атрибут первого члена
-			Assert.Equal("ННС", Dn7WellTypeEnum.Phys2.GetEnumDisplayName(true));
+			Assert.Equal("ННС", Dn7WellTypeEnum.Nns.GetEnumDisplayName(true));
 			// без атрибута — имя члена
 			Assert.Equal("Notify", UDSLogAction.Notify.GetEnumDisplayName());
 			Assert.Equal("5", 5.GetEnumDisplayName());

@@ -324,11 +324,11 @@ namespace crs.Tests
 			Assert.Null(other.uidStageKind);
 
 			// "1 первая": ГС, пилот, 8 стадий, 3 колонны; "2": ННС, без пилота, ГРП пусто; "последняя": " пилот", "ГРП 1"
-			Assert.Equal(new[] { Dn7WellTypeEnum.Горизонтальная, Dn7WellTypeEnum.Наклонно_направленная, Dn7WellTypeEnum.Наклонно_направленная }, wells.Select(f => f.GetDn7WellType()).ToArray());
+			Assert.Equal(new[] { Dn7WellTypeEnum.Gs, Dn7WellTypeEnum.Nns, Dn7WellTypeEnum.Nns }, wells.Select(f => f.GetDn7WellType()).ToArray());
 			Assert.Equal(new[] { true, false, true }, wells.Select(f => f.HasPilot()));
 			Assert.Equal(new[] { 8, 0, 1 }, wells.Select(f => f.GrpCount()));
 			Assert.Equal(new[] { 3, 2, 4 }, wells.Select(f => f.CasingCount()));
-			Assert.Equal(Dn7WellTypeEnum.Наклонно_направленная, new TblNarZakazWell().GetDn7WellType());
+			Assert.Equal(Dn7WellTypeEnum.Nns, new TblNarZakazWell().GetDn7WellType());
 			Assert.Equal((false, 0, 0), (new TblNarZakazWell().HasPilot(), new TblNarZakazWell().GrpCount(), new TblNarZakazWell().CasingCount()));
 		}
 	}

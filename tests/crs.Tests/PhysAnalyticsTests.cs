@@ -233,7 +233,7 @@ namespace crs.Tests
 				Assert.All(fin, f => Assert.Equal(new[] { WellStateEnum.InConstruct, WellStateEnum.InProjected }, f.TrendWellStates));
 				// каталог показателей затрат собирается один раз
 				var cost = CrsAnaliticHelperEx.GetCostParameters(user);
-				Assert.Contains(cost, f => f.Id == TblSapCalculationSet.СтроительствоСксважины.ToString().ToUpperInvariant() && f.Hidden);
+				Assert.Contains(cost, f => f.Id == TblSapCalculationSet.СтроительствоСкважины.ToString().ToUpperInvariant() && f.Hidden);
 				Assert.Equal(cost.Select(f => f.Id), CrsAnaliticHelperEx.GetCostParameters(user).Select(f => f.Id));
 
 				// периоды

@@ -225,7 +225,7 @@ namespace crs.Tests
 				// права пользователя
 				Assert.Equal(Sorted(w1), ReportBase.Ids(ctx, reader, t1, t2, WellStateEnum.Drilling, anyEvent: false));
 
-				Assert.Equal("Куст", ReportBase.Dn7Name(Dn7WellTypeEnum.DrillingGas, (int) Dn7GsEnum.Cluster));
+				Assert.Equal("Куст", ReportBase.Dn7Name(Dn7WellTypeEnum.Gs, (int) Dn7GsEnum.Cluster));
 				Assert.Equal("ГРП блок", ReportBase.Dn7Name(Dn7WellTypeEnum.Nns, (int) Dn7NnsEnum.GrpProdBlock));
 				Assert.Null(ReportBase.Dn7Name(Dn7WellTypeEnum.Nns, null));
 			}

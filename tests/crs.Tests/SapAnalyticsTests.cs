@@ -246,7 +246,7 @@ namespace crs.Tests
 					null, ParameterOut.PeriodGroupModeEnum.Period, ParameterOut.ObjectGroupModeEnum.ByBranch, lastParValueOnly: true).ToDictionary(f => f.Parameter);
 
 				// затраты нарастающим итогом до конца периода, млн руб. на скважину (2 скважины)
-				var total = res[Id(TblSapCalculationSet.СтроительствоСксважины)];
+				var total = res[Id(TblSapCalculationSet.СтроительствоСкважины)];
 				Assert.Equal((15d, 1d), (total.TrendValue, total.PrevTrendValue));
 				// план стоимости скважины - по плану бурения, млн руб. на плановую скважину
 				Assert.Equal(16, total.Objects.Single().PlanValue);

@@ -249,7 +249,7 @@ insert into ""CRS_ref_well"" (""dbid"", ""name"", ""uidDrillPlan"", ""uidWSWell"
 				Assert.Equal("V1", agreement.ContractorId);
 				Assert.Equal(new DateTime(2022, 11, 1), agreement.StartDate);
 				// финансы: затраты SAP по скважине, Н-З и строки затрат со ссылкой на Lotus
-				Assert.Equal(2.7, card.FinParameters.Single(f => f.Parameter == TblSapCalculationSet.СтроительствоСксважины.ToString().ToUpperInvariant()).TrendValue, 6);
+				Assert.Equal(2.7, card.FinParameters.Single(f => f.Parameter == TblSapCalculationSet.СтроительствоСкважины.ToString().ToUpperInvariant()).TrendValue, 6);
 				Assert.Equal(25.5, card.FinParameters.Single(f => f.DisplayName == "Н-З: Бурение").TrendValue);
 				Assert.Equal(3, card.BenchItems.Length);
 				Assert.Equal("notes://lotus/ag1", card.BenchItems.First(f => f.ContractId == "4600000001").LotusLink);
@@ -399,7 +399,7 @@ insert into ""CRS_ref_well"" (""dbid"", ""name"", ""uidDrillPlan"", ""uidWSWell"
 				var card = new WellCardItem
 				{
 					Parameters = new[] { "drillingDuration", "explorationDuration", "penetration", "rop" }.Select(f => new ParameterOut { Parameter = f }).ToArray(),
-					FinParameters = new[] { TblSapCalculationSet.СтроительствоСксважины, TblSapCalculationSet.Вмр, TblSapCalculationSet.Бурение, TblSapCalculationSet.Освоение }
+					FinParameters = new[] { TblSapCalculationSet.СтроительствоСкважины, TblSapCalculationSet.Вмр, TblSapCalculationSet.Бурение, TblSapCalculationSet.Освоение }
 						.Select(f => new ParameterOut { Parameter = f.ToString().ToUpperInvariant() }).ToArray(),
 				};
 				ctx.GetPhysPlanParameters(WellCardData.Reader, card, WellCardData.Gtm1);

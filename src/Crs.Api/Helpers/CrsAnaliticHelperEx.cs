@@ -151,8 +151,8 @@ namespace crs.Helpers
 					nameSelector = f => f.WellName;
 					break;
 				case ObjectGroupModeEnum.Dn7:
-					idSelector = f => f.Dn7WellType != Dn7WellTypeEnum.ВертикальнаяОнш ? CrsDataHelper.GetDn7NnsEnum(f).ToString() : CrsDataHelper.GetDn7GsEnum(f).ToString();
-					nameSelector = f => f.Dn7WellType == Dn7WellTypeEnum.ВертикальнаяОнш ? CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7GsEnum(f)) : CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7NnsEnum(f));
+					idSelector = f => f.Dn7WellType != Dn7WellTypeEnum.Gs ? CrsDataHelper.GetDn7NnsEnum(f).ToString() : CrsDataHelper.GetDn7GsEnum(f).ToString();
+					nameSelector = f => f.Dn7WellType == Dn7WellTypeEnum.Gs ? CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7GsEnum(f)) : CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7NnsEnum(f));
 					break;
 				default:
 					throw new ArgumentOutOfRangeException(nameof(objectGroupMode));

@@ -70,12 +70,12 @@ namespace Crs.Db.Cache
     }
   }
 
-  internal class TblVelnenixBaseCangeMonitor<T> : Linq2DbChangeMonitor
+  internal class TblVelnenixBaseChangeMonitor<T> : Linq2DbChangeMonitor
     where T : class, ITblBase
   {
     private readonly DateTime _lastChanged = DateTime.Now;
 
-    public TblVelnenixBaseCangeMonitor(Func<DataConnection> createDataConnectionFn, double timerSpan = 60*1000)
+    public TblVelnenixBaseChangeMonitor(Func<DataConnection> createDataConnectionFn, double timerSpan = 60*1000)
       : base(createDataConnectionFn, timerSpan)
     {
     }

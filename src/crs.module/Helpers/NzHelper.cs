@@ -558,7 +558,7 @@ namespace crs.Helpers
 
         public static Dn7WellTypeEnum GetDn7WellType(this TblNarZakazWell nzWell)
         {
-            return nzWell.sheetWellType.CrsVbLike("гс") ? Dn7WellTypeEnum.Горизонтальная : Dn7WellTypeEnum.Наклонно_направленная;
+            return nzWell.sheetWellType.CrsVbLike("гс") ? Dn7WellTypeEnum.Gs : Dn7WellTypeEnum.Nns;
         }
 
         public static bool HasPilot(this TblNarZakazWell nzWell)

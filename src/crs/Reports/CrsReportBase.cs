@@ -15,7 +15,7 @@ namespace crs.Reports
         {
             if (dn7CodeActual == null) return null;
 
-            return profileType != Dn7WellTypeEnum.DrillingGas
+            return profileType != Dn7WellTypeEnum.Gs
                 ? ((Dn7NnsEnum)dn7CodeActual.Value).GetEnumDisplayName(true)
                 : ((Dn7GsEnum)dn7CodeActual.Value).GetEnumDisplayName(true);
         }

@@ -305,29 +305,29 @@ namespace crs.Helpers
                 {
                     new ChartInfo
                     {
-                        Id = TblSapCalculationSet.СтроительствоСксважины.ToString().ToUpperInvariant(),
-                        SetId = TblSapCalculationSet.СтроительствоСксважины,
+                        Id = TblSapCalculationSet.СтроительствоСкважины.ToString().ToUpperInvariant(),
+                        SetId = TblSapCalculationSet.СтроительствоСкважины,
                         Name = "Стоимость скважины",
                         Order = 0,
                         Parameters = new[]
                         {
                             new ChartParameterInfo
                             {
-                                Id = Dn7WellTypeEnum.Гс + TblSapCalculationSet.СтроительствоСксважины.ToString().ToUpperInvariant(),
+                                Id = Dn7WellTypeEnum.Gs + TblSapCalculationSet.СтроительствоСкважины.ToString().ToUpperInvariant(),
                                 Name = "Стоимость скважины, ГС",
                                 Uom = "млн.руб",
-                                ProfileType = Dn7WellTypeEnum.Гс
+                                ProfileType = Dn7WellTypeEnum.Gs
                             },
                             new ChartParameterInfo
                             {
-                                Id = Dn7WellTypeEnum.Ннс + TblSapCalculationSet.СтроительствоСксважины.ToString().ToUpperInvariant(),
+                                Id = Dn7WellTypeEnum.Nns + TblSapCalculationSet.СтроительствоСкважины.ToString().ToUpperInvariant(),
                                 Name = "Стоимость скважины, ННС",
                                 Uom = "млн.руб",
-                                ProfileType = Dn7WellTypeEnum.Ннс
+                                ProfileType = Dn7WellTypeEnum.Nns
                             },
                             new ChartParameterInfo
                             {
-                                Id = TblSapCalculationSet.СтроительствоСксважины.ToString().ToUpperInvariant(),
+                                Id = TblSapCalculationSet.СтроительствоСкважины.ToString().ToUpperInvariant(),
                                 Name = "Стоимость скважины",
                                 Uom = "млн.руб",
                                 Hidden = true
@@ -351,19 +351,19 @@ namespace crs.Helpers
                         {
                             new ChartParameterInfo
                             {
-                                Id = Dn7WellTypeEnum.Гс + set.dbid.ToString().ToUpperInvariant(),
+                                Id = Dn7WellTypeEnum.Gs + set.dbid.ToString().ToUpperInvariant(),
                                 Name = set.name + ", ГС",
                                 Uom = "млн.руб",
                                 SetsIds = new[] {set.dbid},
-                                ProfileType = Dn7WellTypeEnum.Гс
+                                ProfileType = Dn7WellTypeEnum.Gs
                             },
                             new ChartParameterInfo
                             {
-                                Id = Dn7WellTypeEnum.Ннс + set.dbid.ToString().ToUpperInvariant(),
+                                Id = Dn7WellTypeEnum.Nns + set.dbid.ToString().ToUpperInvariant(),
                                 Name = set.name + ", ННС",
                                 Uom = "млн.руб",
                                 SetsIds = new[] {set.dbid},
-                                ProfileType = Dn7WellTypeEnum.Ннс
+                                ProfileType = Dn7WellTypeEnum.Nns
                             },
                             new ChartParameterInfo
                             {
@@ -389,19 +389,19 @@ namespace crs.Helpers
                         {
                             new ChartParameterInfo
                             {
-                                Id = Dn7WellTypeEnum.Гс + TblSapCalculationSet.СтроительствоСкважиныПрочие.ToString().ToUpperInvariant(),
+                                Id = Dn7WellTypeEnum.Gs + TblSapCalculationSet.СтроительствоСкважиныПрочие.ToString().ToUpperInvariant(),
                                 Name = "Нераспределено, ГС",
                                 Uom = "млн.руб",
                                 SetsIds = new[] {TblSapCalculationSet.СтроительствоСкважиныПрочие},
-                                ProfileType = Dn7WellTypeEnum.Гс
+                                ProfileType = Dn7WellTypeEnum.Gs
                             },
                             new ChartParameterInfo
                             {
-                                Id = Dn7WellTypeEnum.Ннс + TblSapCalculationSet.СтроительствоСкважиныПрочие.ToString().ToUpperInvariant(),
+                                Id = Dn7WellTypeEnum.Nns + TblSapCalculationSet.СтроительствоСкважиныПрочие.ToString().ToUpperInvariant(),
                                 Name = "Нераспределено, ННС",
                                 Uom = "млн.руб",
                                 SetsIds = new[] {TblSapCalculationSet.СтроительствоСкважиныПрочие},
-                                ProfileType = Dn7WellTypeEnum.Ннс
+                                ProfileType = Dn7WellTypeEnum.Nns
                             },
                             new ChartParameterInfo
                             {

@@ -257,7 +257,7 @@ namespace crs.Helpers
 				{
 					double? value = null;
 
-					if (string.Equals(parameter.Parameter, TblSapCalculationSet.СтроительствоСксважины.ToString(), StringComparison.InvariantCultureIgnoreCase))
+					if (string.Equals(parameter.Parameter, TblSapCalculationSet.СтроительствоСкважины.ToString(), StringComparison.InvariantCultureIgnoreCase))
 						value = nzWellItem.sheetTotalCost;
 					if (string.Equals(parameter.Parameter, TblSapCalculationSet.Вмр.ToString(), StringComparison.InvariantCultureIgnoreCase))
 						value = nzWellItem.sheetVmrCost;

@@ -226,10 +226,10 @@ namespace crs.Helpers
                 var dn7SubType = "";
                 switch ((Dn7WellTypeEnum)velnenixWell.profileType)
                 {
-                    case Dn7WellTypeEnum.ГС:
+                    case Dn7WellTypeEnum.Gs:
                         dn7SubType = CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7GsEnum(velnenixWell));
                         break;
-                    case Dn7WellTypeEnum.ННС:
+                    case Dn7WellTypeEnum.Nns:
                         dn7SubType = CrsHelper.GetEnumDisplayName(CrsDataHelper.GetDn7NnsEnum(velnenixWell));
                         break;
                 }
