@@ -3,7 +3,7 @@ using LinqToDB.Data;
 namespace Crs.Db
 {
   /// <summary>
-  /// Подключение к базам CRS и UDP_SYS: BeginTransaction ведет себя как в linq2db, для которого писался код
+  /// Подключение к базам CRS и UDP_SYS: BeginTransaction при незавершенной транзакции начинает новую
   /// </summary>
   public abstract class CrsDataConnection : DataConnection
   {

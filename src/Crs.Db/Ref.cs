@@ -43,8 +43,6 @@ namespace Crs.Db
   /// </summary>
   public class REF_losttime_reason
   {
-    public static readonly Guid АВАРИЯ = Integration.Velnenix.ref_losttime_reason.Аварии;
-
     [PrimaryKey]
     public Guid dbid { get; set; }
     public Guid? uidParent { get; set; }

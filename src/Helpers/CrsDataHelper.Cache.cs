@@ -487,11 +487,9 @@ namespace crs.Helpers {
 
     public static CRS_doc_object GetFsDocumentContent(
       string rootDir, string fileId) {
-      var startDir = rootDir;
-
       using (var md5 = MD5.Create()) {
-        var docFileName = Directory
-          .GetFiles(startDir, "*.*", SearchOption.AllDirectories)
+        return Directory
+          .GetFiles(rootDir, "*.*", SearchOption.AllDirectories)
           .Select(f => new { Id = ComputeHash(md5, f.ToLowerInvariant()), DocName = Path.GetFileNameWithoutExtension(f), FileName = f })
           .Where(f => f.Id == fileId)
           .Select(f => {
@@ -505,7 +503,6 @@ namespace crs.Helpers {
                    };
           })
           .FirstOrDefault();
-        return docFileName;
       }
     }
 
@@ -516,10 +513,9 @@ namespace crs.Helpers {
         return new FsEntry[0];
       }
 
-      var items = ParseDir(dir)
+      return ParseDir(dir)
         .OrderBy(f => f.Name, NaturalStringComparer.Default)
         .ToArray();
-      return items;
     }
 
     private static bool IsInsideFolder(string root, string path) {

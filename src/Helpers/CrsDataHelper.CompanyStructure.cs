@@ -25,7 +25,7 @@ namespace crs.Helpers
 		public static List<model.CompanyStructureItem> GetOilFields(this Crs.Db.CrsContext ctx)
 		{
 			
-			var l = ctx.v_locality_CompanyStructure
+			return ctx.v_locality_CompanyStructure
 				.Where(f => f.isOilField)
 				.OrderBy(f => f.localityName)
 				.Select(f => new model.CompanyStructureItem()
@@ -37,27 +37,21 @@ namespace crs.Helpers
 					dbid = f.uidLocality
 				})
 				.ToList();
-
-			return l;
 		}
 
 		public static IQueryable<IGrouping<Guid, Crs.Db.v_company_structure>> AllClusters(this Crs.Db.CrsContext ctx)
 		{
-			var allClusters = ctx.v_company_structure
+			return ctx.v_company_structure
 				.Where(f => f.isCluster && f.uidType == v_company_structure.well_cluster &&
 				            !f.clusterName.StartsWith("Кусты скважин"))
 				.GroupBy(f => f.uidCluster);
-
-			return allClusters;
 		}
 
 		public static IQueryable<IGrouping<Guid, Crs.Db.v_company_structure>> AllLocalities(this Crs.Db.CrsContext ctx)
 		{
-			var ctxAllLocalities = ctx.v_company_structure
+			return ctx.v_company_structure
 				.Where(w => w.oilField == v_company_structure.OilField)
 				.GroupBy(f => f.uidLocality);
-
-			return ctxAllLocalities;
 		}
 
 		public static List<model.CompanyStructureItem> GetLocalities(this CrsContext ctx)
@@ -118,8 +112,7 @@ namespace crs.Helpers
 					dbid = f.dbid
 				}).ToList();
 
-			return l0
-				.ToList();
+			return l0;
 		}
 
 		public static List<model.CompanyStructureItem> GetWellsInClusters(this CrsContext ctx)
@@ -316,8 +309,6 @@ namespace crs.Helpers
 
 			string uidNonProd = "-0--0--0--0--0";
 			
-			Guid tmpGuid;
-			
 			var validLocationsDbids = ctx.v_Hole_cui
 				.Where(f => f.isComplete && f.isCurrent && f.uidEntity != uidNonProd)
 				.Select(f => f.uidEntity)
@@ -353,7 +344,7 @@ namespace crs.Helpers
 				.Union(validLocationsParentUids2)
 				.Union(validLocationsParentUids3)
 				.Union(validLocationsParentUids4)
-				.Where(f => Guid.TryParse(f, out tmpGuid))
+				.Where(f => Guid.TryParse(f, out _))
 				.Select(f => Guid.Parse(f))
 				.Distinct()
 				.ToList();

@@ -111,7 +111,7 @@ namespace crs.Helpers
 		public static IQueryable<RdDocInfo> GetRdDocsQuery(this CrsContext ctx, IQueryable<Guid> objIdsQuery)
 		{
 			var docs = objIdsQuery == null ? ctx.CRS_document2object : ctx.CRS_document2object.Where(f => objIdsQuery.Contains(f.uidObject));
-			var docs2sanc = docs
+			return docs
 				.Join(ctx.CRS_doc_object, d2O => d2O.uidDocument, d => d.dbid, (d2O, d) => new { d2O, d })
 				.Join(ctx.CRS_doc_sanction, h_ => h_.d.dbid, ds => ds.dbid, (h_, ds) => new RdDocInfo {
 					DocId = h_.d.dbid,
@@ -121,8 +121,6 @@ namespace crs.Helpers
 					DocSize = h_.d.size,
 					DocDate = ds.developmentDate,
 				});
-
-			return docs2sanc;
 		}
 
 		public static Guid? GetCompanyId(this CrsContext ctx, string code)
@@ -142,7 +140,7 @@ namespace crs.Helpers
 		{
 			var psd = GetPsdItemsQuery(ctx, identity, null, uidPsd);
 
-			var items = psd
+			return psd
 				.FilterByRoles(identity, f => f.BranchId) // filter only user's items
 				.Select(f => new PsdOdataItem {
 					objUID = f.DocId,
@@ -185,8 +183,6 @@ namespace crs.Helpers
 					GeoHorizonUids = f.GeoHorizonUids,
 				})
 				.ToArray();
-
-			return items;
 		}
 
 		internal static IEnumerable<EdsItem> GetEdsItems(this CrsContext ctx, IIdentity identity, Guid uidGtm)

@@ -8,7 +8,6 @@ using Crs.Db;
 using LinqToDB;
 using LinqToDB.Common;
 using LinqToDB.Mapping;
-using RPLinqDBDataContext = LinqToDB.Data.DataConnection;
 
 
 namespace crs.Helpers
@@ -42,7 +41,6 @@ namespace crs.Helpers
 						,
 						errText = i.ErrText
 					};
-					;
 
 					//Расчетный SPID (возможно достанется некорректный spid)
 					using (var connection = new Npgsql.NpgsqlConnection(Crs.Db.UdpContext.Settings.ConnectionStrings.DB_UdpSys.BaseConnectionString))
@@ -64,7 +62,7 @@ namespace crs.Helpers
 					log.msgCode = 0;
                     log.repeat = null;
                     
-					var logId = udpsysCtx.InsertWithInt32Identity(log);
+					udpsysCtx.InsertWithInt32Identity(log);
 				}
 				catch (Exception)
 				{
@@ -107,10 +105,9 @@ namespace crs.Helpers
 
 		public static bool SendEmail(string SubjectPartName, string EMailBody)
 		{
-			var ret =
+			return
 				appCfg.SmtpUtils.SendMessage(appCfg.Настройки.smptServerEmailAccount,
 					appCfg.Настройки.smptServerEmailAccount, SubjectPartName, EMailBody);
-			return ret;
 		}
 
 		public static void cdng_LocationInterval_notify(Guid uidLocation, DateTime datetBeg, DateTime? datetEnd, string commandType)

@@ -78,12 +78,11 @@ namespace crs.Helpers
         /// </summary>
         public static Tuple<Guid, string>[] GetOperProfileHosts()
         {
-            List<Tuple<Guid, string>> rows = new List<Tuple<Guid, string>>();
             try
             {
                 using (var db = CrsDataHelper.CreateUdpsysContext())
                 {
-                    var dataset = db
+                    return db
                         .GetTable<udp_Profiles>()
                         .Where(f => f.uidCompany != null && f.Be != null)
                         .Select(f => new { f.uidCompany.Value, f.Be })
@@ -94,7 +93,6 @@ namespace crs.Helpers
                         })
                         .Distinct()
                         .ToArray();
-                    return dataset;
                 }
 
             }
@@ -102,7 +100,7 @@ namespace crs.Helpers
             {
                 Console.WriteLine($"Ошибка при попытке выполнить SELECT к таблице udp_Profiles: {ex.ToDiagnosticString()}");
 
-                return rows.ToArray();
+                return new Tuple<Guid, string>[0];
             }
         }
 

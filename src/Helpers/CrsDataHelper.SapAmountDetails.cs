@@ -40,13 +40,13 @@ namespace crs.Helpers
 			return sapItems
 				.Select(f =>
 				{
-					if (f.VelnenixGtmId != null && velnenixWells.ContainsKey((Guid)f.VelnenixGtmId))
+					if (velnenixWells.ContainsKey(f.VelnenixGtmId))
 					{
-						f.SpgVelnenixIdentity = velnenixWells[(Guid)f.VelnenixGtmId].SpgVelnenixIdentity;
-						f.SpgRank = velnenixWells[(Guid)f.VelnenixGtmId].SpgRank;
-						f.InvestProgName = velnenixWells[(Guid)f.VelnenixGtmId].InvestProgName;
-						f.AreaName = velnenixWells[(Guid)f.VelnenixGtmId].InvestProgArea;
-						f.VelnenixWellName = velnenixWells[(Guid)f.VelnenixGtmId].WellName;
+						f.SpgVelnenixIdentity = velnenixWells[f.VelnenixGtmId].SpgVelnenixIdentity;
+						f.SpgRank = velnenixWells[f.VelnenixGtmId].SpgRank;
+						f.InvestProgName = velnenixWells[f.VelnenixGtmId].InvestProgName;
+						f.AreaName = velnenixWells[f.VelnenixGtmId].InvestProgArea;
+						f.VelnenixWellName = velnenixWells[f.VelnenixGtmId].WellName;
 					}
 
 					var setNames = sapSets.GetCostCategoryName(f.UidSet, f.UidSubSet);
@@ -69,10 +69,10 @@ namespace crs.Helpers
 
 						if (crsSapVendor != null)
 						{
-							f.ContractorAcc = crsSapVendor != null && f.CoCodeId != null &&
+							f.ContractorAcc = f.CoCodeId != null &&
 							                 companyMap.ContainsKey((Guid)f.CoCodeId) &&
 							                 crsSapVendors.Any(c => c.uidVelnenixCompany != null && c.uidVelnenixCompany == companyMap[(Guid)f.CoCodeId].Item1 && c.dt == crsSapVendor.dt)
-								? f.ContractorAcc = sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName
+								? sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName
 								: sapVendors.CrsGetValueOrDefault(crsSapVendor.code)?.VendorName + " [!!! ЗАПИСЬ НЕ АКТУАЛИЗИРОВАНА !!! дата актуальной записи: " + $"{crsSapVendor.dt:dd.MM.yyyy}!!!]";
 						}
 						else
@@ -155,7 +155,7 @@ namespace crs.Helpers
 			IIdentity identity, 
 			params Guid[] wellIds)
 		{
-			BenchItem[] benchItems = ctx
+			return ctx
 				.GetIvSapAmmountBySet(identity, wellIds.CrsToHashSet())
 				.Select(f => new
 				{
@@ -197,8 +197,6 @@ namespace crs.Helpers
 						ContractPriceCurrencyPairsVAT = new PriceCurrencyPair[0],
 					})
 				.ToArray();
-
-			return benchItems;
 		}
 	}
 }

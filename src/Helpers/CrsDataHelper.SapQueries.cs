@@ -179,7 +179,7 @@ namespace crs.Helpers
 
 				var allIdAccidents =
 					//Перебираем дочерние элементы АВАРИИ
-					childs.Where(f => f.dbid == REF_losttime_reason.АВАРИЯ)
+					childs.Where(f => f.dbid == ref_losttime_reason.Аварии)
 					.Flatten(
 						p =>
 						{
@@ -208,12 +208,11 @@ namespace crs.Helpers
 			var profiles = ctx.GetUdpTable<udp_Profiles>()
 				.Where(f => f.uidCompany != null);
 
-			var query =
-				(from p in profiles
-				 join up in ctx.GetUdpTable<udp_UserProfiles>() on p.id equals up.idProfile
-				 join u in users on up.idUser equals u.id
-				 select p);
-			return query;
+			return
+				from p in profiles
+				join up in ctx.GetUdpTable<udp_UserProfiles>() on p.id equals up.idProfile
+				join u in users on up.idUser equals u.id
+				select p;
 		}
 		#endregion
 

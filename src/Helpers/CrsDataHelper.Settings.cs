@@ -435,7 +435,7 @@ namespace crs.Helpers
         /// <param name="wellIds"></param>
         public static string[] GetWellPathName(this CrsContext ctx, params Guid[] wellIds)
         {
-            var wellPathNames =
+            return
                 ctx.CRS_velnenix_well.Where(f => wellIds.Contains(f.uidVelnenixGtm))
                     .Select(
                         f =>
@@ -458,7 +458,6 @@ namespace crs.Helpers
                         return String.Join(", ", q);
                     })
                     .ToArray();
-            return wellPathNames;
         }
     }
 }

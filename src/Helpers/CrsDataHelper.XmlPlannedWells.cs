@@ -243,7 +243,7 @@ namespace crs.Helpers
 
                     plannedWellInfo.DzoShortName = refCompany?.Name;
 
-                    plannedWellInfo.DrillType = dp.uidKind == 3 ? DrillTypeEnum.Exploratory : dp.uidKind == 2 ? DrillTypeEnum.Horizontal : DrillTypeEnum.Directional;
+                    plannedWellInfo.DrillType = dp.uidKind == (int) DrillPlanKind.Exploratory ? DrillTypeEnum.Exploratory : dp.uidKind == (int) DrillPlanKind.Krs ? DrillTypeEnum.Horizontal : DrillTypeEnum.Directional;
 
                     plannedWellInfo.NarZakazWellId = gtm.Item.NzWellId ?? refPlanWellData?.UidNarZakazWell;
 
@@ -276,7 +276,7 @@ namespace crs.Helpers
 
                     plannedWellInfo.ClusterDrillStartDate = clusterPart.DrillingBeginDate;
 
-                    plannedWellInfo.AutonomyOnRoads = (int)cluster.AutonomyOnRoads;
+                    plannedWellInfo.AutonomyOnRoads = cluster.AutonomyOnRoads;
                     plannedWellInfo.AutonomyOnPower = cluster.IsAutonomyElectric;
 
                     plannedWellInfo.DrillWellId = gtm.Item.Id;
@@ -289,7 +289,7 @@ namespace crs.Helpers
                     var refWellKind = data.RefWellKind.FirstOrDefault(f => f.Id == gtm.Item.WellKindId);
                     if (planId == Guid.Parse("68e32700-92cc-4fef-975d-b90862182cd7"))
                     {
-                        CrsHelper.WriteEntry(Log, $"DUMP PLAN");
+                        CrsHelper.WriteEntry(Log, "DUMP PLAN");
                         CrsHelper.WriteEntry(Log, plannedWellInfo.Dn7WellType.GetEnumDisplayName(true));    
                     }
                     if (refWellKind != null)
@@ -415,7 +415,7 @@ namespace crs.Helpers
                     var delay = new List<PlanWellInfo.DelayReason>();
 
                     var coreCount = gtm.Item.CoreCount;
-                    if (coreCount != null && coreCount > 0 && coreCount != null)
+                    if (coreCount != null && coreCount > 0)
                     {
                         if (gtm.Item.CoreDays != null)
                         {
@@ -428,7 +428,7 @@ namespace crs.Helpers
                         }
                     }
 
-                    if (gtm.Item.DrillingGeologicalDays != null && gtm.Item.DrillingGeologicalDays != null)
+                    if (gtm.Item.DrillingGeologicalDays != null)
                     {
                         delay.Add(new PlanWellInfo.DelayReason
                         {

@@ -244,7 +244,7 @@ namespace crs.Helpers
 
             var lastDt = PersistentLog.Keys.Min(f => (DateTime?) f);
             var dt = DateTime.UtcNow;
-            var timeSpan = lastDt.HasValue ? (TimeSpan?) (dt - lastDt.GetValueOrDefault()) : null;
+            var timeSpan = dt - lastDt;
 
             if (cnt <= 25 && timeSpan < TimeSpan.FromSeconds(60))
             {
@@ -329,7 +329,7 @@ namespace crs.Helpers
                     var log = new udp_Log
                     {
                         timeEvent = i.TimeEvent,
-                        idUser = (int?)lookup.CrsGetValueOrDefault(i.NameUser, 0),
+                        idUser = lookup.CrsGetValueOrDefault(i.NameUser, 0),
                         result = i.Result,
                         action = i.Action,
                         idModule = m.id,

@@ -21,7 +21,7 @@ fi
 
 for db in "${@:-crs}"; do
 	crs_psql -d postgres -c "drop database if exists \"$db\" with (force)" -c "create database \"$db\""
-	for f in core sap drillplan card narzakaz company reports; do
+	for f in core sap drillplan card narzakaz company; do
 		if [ -f "$here/$f.sql" ]; then
 			crs_psql -d "$db" -f "$here/$f.sql"
 		fi

@@ -260,7 +260,7 @@ create index "IX_CRS_doc_contract_lotusInnerID" on "CRS_doc_contract" ("lotusInn
 create index "IX_CRS_ois_wellbore_wellId" on "CRS_ois_wellbore" ("wellId");
 
 -- Проводки SAP для аналитики (класс CRS_v_sap_transaction): одна строка на каждую проводку "CRS_SapTransaction",
--- то есть аналитика считает ровно то, что загрузила интеграция. Добавлено:
+-- то есть аналитика считает ровно то, что загрузила интеграция. Сверх столбцов таблицы:
 --   uidVelnenixGtm  — скважина, с которой сопоставлен СПП проводки ("CRS_sap_spp" по коду СПП);
 --   calculatedCategory/calculatedSubCategory — без пустых значений: не разнесенные проводки идут
 --                     в TblSapCalculationSet.СтроительствоСкважиныПрочие;
