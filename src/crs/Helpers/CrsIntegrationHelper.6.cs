@@ -53,7 +53,7 @@ namespace crs.Helpers
                         var eip = array.OrderByDescending(f => GetMembersValuesLength(ta, f))
                             .First();
 
-                        if (array.Any(emt => eip.Attach() != emt.Attach())) {
+                        if (array.Any(emt => eip.ContentKey() != emt.ContentKey())) {
                             var datetimes = array.Select(f => f.TransactionDate.Value.ToShortDateString()).Distinct();
                             var docdatetimes = array.Select(f => f.DocumentDate.Value.ToShortDateString()).Distinct();
 
