@@ -208,8 +208,8 @@ namespace crs.Helpers
             if (string.IsNullOrWhiteSpace(contractId))
                 return "";
 
-            var result = UbnormalAgreementSymbols.Aggregate(contractId, (current, i) => (current ?? "").Replace(i, ""));
-            foreach (var item in UbnormalAgreementSymbols)
+            var result = AbnormalAgreementSymbols.Aggregate(contractId, (current, i) => (current ?? "").Replace(i, ""));
+            foreach (var item in AbnormalAgreementSymbols)
             {
                 result = result.Replace(item + item, item);
             }

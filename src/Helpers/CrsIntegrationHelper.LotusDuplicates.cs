@@ -25,8 +25,8 @@ namespace crs.Helpers
             var sb = new StringBuilder();
             try {
                 using (var db = CrsDataHelper.CreateWellsiteContext(null)) {
-                    var deleteObjects = new List<CRS_doc_object>();
-                    var deleteContracts = new List<CRS_doc_contract>();
+                    var keepObjects = new List<CRS_doc_object>();
+                    var keepContracts = new List<CRS_doc_contract>();
                     var lotusDocumentIds = db.CRS_doc_contract.Where(f => f.lotusDocumentID != null).Select(f => f.lotusDocumentID).
                         GroupBy(f => f).Having(g => g.Count() > 1).Select(g => g.Key).ToArray();
                     if (lotusDocumentIds.Any()) {
@@ -41,16 +41,16 @@ namespace crs.Helpers
                             var keepObj = objs.Single(f => f.dbid == keepDoc.dbid);
                             db.CRS_doc_contract.Where(f => dbids.Contains(f.dbid)).Delete();
                             db.CRS_doc_object.Where(f => dbids.Contains(f.dbid)).Delete();
-                            deleteContracts.Add(keepDoc);
-                            deleteObjects.Add(keepObj);
+                            keepContracts.Add(keepDoc);
+                            keepObjects.Add(keepObj);
                             if (Environment.UserInteractive) {
                                 Console.Write($"{item.Index + 1} of {lotusDocumentIds.Length}");
                                 Console.CursorLeft = 0;
                             }
                         }
-                        foreach (var f in deleteObjects.Split(100))
+                        foreach (var f in keepObjects.Split(100))
                             db.Merge(f);
-                        foreach (var f in deleteContracts.Split(100))
+                        foreach (var f in keepContracts.Split(100))
                             db.Merge(f);
                         sb.AppendLine("Фисация транзакции...");
                         db.CommitTransaction();

@@ -83,9 +83,9 @@ namespace crs.Helpers {
 
 		static void AddUnnamedLocalities(string[] otherLocs, IniFile iniFile, string sectionName, ICollection<string> velnenixLocs) {
 			foreach (var oLoc in otherLocs) {
-				var m2S = TryMap2VelnenixLocalityName(iniFile, oLoc, sectionName);
-				var n = GetNormalName(m2S, v_company_structure.OilField);
-				if (velnenixLocs.Contains(n))
+				var mappedName = TryMap2VelnenixLocalityName(iniFile, oLoc, sectionName);
+				var normalName = GetNormalName(mappedName, v_company_structure.OilField);
+				if (velnenixLocs.Contains(normalName))
 					continue;
 				iniFile.WriteValue(sectionName, oLoc, "");
 			}
@@ -93,15 +93,15 @@ namespace crs.Helpers {
 		}
 
 		static bool MatchWithVelnenixWellName(string velnenixWellName, params string[] otherWellNames) {
-			var velnenixWN = new[] {
+			var velnenixNames = new[] {
 				velnenixWellName,
 				GetNormalName(velnenixWellName, v_company_structure.well)
 			};
-			var owns = otherWellNames
+			var otherNames = otherWellNames
 				.Where(f => !string.IsNullOrWhiteSpace(f))
 				.Select(f => GetNormalName(f, v_company_structure.well))
 				.ToArray();
-			return SameWellOrClusterName(velnenixWN, owns);
+			return SameWellOrClusterName(velnenixNames, otherNames);
 		}
 
 		static bool SameWellOrClusterName(string[] name1, string[] name2) {
@@ -133,14 +133,14 @@ namespace crs.Helpers {
 
 		public static CompanyStructure[] GetUsoiCompanyStructure(string fileName) {
 			var workbook = WorkbookFactory.Create(fileName);
-			var active_sheet = workbook.GetSheetAt(0);
-			return EnumerableHelper.Generate(1, f => f <= active_sheet.LastRowNum, f => f + 1,
+			var activeSheet = workbook.GetSheetAt(0);
+			return EnumerableHelper.Generate(1, f => f <= activeSheet.LastRowNum, f => f + 1,
 					f => {
-						var crs_usoi_codifier = active_sheet.GetRow(f);
+						var row = activeSheet.GetRow(f);
 						return new {
-							CODE = crs_usoi_codifier.GetStringCellValue(1), //code
-							AB_NAME = crs_usoi_codifier.GetStringCellValue(2), //name
-							LVL = int.Parse(crs_usoi_codifier.GetStringCellValue(3)) //level
+							CODE = row.GetStringCellValue(1), //code
+							AB_NAME = row.GetStringCellValue(2), //name
+							LVL = int.Parse(row.GetStringCellValue(3)) //level
 						};
 					})
 				.Where(f => f.LVL == 3)

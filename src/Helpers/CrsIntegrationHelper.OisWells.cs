@@ -104,14 +104,14 @@ namespace crs.Helpers
                     }
                 }
 
-                var velnenixDozLocalities = CrsHelper.CrsToHashSet(velnenixWells
+                var velnenixDzoLocalities = CrsHelper.CrsToHashSet(velnenixWells
                     .Select(f => f.localityName)
                     .Where(f => !string.IsNullOrWhiteSpace(f))
                     .Select(f => f.Trim())
                     .Where(f => !string.IsNullOrWhiteSpace(f)), StringComparer.InvariantCultureIgnoreCase);
 
                 entryLog = new StringBuilder();
-                var items = localitiesMapIni.ReadSections().Where(f => f.Key.Equals("Ois", StringComparison.InvariantCultureIgnoreCase)).SelectMany(section => section.Value.Select(f => f.Value)).Except(velnenixDozLocalities, StringComparer.InvariantCultureIgnoreCase).Where(f => !string.IsNullOrWhiteSpace(f)).ToArray();
+                var items = localitiesMapIni.ReadSections().Where(f => f.Key.Equals("Ois", StringComparison.InvariantCultureIgnoreCase)).SelectMany(section => section.Value.Select(f => f.Value)).Except(velnenixDzoLocalities, StringComparer.InvariantCultureIgnoreCase).Where(f => !string.IsNullOrWhiteSpace(f)).ToArray();
                 if (items.Any())
                 {
                     entryLog.AppendLine("Месторождения СМБ, не найденные в OIS Production:");

@@ -40,7 +40,7 @@ namespace crs.Helpers
                     .AppendLine();
 
                 // Пакет с данными (со всеми записями в CRS), который будем передавать на обработку и вставку в БД.
-                List<CRS_doc_contract> _addContractRowItems = new List<CRS_doc_contract>();
+                List<CRS_doc_contract> addContractRows = new List<CRS_doc_contract>();
 
                 using(var db = CrsDataHelper.CreateWellsiteContext())
                 {
@@ -89,14 +89,14 @@ namespace crs.Helpers
                             IsDeleted = item.LOEDK == "X"
                         };
 
-                        _addContractRowItems.Add (addContractRow);
+                        addContractRows.Add (addContractRow);
                     }
                 }
 
                 // Сериализовать полученный пакет данных и потом передать его обработчику вставки.
 
                 string fileName = GetTableFileName<CRS_doc_contract>(".xml");
-                CrsHelper.SerializeAsXml(_addContractRowItems.ToArray(), fileName);
+                CrsHelper.SerializeAsXml(addContractRows.ToArray(), fileName);
                 CrsDataHelper.LogEvent (identity, CeresModule.SapTransactionServiceAppId, "Веб-служба интеграции САПФИР",
                     sbLogMsg.ToString());
             }

@@ -83,12 +83,12 @@ namespace crs.Helpers
 
         public static string GetCategoryItemName(string costCategoryItem)
         {
-            if (!int.TryParse(costCategoryItem, out var lNum))
+            if (!int.TryParse(costCategoryItem, out var categoryNumber))
             {
                 return "Прочие затраты";
             }
 
-            switch (lNum)
+            switch (categoryNumber)
             {
                 case 1:
                     return "Первичные затраты";

@@ -23,9 +23,9 @@ namespace crs.Helpers
 
             var currentWindowsIdentity = WindowsIdentity.GetCurrent();
 
-            var sapSppWith = ctx.CRS_sap_spp.Where(f => f.uidVelnenixGtm == null);
-            var sapWithSppWith =
-                (from f in sapSppWith where f.ParsedDepositName != null && f.ParsedClusterName != null && f.ParsedWellName != null
+            var unmatchedSpps = ctx.CRS_sap_spp.Where(f => f.uidVelnenixGtm == null);
+            var unmatchedSppWells =
+                (from f in unmatchedSpps where f.ParsedDepositName != null && f.ParsedClusterName != null && f.ParsedWellName != null
                  select new
                  {
                      f.uidSpp,
@@ -40,7 +40,7 @@ namespace crs.Helpers
                 ;
 
             var velnenixWellsNotDeleted = ctx.CRS_velnenix_well.Where(f => !f.isDeleted);
-            var velnenixWithSppWith =
+            var velnenixWellItems =
                 (from f in velnenixWellsNotDeleted
                  select new
                  {
@@ -53,15 +53,15 @@ namespace crs.Helpers
                 .ToArray();
 
             //match well
-            foreach (var sap in sapWithSppWith.Where(f => VelnenixIntegrationHelper.TryGetDrillType(f.wellName, out _)))
+            foreach (var sap in unmatchedSppWells.Where(f => VelnenixIntegrationHelper.TryGetDrillType(f.wellName, out _)))
             {
-                var band = velnenixWithSppWith.FirstOrDefault(f => f.wellName == sap.wellName && f.drillType == sap.drillType)
-                           ?? velnenixWithSppWith.FirstOrDefault(f => f.wellName == sap.wellName && f.drillType == DrillTypeEnum.NTL);
-                if (band != null)
+                var matchedWell = velnenixWellItems.FirstOrDefault(f => f.wellName == sap.wellName && f.drillType == sap.drillType)
+                           ?? velnenixWellItems.FirstOrDefault(f => f.wellName == sap.wellName && f.drillType == DrillTypeEnum.NTL);
+                if (matchedWell != null)
                 {
                     updatedRowsPrev += ctx.CRS_sap_spp
                         .Where(f => f.uidSpp == sap.uidSpp && !f.manualVelnenixWell)
-                        .Set(f => f.uidVelnenixGtm, band.uidVelnenixGtm)
+                        .Set(f => f.uidVelnenixGtm, matchedWell.uidVelnenixGtm)
                         .Set(f => f.timeEditing, DateTime.Now)
                         .Set(f => f.editorName, currentWindowsIdentity.Name)
                         .Update();
@@ -69,15 +69,15 @@ namespace crs.Helpers
             }
 
             //match well two
-            foreach (var sap in sapWithSppWith.Where(f => VelnenixIntegrationHelper.TryGetDrillType(f.wellName, out _)))
+            foreach (var sap in unmatchedSppWells.Where(f => VelnenixIntegrationHelper.TryGetDrillType(f.wellName, out _)))
             {
-                var band = velnenixWithSppWith.Where(f => f.wellName == sap.wellName).ToArray();
-                if (!band.Any())
+                var matchedWells = velnenixWellItems.Where(f => f.wellName == sap.wellName).ToArray();
+                if (!matchedWells.Any())
                 {
-                    band = velnenixWithSppWith.Where(f => f.wellName == sap.wellName.Replace(" ", "")).ToArray();
+                    matchedWells = velnenixWellItems.Where(f => f.wellName == sap.wellName.Replace(" ", "")).ToArray();
                 }
 
-                switch (band.Length)
+                switch (matchedWells.Length)
                 {
                     case 0:
                         continue;
@@ -88,11 +88,11 @@ namespace crs.Helpers
                         break;
                 }
 
-                var selBand = band[0];
+                var matchedWell = matchedWells[0];
 
                 updatedRowsPrev += ctx.CRS_sap_spp
                     .Where(f => f.uidSpp == sap.uidSpp && !f.manualVelnenixWell)
-                    .Set(f => f.uidVelnenixGtm, selBand.uidVelnenixGtm)
+                    .Set(f => f.uidVelnenixGtm, matchedWell.uidVelnenixGtm)
                     .Set(f => f.timeEditing, DateTime.Now)
                     .Set(f => f.editorName, currentWindowsIdentity.Name)
                     .Update();

@@ -152,7 +152,7 @@ namespace crs.Helpers
 						.Distinct()
 						.OrderBy(f => f)
 						.ToArray();
-					var uomsnms = values.Select(f => f.UnitOfMeasure).Where(f => f != null).Distinct().Select(f => uomMap.CrsGetValueOrDefault(f, f)).ToArray();
+					var uomNames = values.Select(f => f.UnitOfMeasure).Where(f => f != null).Distinct().Select(f => uomMap.CrsGetValueOrDefault(f, f)).ToArray();
 					var setItem = new TblSapCalculationSetItems()
 					{
 						CostItem = g.Key.CostItem,
@@ -163,7 +163,7 @@ namespace crs.Helpers
 						TransactionDate = values.Min(f => f.MinDate) ?? CrsMinDateTime,
 						Ammount = values.Sum(f => f.Ammount),
 						TransactionCount = values.Sum(f => f.TransactionCount),
-						Uoms = string.Join(", ", uomsnms),
+						Uoms = string.Join(", ", uomNames),
 						VelnenixDzos = values.Select(f => TryGetVelnenixCompanyFromSapBe(f.DzoCode))
 							.Where(f => f != null && velnenixCompanyMap.ContainsKey(f.Value))
 							.Select(f => velnenixCompanyMap[f.Value].dbid)

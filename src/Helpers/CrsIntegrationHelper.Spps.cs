@@ -211,8 +211,8 @@ namespace crs.Helpers
 
         static void UpdateLotusSapAmmount(Crs.Db.CrsContext ctx, IIdentity identity, ref int updatedRows)
         {
-            var dzoNames = ctx.CRS_sap_spp.Select(f => f.DzoCode).Distinct().ToArray();
-            foreach (var dzo in dzoNames)
+            var dzoCodes = ctx.CRS_sap_spp.Select(f => f.DzoCode).Distinct().ToArray();
+            foreach (var dzo in dzoCodes)
             {
                 var trans = CrsDataHelper.GetTableSapTransaction(ctx, identity)
                     .Where(f => f.DzoCode == dzo)

@@ -39,9 +39,9 @@ namespace crs.Helpers
 
 			try
 			{
-				CrsHelper.SafeExecute(() => ProcessSapTable<CRS_SapContract>(InitNewContract, InitEditContract, AggregateNetPricesAndQuanities, null));
-				CrsHelper.SafeExecute(() => ProcessSapTable<CRS_doc_contract>(InitNewDocContract, InitEditDocContract, AggregateNetPricesAndQuanities, AssignDbIdAndCreateNewObjects));
-				var statusTransactions = CrsHelper.SafeExecute(() => ProcessSapTable<CRS_SapTransaction>(InitNewTransaction, InitEditTransaction, AggregateAmmountsAndQuanities, null));
+				CrsHelper.SafeExecute(() => ProcessSapTable<CRS_SapContract>(InitNewContract, InitEditContract, AggregateNetPricesAndQuantities, null));
+				CrsHelper.SafeExecute(() => ProcessSapTable<CRS_doc_contract>(InitNewDocContract, InitEditDocContract, AggregateNetPricesAndQuantities, AssignDbIdAndCreateNewObjects));
+				var statusTransactions = CrsHelper.SafeExecute(() => ProcessSapTable<CRS_SapTransaction>(InitNewTransaction, InitEditTransaction, AggregateAmmountsAndQuantities, null));
 
 				using (var ctx = CrsDataHelper.CreateWellsiteContext())
 				{
@@ -174,7 +174,7 @@ namespace crs.Helpers
 			}
 		}
 
-		private static CRS_SapTransaction[] AggregateAmmountsAndQuanities(CRS_SapTransaction[] items)
+		private static CRS_SapTransaction[] AggregateAmmountsAndQuantities(CRS_SapTransaction[] items)
 		{
 			var ta = TypeAccessor.GetAccessor<CRS_SapTransaction>();
 			var lst = new List<CRS_SapTransaction>();
@@ -192,7 +192,7 @@ namespace crs.Helpers
 			return lst.ToArray();
 		}
 
-		private static CRS_SapContract[] AggregateNetPricesAndQuanities(CRS_SapContract[] items)
+		private static CRS_SapContract[] AggregateNetPricesAndQuantities(CRS_SapContract[] items)
 		{
 			var ta = TypeAccessor.GetAccessor<CRS_SapContract>();
 			var lst = new List<CRS_SapContract>();
@@ -210,7 +210,7 @@ namespace crs.Helpers
 			return lst.ToArray();
 		}
 
-		private static CRS_doc_contract[] AggregateNetPricesAndQuanities(CRS_doc_contract[] items)
+		private static CRS_doc_contract[] AggregateNetPricesAndQuantities(CRS_doc_contract[] items)
 		{
 			items.ForEach(item => { item.externalID = item.externalID ?? "[Не указан]"; });
 

@@ -22,7 +22,7 @@ namespace crs.Helpers
                     db.CRS_SapTransaction.Where(f => f.PositionCode == null).Set(f => f.PositionCode, string.Empty)
                         .Update();
 
-                    var deletedTransactions = new List<CRS_SapTransaction>();
+                    var keptTransactions = new List<CRS_SapTransaction>();
 
                     var distTransactionGroups = db.CRS_SapTransaction
                         .Where(f => f.UnconfirmedPurchaseDocument == null)
@@ -50,10 +50,10 @@ namespace crs.Helpers
 
 
                         var array = trans.ToArray();
-                        var eip = array.OrderByDescending(f => GetMembersValuesLength(ta, f))
+                        var keepTransaction = array.OrderByDescending(f => GetMembersValuesLength(ta, f))
                             .First();
 
-                        if (array.Any(emt => eip.ContentKey() != emt.ContentKey())) {
+                        if (array.Any(f => keepTransaction.ContentKey() != f.ContentKey())) {
                             var datetimes = array.Select(f => f.TransactionDate.Value.ToShortDateString()).Distinct();
                             var docdatetimes = array.Select(f => f.DocumentDate.Value.ToShortDateString()).Distinct();
 
@@ -65,11 +65,11 @@ namespace crs.Helpers
                             }
                         }
                         trans.Delete();
-                        deletedTransactions.Add(eip);
+                        keptTransactions.Add(keepTransaction);
                         Console.Write($"{dists.Index + 1} of {distTransactionGroups.Length}");
                         Console.CursorLeft = 0;
                     }
-                    foreach (var batch in deletedTransactions.Split(100)) {
+                    foreach (var batch in keptTransactions.Split(100)) {
                         db.Merge(batch);
                     }
 

@@ -71,7 +71,7 @@ namespace crs.Helpers
                 return int.Parse(Dbid.Substring(0, 1));
             }
 
-            public int GetSapdzo()
+            public int GetSapDzo()
             {
                 return int.Parse(Dbid.Substring(1, 3));
             }
@@ -96,7 +96,7 @@ namespace crs.Helpers
         public static bool DisableLoadNsiOilField = false;
         public static bool LoggingLoadNsi = false;
         private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
-        public class AnonymousClass
+        public class TransactionStatBase
         {
             public string DzoCode { get; set; }
             public string ContractorName { get; set; }
@@ -120,7 +120,7 @@ namespace crs.Helpers
 
         private static readonly string[] InvalidSppWellNameChars = new [] {"F", "K", "N", "H", "P"};
 
-        private static readonly string[] UbnormalAgreementSymbols = new [] {"/", ".", "'", "-", ":", ";", "_"};
+        private static readonly string[] AbnormalAgreementSymbols = new [] {"/", ".", "'", "-", ":", ";", "_"};
 
 
         private class Comp

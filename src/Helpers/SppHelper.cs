@@ -154,11 +154,11 @@ namespace crs.Helpers {
                 return result;
             }
 
-            if (!int.TryParse(drillTypeStr, out var types)) {
+            if (!int.TryParse(drillTypeStr, out var drillTypeCode)) {
                 return result;
             }
 
-            switch (types) {
+            switch (drillTypeCode) {
                 case 1:
                     result = DrillTypeEnum.Appraisal;
                     break;

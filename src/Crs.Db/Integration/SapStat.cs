@@ -84,7 +84,7 @@ namespace Crs.Db
   /// <summary>
   /// Статистика проводок SAP по ключу (ДЗО, подрядчик, вид затрат, статья, услуга ЕКУБРД, единица измерения)
   /// </summary>
-  public class TransactionStat : crs.Helpers.CrsIntegrationHelper.AnonymousClass
+  public class TransactionStat : crs.Helpers.CrsIntegrationHelper.TransactionStatBase
   {
     public TransactionStat()
     {
