@@ -67,7 +67,6 @@ namespace crs.Helpers
 
         private static void UpdateSapVendors(CrsContext ctx, IIdentity identity, ref int updatedRows)
         {
-            var user = new { identity };
             var lookup1 = ctx.CRS_SapTransaction.Where(f => f.Contractor != null && f.ContractorName != null).Select(f =>
                 new { code = f.Contractor, name = f.ContractorName, f.timeEditing }).ToLookup(f => f.code, f => new { f.name, f.timeEditing });
 
@@ -86,10 +85,10 @@ namespace crs.Helpers
                     .InsertOrUpdate(() => new CRS_SapVendor
                     {
                         timeCreation = now,
-                        creatorName = user.identity.Name,
+                        creatorName = identity.Name,
 
                         timeEditing = now,
-                        editorName = user.identity.Name,
+                        editorName = identity.Name,
 
                         code = sapVendor.Key,
                         VendorName = lastRow.name
@@ -98,7 +97,7 @@ namespace crs.Helpers
                     new CRS_SapVendor
                     {
                         timeEditing = now,
-                        editorName = user.identity.Name,
+                        editorName = identity.Name,
 
                         VendorName = lastRow.name
                     });

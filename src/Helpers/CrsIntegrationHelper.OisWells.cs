@@ -17,7 +17,6 @@ namespace crs.Helpers
         {
             var crsIssues = new StringBuilder();
             var allLog = new StringBuilder();
-            StringBuilder entryLog;
             var currentWindowsIdentity = WindowsIdentity.GetCurrent();
             var localitiesMapPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Other2VelnenixLocalities.ini");
             var localitiesMapIni = new IniFile(localitiesMapPath);
@@ -78,7 +77,7 @@ namespace crs.Helpers
                     var velnenixLocalityName = GetNormalName(velnenixWell.localityName, v_company_structure.OilField);
 
                     var oisWell = oisWellsLookup.SelectMany(f => f).FirstOrDefault(f => false);
-                    foreach (var oisWell2 in oisWellsLookup[velnenixLocalityName].ToArray().Where(f => true))
+                    foreach (var oisWell2 in oisWellsLookup[velnenixLocalityName])
                     {
                         if (velnenixWell.drillType == 1 && !wellbores[oisWell2.wellId].Any()) continue;
 
@@ -110,7 +109,7 @@ namespace crs.Helpers
                     .Select(f => f.Trim())
                     .Where(f => !string.IsNullOrWhiteSpace(f)), StringComparer.InvariantCultureIgnoreCase);
 
-                entryLog = new StringBuilder();
+                var entryLog = new StringBuilder();
                 var items = localitiesMapIni.ReadSections().Where(f => f.Key.Equals("Ois", StringComparison.InvariantCultureIgnoreCase)).SelectMany(section => section.Value.Select(f => f.Value)).Except(velnenixDzoLocalities, StringComparer.InvariantCultureIgnoreCase).Where(f => !string.IsNullOrWhiteSpace(f)).ToArray();
                 if (items.Any())
                 {

@@ -22,7 +22,6 @@ namespace crs.Helpers
                 .Where(f => !string.IsNullOrWhiteSpace(f))
                 .Where(f => !Path.GetFileName(f).StartsWith("error_", StringComparison.InvariantCultureIgnoreCase))
                 .Where(f => string.Equals(Path.GetExtension(f), ".xml", StringComparison.InvariantCultureIgnoreCase))
-                .Where(f => !string.IsNullOrWhiteSpace(f))
                 .OrderBy(f => f)
                 .ToArray();
 

@@ -35,13 +35,6 @@ namespace crs.Helpers
                 return;
             }
 
-            var currentSet = CrsHelper.CrsToHashSet(tupleToCompare2.Select(f => f.Item1));
-            var elt = typeof(TblSapCalculationSet).GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.FieldType == typeof(Guid)).Where(f =>
-            {
-                var value = (Guid)f.GetValue(null);
-                return currentSet.Contains(value);
-            }).Select(f => f.Name).ToArray();
-
             var query1 = from f in ctx.GetTable<TblSapCalculationSet>()
                          select new
                          {
@@ -58,8 +51,7 @@ namespace crs.Helpers
                     continue;
                 }
 
-                var query2 = ctx.GetTable<TblSapCalculationSet>();
-                query2.InsertOrUpdate(
+                ctx.GetTable<TblSapCalculationSet>().InsertOrUpdate(
                     () => new TblSapCalculationSet
                     {
                         dbid = i.dbid,
@@ -108,9 +100,8 @@ namespace crs.Helpers
             var logInfo = new StringBuilder();
             try
             {
-                var cur = DateTime.Now;
                 logInfo
-                    .AppendLine(cur.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .AppendLine(DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture))
                     .AppendFormat("Диапазон загрузки проводок САП: {0} - {1}", timeFrom, timeTo).AppendLine()
                     .AppendLine("Полученные данные, записей: " + CrsHelper.CrsEmptyIfNull(items).Count())
                     .AppendLine();
@@ -155,7 +146,7 @@ namespace crs.Helpers
                         Well = i.Well,
                         Deposit = i.Deposit,
                         DepositName = i.DepositName,
-                        Ammount = (decimal)i.Ammount.GetValueOrDefault(),
+                        Ammount = i.Ammount.GetValueOrDefault(),
                         Quantity = i.Quantity,
                         UnitOfMeasure = i.UnitOfMeasure,
                         CostCategory = i.CostCategory,
@@ -240,10 +231,9 @@ namespace crs.Helpers
                         i.Vendor = i.Vendor.TrimStart('0');
                     }
 
-                    var time = DateTime.Now;
                     var item = new CRS_SapContract()
                     {
-                        timeCreation = time,
+                        timeCreation = DateTime.Now,
                         creatorName = identity.Name,
                         timeEditing = DateTime.Now,
                         editorName = identity.Name,

@@ -167,7 +167,6 @@ namespace crs.Helpers
                 .Where(f => f.clusterName != null && f.wellName != null)
                 .OrderBy(f => f.localityName)
                 .ThenBy(f => f.clusterName)
-                .ThenBy(f => f.wellName)
                 .ThenBy(f => f.wellName))
             {
                 if (!velnenixWells[velnenixWell.uidVelnenixCompany].Any(f => f == velnenixWell.uidVelnenixGtm))

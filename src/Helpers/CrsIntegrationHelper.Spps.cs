@@ -176,7 +176,7 @@ namespace crs.Helpers
                         sppInfo.maxTransactionDate != tbl.maxTransactionDate || sppInfo.minTransactionDate != tbl.minTransactionDate ||
                         wellType != tbl.sapWellType || sppInfo.dn7Type != tbl.dn7Type || sppInfo.dn7SubType != tbl.dn7SubType)
                     {
-                        int upd = ctx.CRS_sap_spp.Where(f => f.uidSpp == sppInfo.uidSpp).Update(f => new CRS_sap_spp
+                        updatedRows += ctx.CRS_sap_spp.Where(f => f.uidSpp == sppInfo.uidSpp).Update(f => new CRS_sap_spp
                         {
                             uidSpp = sppInfo.uidSpp,
                             SppName = sppInfo.SppName,
@@ -195,8 +195,6 @@ namespace crs.Helpers
                             dn7SubType = sppInfo.dn7SubType,
                             sapWellType = wellType
                         });
-
-                        updatedRows += upd;
                         sbLog.AppendFormat("Updated spp: {0}", sppInfo.uidSpp).AppendLine();
                     }
                 }
@@ -237,10 +235,9 @@ namespace crs.Helpers
                     decimal? sapAmmount = transDic[normExternalID].AsArray().Length == 0 ? null : (decimal?) transDic[normExternalID].Sum();
                     if (pair.Value.sapAmmount != sapAmmount)
                     {
-                        int updated = ctx.CRS_doc_contract.Where(f => f.dbid == pair.Value.dbid)
+                        updatedRows += ctx.CRS_doc_contract.Where(f => f.dbid == pair.Value.dbid)
                             .Set(f => f.sapAmmount, sapAmmount)
                             .Update();
-                        updatedRows += updated;
                     }
                 }
             }

@@ -1,5 +1,3 @@
-#define TRACE_ON
-
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -11,6 +9,7 @@ using CodeJam.Collections;
 using crs.Common;
 using crs.Model;
 using Crs.Db;
+using Crs.Db.Enums;
 using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.DataProvider.SqlServer;
@@ -149,10 +148,10 @@ namespace crs.Helpers
 					using(var ctx = CrsDataHelper.CreateUdpsysContext())
 					{
 						ctx.BeginTransaction();
-						ctx.udp_IntegrationLog.Where(log => log.status == 1 /*В процессе*/).Where(log => (nowDate.ToUniversalTime() - log.startDate).TotalMinutes >= 10).Update(log => new udp_IntegrationLog
+						ctx.udp_IntegrationLog.Where(log => log.status == (int) IntegrationStatus.InProcess).Where(log => (nowDate.ToUniversalTime() - log.startDate).TotalMinutes >= 10).Update(log => new udp_IntegrationLog
 						{
 							id          = log.id,
-							status      = 3 /*Ошибка*/,
+							status      = (int) IntegrationStatus.Failed,
 							startDate   = log.startDate,
 							serviceName = log.serviceName,
 							serviceId = log.serviceId,

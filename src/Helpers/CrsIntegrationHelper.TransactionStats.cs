@@ -14,7 +14,7 @@ namespace crs.Helpers {
         {
             string[] allowedDzo = CrsDataHelper.GetAllowedBusinesItem(identity);
 
-            var Q = from st in CrsDataHelper.GetTableSapTransaction(ctx, identity)
+            return from st in CrsDataHelper.GetTableSapTransaction(ctx, identity)
                     where allowedDzo.Contains( st.DzoCode)
                     select new {
                         st.DzoCode,
@@ -55,8 +55,6 @@ namespace crs.Helpers {
                         Ammount = g.Sum( f => f.Ammount ),
                         TransactionCount = g.Count()
                     };
-
-            return Q;
         }
     }
 }

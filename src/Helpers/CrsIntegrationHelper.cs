@@ -37,7 +37,6 @@ namespace crs.Helpers
                     Having(_ => _.Count() > 1).
                     Select(_ => _.Key).
                     ToArray();
-                LinqToDB.Reflection.TypeAccessor.GetAccessor<CRS_SapTransaction>();
 
                 foreach (var duplicate in duplicates.WithIndex())
                 {
