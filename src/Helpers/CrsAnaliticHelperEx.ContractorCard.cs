@@ -45,11 +45,11 @@ namespace crs.Helpers
                     uidVelnenixContractor = parentTuple.Item1;
                 }
 
-                var f = companiesArr.Where(f => f.dbid == uidVelnenixContractor)
-                    .Select(f => new {name = f.name, ashortName = f.abbrName}).FirstOrDefault();
+                var company = companiesArr.Where(f => f.dbid == uidVelnenixContractor)
+                    .Select(f => new {name = f.name, abbrName = f.abbrName}).FirstOrDefault();
                 
 
-                if (f == null)
+                if (company == null)
                     return new ContractorCard
                     {
                         LineInfos = new ContractorCard.LineInfo[0],
@@ -60,7 +60,7 @@ namespace crs.Helpers
 
                 var ret = new ContractorCard
                 {
-                    CompanyName = f.ashortName ?? f.name,
+                    CompanyName = company.abbrName ?? company.name,
                 };
 
                 var selfAndChild = companiesArr
@@ -98,7 +98,7 @@ namespace crs.Helpers
                 var refCompanyLine2 = wells
                     .SelectMany(w => w.LineContractors.Select(f => new { w.DrillType, w.DrillBegin, uidContractorLine = f.Key, items = f.ToArray() }))
                     .SelectMany(t => t.items.Select(uidContractor => new { t.DrillType, t.DrillBegin, t.uidContractorLine, uidContractor }));
-                var cs = refCompanyLine2
+                var lineInfos = refCompanyLine2
                     .Where(f => selfAndChild.Contains(f.uidContractor) && refCompanyLine.ContainsKey(f.uidContractorLine))
                     .GroupBy(f => new { f.DrillType, f.uidContractorLine })
                     .Select(g => new ContractorCard.LineInfo
@@ -110,7 +110,7 @@ namespace crs.Helpers
                     });
 
 
-                ret.LineInfos = cs.ToArray();
+                ret.LineInfos = lineInfos.ToArray();
 
                 LogCheckPoint(sw, "Обработка данных на стороне кода.", guid.ToString());
                 var currentTimeRangeWells = CrsHelper.CrsToKeyedCollection(
@@ -266,9 +266,9 @@ namespace crs.Helpers
 
 
                 LogCheckPoint(sw, "Получение данных из базы.", guid.ToString());
-                var _data3 = costPerCategory
+                var costRows = costPerCategory
                     .ToArray();
-                var costPerCategory2 = _data3.Select(f => InnerGetCostItem(f.InternalContract, f.calculatedCategory, f.calculatedSubCategory, f.EkubrdService, f.Ammount, sapCatMap))
+                var costPerCategory2 = costRows.Select(f => InnerGetCostItem(f.InternalContract, f.calculatedCategory, f.calculatedSubCategory, f.EkubrdService, f.Ammount, sapCatMap))
                     .ToArray();
 
                 LogCheckPoint(sw, "Обработка данных на стороне кода.", guid.ToString());
@@ -294,8 +294,8 @@ namespace crs.Helpers
                     var agreementIds = costPerCategory2.Select(f=>CrsIntegrationHelper.NormalizeContractId(f.ContractId)).ToHashSet();
                     i.Agreements = allAgreements.Where(f => agreementIds.Contains(CrsIntegrationHelper.NormalizeContractId(f.externalID))).ToArray();
                     i.CardAgreements = cardAgreements;
-                    var x1 = i.CardAgreements.Where(f => f.StartDate <= DateTime.Now && DateTime.Now <= f.EndDate).ToArray();
-                    i.ActualAgreementCount = x1.Length;
+                    var actualAgreements = i.CardAgreements.Where(f => f.StartDate <= DateTime.Now && DateTime.Now <= f.EndDate).ToArray();
+                    i.ActualAgreementCount = actualAgreements.Length;
                     i.DrilledWellsCount = wells.Count(f => i.LineId != null && f.LineContractors.Contains(i.LineId.Value));
                 }
 
@@ -305,14 +305,14 @@ namespace crs.Helpers
                 var removedContractIds = ctx.CRS_doc_contract.Where(x => x.IsDeleted == true).Select(x => x.externalID).ToList();
 
                 LogCheckPoint(sw, "Получение данных из базы.", guid.ToString());
-                var _data4 = CrsDataHelper.GetWellBenchQuery(ctx, identity, currentDrilledWells.ToArray());
-                var _data5 = _data4.Where(f => !removedContractIds.Contains(f.ContractId!) || f.ContractType != ContractType.ДС);
-                var _data6 = AssignLotusLink(_data5);
-                var _data7 = AssignSapVelnenixRelation(_data6).ToArray();
+                var benchQuery = CrsDataHelper.GetWellBenchQuery(ctx, identity, currentDrilledWells.ToArray());
+                var benchWithoutRemoved = benchQuery.Where(f => !removedContractIds.Contains(f.ContractId!) || f.ContractType != ContractType.ДС);
+                var benchWithLotusLinks = AssignLotusLink(benchWithoutRemoved);
+                var benchItems = AssignSapVelnenixRelation(benchWithLotusLinks).ToArray();
                 LogCheckPoint(sw, "Обработка данных на стороне кода.", guid.ToString());
 
-                ret.BenchSummary = _data7;
-                ret.BenchWells = _data7.Select(f => new WellBenchItem(f.WellId, f.BranchId, f.ClusterId, f.CompanyId, f.DepthStart, f.DepthFinish, f.Distance, f.DistanceOrig, f.DistanceOrigExceptVpbDistance, f.DrillBegin, f.DrillEnd, f.DrillingDuration, f.IsMnoGis, f.IsOilWell, f.IsOilWellDynamic, f.CanSpread, f.CatInternalContract, f.CatNumber, f.CatWorkType, f.Contractor, f.DrillingLineId, f.DrillRig, f.DrillRigId, f.DrillType, f.DzoId, f.DzoName, f.DzoShortName, f.CompanyName, f.CompanyShortName, f.FieldField, f.FieldId, f.LocalityId, f.LocalityName, f.RigNumber, f.RoundTripSpeed, f.VelnenixGtmId, f.BranchCatWorkType, f.Wellbore, f.WorkType, f.YearOfDrilling, f.PositionDepth, f.PositionLatitude, f.PositionLongitude, f.PositionLatitude2, f.PositionLongitude2, f.PositionLogging, f.DepthActual, f.TransactionDocType, f.TransactionDate, f.ContractId, f.SpreadId, f.DzoCode, f.CostAvg, f.TransactionSum, f.ContractorName, f.Category, f.CompanyInn, 
+                ret.BenchSummary = benchItems;
+                ret.BenchWells = benchItems.Select(f => new WellBenchItem(f.WellId, f.BranchId, f.ClusterId, f.CompanyId, f.DepthStart, f.DepthFinish, f.Distance, f.DistanceOrig, f.DistanceOrigExceptVpbDistance, f.DrillBegin, f.DrillEnd, f.DrillingDuration, f.IsMnoGis, f.IsOilWell, f.IsOilWellDynamic, f.CanSpread, f.CatInternalContract, f.CatNumber, f.CatWorkType, f.Contractor, f.DrillingLineId, f.DrillRig, f.DrillRigId, f.DrillType, f.DzoId, f.DzoName, f.DzoShortName, f.CompanyName, f.CompanyShortName, f.FieldField, f.FieldId, f.LocalityId, f.LocalityName, f.RigNumber, f.RoundTripSpeed, f.VelnenixGtmId, f.BranchCatWorkType, f.Wellbore, f.WorkType, f.YearOfDrilling, f.PositionDepth, f.PositionLatitude, f.PositionLongitude, f.PositionLatitude2, f.PositionLongitude2, f.PositionLogging, f.DepthActual, f.TransactionDocType, f.TransactionDate, f.ContractId, f.SpreadId, f.DzoCode, f.CostAvg, f.TransactionSum, f.ContractorName, f.Category, f.CompanyInn, 
                     f.GPNSPPosition,f.StartDate,f.EndDate,f.BalanceHolder,f.AttributionYear,f.TotalDrillingDepth,f.KSGF
                 )).ToArray();
 

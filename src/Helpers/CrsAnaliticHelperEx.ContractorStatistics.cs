@@ -39,7 +39,7 @@ namespace crs.Helpers
 
 			var companyArrayIds = totalWells.Where(w => w.NpvItems2 != null).SelectMany(w => w.NpvItems2).SelectMany(w => w.Causers).Where(w => w.CauserId.HasValue).Select(f => f.CauserId.Value).Distinct().ToArray();
 
-			var lineArrtayIds = totalWells.Where(w => w.NpvItems2 != null).SelectMany(w => w.NpvItems2).SelectMany(w => w.Causers).Where(w => w.CauserLineId.HasValue).Select(f => f.CauserLineId.Value).Distinct().ToArray();
+			var lineArrayIds = totalWells.Where(w => w.NpvItems2 != null).SelectMany(w => w.NpvItems2).SelectMany(w => w.Causers).Where(w => w.CauserLineId.HasValue).Select(f => f.CauserLineId.Value).Distinct().ToArray();
 
 			IDictionary<Guid, Tuple<Guid, string>> companyMap = CrsDataHelper.GetCompaniesFromCache(ctx)
 				.Where(f => companyArrayIds.Contains(f.dbid))
@@ -47,7 +47,7 @@ namespace crs.Helpers
 				.ToDictionary(f => f.dbid, f => Tuple.Create(f.dbid, f.name));
 
 			var lineMap = ctx.REF_company_line
-				.Where(f => lineArrtayIds.Contains(f.dbid))
+				.Where(f => lineArrayIds.Contains(f.dbid))
 				.Select(f => new { f.dbid, name = f.value })
 				.ToDictionary(f => f.dbid, f => f.name);
 

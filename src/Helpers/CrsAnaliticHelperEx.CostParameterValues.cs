@@ -31,8 +31,8 @@ namespace crs.Helpers
       {
         var wells = GetVelnenixWellsCollection2(identity, drillType, wellState, start, end, now,
           dn7Gs, dn7Nns, categories, profiles, branchId, localityId, clusterId, wellId, db, true);
-        Func<int, int> monthGrp001, quarterGrp001;
-        int monthDelta = GetMonthDelta(periodBy, out monthGrp001, out quarterGrp001);
+        Func<int, int> getMonth, getMonthQuarter;
+        int monthDelta = GetMonthDelta(periodBy, out getMonth, out getMonthQuarter);
         var time = periodBy == ParameterOut.PeriodGroupModeEnum.Period
           ? new[]
           {
@@ -69,7 +69,7 @@ namespace crs.Helpers
           {
             velnenixWells = velnenixWells.Where(f => f.Dn7WellType == cpi.ProfileType).ToArray();
           }
-          var res001 = new ParameterOut
+          var parameterResult = new ParameterOut
           {
             Parameter = parameterName,
             Contractors = new ParameterOut.ContractorResult[0],
@@ -77,25 +77,25 @@ namespace crs.Helpers
             Uom = UomMlnRub,
             RoundTo = 3
           };
-          res.Add(res001);
-          var filteredWells = velnenixWells
+          res.Add(parameterResult);
+          var filteredCosts = velnenixWells
             .SelectMany(f => gtmCostLookup[f.VelnenixGtmId])
             .Where(f => setsIds == null || setsIds.Contains(f.UidSet)).ToArray();
           var sas = wellState == WellStateEnum.Drilling
-            ? filteredWells.GroupBy(f => f.Date).Select(g => new DailyValues<IvSapAmmountBySet>
+            ? filteredCosts.GroupBy(f => f.Date).Select(g => new DailyValues<IvSapAmmountBySet>
             {
               Date = g.Key,
               Values = g.ToArray()
             })
               .ToSortedSet(f => f.Date)
             : null;
-          var totalCost = (double) filteredWells.Sum(f => f.Ammount) / 1000000;
-          var count001 = wellState == WellStateEnum.Drilling ? velnenixWells.Drilled(start, end).Count() : velnenixWells.Length;
-          if (count001 > 0)
+          var totalCost = filteredCosts.Sum(f => f.Ammount) / 1000000;
+          var wellCount = wellState == WellStateEnum.Drilling ? velnenixWells.Drilled(start, end).Count() : velnenixWells.Length;
+          if (wellCount > 0)
           {
-            res001.TrendValue = totalCost / count001;
+            parameterResult.TrendValue = totalCost / wellCount;
           }
-          res001.Contractors = filteredWells.GroupBy(f => new
+          parameterResult.Contractors = filteredCosts.GroupBy(f => new
             {
               f.SapContractorName,
               velnenixCoId = f.VelnenixContractorId,
@@ -113,29 +113,28 @@ namespace crs.Helpers
             .ToArray();
           foreach (var range in time)
           {
-            var velnenixWells003 = velnenixWells.ToArray();
+            var rangeWells = velnenixWells.ToArray();
             if (!wellId.HasValue && wellState != WellStateEnum.Drilling)
             {
-              velnenixWells003 = velnenixWells003.FilterByState(wellState, range.Item1, range.Item2).ToArray();
+              rangeWells = rangeWells.FilterByState(wellState, range.Item1, range.Item2).ToArray();
             }
-            var filteredWells003 = filteredWells.ToArray();
+            var rangeCosts = filteredCosts.ToArray();
             if (wellState == WellStateEnum.Drilling)
             {
-              var item001 = sas.GetViewBetween(new DailyValues<IvSapAmmountBySet>
+              rangeCosts = sas.GetViewBetween(new DailyValues<IvSapAmmountBySet>
               {
                 Date = range.Item1
               }, new DailyValues<IvSapAmmountBySet>
               {
                 Date = range.Item2.AddMilliseconds(-1)
               }).SelectMany(f => f.Values).ToArray();
-              filteredWells003 = item001;
             }
             else
             {
-              filteredWells003 = filteredWells003.Where(f => f.Date < range.Item2).ToArray();
+              rangeCosts = rangeCosts.Where(f => f.Date < range.Item2).ToArray();
             }
-            var gtmCostLookup003 = filteredWells003.ToLookup(f => f.VelnenixGtmId);
-            var grps = velnenixWells003.ToLookup(f => new
+            var rangeCostLookup = rangeCosts.ToLookup(f => f.VelnenixGtmId);
+            var grps = rangeWells.ToLookup(f => new
             {
               id = idSelector(f),
               name = nameSelector(f)
@@ -143,69 +142,69 @@ namespace crs.Helpers
             foreach (var grp in grps)
             {
               var gVelnenixTasks = grp.ToArray();
-              var totalCost003 = gVelnenixTasks.SelectMany(f => gtmCostLookup003[f.VelnenixGtmId]).ToArray().Sum(f => f.Ammount);
-              var count003 = wellState == WellStateEnum.Drilling
+              var groupCost = gVelnenixTasks.SelectMany(f => rangeCostLookup[f.VelnenixGtmId]).ToArray().Sum(f => f.Ammount);
+              var groupWellCount = wellState == WellStateEnum.Drilling
                 ? gVelnenixTasks.Drilled(range.Item1, range.Item2).Count()
                 : gVelnenixTasks.Length;
-              var plans003 = CrsPlanHelperEx.GetDrillPlanWellMonthsForObjResult(plans, objectGroupMode,
+              var groupPlans = CrsPlanHelperEx.GetDrillPlanWellMonthsForObjResult(plans, objectGroupMode,
                 wellState, grp.Key.id,
                 branchId, localityId, range.Item1, range.Item2);
               var profilePrefix = parameterName.Substring(0, parameterName.Length - 36);
               if (profilePrefix.Length > 0 && Enum.TryParse(profilePrefix, out Dn7WellTypeEnum profile))
               {
-                plans003 = plans003.Where(f => f.WellType == profile).ToArray();
+                groupPlans = groupPlans.Where(f => f.WellType == profile).ToArray();
               }
-              var pid001 = Guid.Parse(parameterName.Substring(profilePrefix.Length));
+              var calculationSetId = Guid.Parse(parameterName.Substring(profilePrefix.Length));
               Func<DrillPlanWellMonth, double> costSelector = f => f.TotalCost;
-              if (pid001 == TblSapCalculationSet.Вмр)
+              if (calculationSetId == TblSapCalculationSet.Вмр)
               {
                 costSelector = f => f.VmrCost;
               }
-              else if (pid001 == TblSapCalculationSet.Бурение)
+              else if (calculationSetId == TblSapCalculationSet.Бурение)
               {
                 costSelector = f => f.DrillingCost;
               }
-              else if (pid001 == TblSapCalculationSet.Освоение)
+              else if (calculationSetId == TblSapCalculationSet.Освоение)
               {
                 costSelector = f => f.ExplorationCost;
               }
-              plans003 = plans003.Where(f => !costSelector(f).IsZero()).ToArray();
-              var res002 = new ParameterOut.ObjResult
+              groupPlans = groupPlans.Where(f => !costSelector(f).IsZero()).ToArray();
+              var objResult = new ParameterOut.ObjResult
               {
                 ObjId = grp.Key.id,
                 DisplayName = grp.Key.name,
                 Year = range.Item1.Year,
-                Quarter = quarterGrp001(range.Item1.Month),
-                Month = monthGrp001(range.Item1.Month)
+                Quarter = getMonthQuarter(range.Item1.Month),
+                Month = getMonth(range.Item1.Month)
               };
-              var objects001 = res001.Objects.CrsEmptyIfNull().ToList();
-              objects001.Add(res002);
-              res001.Objects = objects001.ToArray();
-              if (count003 > 0)
+              var objects = parameterResult.Objects.CrsEmptyIfNull().ToList();
+              objects.Add(objResult);
+              parameterResult.Objects = objects.ToArray();
+              if (groupWellCount > 0)
               {
-                res002.Value = ((double) totalCost003 / 1000000) / count003;
+                objResult.Value = groupCost / 1000000 / groupWellCount;
               }
-              var planCost002 = plans003.Sum(costSelector);
-              var planWellCount003 = plans003.Length;
-              if (planWellCount003 > 0)
+              var planCost = groupPlans.Sum(costSelector);
+              var planWellCount = groupPlans.Length;
+              if (planWellCount > 0)
               {
-                res002.PlanValue = planCost002 / 1000000 / planWellCount003;
+                objResult.PlanValue = planCost / 1000000 / planWellCount;
               }
-              res002.ComputedFrom = new[]
+              objResult.ComputedFrom = new[]
               {
                 new ParameterOut.NameValuePair
                 {
                   Name = SrcParСумма,
-                  Value = totalCost003,
-                  PlanValue = planCost002,
+                  Value = groupCost,
+                  PlanValue = planCost,
                   Uom = culture.NumberFormat.CurrencySymbol,
                   RoundTo = 2
                 },
                 new ParameterOut.NameValuePair
                 {
                   Name = "Кол-во скважин",
-                  Value = count003,
-                  PlanValue = planWellCount003,
+                  Value = groupWellCount,
+                  PlanValue = planWellCount,
                   Uom = "шт",
                   RoundTo = 0
                 }
@@ -241,19 +240,19 @@ namespace crs.Helpers
                   nzWellOfGrps = nzWellOfGrps.Where(f => CrsHelper.CrsVbLike("*освоени*", f.complexName))
                     .ToArray();
                 }
-                res002.PlanValue = nzWellOfGrps.Select(f => f.Ammount).Sum().GetValueOrDefault() / 1000000
+                objResult.PlanValue = nzWellOfGrps.Select(f => f.Ammount).Sum().GetValueOrDefault() / 1000000
                   / Math.Max(1, nzWellOfGrps.Select(f => f.uidNarZakazWell).Distinct().Count());
               }
             }
           }
-          var objResults = res001.Objects.CrsEmptyIfNull()
+          var objResults = parameterResult.Objects.CrsEmptyIfNull()
             .SelectMany(f => f.ComputedFrom.CrsEmptyIfNull()).ToArray();
           var totals = objResults.Where(f => f.Name == SrcParСумма).Sum(f => f.Value) / 1000000;
           var counts = objResults.Where(f => f.Name == "Кол-во скважин")
             .Sum(f => f.Value);
           if (counts > 0)
           {
-            res001.TrendValue = totals / counts;
+            parameterResult.TrendValue = totals / counts;
           }
         }
         foreach (var r in res)

@@ -29,10 +29,10 @@ namespace crs.Helpers
 						select wb.uidVelnenixWellbore;
 
 					// выбираем только те, для которых есть таблица в ГТМ.
-					var needles = wbList.ToList().Where(f => rdtsCtx.IsDbExists(f));
+					var wellboresWithDb = wbList.ToList().Where(f => rdtsCtx.IsDbExists(f));
 
 					// если у скважины есть БД рисования, то вычисляем глубину долота по факту
-					if (needles.Any())
+					if (wellboresWithDb.Any())
 					{
 						// 1. Выбрать все завершенные суточные сводки скважины за периоды.
 						if (actual == null)
@@ -51,14 +51,14 @@ namespace crs.Helpers
 
 							if (acts.Any())
 							{
-								foreach (var uidVelnenixBit in needles)
+								foreach (var uidVelnenixWellbore in wellboresWithDb)
 								{
 									foreach (var w in acts)
 									{
-										if (!rdtsCtx.IsDbExists(uidVelnenixBit))
+										if (!rdtsCtx.IsDbExists(uidVelnenixWellbore))
 											continue;
 
-										rdtsCtx.SetDefaultDatabase(uidVelnenixBit);
+										rdtsCtx.SetDefaultDatabase(uidVelnenixWellbore);
 
 										var queryResult = from i in rdtsCtx.DATA_TIMEINDEX
 											join s in rdtsCtx.DATA_TIMESEEK on i.IdIndex equals s.IdIndex
@@ -161,12 +161,12 @@ namespace crs.Helpers
 
 		#endregion
 
-		#region GetExprapolatedPoints
+		#region GetExtrapolatedPoints
 
 		/// <summary>
 		///     "Докрашивает" линию фактической глубины до конца сводки
 		/// </summary>
-		private static List<DayDepthItem> GetExprapolatedPoints(DayDepthItem[] actual, DayDepthItem[] plan)
+		private static List<DayDepthItem> GetExtrapolatedPoints(DayDepthItem[] actual, DayDepthItem[] plan)
 		{
 			// 1. Определяем последнюю и предыдущую точку отображения
 			var lastActualItem = actual.Last();
@@ -217,7 +217,7 @@ namespace crs.Helpers
 
 			// Если есть данные в плане, индексируем до точки пересечения
 			// и продолжаем по плану
-			var lastErlyEntry = actual
+			var lastEarlyEntry = actual
 				.Reverse()
 				.AsEnumerable()
 				.Skip(1)
@@ -227,8 +227,8 @@ namespace crs.Helpers
 			var daysDelta = 0D;
 
 			// Смещаем на время, в течение которого глубина неизменна
-			if (lastErlyEntry != null)
-				daysDelta = (lastActualItem.Day - lastErlyEntry.Day).TotalDays;
+			if (lastEarlyEntry != null)
+				daysDelta = (lastActualItem.Day - lastEarlyEntry.Day).TotalDays;
 
 			if (intersect != null)
 			{

@@ -42,7 +42,7 @@ namespace crs.Helpers
                     value = f.value,
                     uidParent = f.uidParent
                 })).ToArray());
-                var comapnyMap =
+                var companyMap =
                     CrsDataHelper
                         .CreateCompany2RootMap(ctx.REF_v_company);
                 var lineMap =
@@ -272,17 +272,17 @@ namespace crs.Helpers
                                         var drillingTotalDurationTs = TimeSpan.FromSeconds(result.DrillingDuration);
                                         var npvTotalDurationTs = TimeSpan.FromSeconds(result.NpvDuration);
 
-                                        var objResultParamter = new ParameterOut.ObjResult()
+                                        var objResultParameter = new ParameterOut.ObjResult()
                                         {
                                             ObjId = objWells.Key.Id,
                                         };
-                                        objResultParamter.DisplayName = objWells.Key.Name;
-                                        objResultParamter.Year = tuple.Item1.Year;
-                                        objResultParamter.Quarter = getMonthQuarter(tuple.Item1.Month);
-                                        objResultParamter.Month = getMonth(tuple.Item1.Month);
+                                        objResultParameter.DisplayName = objWells.Key.Name;
+                                        objResultParameter.Year = tuple.Item1.Year;
+                                        objResultParameter.Quarter = getMonthQuarter(tuple.Item1.Month);
+                                        objResultParameter.Month = getMonth(tuple.Item1.Month);
 
                                         var objResults = parameterResult.Objects?.ToList() ?? new List<ParameterOut.ObjResult>();
-                                        objResults.Add(objResultParamter);
+                                        objResults.Add(objResultParameter);
                                         parameterResult.Objects = objResults.ToArray();
 
                                         var objPlanedWells = CrsPlanHelperEx
@@ -327,8 +327,8 @@ namespace crs.Helpers
                                                 {
                                                     parameterResult.DisplayName = "НПВ";
                                                     parameterResult.Uom = "%";
-                                                    objResultParamter.Value = WellInfoCalculator.CalculateNpvPc(drillingTotalDurationTs, npvTotalDurationTs);
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = WellInfoCalculator.CalculateNpvPc(drillingTotalDurationTs, npvTotalDurationTs);
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -358,9 +358,9 @@ namespace crs.Helpers
                                                 {
                                                     parameterResult.DisplayName = "НПВ";
                                                     parameterResult.Uom = "сут. НПВ/1000м";
-                                                    objResultParamter.Value = WellInfoCalculator.CalculateNpvDaysPer1000m(result.Penetration1000,
+                                                    objResultParameter.Value = WellInfoCalculator.CalculateNpvDaysPer1000m(result.Penetration1000,
                                                         npvTotalDurationTs);
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -418,9 +418,9 @@ namespace crs.Helpers
                                                         default:
                                                             throw new ArgumentOutOfRangeException(nameof(parameter), parameter, null);
                                                     }
-                                                    objResultParamter.Value = WellInfoCalculator.CalculateDayPer1000M(p2, v2);
-                                                    objResultParamter.PlanValue = WellInfoCalculator.CalculateDayPer1000M(p1, v1);
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = WellInfoCalculator.CalculateDayPer1000M(p2, v2);
+                                                    objResultParameter.PlanValue = WellInfoCalculator.CalculateDayPer1000M(p1, v1);
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -492,10 +492,10 @@ namespace crs.Helpers
                                                         default:
                                                             throw new ArgumentOutOfRangeException(nameof(parameter), parameter, null);
                                                     }
-                                                    objResultParamter.Value = p2;
-                                                    objResultParamter.PlanValue = p1;
+                                                    objResultParameter.Value = p2;
+                                                    objResultParameter.PlanValue = p1;
 
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -551,9 +551,9 @@ namespace crs.Helpers
                                                         default:
                                                             throw new ArgumentOutOfRangeException(nameof(parameter), parameter, null);
                                                     }
-                                                    objResultParamter.Value = count2 > 0 ? v2.TotalDays / count2 : 0;
-                                                    objResultParamter.PlanValue = count1 > 0 ? v1.TotalDays / count1 : 0;
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = count2 > 0 ? v2.TotalDays / count2 : 0;
+                                                    objResultParameter.PlanValue = count1 > 0 ? v1.TotalDays / count1 : 0;
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -605,9 +605,9 @@ namespace crs.Helpers
                                                     }
                                                     var v2 = TimeSpan.FromSeconds(result.ExplorationDuration);
                                                     var count2 = result.HasExplorationWellCount;
-                                                    objResultParamter.Value = count2 > 0 ? v2.TotalDays / count2 : 0;
-                                                    objResultParamter.PlanValue = count1 > 0 ? v1.TotalDays / count1 : 0;
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = count2 > 0 ? v2.TotalDays / count2 : 0;
+                                                    objResultParameter.PlanValue = count1 > 0 ? v1.TotalDays / count1 : 0;
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -666,9 +666,9 @@ namespace crs.Helpers
                                                     var v2Drill = TimeSpan.FromSeconds(all.DrillingDuration);
                                                     var v2 = v2Drill + v2Expl;
                                                     var count2 = all.HasDrillingOrExplorationWellCount;
-                                                    objResultParamter.Value = count2 > 0 ? v2.TotalDays / all.HasDrillingOrExplorationWellCount : 0;
-                                                    objResultParamter.PlanValue = count1 > 0 ? (v1 + v1Expl).TotalDays / count1 : 0;
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = count2 > 0 ? v2.TotalDays / all.HasDrillingOrExplorationWellCount : 0;
+                                                    objResultParameter.PlanValue = count1 > 0 ? (v1 + v1Expl).TotalDays / count1 : 0;
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -705,11 +705,11 @@ namespace crs.Helpers
                                                     var count2 = result.HasDrillingWellCount;
                                                     var v1 = planTotalDrillDurationTs;
                                                     var count1 = planDistinctWellCount;
-                                                    objResultParamter.Value = WellInfoCalculator.CalcBrigadesCount(tuple.Item1, tuple.Item2,
+                                                    objResultParameter.Value = WellInfoCalculator.CalcBrigadesCount(tuple.Item1, tuple.Item2,
                                                         v2, now);
-                                                    objResultParamter.PlanValue =
+                                                    objResultParameter.PlanValue =
                                                         WellInfoCalculator.CalcBrigadesCount(tuple.Item1, tuple.Item2, v1, now);
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -740,11 +740,11 @@ namespace crs.Helpers
                                                     var count1 = planDistinctWellCount;
                                                     var v2 = TimeSpan.FromSeconds(result.ExplorationDuration);
                                                     var count2 = result.HasExplorationWellCount;
-                                                    objResultParamter.Value = WellInfoCalculator.CalcBrigadesCount(tuple.Item1, tuple.Item2,
+                                                    objResultParameter.Value = WellInfoCalculator.CalcBrigadesCount(tuple.Item1, tuple.Item2,
                                                         v2, now);
-                                                    objResultParamter.PlanValue =
+                                                    objResultParameter.PlanValue =
                                                         WellInfoCalculator.CalcBrigadesCount(tuple.Item1, tuple.Item2, v1, now);
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -773,8 +773,8 @@ namespace crs.Helpers
                                                     var p = result.Penetration;
                                                     var cPc = result.IncidentCount;
                                                     var count1 = result.HasDrillingWellCount;
-                                                    objResultParamter.Value = (p.IsZero() ? 0d : cPc / (p / 1000));
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = (p.IsZero() ? 0d : cPc / (p / 1000));
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -816,8 +816,8 @@ namespace crs.Helpers
                                                     var p = result.Penetration;
                                                     var cPc = incidentTotalDurationTs.TotalHours;
                                                     var count1 = result.HasDrillingWellCount;
-                                                    objResultParamter.Value = (p.IsZero() ? 0d : cPc / (p / 1000));
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = (p.IsZero() ? 0d : cPc / (p / 1000));
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -852,9 +852,9 @@ namespace crs.Helpers
                                                 }
                                             case "drilledWells":
                                                 {
-                                                    objResultParamter.Value = result.DrilledWellCount;
-                                                    objResultParamter.PlanValue = planDistinctWellCount;
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = result.DrilledWellCount;
+                                                    objResultParameter.PlanValue = planDistinctWellCount;
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -869,9 +869,9 @@ namespace crs.Helpers
                                                 }
                                             case "buildedWells":
                                                 {
-                                                    objResultParamter.Value = result.BuildedWellCount;
-                                                    objResultParamter.PlanValue = planDistinctWellCount;
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = result.BuildedWellCount;
+                                                    objResultParameter.PlanValue = planDistinctWellCount;
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {
@@ -886,9 +886,9 @@ namespace crs.Helpers
                                                 }
                                             case "enteredWells":
                                                 {
-                                                    objResultParamter.Value = result.EnteredWellCount;
-                                                    objResultParamter.PlanValue = planDistinctWellCount;
-                                                    objResultParamter.ComputedFrom = new ParameterOut.NameValuePair[]
+                                                    objResultParameter.Value = result.EnteredWellCount;
+                                                    objResultParameter.PlanValue = planDistinctWellCount;
+                                                    objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
                                                         new ParameterOut.NameValuePair
                                                         {

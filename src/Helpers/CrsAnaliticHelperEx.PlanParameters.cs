@@ -44,16 +44,16 @@ namespace crs.Helpers
 				.ToLookup(f => f.uidContractor, f => f.uidContractorLine);
 
 			var ret = new List<ContractorInfo>();
-			foreach (var i1 in query)
+			foreach (var contractorLines in query)
 			{
-				var v = companyMap[i1.Key];
+				var v = companyMap[contractorLines.Key];
 				var ci = new ContractorInfo
 				{
-					Id          = i1.Key.ToString().ToUpperInvariant(),
+					Id          = contractorLines.Key.ToString().ToUpperInvariant(),
 					Name        = v.Item2
 				};
 
-				ci.Lines = i1.Distinct().Select(f => new ContractorInfo.LineInfo { Id = f.ToString().ToUpperInvariant(), Name = lineMap.CrsGetValueOrDefault(f, "(не задано)") }).ToArray();
+				ci.Lines = contractorLines.Distinct().Select(f => new ContractorInfo.LineInfo { Id = f.ToString().ToUpperInvariant(), Name = lineMap.CrsGetValueOrDefault(f, "(не задано)") }).ToArray();
 
 				ret.Add(ci);
 			}
@@ -81,7 +81,7 @@ namespace crs.Helpers
 
 			try
 			{
-				if (GetVelnenixWellFromCache(ctx, identity, uidGtm, out var velnenixWell))
+				if (IsVelnenixWellMissingFromCache(ctx, identity, uidGtm, out var velnenixWell))
 					return;
 
 				FillPhysicalParams(ctx, identity, card, uidGtm, velnenixWell);
@@ -112,7 +112,7 @@ namespace crs.Helpers
 
 			try
 			{
-				if (GetVelnenixWellFromCache(ctx, identity, uidGtm, out var velnenixWell))
+				if (IsVelnenixWellMissingFromCache(ctx, identity, uidGtm, out var velnenixWell))
 					return;
 
 				FillFinancialParams(ctx, identity, card, uidGtm, velnenixWell);
@@ -275,7 +275,7 @@ namespace crs.Helpers
 
 
 
-		private static bool GetVelnenixWellFromCache(CrsContext ctx, IIdentity identity, Guid uidGtm, out WellInfo velnenixWell)
+		private static bool IsVelnenixWellMissingFromCache(CrsContext ctx, IIdentity identity, Guid uidGtm, out WellInfo velnenixWell)
 		{
 			velnenixWell = CrsDataHelper
 				.GetTblVelnenixWellFromCache(ctx, identity, true, true, true, null, null)

@@ -192,9 +192,9 @@ namespace crs.Helpers
 
 				if (w.ExplorationBegin < w.DrillEnd)
 				{
-					var exploationPeriod = w.ExplorationEnd - w.ExplorationBegin;
+					var explorationPeriod = w.ExplorationEnd - w.ExplorationBegin;
 					w.ExplorationBegin = w.DrillEnd;
-					w.ExplorationEnd = w.ExplorationBegin + exploationPeriod;
+					w.ExplorationEnd = w.ExplorationBegin + explorationPeriod;
 				}
 			}
 

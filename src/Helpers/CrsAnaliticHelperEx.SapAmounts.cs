@@ -20,7 +20,7 @@ namespace crs.Helpers
                 .Where(sapPredicate)
                 .Where(f => velnenixWellIds.Contains(f.uidVelnenixGtm.Value));
 
-            var queryStr = subQuery
+            var transactionRows = subQuery
                 .Select(f => new
                 {
                     f.DzoCode,
@@ -39,7 +39,7 @@ namespace crs.Helpers
             switch (groupBy)
             {
                 case PeriodGroupModeEnum.None:
-                    query = from d in queryStr
+                    query = from d in transactionRows
 
                             group d by new
                             {
@@ -70,7 +70,7 @@ namespace crs.Helpers
                     break;
 
                 case PeriodGroupModeEnum.Year:
-                    query = from d in queryStr
+                    query = from d in transactionRows
 
                             group d by new
                             {
@@ -101,7 +101,7 @@ namespace crs.Helpers
 
                 case PeriodGroupModeEnum.Quarter:
                 case PeriodGroupModeEnum.Month:
-                    query = from d in queryStr
+                    query = from d in transactionRows
 
                         group d by new
                         {
@@ -132,7 +132,7 @@ namespace crs.Helpers
                     break;
 
                 case PeriodGroupModeEnum.Day:
-                    query = from d in queryStr
+                    query = from d in transactionRows
 
                         group d by new
                         {

@@ -76,10 +76,10 @@ namespace crs.Helpers
                                     .Set(f => f.uidVelnenixCompany, newVelnenixVendor)
                                     .Update();
 
-                                var compnay = ((DataConnection)ctx).GetTable<REF_company>()
+                                var company = ((DataConnection)ctx).GetTable<REF_company>()
                                     .FirstOrDefault(t => t.dbid == newVelnenixVendor);
 
-                                notStProcessedSapVelnenixItem.Add(compnay?.fullName);
+                                notStProcessedSapVelnenixItem.Add(company?.fullName);
                             }
                         }
 

@@ -39,7 +39,7 @@ namespace crs.Helpers
                 ctx.CrsGetTableFromCache<CRS_ref_category_type>().ToDictionary(f => (int) f.id, f => f.value);
 
             var rduItems = ctx.GetRdItemsQuery(identity, uidGtm).ToArray();
-            var psdItens = ctx.GetPsdItemsQuery(identity, uidGtm).ToArray();
+            var psdItems = ctx.GetPsdItemsQuery(identity, uidGtm).ToArray();
             var edsItems = ctx.GetEdsItems(identity, uidGtm).ToArray();
 
             var timeBegin = wellInfo.Well.DrillBegin ?? new DateTime(2010, 1, 1);
@@ -52,7 +52,7 @@ namespace crs.Helpers
 
             var ret = CrsVelnenixWellMappers.GetWellCardItem(
                 wellInfo.Well.LocalityName, wellInfo.Well.ClusterName, wellInfo.Well.WellName,
-                wellInfo, rduItems, psdItens, edsItems, parameters, drillTypeDict, finValues, categoryTypeDict,
+                wellInfo, rduItems, psdItems, edsItems, parameters, drillTypeDict, finValues, categoryTypeDict,
                 cardGtm
             );
             var isPhysicReader = CrsDataHelper.IsPhysicReader(identity);

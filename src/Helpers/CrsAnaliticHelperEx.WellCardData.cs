@@ -55,21 +55,21 @@ namespace crs.Helpers
                 var monthData = item.MonthData();
                 IEnumerable<WellInfo.NpvBalanceItem> npvItems = item.GetNpvItems();
 
-                var totalDuration0 = monthData.Sum(f => f.Duration);
-                double totalDuration = TimeSpan.FromSeconds(totalDuration0).TotalDays;
+                var totalDurationSeconds = monthData.Sum(f => f.Duration);
+                double totalDuration = TimeSpan.FromSeconds(totalDurationSeconds).TotalDays;
 
-                var npvItems0 =
+                var npvGroups =
                     from s in npvItems
                     group s by new { s.LostTimeReasonId, CauserCompanyId = s.CauserCompanyId, CauserCompanyLineId = s.CauserCompanyLineId } into g
                     select new { g.Key, duration = g.Sum(f => f.Duration) };
 
                 var rltrTable = CrsDataHelper.CrsGetRltrTable(ctx);
 
-                List<WellCardItem.WellNpvItem> npvItems1 =
-                    npvItems0.ToList()
+                List<WellCardItem.WellNpvItem> wellNpvItems =
+                    npvGroups.ToList()
                     .Select(e => CrsDataHelper.GetRCDTrees(ctx, e.Key.LostTimeReasonId, e.Key.CauserCompanyId, e.Key.CauserCompanyLineId, rltrTable, e.duration)).ToList();
 
-                double totalNpvDuration = npvItems1.Sum(f => f.Duration);
+                double totalNpvDuration = wellNpvItems.Sum(f => f.Duration);
                 double totalNpvDurationPc = totalDuration > 0 ? totalNpvDuration * 100 / totalDuration : 0;
 
                 double npvDrillingDurationTotal = item.MonthStatItems.Sum(it => it.DrillingDuration) / SecsPerDay;
@@ -83,16 +83,16 @@ namespace crs.Helpers
                 var contractors = item.LineContractors.Select(f =>
                 {
                     var contractorId = f.First();
-                    var refCompany0 = refCompany[contractorId];
-                    var refLine0 = f.Key == Guid.Empty ? "" : refLineMap[f.Key];
+                    var company = refCompany[contractorId];
+                    var lineName = f.Key == Guid.Empty ? "" : refLineMap[f.Key];
                     return new WellCardItem.WellContractorLineInfo
                     {
                         LineId = f.Key,
-                        LineName = refLine0,
+                        LineName = lineName,
                         ContractorId = contractorId,
-                        ContractorName = refCompany0.name,
-                        ContractorAbbrName = refCompany0.abbrName,
-                        ContractorReducedName = refCompany0.reducedName,
+                        ContractorName = company.name,
+                        ContractorAbbrName = company.abbrName,
+                        ContractorReducedName = company.reducedName,
                     };
                 }).OrderBy(f => GetLineOrder(f.LineId)).ThenBy(f => f.LineName).ToArray();
 
@@ -100,7 +100,7 @@ namespace crs.Helpers
                 {
                     Contractors = contractors,
                     Well = item,
-                    WellNpvItems = npvItems1,
+                    WellNpvItems = wellNpvItems,
                     TotalNpvDuration = totalNpvDuration,
                     TotalNpvPc = totalNpvDurationPc,
                     NpvDrillingDurationTotal = npvDrillingDurationTotal,
@@ -162,11 +162,11 @@ namespace crs.Helpers
 
         private static CardAgreementMergedResult GetAgreementInfos(IIdentity identity, Guid uidGtm)
         {
-            using (var ctx0 = CrsDataHelper.CreateWellsiteContext())
+            using (var ctx = CrsDataHelper.CreateWellsiteContext())
             {
-                var uidSapWells = CrsDataHelper.GetSppWithVelnenixWellsQuery(ctx0, identity).Where(f => f.uidVelnenixGtm == uidGtm).Select(f => f.uidSpp).ToArray();
+                var uidSapWells = CrsDataHelper.GetSppWithVelnenixWellsQuery(ctx, identity).Where(f => f.uidVelnenixGtm == uidGtm).Select(f => f.uidSpp).ToArray();
 
-                var cards = GetCardAgreementInfos(ctx0, identity, uidSapWells);
+                var cards = GetCardAgreementInfos(ctx, identity, uidSapWells);
 
                 return new CardAgreementMergedResult()
                 {

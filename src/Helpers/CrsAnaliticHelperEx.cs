@@ -214,7 +214,7 @@ namespace crs.Helpers
             #region Вычисление даты сравнения
 
             GetPrevStartEnd(start, end, periodBy, lastParValueOnly, out var prevStart, out var prevEnd);
-            var monthDelta = GetMonthDelta(periodBy, out var floor, out var ceil);
+            var monthDelta = GetMonthDelta(periodBy, out _, out _);
 
             #endregion // Вычисление даты сравнения
 
