@@ -25,7 +25,7 @@ namespace crs.Helpers
         var dictionaryAdditDoc = items.Where(f => !dictionaryMainDoc.ContainsKey(f.objUID))
           .Select(f =>
           {
-            var res = new AdditionalAgreementItem
+            return new AdditionalAgreementItem
             {
               objUID = f.objUID,
               DocId = f.DocId,
@@ -52,8 +52,6 @@ namespace crs.Helpers
               sapSum = f.sapSum,
               ContractCurrency = f.ContractCurrency
             };
-
-            return res;
           }).ToDictionary(f => f.objUID);
 
         {
@@ -70,7 +68,7 @@ namespace crs.Helpers
           }
         }
 
-        return dictionaryMainDoc.Values.ToList().ToArray();
+        return dictionaryMainDoc.Values.ToArray();
       }
       catch (Exception exception)
       {
@@ -200,7 +198,7 @@ namespace crs.Helpers
     {
       var stages = ctx.CRS_velnenix_well_stage.Where(f => f.uidVelnenixGtm == gtmId);
 
-      var stageK = stages.Select(f => new StageInfo
+      return stages.Select(f => new StageInfo
       {
         Dbid = Guid.Empty,
         Name = f.shortStageName ?? f.stageName,
@@ -220,9 +218,7 @@ namespace crs.Helpers
         UidWell = f.uidVelnenixWell,
         Penetration = Convert.ToSingle(f.penetrationActual),
         Tvd = f.tvdBottomActual ?? 0
-      });
-
-      return stageK.ToArray();
+      }).ToArray();
     }
   }
 }

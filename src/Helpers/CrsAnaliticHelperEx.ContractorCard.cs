@@ -120,7 +120,7 @@ namespace crs.Helpers
 
                 var currentDrilledWells = CrsHelper.CrsToHashSet(currentTimeRangeWells.Select(f => f.VelnenixGtmId));
                 
-                // предыдущий интервал той же длины, что выбран пользователем, сразу перед ним (7863; не год назад при нестандартном периоде)
+                // предыдущий интервал той же длины, что выбран пользователем, сразу перед ним
                 var prevStart = start.AddDays(-(end - start).TotalDays);
                 var prevEnd = start;
 
@@ -420,7 +420,7 @@ namespace crs.Helpers
             var months = new List<Tuple<DateTime, WellInfoCalculator.CalculationResult>>();
             for (var t = new DateTime(start.Year, start.Month, 1); t < end; t = t.AddMonths(1))
                 months.Add(Tuple.Create(t, lineWells.Calculate(WellStateEnum.Drilling, t, t.AddMonths(1), null)));
-            // среднемесячные — по длине [start, end) в месяцах, где бы окно ни начиналось
+            // среднемесячные — по длине [start, end) в месяцах
             var monthCount = Math.Max(Math.Round((end - start).TotalDays * 12 / 365.25), 1);
             var total = lineWells.Calculate(WellStateEnum.Drilling, start, end, null);
 

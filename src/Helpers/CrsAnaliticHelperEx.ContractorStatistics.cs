@@ -210,12 +210,10 @@ namespace crs.Helpers
 				ParameterOut.CreateContractors(ParameterCodes.ContractorByDaysPenetration, ПроцентНорматива, netmergedResult),
 			};
 
-			var parameters = presults
+			return presults
 				.Where(f => statistics.Contains(f.Parameter))
 				.ToArray()
 				;
-
-			return parameters;
 		}
 	}
 }

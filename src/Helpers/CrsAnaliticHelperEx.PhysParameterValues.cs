@@ -36,12 +36,12 @@ namespace crs.Helpers
             var ret = new List<ParameterOut>();
             using (var ctx = CrsDataHelper.CreateWellsiteContext())
             {
-                var rltr2Root = CrsDataHelper.CreateLostTimeReason2RootReasonMap(CrsDataHelper.CrsGetTableFromCache(ctx, (Expression<Func<REF_losttime_reason, REF_losttime_reason>>)(f => new REF_losttime_reason
+                var rltr2Root = CrsDataHelper.CreateLostTimeReason2RootReasonMap(CrsDataHelper.CrsGetTableFromCache(ctx, selector: (REF_losttime_reason f) => new REF_losttime_reason
                 {
                     dbid = f.dbid,
                     value = f.value,
                     uidParent = f.uidParent
-                })).ToArray());
+                }).ToArray());
                 var companyMap =
                     CrsDataHelper
                         .CreateCompany2RootMap(ctx.REF_v_company);
@@ -93,7 +93,7 @@ namespace crs.Helpers
                 var planWells = CrsPlanHelperEx.GetDrillPlanWellMonths(ctx, identity, drillType, start, end, false);
                 #endregion
 
-                foreach (var parameter in ParallelEnumerable.AsParallel(parameters))
+                foreach (var parameter in parameters.AsParallel())
                 {
                     var parameterResult = new ParameterOut()
                     {
@@ -637,7 +637,6 @@ namespace crs.Helpers
                                                     var v1Expl = TimeSpan.Zero;
                                                     var count1 = 0;
 
-                                                    var all = result;
                                                     switch (parameter)
                                                     {
                                                         case "buildingDuration":
@@ -662,11 +661,11 @@ namespace crs.Helpers
                                                                 break;
                                                             }
                                                     }
-                                                    var v2Expl = TimeSpan.FromSeconds(all.ExplorationDuration);
-                                                    var v2Drill = TimeSpan.FromSeconds(all.DrillingDuration);
+                                                    var v2Expl = TimeSpan.FromSeconds(result.ExplorationDuration);
+                                                    var v2Drill = TimeSpan.FromSeconds(result.DrillingDuration);
                                                     var v2 = v2Drill + v2Expl;
-                                                    var count2 = all.HasDrillingOrExplorationWellCount;
-                                                    objResultParameter.Value = count2 > 0 ? v2.TotalDays / all.HasDrillingOrExplorationWellCount : 0;
+                                                    var count2 = result.HasDrillingOrExplorationWellCount;
+                                                    objResultParameter.Value = count2 > 0 ? v2.TotalDays / result.HasDrillingOrExplorationWellCount : 0;
                                                     objResultParameter.PlanValue = count1 > 0 ? (v1 + v1Expl).TotalDays / count1 : 0;
                                                     objResultParameter.ComputedFrom = new ParameterOut.NameValuePair[]
                                                     {
@@ -689,7 +688,7 @@ namespace crs.Helpers
                                                         new ParameterOut.NameValuePair
                                                         {
                                                             Name = "Кол-во скважин",
-                                                            Value = all.HasDrillingOrExplorationWellCount,
+                                                            Value = result.HasDrillingOrExplorationWellCount,
                                                             PlanValue = count1,
                                                             Uom = "шт",
                                                             RoundTo = 0,

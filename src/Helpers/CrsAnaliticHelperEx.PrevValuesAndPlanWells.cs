@@ -76,7 +76,7 @@ namespace crs.Helpers
 
 				if (FloatHelper.IsZero(po.TrendDeltaValue))
 				{
-					po.Color = "";
+					po.Color = ColorNone;
 				}
 				else
 				{

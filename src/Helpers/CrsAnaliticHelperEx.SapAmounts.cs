@@ -165,13 +165,7 @@ namespace crs.Helpers
                 default: throw new ArgumentOutOfRangeException(nameof(groupBy), groupBy, null);
             }
 
-            var result = query.ToArray();
-
-
-            result = CrsDataHelper.InitIvSapAmmountBySets(ctx, identity, result);
-
-
-            return result;
+            return CrsDataHelper.InitIvSapAmmountBySets(ctx, identity, query.ToArray());
         }
     }
 }

@@ -76,7 +76,7 @@ namespace crs.Helpers
                                     .Set(f => f.uidVelnenixCompany, newVelnenixVendor)
                                     .Update();
 
-                                var company = ((DataConnection)ctx).GetTable<REF_company>()
+                                var company = ctx.GetTable<REF_company>()
                                     .FirstOrDefault(t => t.dbid == newVelnenixVendor);
 
                                 notStProcessedSapVelnenixItem.Add(company?.fullName);
@@ -99,7 +99,7 @@ namespace crs.Helpers
                                     .Set(f => f.uidVelnenixCompany, velnenixVendors[0].dbid)
                                     .Update();
 
-                                var companyOne = ((DataConnection)ctx).GetTable<REF_company>()
+                                var companyOne = ctx.GetTable<REF_company>()
                                     .FirstOrDefault(t => t.dbid == velnenixVendors[0].dbid);
 
                                 notStProcessedSapVelnenixItem.Add(companyOne.fullName);
@@ -116,7 +116,7 @@ namespace crs.Helpers
                                         .Update();
                                 }
 
-                                var companyDouble = ((DataConnection)ctx).GetTable<REF_company>()
+                                var companyDouble = ctx.GetTable<REF_company>()
                                    .FirstOrDefault(t => t.dbid == maxCntVelnenixVendor[0].dbid);
 
                                 notStProcessedSapVelnenixItem.Add(companyDouble.fullName);

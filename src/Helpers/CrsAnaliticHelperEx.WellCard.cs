@@ -34,9 +34,9 @@ namespace crs.Helpers
             var finValues = await taskFinValues.ConfigureAwait(false);
 
             var drillTypeDict =
-                ctx.CrsGetTableFromCache<CRS_ref_drill_type>().ToDictionary(f => (int) f.id, f => f.value);
+                ctx.CrsGetTableFromCache<CRS_ref_drill_type>().ToDictionary(f => f.id, f => f.value);
             var categoryTypeDict =
-                ctx.CrsGetTableFromCache<CRS_ref_category_type>().ToDictionary(f => (int) f.id, f => f.value);
+                ctx.CrsGetTableFromCache<CRS_ref_category_type>().ToDictionary(f => f.id, f => f.value);
 
             var rduItems = ctx.GetRdItemsQuery(identity, uidGtm).ToArray();
             var psdItems = ctx.GetPsdItemsQuery(identity, uidGtm).ToArray();

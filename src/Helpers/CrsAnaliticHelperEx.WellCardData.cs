@@ -173,7 +173,7 @@ namespace crs.Helpers
                     Cards = cards,
                     UidSapWells = uidSapWells
                 };
-            };
+            }
         }
 
         private static FinValuesResult GetFinValues(IIdentity identity, CRS_velnenix_well velnenixWell)
@@ -192,7 +192,7 @@ namespace crs.Helpers
                             .Select(f => f.Id).ToArray();
 
                         var wellParamValues =
-                            GetCostParametersValues2(identity, (DrillTypeEnum)velnenixWell.drillType, 0, CrsDataHelper.MidanoMinDate, DateTime.Now, costParams, 0, ParameterOut.ObjectGroupModeEnum.ВсеДочерниеОбъекты, DateTime.Now,
+                            GetCostParametersValues2(identity, (DrillTypeEnum)velnenixWell.drillType, WellStateEnum.Drilling, CrsDataHelper.MidanoMinDate, DateTime.Now, costParams, ParameterOut.PeriodGroupModeEnum.Period, ParameterOut.ObjectGroupModeEnum.ВсеДочерниеОбъекты, DateTime.Now,
                                 null, null, null, null, null, null, null, velnenixWell.uidVelnenixGtm)
                                 .DistinctBy(f => f.Parameter).ToArray();
 
@@ -216,7 +216,7 @@ namespace crs.Helpers
                             finParameters.AddRange(wellParamValues2);
                         }
 
-                    };
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -234,7 +234,7 @@ namespace crs.Helpers
                         break;
                 }
 
-                var benchItems = new List<BenchItem>().ToArray();
+                var benchItems = new BenchItem[0];
 
                 try
                 {

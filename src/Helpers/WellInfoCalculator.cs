@@ -35,7 +35,6 @@ namespace crs.Helpers
 			WellStateEnum wellState, DateTime inclusiveMin, DateTime exclusiveMax, IDictionary<Guid, Guid> npvReason2Root)
 		{
 			var res = new CalculationResult();
-			var wellSapSetInfo = new System.Collections.Concurrent.ConcurrentDictionary<Guid, CalculationResult.SapSetInfo>();
 
 			foreach (var f in items.AsParallel())
 			{
@@ -173,8 +172,7 @@ namespace crs.Helpers
 
 		public static double CalcBrigadesCount(DateTime t1, DateTime t2, TimeSpan drillingDuration, DateTime now)
 		{
-			var n = now;
-			t2 = t2 > n ? n : t2;
+			t2 = t2 > now ? now : t2;
 
 			var ndays = (t2 - t1).TotalDays;
 			return ndays > 0 ? drillingDuration.TotalDays/ndays : 0;
