@@ -17,25 +17,25 @@ namespace crs.Helpers
   [PublicAPI]
   public static partial class CrsPlanHelperEx
   {
-    private class TmpBeginEnd
+    private class WellBeginEnd
     {
       public DateTime TimeBegin;
       public DateTime TimeEnd;
       public Guid UidWell;
     }
 
-    private class TmpClass
+    private class WellTypePeriod
     {
       public int WellMonth { get; set; }
       public int WellQuarter { get; set; }
       public Dn7WellTypeEnum WellType { get; set; }
       public int WellYear { get; set; }
     }
-    private class TmpClassEqualityComparer : IEqualityComparer<TmpClass>
+    private class WellTypePeriodEqualityComparer : IEqualityComparer<WellTypePeriod>
     {
-      public static readonly TmpClassEqualityComparer Default = new TmpClassEqualityComparer();
+      public static readonly WellTypePeriodEqualityComparer Default = new WellTypePeriodEqualityComparer();
 
-      public bool Equals(TmpClass x, TmpClass y)
+      public bool Equals(WellTypePeriod x, WellTypePeriod y)
       {
         return x != null
           && x.WellType == y.WellType
@@ -44,13 +44,13 @@ namespace crs.Helpers
           && x.WellYear == y.WellYear;
       }
 
-      public int GetHashCode(TmpClass obj)
+      public int GetHashCode(WellTypePeriod obj)
       {
         return (int)obj.WellType ^ obj.WellYear ^ obj.WellQuarter ^ obj.WellMonth;
       }
     }
 
-    private static DrillPlanItem.Parameter[] CalculatePlannedValues(ILookup<TmpClass, DrillPlanWellMonth> mdLookup,
+    private static DrillPlanItem.Parameter[] CalculatePlannedValues(ILookup<WellTypePeriod, DrillPlanWellMonth> mdLookup,
       CultureInfo cultureInfo)
     {
       // ReSharper disable UseObjectOrCollectionInitializer
@@ -159,15 +159,15 @@ namespace crs.Helpers
             .Select(g =>
             {
               var tОбщее = TimeSpan.FromSeconds(g.Sum(f => f.DrillingDuration));
-              var skvCount = g.Select(f => new
+              var monthCount = g.Select(f => new
               {
                 f.Months.Year,
                 f.Months.Month,
               })
                 .Distinct()
                 .Count();
-              var nDrillingBrigadesCount = skvCount > 0
-                ? WellInfoCalculator.CalcBrigadesCount(tОбщее, skvCount)
+              var nDrillingBrigadesCount = monthCount > 0
+                ? WellInfoCalculator.CalcBrigadesCount(tОбщее, monthCount)
                 : 0;
               return new DrillPlanItem.ParameterValue
               {
@@ -540,7 +540,7 @@ namespace crs.Helpers
       Guid? branchId,
       Guid? localityId,
       DateTime t1,
-      DateTime t2Exlusive)
+      DateTime t2Exclusive)
     {
       // фильтрация по НГДУ
       if (branchId != null)
@@ -580,7 +580,7 @@ namespace crs.Helpers
               break;
           }
           planData = planData
-            .Where(f => f.Date() >= t1 && f.Date() < t2Exlusive)
+            .Where(f => f.Date() >= t1 && f.Date() < t2Exclusive)
             .ToArray();
           return planData;
         default:
@@ -610,13 +610,13 @@ namespace crs.Helpers
 
       var vmrDurProj = GetWellDurations(wellDates.Values,
         predicate: f => f.VmrTimeBegin != null && f.VmrTimeEnd != null,
-        selector: f => new TmpBeginEnd {UidWell = f.PlannedWellId, TimeBegin = f.VmrTimeBegin.Value, TimeEnd = f.VmrTimeEnd.Value});
+        selector: f => new WellBeginEnd {UidWell = f.PlannedWellId, TimeBegin = f.VmrTimeBegin.Value, TimeEnd = f.VmrTimeEnd.Value});
       var drillDurProj = GetWellDurations(wellDates.Values,
         predicate: f => true,
-        selector: f => new TmpBeginEnd { UidWell = f.PlannedWellId, TimeBegin = f.DrillingTimeBegin, TimeEnd = f.DrillingTimeEnd });
+        selector: f => new WellBeginEnd { UidWell = f.PlannedWellId, TimeBegin = f.DrillingTimeBegin, TimeEnd = f.DrillingTimeEnd });
       var expDurProj = GetWellDurations(wellDates.Values,
         predicate: f => f.ExplorationTimeBegin != null && f.ExplorationTimeEnd != null,
-        selector: f => new TmpBeginEnd { UidWell = f.PlannedWellId, TimeBegin = f.ExplorationTimeBegin.Value, TimeEnd = f.ExplorationTimeEnd.Value });
+        selector: f => new WellBeginEnd { UidWell = f.PlannedWellId, TimeBegin = f.ExplorationTimeBegin.Value, TimeEnd = f.ExplorationTimeEnd.Value });
 
       var wellCosts = new Dictionary<Guid, DrillPlanWellCost>();
       if (withCost)
@@ -1161,14 +1161,14 @@ namespace crs.Helpers
 
       var baseData = monthData
         .ToLookup(
-          f => new TmpClass
+          f => new WellTypePeriod
           {
             WellType = f.WellType,
             WellYear = f.WellYear,
             WellQuarter = quarterSelector(f.WellMonth),
             WellMonth = monthSelector(f.WellMonth),
           },
-          TmpClassEqualityComparer.Default);
+          WellTypePeriodEqualityComparer.Default);
 
       var baseValues = CalculatePlannedValues(baseData, cultureInfo);
 
@@ -1195,14 +1195,14 @@ namespace crs.Helpers
             return r;
           })
           .ToLookup(
-            f => new TmpClass
+            f => new WellTypePeriod
             {
               WellType = f.WellType,
               WellYear = f.WellYear,
               WellQuarter = quarterSelector(f.WellMonth),
               WellMonth = monthSelector(f.WellMonth),
             },
-            TmpClassEqualityComparer.Default);
+            WellTypePeriodEqualityComparer.Default);
 
         var tmpParams = CalculatePlannedValues(periodMonthData, cultureInfo);
         timeRangeData.AddRange(tmpParams);
@@ -1222,7 +1222,7 @@ namespace crs.Helpers
     private static IDictionary<Tuple<Guid, int, int>, long> GetWellDurations(
       IEnumerable<DrillPlanWellDates> dates,
       Func<DrillPlanWellDates, bool> predicate,
-      Func<DrillPlanWellDates, TmpBeginEnd> selector)
+      Func<DrillPlanWellDates, WellBeginEnd> selector)
     {
       return dates
         .Where(predicate)
@@ -1232,16 +1232,16 @@ namespace crs.Helpers
           var timeBegin = f.TimeBegin;
           var timeEnd = f.TimeEnd;
 
-          var byMonths = new List<TmpBeginEnd>();
+          var byDays = new List<WellBeginEnd>();
           for (var t = timeBegin; t < timeEnd; t = t.Date.AddDays(1))
           {
             var tMax = t.Date.AddDays(1);
             if (tMax > timeEnd)
               tMax = timeEnd;
-            var data = new TmpBeginEnd { UidWell = f.UidWell, TimeBegin = t, TimeEnd = tMax };
-            byMonths.Add(data);
+            var data = new WellBeginEnd { UidWell = f.UidWell, TimeBegin = t, TimeEnd = tMax };
+            byDays.Add(data);
           }
-          return byMonths;
+          return byDays;
         })
         .ToLookup(f => new
         {

@@ -32,7 +32,7 @@ namespace crs.Reports
               CrsContext ctx
             , IIdentity identity
             , DateTime tMin
-            , DateTime tMaxExlusive
+            , DateTime tMaxExclusive
             , WellStateEnum wellState
             , Guid[] objects
             , Guid? objectType
@@ -44,16 +44,16 @@ namespace crs.Reports
             switch (wellState)
             {
                 case WellStateEnum.Drilled:
-                    wellQuery = wellQuery.Where(f => f.drillEndActual >= tMin && f.drillEndActual < tMaxExlusive);
+                    wellQuery = wellQuery.Where(f => f.drillEndActual >= tMin && f.drillEndActual < tMaxExclusive);
                     break;
                 case WellStateEnum.LiquidationAbandoned:
-                    wellQuery = wellQuery.Where(f => f.explorationEndActual >= tMin && f.explorationEndActual < tMaxExlusive);
+                    wellQuery = wellQuery.Where(f => f.explorationEndActual >= tMin && f.explorationEndActual < tMaxExclusive);
                     break;
                 case WellStateEnum.Drilling:
                     {
                         var gtmIdsQuery = CrsDataHelper.get_stat_iv_well_stat_by_set_new(ctx, GroupPeriodEnum.Day)
                             .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) >= tMin)
-                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) < tMaxExlusive)
+                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) < tMaxExclusive)
                             .Select(f => f.uidGtm);
 
                         if (calendarAnyEvent)
@@ -61,20 +61,20 @@ namespace crs.Reports
                             var transactionsWells = CrsDataHelper.GetTableSapTransaction(ctx, identity, true, false, null)
                                 .Where(st => st.uidVelnenixGtm != null)
                                 .Where(st => st.TransactionDate >= tMin)
-                                .Where(st => st.TransactionDate < tMaxExlusive)
+                                .Where(st => st.TransactionDate < tMaxExclusive)
                                 .Select(st => st.uidVelnenixGtm.Value)
                                 .ToArray();
 
                             wellQuery = wellQuery.Where(f =>
                                        gtmIdsQuery.Contains(f.uidVelnenixGtm)
-                                    || (f.drillEndActual >= tMin && f.drillEndActual < tMaxExlusive)
-                                    || (f.explorationBeginActual >= tMin && f.explorationBeginActual < tMaxExlusive)
-                                    || (f.explorationBeginActual < tMaxExlusive && f.explorationEndActual > tMin)
-                                    || (f.explorationEndActual >= tMin && f.explorationEndActual < tMaxExlusive)
-                                    || (f.vnrBeginActual >= tMin && f.vnrBeginActual < tMaxExlusive)
-                                    || (f.vnrEndActual >= tMin && f.vnrEndActual < tMaxExlusive)
-                                    || (f.exploitationBeginActual >= tMin && f.exploitationBeginActual < tMaxExlusive)
-                                    || (f.dataVvodaVOsnovnyeFondy >= tMin && f.dataVvodaVOsnovnyeFondy < tMaxExlusive)
+                                    || (f.drillEndActual >= tMin && f.drillEndActual < tMaxExclusive)
+                                    || (f.explorationBeginActual >= tMin && f.explorationBeginActual < tMaxExclusive)
+                                    || (f.explorationBeginActual < tMaxExclusive && f.explorationEndActual > tMin)
+                                    || (f.explorationEndActual >= tMin && f.explorationEndActual < tMaxExclusive)
+                                    || (f.vnrBeginActual >= tMin && f.vnrBeginActual < tMaxExclusive)
+                                    || (f.vnrEndActual >= tMin && f.vnrEndActual < tMaxExclusive)
+                                    || (f.exploitationBeginActual >= tMin && f.exploitationBeginActual < tMaxExclusive)
+                                    || (f.dataVvodaVOsnovnyeFondy >= tMin && f.dataVvodaVOsnovnyeFondy < tMaxExclusive)
                                     || transactionsWells.Contains(f.uidVelnenixGtm));
                         }
                         else
@@ -86,11 +86,11 @@ namespace crs.Reports
                 case WellStateEnum.Active:
                     {
                         tMin = DateTime.Today.AddDays(-1);
-                        tMaxExlusive = DateTime.Today.AddDays(1);
+                        tMaxExclusive = DateTime.Today.AddDays(1);
 
                         var activeGtmIdsQuery = CrsDataHelper.get_stat_iv_well_stat_by_set_new(ctx, GroupPeriodEnum.Day)
                             .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) >= tMin)
-                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) < tMaxExlusive)
+                            .Where(f => Sql.MakeDateTime(f.year, f.month, f.day) < tMaxExclusive)
                             .Select(f => f.uidGtm);
 
                         wellQuery = wellQuery.Where(f => activeGtmIdsQuery.Contains(f.uidVelnenixGtm));

@@ -288,29 +288,29 @@ namespace crs.Reports
 					npvRow.CreateCell((int)Columns.ТипСервиса).SetCellValue(wellContractorLine.lineName);
 					if (wellContractorLine.uidLine != null)
 					{
-						var tmp = tblSapCalculationSet
+						var subSet = tblSapCalculationSet
 							.Sets.FirstOrDefault(f => f.uidCompanyLine?.Contains(wellContractorLine.uidLine.Value) ?? false);
-						if (tmp != null)
+						if (subSet != null)
 						{
-							var uidGtmGroup = uidWells2DetailTable[wellInfo.VelnenixGtmId].FirstOrDefault(f => f.UidSubSet == tmp.dbid);
+							var contractDetail = uidWells2DetailTable[wellInfo.VelnenixGtmId].FirstOrDefault(f => f.UidSubSet == subSet.dbid);
 
-                            if (uidGtmGroup?.InternalContract != null)
+                            if (contractDetail?.InternalContract != null)
 							{
 								var cell = npvRow.CreateCell((int)Columns.Договор);
-								var contractId = CrsIntegrationHelper.NormalizeContractId(uidGtmGroup.InternalContract);
+								var contractId = CrsIntegrationHelper.NormalizeContractId(contractDetail.InternalContract);
 								var extLink = contractorContractMap.CrsGetValueOrDefault(contractId);
 								if (!string.IsNullOrWhiteSpace(extLink))
 								{
 									var link = new XSSFHyperlink(HyperlinkType.Url)
 									{
-										Label = uidGtmGroup.InternalContract,
+										Label = contractDetail.InternalContract,
 										Address = extLink
 									};
 									if (!string.IsNullOrWhiteSpace(link.Address))
 										cell.Hyperlink = link;
 								}
 
-								cell.SetCellValue(uidGtmGroup.InternalContract);
+								cell.SetCellValue(contractDetail.InternalContract);
 							}
 						}
 					}
@@ -340,13 +340,13 @@ namespace crs.Reports
 					{
 					    allDuration = TimeSpan.FromSeconds(wellInfo.MonthData(tMin, tMax).Sum(f => (long)f.Duration)).TotalDays;
 					}
-				    var ngpDuration = timesNpvGroupByRoot.Sum(f => f.Duration) / (24.0 * 60 * 60);
-					var pvDuration = allDuration - ngpDuration;
+				    var npvDuration = timesNpvGroupByRoot.Sum(f => f.Duration) / (24.0 * 60 * 60);
+					var pvDuration = allDuration - npvDuration;
 
-					npvRow.CreateCellWithStyle(++j, style1).SetCellValue(ngpDuration);
+					npvRow.CreateCellWithStyle(++j, style1).SetCellValue(npvDuration);
 					npvRow.CreateCellWithStyle(++j, style1).SetCellValue(pvDuration);
 					npvRow.CreateCellWithStyle(++j, style1).SetCellValue(allDuration);
-					npvRow.CreateCellWithStyle(++j, style1).SetCellValue(!allDuration.IsZero() ? (ngpDuration * 100 / allDuration) : 0);
+					npvRow.CreateCellWithStyle(++j, style1).SetCellValue(!allDuration.IsZero() ? (npvDuration * 100 / allDuration) : 0);
 
 					for (var t1 = tMin; t1 < tMax; t1 = t1.AddMonths(1))
 					{
@@ -386,13 +386,13 @@ namespace crs.Reports
 						{
 						    monthDuration = TimeSpan.FromSeconds(wellInfo.MonthData(t1, t2).Sum(f => (long)f.Duration)).TotalDays;
 						}
-						ngpDuration = timesNpvGroupByRootMonth.Sum(f => f.Duration) / (24.0 * 60 * 60);
-						pvDuration = monthDuration - ngpDuration;
+						npvDuration = timesNpvGroupByRootMonth.Sum(f => f.Duration) / (24.0 * 60 * 60);
+						pvDuration = monthDuration - npvDuration;
 
-						npvRow.CreateCellWithStyle(++j, style1).SetCellValue(ngpDuration);
+						npvRow.CreateCellWithStyle(++j, style1).SetCellValue(npvDuration);
 						npvRow.CreateCellWithStyle(++j, style1).SetCellValue(pvDuration);
 						npvRow.CreateCellWithStyle(++j, style1).SetCellValue(monthDuration);
-						npvRow.CreateCellWithStyle(++j, style1).SetCellValue(!monthDuration.IsZero() ? (ngpDuration * 100 / monthDuration) : 0.0);
+						npvRow.CreateCellWithStyle(++j, style1).SetCellValue(!monthDuration.IsZero() ? (npvDuration * 100 / monthDuration) : 0.0);
 					}
 				}
 			}
