@@ -771,11 +771,10 @@ namespace crs.Helpers
         result.AddRange(data);
       }
 
-      result = result
+      return result
         .OrderBy(f => f.WellYear)
         .ThenBy(f => f.WellMonth)
-        .ToList();
-      return result.ToArray();
+        .ToArray();
     }
 
     public static IQueryable<DrillPlanWellMonth> GetPlannedWellInfoByMonthsQuery(
@@ -905,12 +904,12 @@ namespace crs.Helpers
     public static IQueryable<DrillPlanWellDates> GetPlannedWells2Query(CrsContext ctx,
       IIdentity identity, Guid[] planIds)
     {
-      var planQuery = GetDrillPlansQuery(ctx, identity).AsQueryable();
+      var planQuery = GetDrillPlansQuery(ctx, identity);
       if (planIds != null)
         planQuery = planQuery.Where(f => planIds.Contains(f.PlanId));
 
       var planIdsQuery = planQuery.Select(f => f.PlanId);
-      var wellDatesQuery = from work in ctx.CRS_drill_work
+      return from work in ctx.CRS_drill_work
                            where planIdsQuery.Contains(work.uidDrillPlan.Value)
                              && work.beginDate < work.endDate
                            group work by new { work.uidDrillPlan, work.uidWell } into g
@@ -926,7 +925,6 @@ namespace crs.Helpers
                              ExplorationTimeEnd = g.Where(f => f.uidWork == RefWorkItems.Освоение).Select(f => (DateTime?)f.endDate).FirstOrDefault(),
                              ExploitationTimeBegin = g.Where(f => f.uidWork == RefWorkItems.ВводВЭксплуатацию).Select(f => (DateTime?)f.beginDate).FirstOrDefault(),
                            };
-      return wellDatesQuery;
     }
 
     [NotNull, ItemNotNull]

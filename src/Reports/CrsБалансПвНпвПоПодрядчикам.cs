@@ -23,7 +23,7 @@ namespace crs.Reports
 	public class CrsБалансПвНпвПоПодрядчикам : CrsReportBase
 	{
 	    private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
-		#region Public properties
+		#region Public methods
 
 		public override ReportInfo BuildReport(ReportBuilderArg args)
 		{
@@ -182,16 +182,16 @@ namespace crs.Reports
 			secondRow.CreateCell((int)Columns.ТипСервиса).SetCellValue("Тип сервиса");
 			secondRow.CreateCell((int)Columns.Договор).SetCellValue("Договор");
 
-			var main = firstRow.CreateCell(0);
+			var main = firstRow.CreateCell((int)Columns.Дзо);
 			main.SetCellValue("Справочные данные");
 
 			var region = new CellRangeAddress(firstRow.RowNum, firstRow.RowNum, (int)Columns.Дзо, (int)Columns.Договор);
 			sheet.AddMergedRegion(region);
 
-			var lastCell = 11;
+			var lastCell = (int)Columns.Договор;
 
 			lastCell = CreateNpvHeaderGroup(sheet, firstRow, lastCell, "Итого", headerNpvRoot, secondRow);
-			var headerNpvLength = lastCell - 11;
+			var headerNpvLength = lastCell - (int)Columns.Договор;
 
 			var cultureInfo = CultureInfo.GetCultureInfo(cultureName);
 			for (var tCur = tMin; tCur < tMax; tCur = tCur.AddMonths(1))
@@ -321,7 +321,7 @@ namespace crs.Reports
 						!contractorLines.Any(c => c.uidContractor == f.CauserCompanyId && c.uidLine == f.CauserCompanyLineId) &&
 						contractorLines.First(c => c.uidParent == f.CauserCompanyId) == wellContractorLine).ToArray();
 
-					var j = 11;
+					var j = (int)Columns.Договор;
 					foreach (var t in headerNpvRoot)
 					{
 						var duration = timesNpvGroupByRoot.Where(f => t.dbid == rltr2Root.CrsGetValueOrDefault(f.LostTimeReasonId))
@@ -334,11 +334,11 @@ namespace crs.Reports
                     double allDuration;
 					if (byDrilled)
 					{
-                        allDuration = TimeSpan.FromSeconds(wellInfo.MonthData().Sum(f => (long)f.Duration)).TotalDays;
+                        allDuration = TimeSpan.FromSeconds(wellInfo.MonthData().Sum(f => f.Duration)).TotalDays;
 					}
 					else
 					{
-					    allDuration = TimeSpan.FromSeconds(wellInfo.MonthData(tMin, tMax).Sum(f => (long)f.Duration)).TotalDays;
+					    allDuration = TimeSpan.FromSeconds(wellInfo.MonthData(tMin, tMax).Sum(f => f.Duration)).TotalDays;
 					}
 				    var npvDuration = timesNpvGroupByRoot.Sum(f => f.Duration) / (24.0 * 60 * 60);
 					var pvDuration = allDuration - npvDuration;
@@ -380,11 +380,11 @@ namespace crs.Reports
 					    double monthDuration;
 						if (byDrilled)
 						{
-                            monthDuration = TimeSpan.FromSeconds(wellInfo.MonthData().Sum(f => (long)f.Duration)).TotalDays;
+                            monthDuration = TimeSpan.FromSeconds(wellInfo.MonthData().Sum(f => f.Duration)).TotalDays;
 						}
 						else
 						{
-						    monthDuration = TimeSpan.FromSeconds(wellInfo.MonthData(t1, t2).Sum(f => (long)f.Duration)).TotalDays;
+						    monthDuration = TimeSpan.FromSeconds(wellInfo.MonthData(t1, t2).Sum(f => f.Duration)).TotalDays;
 						}
 						npvDuration = timesNpvGroupByRootMonth.Sum(f => f.Duration) / (24.0 * 60 * 60);
 						pvDuration = monthDuration - npvDuration;
