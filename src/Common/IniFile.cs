@@ -139,11 +139,11 @@ namespace crs.Common
                     var k = s.IndexOf('=');
                     if (k >= 0)
                     {
-                        var secName = s.Substring(0, k).Trim();
-                        if (!curSec.ContainsKey(secName))
+                        var keyName = s.Substring(0, k).Trim();
+                        if (!curSec.ContainsKey(keyName))
                         {
-                            var secValue = s.Substring(k + 1).Trim();
-                            curSec.Add(secName, secValue);
+                            var keyValue = s.Substring(k + 1).Trim();
+                            curSec.Add(keyName, keyValue);
                         }
                     }
                     else if (!curSec.ContainsKey(s))
@@ -169,19 +169,19 @@ namespace crs.Common
 
         public void UpdateFile()
         {
-            var arr = new StringBuilder();
+            var builder = new StringBuilder();
             foreach (var sec in _sectName2SecValues)
             {
-                arr.Append("[").Append(sec.Key).AppendLine("]");
+                builder.Append("[").Append(sec.Key).AppendLine("]");
                 foreach (var value in sec.Value)
                 {
-                    arr.Append(value.Key).Append("=").Append(value.Value).AppendLine();
+                    builder.Append(value.Key).Append("=").Append(value.Value).AppendLine();
                 }
 
-                arr.AppendLine();
+                builder.AppendLine();
             }
 
-            File.WriteAllText(FileName, arr.ToString(), Encoding.Default);
+            File.WriteAllText(FileName, builder.ToString(), Encoding.Default);
         }
     }
 }

@@ -25,25 +25,25 @@ namespace crs.Helpers {
                 using(var tempArc = TempData.CreateFile()) {
                     var usedNames = new List<string>();
 
-                    foreach(var n in documents) {
-                        if(n.frontPage == null) {
+                    foreach(var document in documents) {
+                        if(document.frontPage == null) {
                             // do not process docs with no file
                             continue;
                         }
 
-                        var docName = Path.GetFileName(n.name);
-                        var name = Path.ChangeExtension(docName, n.fileType);
+                        var docName = Path.GetFileName(document.name);
+                        var name = Path.ChangeExtension(docName, document.fileType);
                         var i = 1;
                         while(usedNames.Contains(name)) {
-                            var n1 = docName.EndsWith(n.fileType, StringComparison.InvariantCultureIgnoreCase) ? Path.GetFileNameWithoutExtension(docName) : docName;
-                            name = Path.ChangeExtension($"{n1} ({i})", n.fileType);
+                            var baseName = docName.EndsWith(document.fileType, StringComparison.InvariantCultureIgnoreCase) ? Path.GetFileNameWithoutExtension(docName) : docName;
+                            name = Path.ChangeExtension($"{baseName} ({i})", document.fileType);
                             i++;
                         }
 
                         usedNames.Add(name);
                         name = Path.Combine(tempDir.Path, name);
 
-                        File.WriteAllBytes(name, n.frontPage);
+                        File.WriteAllBytes(name, document.frontPage);
                     }
 
                     if (!string.IsNullOrWhiteSpace(psdFolder) && Directory.Exists(psdFolder)) {

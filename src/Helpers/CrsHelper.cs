@@ -162,7 +162,7 @@ namespace crs.Helpers
             return defaultValue;
         }
         #endregion
-        #region CachHelpers
+        #region CacheHelpers
         public static T CrsGetData<T>(this MemoryCache memoryCache, string key)
         {
             return (T)memoryCache[key];
@@ -185,13 +185,13 @@ namespace crs.Helpers
         public static void CrsAddAbsoluteTime(this MemoryCache memoryCache, string key, object value, DateTime absoluteExpiration, CacheEntryRemovedCallback removedCallback = null)
         {
             var cacheItem = new CacheItem(key, value);
-            var cacheItemPolic = new CacheItemPolicy
+            var cacheItemPolicy = new CacheItemPolicy
             {
                 AbsoluteExpiration = absoluteExpiration,
                 SlidingExpiration = ObjectCache.NoSlidingExpiration,
                 RemovedCallback = removedCallback
             };
-            memoryCache.Set(cacheItem, cacheItemPolic);
+            memoryCache.Set(cacheItem, cacheItemPolicy);
         }
 
         public static void CrsAddSlidingTime(this MemoryCache memoryCache, string key, object value, TimeSpan slidingExpiration, CacheEntryRemovedCallback removedCallback = null)

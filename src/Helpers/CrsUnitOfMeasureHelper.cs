@@ -25,12 +25,12 @@ namespace crs.Helpers
             _enteredDatesInOF = enteredDatesInOF;
         }
         public List<WellDocOdataItem> AddUnitOfMeasureRows(List<WellDocOdataItem> rows,
-            List<WellAndUnitOfMeasureTransactions> grouppedTransactions)
+            List<WellAndUnitOfMeasureTransactions> groupedTransactions)
         {
-            var uidVelnenixGtms = grouppedTransactions.Select(t => t.WellId).Distinct().ToArray();
+            var uidVelnenixGtms = groupedTransactions.Select(t => t.WellId).Distinct().ToArray();
             var unconfirmedAmmounts = GetUnconfirmedAmmounts(_identity, uidVelnenixGtms);
 
-            foreach (var item in grouppedTransactions.GroupBy(t => t.WellId)
+            foreach (var item in groupedTransactions.GroupBy(t => t.WellId)
                 .ToDictionary(t => t.Key, g => g.ToDictionary(x => x.UnitOfMeasure ?? string.Empty, f => f.Transactions)))
             {
                 var row = rows.FirstOrDefault(t => t.WellId == item.Key);
@@ -104,7 +104,7 @@ namespace crs.Helpers
         }
         private List<WellAndUnitOfMeasureAmmount> GetUnconfirmedAmmounts(IIdentity identity, Guid[] uidVelnenixGtms)
         {
-            var unconfirmedDocumentsQueryble =
+            var unconfirmedDocumentsQuery =
                 CrsDataHelper.GetTableSapTransaction(_ctx, identity)
                     .Where(f => f.ChargeDocumentMark != null);
 
@@ -119,7 +119,7 @@ namespace crs.Helpers
             var ufmSppWithVelnenixWells = sppWithVelnenixWellsQuery
                 .Where(f => velnenixWells.Contains(f.uidVelnenixGtm.Value));
 
-            return unconfirmedDocumentsQueryble.Join(ufmSppWithVelnenixWells, st => st.WorkBreakdownStructure, spp => spp.uidSpp, (st, spp) => new
+            return unconfirmedDocumentsQuery.Join(ufmSppWithVelnenixWells, st => st.WorkBreakdownStructure, spp => spp.uidSpp, (st, spp) => new
                 {
                     st.UnitOfMeasure,
                     uidVelnenixGtm = spp.uidVelnenixGtm.Value,

@@ -209,9 +209,9 @@ namespace crs.Helpers
 			if (onNext == null)
 				throw new ArgumentNullException(nameof(onNext));
 
-			var num = default(int);
+			var index = 0;
 			foreach (var element in source)
-				onNext(element, checked(num++));
+				onNext(element, checked(index++));
 		}
 	}
 }

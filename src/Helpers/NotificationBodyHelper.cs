@@ -51,19 +51,19 @@ namespace crs.Helpers
 
             }
 
-            string wellTemplate = string.Empty;
+            string contractorTemplate = string.Empty;
             int startIndex = template.IndexOf("<li>", StringComparison.Ordinal);
             int endIndex = template.IndexOf("</li>", StringComparison.Ordinal) + "</li>".Length;
             var isFirst = true;
             if (velnenixVendors.Any())
             {
-                wellTemplate = template.Substring(startIndex, (endIndex - startIndex));
+                contractorTemplate = template.Substring(startIndex, (endIndex - startIndex));
                 foreach (var vendor in velnenixVendors)
                 {
                     if (isFirst)
-                        template = template.Replace(wellTemplate, ChangeTemplate(wellTemplate, vendor.name));
+                        template = template.Replace(contractorTemplate, ChangeTemplate(contractorTemplate, vendor.name));
                     else
-                        template = template.Insert(template.LastIndexOf("</li>", StringComparison.Ordinal) + "</li>".Length, "\n\t" + ChangeTemplate(wellTemplate, vendor.name));
+                        template = template.Insert(template.LastIndexOf("</li>", StringComparison.Ordinal) + "</li>".Length, "\n\t" + ChangeTemplate(contractorTemplate, vendor.name));
                     isFirst = false;
                 }
             }

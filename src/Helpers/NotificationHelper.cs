@@ -9,7 +9,7 @@ namespace crs.Helpers {
   public static class NotificationHelper {
     public static void SendNotification(IIdentity identity, string templateName, string subject, string roles = null, string dbUsers = null, Func<string, string> modifyTemplate = null,AttachmentInfo attachment=null) {
       using (var ctx = CrsDataHelper.CreateUdpsysContext()) {
-        var hasAttachement = attachment!=null;
+        var hasAttachment = attachment!=null;
         var body = GetBodyHtml(templateName);
         if (modifyTemplate != null) {
           body = modifyTemplate(body);
@@ -27,8 +27,8 @@ namespace crs.Helpers {
           message = body,
           messageFormat = (int)MessageFormat.Html,
           subject = subject,
-          attachment1name = hasAttachement ? attachment.Name : null,
-          attachment1body = hasAttachement ? attachment.Data : null
+          attachment1name = hasAttachment ? attachment.Name : null,
+          attachment1body = hasAttachment ? attachment.Data : null
         });
         ctx.CommitTransaction();
       }

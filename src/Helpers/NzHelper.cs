@@ -150,7 +150,7 @@ namespace crs.Helpers
                 }
 
                 var tblWells = new List<TblNarZakazWell>();
-                var tEp = true;
+                var beforeTepSheet = true;
 
                 for (var i = 0; i < workbook.NumberOfSheets; i++)
                 {
@@ -159,13 +159,13 @@ namespace crs.Helpers
                     if (sheet == null)
                         continue;
 
-                    if (tEp && sheet.SheetName == "ТЭП")
+                    if (beforeTepSheet && sheet.SheetName == "ТЭП")
                     {
-                        tEp = false;
+                        beforeTepSheet = false;
                         continue;
                     }
 
-                    if (tEp || workbook.IsSheetHidden(i))
+                    if (beforeTepSheet || workbook.IsSheetHidden(i))
                         continue;
 
                     try
@@ -267,7 +267,7 @@ namespace crs.Helpers
 
                         var tblStages = new List<TblNarZakazStage>();
                         var stCellRange = CellRangeAddress.ValueOf("H15");
-                        var tSXs = new Dictionary<int, TblNarZakazStage>();
+                        var stagesByColumn = new Dictionary<int, TblNarZakazStage>();
 
                         for (var j = 0; j < sheet.NumMergedRegions; j++)
                         {
@@ -291,7 +291,7 @@ namespace crs.Helpers
                                 stage.UpdateStageKind();
 
                                 tblStages.Add(stage);
-                                tSXs.Add(k, stage);
+                                stagesByColumn.Add(k, stage);
                             }
 
                             break;
@@ -385,14 +385,14 @@ namespace crs.Helpers
                                     servicePrice = valuePrice.Value
                                 };
 
-                                foreach (var p in tSXs)
+                                foreach (var p in stagesByColumn)
                                 {
                                     var positionValue = row.GetNumericCellValue(p.Key);
 
                                     if (positionValue == null || positionValue.Value.IsZero(0d))
                                         continue;
 
-                                    var rowProject = new TblNarZakazPosition2Stage
+                                    var position2Stage = new TblNarZakazPosition2Stage
                                     {
                                         dbid = Guid.NewGuid(),
                                         uidNarZakazWell = well.dbid,
@@ -401,7 +401,7 @@ namespace crs.Helpers
                                         positionValue = positionValue.Value
                                     };
 
-                                    tblPositions2Stages.Add(rowProject);
+                                    tblPositions2Stages.Add(position2Stage);
                                 }
 
                                 tblPositions.Add(position);
