@@ -78,8 +78,7 @@ namespace crs.Common
         {
             try
             {
-                propVal = Convert.ChangeType(propVal, t);
-                return propVal;
+                return Convert.ChangeType(propVal, t);
             }
             catch (Exception)
             {

@@ -37,11 +37,6 @@ namespace crs.Common
 
         public int GetHashCode(string obj)
         {
-            if (obj == null)
-            {
-                return 0;
-            }
-
             // Equals признает равными и имена, одно из которых входит в другое: согласованный с ним хеш только общий
             return 0;
         }

@@ -265,7 +265,7 @@ namespace crs.Helpers
             {
                 return;
             }
-            var path = Path.Combine("c:\\temp\\SAP");
+            var path = "c:\\temp\\SAP";
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -288,12 +288,12 @@ namespace crs.Helpers
             var stringBuilder = new StringBuilder();
             try
             {
-                var accessors = TypeAccessor.GetAccessor<T>().Members.Where((MemberAccessor f) => !f.IsComplex).ToArray();
-                string name = string.Join(separator, accessors.Select((MemberAccessor f) => f.Name));
+                var accessors = TypeAccessor.GetAccessor<T>().Members.Where(f => !f.IsComplex).ToArray();
+                string name = string.Join(separator, accessors.Select(f => f.Name));
                 stringBuilder.AppendLine(name);
                 foreach (var i in items)
                 {
-                    string line = string.Join(separator, accessors.Select((MemberAccessor f) => f.GetValue(i)));
+                    string line = string.Join(separator, accessors.Select(f => f.GetValue(i)));
                     stringBuilder.AppendLine(line);
                 }
             }

@@ -66,8 +66,7 @@ namespace crs.Helpers
                 }
             }
 
-            var result = rows.OrderBy(t => t.WellId).ToList();
-            return result;
+            return rows.OrderBy(t => t.WellId).ToList();
         }
 
         private double GetAmmount(List<CRS_v_sap_transaction> transactions)

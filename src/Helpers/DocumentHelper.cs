@@ -9,7 +9,7 @@ namespace crs.Helpers
     {
         public static bool HasAllDocumentTypes(List<CRS_doc_object> documents, params Guid[] documentTypeIds)
         {
-            var sourceDocumentTypes = documents.Select(t => (Guid?)t.uidDocType).ToList();
+            var sourceDocumentTypes = documents.Select(t => t.uidDocType).ToList();
             return documentTypeIds.All(t => sourceDocumentTypes.Contains(t));
         }
     }

@@ -135,7 +135,7 @@ namespace crs.Helpers
 			try
 			{
 				// ReSharper disable once ImpureMethodCallOnReadonlyValueField
-				return (cell.DateCellValue > DateTime.MinValue) && (cell.DateCellValue < DateTime.MaxValue) ? (DateTime?)cell.DateCellValue : null;
+				return (cell.DateCellValue > DateTime.MinValue) && (cell.DateCellValue < DateTime.MaxValue) ? cell.DateCellValue : null;
 			}
 			catch (Exception)
 			{
