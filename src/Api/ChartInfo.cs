@@ -55,7 +55,7 @@ namespace crs.Api
       /// <summary>
       ///   График "Время строительства" (факт)
       /// </summary>
-      public const string CodeName2BuidingTimeFact = "buildingTimeFact2";
+      public const string CodeName2BuildingTimeFact = "buildingTimeFact2";
 
       /// <summary>
       ///   Производительное время (ПВ)
@@ -65,7 +65,7 @@ namespace crs.Api
       /// <summary>
       ///   Время строительства (факт), сут.
       /// </summary>
-      public const string CodeNameBuidingTimeFact = "buildingTimeFact";
+      public const string CodeNameBuildingTimeFact = "buildingTimeFact";
     }
   }
 }

@@ -6,7 +6,7 @@ using LinqToDB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Crs.Helpers.AgreementHelpers;
+using static crs.Helpers.AgreementHelpers;
 
 
 namespace crs.Helpers
@@ -16,8 +16,8 @@ namespace crs.Helpers
 
 		public static ParameterOut[] GetContractors(
 			Crs.Db.CrsContext ctx,
-			crs.Model.MergedResult.CardAgreementMergedResult cardAgreementInfos,
-			crs.Model.MergedResult.CardDeviationsMergedResult deviationsInfos,
+			crs.model.MergedResult.CardAgreementMergedResult cardAgreementInfos,
+			crs.model.MergedResult.CardDeviationsMergedResult deviationsInfos,
             int monthDelta,
 			string[] statistics,
 			WellStateEnum wellState,
@@ -201,9 +201,9 @@ namespace crs.Helpers
 			{
 				ParameterOut.CreateContractors2(ParameterCodes.Managments, Профуровни, bazOilsmergedResult),
 				ParameterOut.CreateContractors2(ParameterCodes.ManagmentsByBazOils, Профуровни, bazOilsnomainOrgmergedResult, true),
-				ParameterOut.CreateContractors3(ParameterCodes.BrigadeByBazOils, СмэнныеБригады, megabrigadedmergedResult, monthDelta),
-				ParameterOut.CreateContractors3(ParameterCodes.BrigadeWithBazOilsByBazOils, СмэнныеБригады, megabrigadedwithbazoilmergedResult, monthDelta),
-				ParameterOut.CreateContractors3(ParameterCodes.BrigadeByBazOilsWithoutMain, СмэнныеБригады, megabrigadenomainOrgmergedResult, monthDelta, true),
+				ParameterOut.CreateContractors3(ParameterCodes.BrigadeByBazOils, СменныеБригады, megabrigadedmergedResult, monthDelta),
+				ParameterOut.CreateContractors3(ParameterCodes.BrigadeWithBazOilsByBazOils, СменныеБригады, megabrigadedwithbazoilmergedResult, monthDelta),
+				ParameterOut.CreateContractors3(ParameterCodes.BrigadeByBazOilsWithoutMain, СменныеБригады, megabrigadenomainOrgmergedResult, monthDelta, true),
 				ParameterOut.CreateContractors(ParameterCodes.Clasters, Кластеры, clustersmergedResult),
 
 				ParameterOut.CreateContractors(ParameterCodes.ContractorByDays, ПроцентНорматива, npvmergedResult),

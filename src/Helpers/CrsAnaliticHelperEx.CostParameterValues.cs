@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using crs.Api;
-using crs.Model;
 using Crs.Db;
 using LinqToDB;
 // ReSharper disable CompareOfFloatsByEqualityOperator

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using crs.Api;
 using Crs.Db;
 using CodeJam;
-using crs.Model.MergedResult;
+using crs.model.MergedResult;
 using LinqToDB;
 using LinqToDB.Data;
 using WellNpvItem = crs.Api.WellCardItem.WellNpvItem;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using crs.Api;
-using crs.Model.MergedResult;
+using crs.model.MergedResult;
 using CodeJam.Collections;
 
 namespace crs.Helpers

@@ -26,12 +26,12 @@ namespace crs.Helpers
         internal static readonly ChartInfo[] PhysChartInfos = {
             new ChartInfo
             {
-                Id = Parameter.CodeName2BuidingTimeFact,
+                Id = Parameter.CodeName2BuildingTimeFact,
                 Name = "Время строительства",
                 Parameters = new []
                 {
                     new ChartParameterInfo {Id = Parameter.CodeScrm, Name = "ПВ"},
-                    new ChartParameterInfo {Id = Parameter.CodeNameBuidingTimeFact, Uom = "дней"},
+                    new ChartParameterInfo {Id = Parameter.CodeNameBuildingTimeFact, Uom = "дней"},
                 },
                 UnitsOfMeasurement = new[] { "Время строительства","Скважина" }
             }

@@ -4,9 +4,7 @@ namespace crs.Helpers {
   using Crs.Db.Integration.Velnenix;
   using Crs.Db.Cache;
   using Microsoft.Win32.SafeHandles;
-  using Model;
-  using Model.Cache;
-  using Model.Cache.DataModel;
+  using model.Cache.DataModel;
   using System;
   using System.Collections;
   using System.Collections.Concurrent;

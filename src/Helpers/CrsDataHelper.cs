@@ -14,7 +14,6 @@ using System.Threading;
 using crs.Api;
 using crs.Common;
 using CodeJam.Collections;
-using crs.Model;
 using Crs.Db;
 using Crs.Db.Integration.Velnenix;
 using Crs.Db.Rdts;

@@ -7,7 +7,6 @@ using System.Threading;
 using CodeJam;
 using CodeJam.Collections;
 using crs.Common;
-using crs.Model;
 using Crs.Db;
 using Crs.Db.Enums;
 using LinqToDB;

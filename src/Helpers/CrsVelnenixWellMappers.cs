@@ -1,5 +1,5 @@
 using crs.Api;
-using crs.Model.MergedResult;
+using crs.model.MergedResult;
 using Crs.Db;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ using crs.Api;
 using crs.Common;
 using crs.DrillPlan;
 using crs.Helpers;
-using crs.Model.MergedResult;
+using crs.model.MergedResult;
 using crs.model.DrillPlanEditor.Plan;
 using Crs.Db;
 using Crs.Db.Integration.Velnenix;

@@ -1,6 +1,6 @@
 using crs.Api;
 
-namespace crs.Model.MergedResult
+namespace crs.model.MergedResult
 {
     public class CardAgreementMergedResult
     {

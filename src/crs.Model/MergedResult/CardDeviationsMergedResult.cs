@@ -1,7 +1,7 @@
-namespace crs.Model.MergedResult
+namespace crs.model.MergedResult
 {
     /// <summary>
-    /// Отклонения скважин карточки (GetContractors принимает, но не читает)
+    /// Отклонения скважин карточки
     /// </summary>
     public class CardDeviationsMergedResult
     {

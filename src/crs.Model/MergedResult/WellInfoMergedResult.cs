@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using crs.Api;
 
 
-namespace crs.Model.MergedResult
+namespace crs.model.MergedResult
 {
     public class WellInfoMergedResult
     {

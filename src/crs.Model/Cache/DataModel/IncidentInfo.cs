@@ -1,6 +1,6 @@
 using System;
 
-namespace crs.Model.Cache.DataModel
+namespace crs.model.Cache.DataModel
 {
     /// <summary>
     /// Инцидент (простой) для кеша

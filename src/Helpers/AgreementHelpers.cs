@@ -1,4 +1,4 @@
-namespace Crs.Helpers
+namespace crs.Helpers
 {
   /// <summary>
   ///   Наименования статистик подрядчиков
@@ -6,7 +6,7 @@ namespace Crs.Helpers
   public static class AgreementHelpers
   {
     public const string Профуровни = "Профуровни";
-    public const string СмэнныеБригады = "Сменные бригады";
+    public const string СменныеБригады = "Сменные бригады";
     public const string Кластеры = "Кластеры";
     public const string ПроцентНорматива = "% норматива";
   }
