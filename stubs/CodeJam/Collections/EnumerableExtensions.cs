@@ -41,26 +41,15 @@ namespace CodeJam.Collections
 			}
 		}
 
-		/// <summary>Словарь по ключу с заданной обработкой повторяющихся ключей.</summary>
+		/// <summary>Словарь по ключу: из повторяющихся ключей остается первый (DictionaryDuplicate.FirstWins).</summary>
 		public static Dictionary<TKey, T> ToDictionary<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector, DictionaryDuplicate duplicateHandling)
 		{
 			var result = new Dictionary<TKey, T>();
 			foreach (var item in source)
 			{
 				var key = keySelector(item);
-				switch (duplicateHandling)
-				{
-					case DictionaryDuplicate.Throw:
-						result.Add(key, item);
-						break;
-					case DictionaryDuplicate.FirstWins:
-						if (!result.ContainsKey(key))
-							result.Add(key, item);
-						break;
-					default:
-						result[key] = item;
-						break;
-				}
+				if (!result.ContainsKey(key))
+					result.Add(key, item);
 			}
 			return result;
 		}
@@ -165,9 +154,7 @@ namespace CodeJam.Collections
 	/// <summary>Обработка повторяющихся ключей при построении словаря.</summary>
 	public enum DictionaryDuplicate
 	{
-		Throw,
 		FirstWins,
-		LastWins,
 	}
 
 	public static class DictionaryExtensions

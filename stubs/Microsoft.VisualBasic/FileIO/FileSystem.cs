@@ -5,7 +5,6 @@ namespace Microsoft.VisualBasic.FileIO
 {
 	public enum DeleteDirectoryOption
 	{
-		ThrowIfDirectoryNonEmpty = 4,
 		DeleteAllContents = 5,
 	}
 
@@ -24,10 +23,10 @@ namespace Microsoft.VisualBasic.FileIO
 				CopyDirectory(dir.FullName, Path.Combine(destinationDirectoryName, dir.Name), overwrite);
 		}
 
-		/// <summary>Удаляет папку; непустую — только с DeleteAllContents.</summary>
+		/// <summary>Удаляет папку со всем содержимым (DeleteDirectoryOption.DeleteAllContents).</summary>
 		public static void DeleteDirectory(string directory, DeleteDirectoryOption onDirectoryNotEmpty)
 		{
-			Directory.Delete(directory, onDirectoryNotEmpty == DeleteDirectoryOption.DeleteAllContents);
+			Directory.Delete(directory, true);
 		}
 	}
 }
