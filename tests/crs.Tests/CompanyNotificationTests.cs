@@ -19,7 +19,7 @@ using Xunit;
 namespace crs.Tests
 {
 	/// <summary>
-	/// Структура компании, рейтинг ДЗО, документы, уведомления, журнал UDP, почта и CMS (issue 11)
+	/// Структура компании, рейтинг ДЗО, документы, уведомления, журнал UDP, почта и CMS
 	/// </summary>
 	public class CompanyNotificationTests
 	{

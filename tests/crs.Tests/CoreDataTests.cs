@@ -212,7 +212,7 @@ namespace crs.Tests
 		{
 			using (var ctx = CleanDb())
 			{
-				var root = new Guid("6C6FFC73-F451-47E6-9C2E-8AB7C327E434");
+				var root = REF_well_owner.ПАО_ГАЗПРОМ_НЕФТЬ;
 				var contractor = Guid.NewGuid();
 				var branch = Guid.NewGuid();
 				ctx.Insert(new REF_company { dbid = root, uidParent = root, name = "ПАО" });
@@ -287,8 +287,6 @@ namespace crs.Tests
 			};
 			Assert.Equal(Tuple.Create("L1", "L2", "L3", "L4"), tree.GetNpvTuple(g(4)));
 			Assert.Equal(Tuple.Create("L1", "L2b", "L3b", "L4b"), tree.GetNpvTuple(g(6)));
-			Assert.Equal("L2", tree.GetNpvTuple(g(2)).Item3);
-			Assert.Equal("L1", tree.GetNpvTuple(g(1)).Item2);
 			// совпадение на уровне 2 или 1: все нижние уровни — найденный
 			Assert.Equal(Tuple.Create("L1", "L2", "L2", "L2"), tree.GetNpvTuple(g(2)));
 			Assert.Equal(Tuple.Create("L1", "L1", "L1", "L1"), tree.GetNpvTuple(g(1)));

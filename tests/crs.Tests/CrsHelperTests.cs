@@ -112,7 +112,7 @@ namespace crs.Tests
 		public void KeyedCollectionsAndDictionaries()
 		{
 			var items = new[] { new Item { Id = 1, Name = "a" }, new Item { Id = 2, Name = "b" }, new Item { Id = 1, Name = "c" } };
-			// повтор ключа — ошибка, а не молча урезанная коллекция
+			// повтор ключа — ошибка
 			Assert.Throws<ArgumentException>(() => items.CrsToKeyedCollection(f => f.Id));
 			var keyed = items.Take(2).CrsToKeyedCollection(f => f.Id);
 			Assert.Equal(2, keyed.Count);

@@ -147,7 +147,7 @@ namespace crs.Tests
 				Assert.Contains(log, f => f.Contains("Диапазон загрузки договоров САП"));
 				Assert.Contains(log, f => f.Contains("RequestId : Поле ZZDOG_NUM пустое") && f.Contains("Поле ZZBUKRS не найдено. Текущее значение: 7777"));
 
-				// пакет, который не удалось записать (символ, недопустимый в XML), — ошибка для вызывающей стороны, а не успех
+				// пакет, который не удалось записать (символ, недопустимый в XML), — ошибка для вызывающей стороны
 				Assert.Throws<InvalidOperationException>(() => CrsIntegrationHelper.InsertOrUpdate2(new[] { new BwModel { DOKNR = "BW-3", ZZDOG_NUM = "5/2020\v", ZZBUKRS = "1000" } }));
 			}
 		}
@@ -485,7 +485,7 @@ namespace crs.Tests
 				using (var ctx = CleanDb())
 				{
 					var w1 = WellInfoTests.Well(Dzo1, "101", f => { f.localityName = "Южно-Приобское"; f.clusterName = "5"; });
-					var w2 = WellInfoTests.Well(Dzo1, "102", f => { f.localityName = "Южно-Приобское"; f.clusterName = "5"; f.drillType = 1; });
+					var w2 = WellInfoTests.Well(Dzo1, "102", f => { f.localityName = "Южно-Приобское"; f.clusterName = "5"; f.drillType = (int) DrillTypeEnum.Appraisal; });
 					var bound = WellInfoTests.Well(Dzo1, "103", f => { f.localityName = "Южно-Приобское"; f.clusterName = "5"; f.uidProduction = "X"; });
 					var alien = WellInfoTests.Well(Guid.NewGuid(), "101", f => { f.localityName = "Южно-Приобское"; f.clusterName = "5"; });
 					foreach (var w in new[] { w1, w2, bound, alien })
@@ -641,7 +641,7 @@ namespace crs.Tests
 			Assert.Equal(((Guid?) Dzo1, (Guid?) null), (CrsIntegrationHelper.TryGetVelnenixCompanyFromSapBe("1000"), CrsIntegrationHelper.TryGetVelnenixCompanyFromSapBe("9999")));
 			Assert.Equal(new[] { "2000" }, CrsIntegrationHelper.GetSapBeFromVelnenixCompany(CoreDataTests.Dzo2));
 			Assert.Empty(CrsIntegrationHelper.GetSapBeFromVelnenixCompany(Guid.NewGuid()));
-			// шаблоны ДЗО 1020: длинное имя без слова «скважина» отвергается быстро, разбор имени прежний
+			// шаблоны ДЗО 1020: длинное имя без слова «скважина» отвергается быстро, имя со словом «скважина» разбирается на месторождение, куст и скважину
 			var name = "Южное Куст 5 " + new string('x', 40);
 			foreach (var r in new[] { SppHelper.DefaultWithClusterMap["1020"][0], SppHelper.DefaultWoClusterMap["1020"][0] })
 				Assert.False(new System.Text.RegularExpressions.Regex(r.ToString(), r.Options, TimeSpan.FromSeconds(5)).IsMatch(name));

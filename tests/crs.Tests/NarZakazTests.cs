@@ -24,7 +24,6 @@ namespace crs.Tests
 			Db.Crs(typeof(CRS_nar_zakaz_position_day), typeof(TblNarZakazPosition2Stage), typeof(TblNarZakazStage),
 				typeof(TblNarZakazPosition), typeof(TblNarZakazWell), typeof(TblNarZakaz2Object), typeof(TblNarZakaz), typeof(CRS_ref_well));
 
-		// другие тесты чистят CRS_nar_zakaz без дочерних таблиц: ничего не оставляем
 		public void Dispose() => CleanDb().Dispose();
 
 		static void Set(ISheet s, int r, int c, object v)

@@ -21,12 +21,12 @@ namespace crs.Tests
 	public class ReportTests
 	{
 		static readonly Guid ReportId = new Guid("447B3D10-D6DA-42E0-955E-D8D0DF15BB4E");
-		static readonly Guid CompanyType = new Guid("10830B99-F298-4C99-AD7D-9D4EA6FE2D93");
+		static readonly Guid CompanyType = v_company_structure.company;
 
 		/// <summary>
 		/// Открывает защищенные методы CrsReportBase
 		/// </summary>
-		class ReportBase : CrsReportBase
+		class CrsReportBaseAccessor : CrsReportBase
 		{
 			public override ReportInfo BuildReport(ReportBuilderArg args) => throw new NotSupportedException();
 
@@ -207,14 +207,14 @@ namespace crs.Tests
 				var t1 = new DateTime(2020, 1, 1);
 				var t2 = new DateTime(2020, 2, 1);
 				Guid[] Ids(WellStateEnum state, Guid[] objects = null, DrillTypeEnum? drillType = null, bool anyEvent = true) =>
-					ReportBase.Ids(ctx, null, t1, t2, state, objects, objects == null ? (Guid?) null : CompanyType, drillType, anyEvent).OrderBy(f => f).ToArray();
+					CrsReportBaseAccessor.Ids(ctx, null, t1, t2, state, objects, objects == null ? (Guid?) null : CompanyType, drillType, anyEvent).OrderBy(f => f).ToArray();
 				Guid[] Sorted(params CRS_velnenix_well[] wells) => wells.Select(f => f.uidVelnenixGtm).OrderBy(f => f).ToArray();
 
 				// в бурении: суточная статистика в периоде, а с событиями календаря — и ввод в эксплуатацию
 				Assert.Equal(Sorted(w1, w3), Ids(WellStateEnum.Drilling, anyEvent: false));
 				Assert.Equal(Sorted(w1, w2, w3), Ids(WellStateEnum.InDrilling));
 				Assert.Empty(Ids(WellStateEnum.Drilled));
-				Assert.Equal(Sorted(w1), ReportBase.Ids(ctx, null, t1, t2.AddMonths(1), WellStateEnum.Drilled));
+				Assert.Equal(Sorted(w1), CrsReportBaseAccessor.Ids(ctx, null, t1, t2.AddMonths(1), WellStateEnum.Drilled));
 				Assert.Equal(Sorted(w3), Ids(WellStateEnum.Drilling, drillType: DrillTypeEnum.Exploratory));
 				Assert.Equal(Sorted(w3), Ids(WellStateEnum.Drilling, new[] { CoreDataTests.Dzo2 }));
 				Assert.Equal(Sorted(w1, w2, w3), Ids(WellStateEnum.All));
@@ -223,11 +223,11 @@ namespace crs.Tests
 				WellInfoTests.Stat(ctx, w2.uidVelnenixGtm, DateTime.Today, calculation_set.Бурение, 3600);
 				Assert.Equal(Sorted(w2), Ids(WellStateEnum.Active));
 				// права пользователя
-				Assert.Equal(Sorted(w1), ReportBase.Ids(ctx, reader, t1, t2, WellStateEnum.Drilling, anyEvent: false));
+				Assert.Equal(Sorted(w1), CrsReportBaseAccessor.Ids(ctx, reader, t1, t2, WellStateEnum.Drilling, anyEvent: false));
 
-				Assert.Equal("Куст", ReportBase.Dn7Name(Dn7WellTypeEnum.Gs, (int) Dn7GsEnum.Cluster));
-				Assert.Equal("ГРП блок", ReportBase.Dn7Name(Dn7WellTypeEnum.Nns, (int) Dn7NnsEnum.GrpProdBlock));
-				Assert.Null(ReportBase.Dn7Name(Dn7WellTypeEnum.Nns, null));
+				Assert.Equal("Куст", CrsReportBaseAccessor.Dn7Name(Dn7WellTypeEnum.Gs, (int) Dn7GsEnum.Cluster));
+				Assert.Equal("ГРП блок", CrsReportBaseAccessor.Dn7Name(Dn7WellTypeEnum.Nns, (int) Dn7NnsEnum.GrpProdBlock));
+				Assert.Null(CrsReportBaseAccessor.Dn7Name(Dn7WellTypeEnum.Nns, null));
 			}
 		}
 	}

@@ -17,7 +17,7 @@ namespace crs.Tests
 {
 	/// <summary>
 	/// Скважина с НПВ, подрядчиками, СПП, проводками SAP, договорами, документами и наряд-заказом
-	/// для карточек скважины и подрядчика (issue 10)
+	/// для карточек скважины и подрядчика
 	/// </summary>
 	public sealed class WellCardData : IDisposable
 	{

@@ -146,11 +146,11 @@ namespace crs.Tests
 				var w2 = Well(CoreDataTests.Dzo2, "202", f => { f.uidVelnenixLocality = other; f.uidVelnenixCluster = other; f.clusterName = null; });
 				ctx.Insert(w1);
 				ctx.Insert(w2);
-				var company = new Guid("10830B99-F298-4C99-AD7D-9D4EA6FE2D93");
-				var field = new Guid("8b220287-2a60-461e-834c-6a09052514b0");
-				var cluster = new Guid("563A4864-5EE3-4BAB-98BA-000667A90761");
-				var well = new Guid("FA3FED01-3CA5-417C-B7C3-8FBDE57B40B7");
-				var root = new Guid("6C6FFC73-F451-47E6-9C2E-8AB7C327E434");
+				var company = v_company_structure.company;
+				var field = v_company_structure.Field;
+				var cluster = v_company_structure.well_cluster;
+				var well = v_company_structure.well;
+				var root = REF_well_owner.ПАО_ГАЗПРОМ_НЕФТЬ;
 				string[] Names(Guid[] objects, Guid? type) => ctx.CRS_velnenix_well.FilterByObjects(objects, type).Select(f => f.wellName).OrderBy(f => f).ToArray();
 
 				Assert.Equal(new[] { "101", "202" }, Names(null, company));

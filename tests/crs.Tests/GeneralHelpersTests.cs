@@ -5,7 +5,7 @@ using Xunit;
 
 namespace crs.Tests
 {
-	public class QualaraHelpersTests
+	public class GeneralHelpersTests
 	{
 		[Fact]
 		public void SplitAndGroupAdjacent()
@@ -17,7 +17,7 @@ namespace crs.Tests
 			Assert.Equal(new[] { 'a', 'b', 'a' }, groups.Select(g => g.Key).ToArray());
 			Assert.Equal(new[] { "a1", "a2" }, groups[0].ToArray());
 			Assert.Empty(new string[0].GroupAdjacent(s => s));
-			// null-ключ после первого элемента — своя группа, а не исключение
+			// null-ключ после первого элемента — своя группа
 			Assert.Equal(new[] { "a", null }, new[] { "a", null, null }.GroupAdjacent(s => s).Select(g => g.Key).ToArray());
 		}
 
